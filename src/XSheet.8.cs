@@ -1,0 +1,1527 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Data;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Drawing.Text;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Web;
+using System.Windows.Forms;
+
+using LumenWorks.Framework.IO.Csv;
+
+using System.Drawing.Drawing2D;
+using HtmlAgilityPack;
+
+public partial class XSheet : Form
+{
+    private void showFindFrame()
+    {
+        // The dialog is built once and kept; later calls only show it again with its last
+        // contents.
+        if (findframe == null)
+        {
+            findframe = new Form();
+            findframe.Size = new Size(600, 300);
+            findframe.Text = "Find and Replace";
+            findframe.MaximizeBox = false;
+            findframe.FormBorderStyle = FormBorderStyle.FixedDialog;
+
+            addLabel(findframe, new Rectangle(5, 5, 60, 20), "Find:");
+
+            ComboBox findbox = new ComboBox();
+            findbox.SetBounds(80, 5, 150, 20);
+            findframe.Controls.Add(findbox);
+
+            addLabel(findframe, new Rectangle(5, 30, 60, 20), "Replace:");
+
+            ComboBox replacebox = new ComboBox();
+            replacebox.SetBounds(80, 30, 150, 20);
+            findframe.Controls.Add(replacebox);
+
+            CheckBox cb_range = new CheckBox();
+            cb_range.Text = "Range:";
+            cb_range.Checked = true;
+            cb_range.SetBounds(5, 55, 100, 20);
+            findframe.Controls.Add(cb_range);
+
+            Panel rangepanel = new Panel();
+            rangepanel.BorderStyle = BorderStyle.Fixed3D;
+            rangepanel.SetBounds(5, 80, 120, 105);
+            findframe.Controls.Add(rangepanel);
+
+            ComboBox x1box = new ComboBox();
+            ComboBox x2box = new ComboBox();
+            TextBox y1box = new TextBox();
+            TextBox y2box = new TextBox();
+
+            addLabel(rangepanel, new Rectangle(5, 5, 50, 20), "Col 1:");
+            x1box.SetBounds(60, 5, 45, 20);
+            rangepanel.Controls.Add(x1box);
+
+            addLabel(rangepanel, new Rectangle(5, 30, 50, 20), "Col 2:");
+            x2box.SetBounds(60, 30, 45, 20);
+            rangepanel.Controls.Add(x2box);
+
+            addLabel(rangepanel, new Rectangle(5, 55, 50, 20), "Row 1:");
+            y1box.SetBounds(60, 55, 45, 20);
+            rangepanel.Controls.Add(y1box);
+
+            addLabel(rangepanel, new Rectangle(5, 80, 50, 20), "Row 2:");
+            y2box.SetBounds(60, 80, 45, 20);
+            rangepanel.Controls.Add(y2box);
+
+            cb_range.CheckedChanged += delegate(Object sender, EventArgs e) {
+                if (cb_range.Checked == true)
+                {
+                    rangepanel.Enabled = true;
+                }
+                else
+                {
+                    rangepanel.Enabled = false;
+                }
+            };
+
+            CheckBox cb_case = new CheckBox();
+            CheckBox cb_entire = new CheckBox();
+            CheckBox cb_sheet = new CheckBox();
+
+            cb_case.SetBounds(130, 55, 110, 20);
+            cb_case.Text = "Match Case";
+            findframe.Controls.Add(cb_case);
+
+            cb_entire.SetBounds(130, 80, 110, 20);
+            cb_entire.Text = "Entire Cell";
+            findframe.Controls.Add(cb_entire);
+
+            cb_sheet.SetBounds(130, 105, 110, 20);
+            cb_sheet.Text = "Current Sheet";
+            findframe.Controls.Add(cb_sheet);
+
+            // By default a search needs the whole cell to match and stays on the current sheet.
+            cb_sheet.Checked = true;
+            cb_entire.Checked = true;
+
+            DataGridView findgrid = new DataGridView();
+            findgrid.Columns.Add("Sheet", "Sheet");
+            findgrid.Columns[0].Width = 150;
+            findgrid.Columns.Add("Col", "Col");
+            findgrid.Columns[1].Width = 55;
+            findgrid.Columns.Add("Row", "Row");
+            findgrid.Columns[2].Width = 55;
+
+            findgrid.SetBounds(260, 5, 330, 250);
+
+            for (int i = 0; i < 50; i++)
+            {
+                findgrid.Rows.Add();
+                findgrid.Rows[i].HeaderCell.Value = "" + (i + 1);
+            }
+            findgrid.RowHeadersWidth = 50;
+            findgrid.EditMode = DataGridViewEditMode.EditProgrammatically;
+            findgrid.AutoSize = false;
+
+            String keyword = null;
+            int findpos = 0;
+            int[] locs = null;
+            EventHandler locator = null;
+
+            findgrid.SelectionChanged += delegate(Object sender, EventArgs e) {
+                int sr = findgrid.SelectedRows[0].Index;
+				if (sr >= 0){
+					findpos = locs[sr];
+				}
+            };
+            
+            findframe.Controls.Add(findgrid);
+
+            Button replaceallbutton = new Button();
+            Button replacebutton = new Button();
+            Button findallbutton = new Button();
+            Button findnextbutton = new Button();
+            Button cancelbutton = new Button();
+            
+            replacebutton.Text = "Replace";
+            replacebutton.SetBounds(40, 205, 70, 25);
+            findframe.Controls.Add(replacebutton);
+
+            replaceallbutton.Text = "Replace All";
+            replaceallbutton.SetBounds(40, 235, 70, 25);
+            findframe.Controls.Add(replaceallbutton);
+
+            findnextbutton.Text = "Find Next";
+            findnextbutton.SetBounds(115, 205, 65, 25);
+            findframe.Controls.Add(findnextbutton);
+
+            findallbutton.Text = "Find All";
+            findallbutton.SetBounds(115, 235, 65, 25);
+            findframe.Controls.Add(findallbutton);
+
+            cancelbutton.Text = "Cancel";
+            cancelbutton.SetBounds(185, 235, 60, 25);
+            findframe.Controls.Add(cancelbutton);
+
+
+            findframe.Shown += delegate(Object sender, EventArgs e) {
+                findbox.SelectAll();
+            };
+
+            // Initial state: no keyword, no search position, no results.
+            keyword = "";
+            findpos = -1;
+            locs = null;
+
+            locator = delegate(Object sender, EventArgs e) {
+                TextBox tb = (TextBox) sender;
+                findbox.Text = keyword;
+                findpos = locs[findgrid.SelectedRows[0].Index];
+                
+                if (cb_range.Checked == true){
+                    gridRange(findgrid, x1box.SelectedIndex, x2box.SelectedIndex, 
+                              Parse(y1box.Text) - 1, Parse(y2box.Text) - 1);
+                    worksheet.Select(x1box.SelectedIndex, x2box.SelectedIndex, 
+                                     Parse(y1box.Text) - 1, Parse(y2box.Text) - 1);
+                }
+                
+                bool result = findAction(findbox.Text, cb_case.Checked, cb_entire.Checked, 
+                                         cb_sheet.Checked, findgrid);
+                // Strips the flagexp pattern from whichever text box raised the event.
+                tb.Text = worksheet.flagexp.Replace(tb.Text, "");
+                if (result == true)
+                {
+                    findpos += locs[findgrid.SelectedRows[0].Index];
+                    findgrid.ClearSelection();
+                    findgrid.Rows[findgrid.SelectedRows[0].Index].Selected = true;
+                    findgrid.FirstDisplayedScrollingRowIndex = findgrid.SelectedRows[0].Index;
+                }
+                
+                worksheet.Invalidate();
+            };
+
+
+            findnextbutton.Click += delegate(Object sender, EventArgs e) {
+                worksheet.Deselect();
+                worksheet.Invalidate();
+                worksheet.cells[mex, mey].Selected = true;
+                if (cb_range.Checked == true)
+                {
+                    worksheet.Select(x1box.SelectedIndex, x2box.SelectedIndex, 
+                                     Parse(y1box.Text) - 1, Parse(y2box.Text) - 1);
+                }
+
+                // -1 makes findAction start from the beginning of the searched area.
+                findpos = -1;
+                if (findbox.Text != "")
+                {
+                    bool result = findAction(findbox.Text, cb_case.Checked, cb_entire.Checked, 
+                                        cb_sheet.Checked, findgrid);
+                    if (result == true)
+                    {
+                        findpos += locs[findgrid.SelectedRows[0].Index];
+                        findgrid.ClearSelection();
+                        findgrid.Rows[findgrid.SelectedRows[0].Index].Selected = true;
+                        findgrid.FirstDisplayedScrollingRowIndex = findgrid.SelectedRows[0].Index;
+                    }
+
+                    worksheet.Invalidate();
+                }
+            };
+
+            findallbutton.Click += delegate(Object sender, EventArgs e) {
+                worksheet.Deselect();
+                if (cb_range.Checked == true)
+                {
+                    worksheet.Select(x1box.SelectedIndex, x2box.SelectedIndex, 
+                                     Parse(y1box.Text) - 1, Parse(y2box.Text) - 1);
+                }
+
+                findpos = -1;
+                findgrid.Rows.Clear();
+                // The grid is reset to 50 empty, numbered rows before each Find All.
+                for (int i = 0; i < 50; i++)
+                {
+                    findgrid.Rows.Add();
+                    findgrid.Rows[i].HeaderCell.Value = "" + (i + 1);
+                }
+                findgrid.RowHeadersWidth = 50;
+                
+                int k = 0;
+                while (findAction(findbox.Text, cb_case.Checked, cb_entire.Checked, 
+                                  cb_sheet.Checked, findgrid) == true)
+                {
+                    // The next search starts one past the position stored for the selected result
+                    // row, so each call finds a later match.
+                    findpos = locs[findgrid.SelectedRows[0].Index] + 1;
+                    k++;
+                    // Every 50 hits the results grid grows by another 50 numbered rows; after 100
+                    // hits it holds 150 rows numbered 1 to 150.
+                    if (k % 50 == 0)
+                    {
+                        for (int i = 0; i < 50; i++)
+                        {
+                            findgrid.Rows.Add();
+                            findgrid.Rows[i + 50 * (k/50)].HeaderCell.Value = "" + (i + 1 + 50 * (k/50));
+                        }
+                        findgrid.RowHeadersWidth = 50;
+                    }
+                }
+                worksheet.Invalidate();
+            };
+
+            replacebutton.Click += delegate(Object sender, EventArgs e) {
+                worksheet.Deselect();
+                if (cb_range.Checked == true)
+                {
+                    Cell[][] cell = worksheet.cells;
+                    int wx1 = x1box.SelectedIndex;
+                    int wx2 = x2box.SelectedIndex;
+                    int wy1 = Parse(y1box.Text) - 1;
+                    int wy2 = Parse(y2box.Text) - 1;
+
+                    bool check = false;
+
+                    for (int i = 0; i < cell.Length; i++)
+                    {
+                        for (int j = 0; j < cell[i].Length; j++)
+                        {
+                            // Only cells whose column index lies in x1..x2 and row index in y1..y2
+                            // are replaced; rows typed by the user are one-based, hence the minus
+                            // one above.
+                            if (wx1 <= i && i <= wx2 && wy1 <= j && j <= wy2)
+                            {
+                                if (cell[i][j].Tag.IndexOf(keyword) >= 0)
+                                {
+                                    check = true;
+                                    cell[i][j].Selected = true;
+                                    cell[i][j].Tag = cell[i][j].Tag.Replace(keyword, replacebox.Text);
+                                }
+                            }
+                        }
+                    }
+                    // After a successful replace, keyword becomes the replacement text, so a
+                    // second press searches for the new text.
+                    if (check == true)
+                    {
+                        keyword = replacebox.Text;
+                    }
+                    else
+                    {
+                        findbox.Text = keyword;
+                        MessageBox.Show(findbox.Text, "Find not perfomed.");
+                    }
+                }
+                worksheet.Invalidate();
+            };
+            
+            replaceallbutton.Click += delegate(Object sender, EventArgs e) {
+                findpos = -1;
+                worksheet.Deselect();
+                if (cb_range.Checked == true)
+                {
+                    worksheet.Select(x1box.SelectedIndex, x2box.SelectedIndex, 
+                                     Parse(y1box.Text) - 1, Parse(y2box.Text) - 1);
+                }
+
+                // Find All runs first so the results grid lists the matches before their text is
+                // replaced.
+                findallbutton.PerformClick();
+
+                for (int i = 0; i < worksheet.cellcount; i++)
+                {
+                    Cell tmp = worksheet.cells[i];
+                    if (tmp.Tag.IndexOf(keyword) >= 0)
+                    {
+                        tmp.Selected = true;
+                        tmp.Tag = tmp.Tag.Replace(keyword, replacebox.Text);
+                    }
+                }
+                // Keeps keyword in step with the text now in the cells, as Replace does.
+                keyword = replacebox.Text;
+                worksheet.Invalidate();
+            };
+
+            cancelbutton.Click += (EventHandler) delegate { findframe.Close(); };
+        }
+        findframe.ShowDialog();
+    }
+    
+    private void loadFunctions()
+    {
+        // Each tag line of functions.dat sets a field on the current function; "<function>" takes
+        // its name from the next line, and "</function>" stores a copy.
+        String[] lines = File.ReadAllLines(root + "Components\\functions.dat");
+        functions = new ArrayList();
+        Function function = new Function("");
+
+        for (int i = 0; i < lines.Length; i++)
+        {
+            if (lines[i].IndexOf("<function>") >= 0)
+            {
+                function = new Function(lines[i + 1]);
+            }
+            else if (lines[i].IndexOf("<type>") >= 0)
+            {
+                // The first keyword found wins, so the order of these tests decides a line that
+                // contains more than one.
+                if (lines[i].IndexOf("range") >= 0)
+                {
+                    function.Type = Function.Range;
+                }
+                else if (lines[i].IndexOf("sheet") >= 0)
+                {
+                    function.Type = Function.Sheet;
+                }
+                else if (lines[i].IndexOf("value") >= 0)
+                {
+                    function.Type = Function.Value;
+                }
+                else if (lines[i].IndexOf("column") >= 0)
+                {
+                    function.Type = Function.Column;
+                }
+                else if (lines[i].IndexOf("row") >= 0)
+                {
+                    function.Type = Function.Row;
+                }
+            }
+            else if (lines[i].IndexOf("<return>") >= 0)
+            {
+                if (lines[i].IndexOf("action") >= 0)
+                {
+                    function.Return = Function.Action;
+                }
+                else if (lines[i].IndexOf("bool") >= 0)
+                {
+                    function.Return = Function.Bool;
+                }
+                else if (lines[i].IndexOf("datetime") >= 0)
+                {
+                    function.Return = Function.DateTime;
+                }
+                else if (lines[i].IndexOf("int") >= 0)
+                {
+                    function.Return = Function.Integer;
+                }
+                else if (lines[i].IndexOf("number") >= 0)
+                {
+                    function.Return = Function.Number;
+                }
+                else if (lines[i].IndexOf("string") >= 0)
+                {
+                    function.Return = Function.String;
+                }
+                else if (lines[i].IndexOf("list") >= 0)
+                {
+                    function.Return = Function.List;
+                }
+            }
+            else if (lines[i].IndexOf("<arguments>") >= 0)
+            {
+                String argsstr = lines[i].Replace("<arguments>", "");
+                String[] argsarr = argsstr.Split(',');
+
+                // Every comma-separated piece gets a slot; a piece with no known word keeps the
+                // default 0.
+                function.arguments = new int[argsarr.Length];
+
+                for (int j = 0; j < argsarr.Length; j++)
+                {
+                    if (argsarr[j].IndexOf("column") >= 0)
+                    {
+                        function.arguments[j] = Function.Column;
+                    }
+                    else if (argsarr[j].IndexOf("datetime") >= 0)
+                    {
+                        function.arguments[j] = Function.DateTime;
+                    }
+                    else if (argsarr[j].IndexOf("identifier") >= 0)
+                    {
+                        function.arguments[j] = Function.Identifier;
+                    }
+                    else if (argsarr[j].IndexOf("number") >= 0)
+                    {
+                        function.arguments[j] = Function.Number;
+                    }
+                    else if (argsarr[j].IndexOf("range") >= 0)
+                    {
+                        function.arguments[j] = Function.Range;
+                    }
+                    else if (argsarr[j].IndexOf("string") >= 0)
+                    {
+                        function.arguments[j] = Function.String;
+                    }
+                    else if (argsarr[j].IndexOf("int") >= 0)
+                    {
+                        function.arguments[j] = Function.Integer;
+                    }
+                    else if (argsarr[j].IndexOf("color") >= 0)
+                    {
+                        function.arguments[j] = Function.Color;
+                    }
+                    else if (argsarr[j].IndexOf("cell") >= 0)
+                    {
+                        function.arguments[j] = Function.Cell;
+                    }
+                    else if (argsarr[j].IndexOf("list") >= 0)
+                    {
+                        function.arguments[j] = Function.List;
+                    }
+                }
+            }
+            else if (lines[i].IndexOf("<options>") >= 0)
+            {
+                String argsstr = lines[i].Replace("<options>", "");
+                String[] argsarr = argsstr.Split(',');
+
+                function.options = argsarr;
+            }
+            else if (lines[i].IndexOf("<condition>") >= 0)
+            {
+                function.Condition = true;
+            }
+            else if (lines[i].IndexOf("<description>") >= 0)
+            {
+                function.Description = lines[i].Replace("<description>", "");
+            }
+            else if (lines[i].IndexOf("</function>") >= 0)
+            {
+                // A clone is stored, so later tag lines that reuse the same object do not change
+                // entries already in the list.
+                functions.Add(function.Clone());
+            }
+        }
+
+        // Names are de-duplicated, so overloads that share a name appear once.
+        ArrayList names = new ArrayList();
+        foreach (Function f1 in functions)
+        {
+            if (!(names.Contains(f1.Name)))
+            {
+                names.Add(f1.Name);
+            }
+        }
+        // Sized by the number of functions, not of names; with duplicates, the trailing slots stay
+        // null.
+        functionarr = new String[functions.Count];
+        for (int i = 0; i < names.Count; i++)
+        {
+            functionarr[i] = (String) names[i];
+        }
+    }
+    
+    private void showScriptFrame()
+    {
+        bool new1 = false;
+        if (scriptframe == null)
+        {
+            new1 = true;
+            scriptframe = new Form();
+            scriptframe.Size = new Size(800, 600);
+            scriptframe.Text = "Script";
+            scriptframe.MinimumSize = new Size(600, 400);
+            
+            TextBox functionbox;
+
+            Panel ss = new Panel();
+            ss.SetBounds(0, 0, 800, 25);
+            scriptframe.Controls.Add(ss);
+
+            functionbox = new TextBox();
+            functionbox.SetBounds(600, 2, 150, 20);
+            ss.Controls.Add(functionbox);
+
+            RichTextBox textbox = new RichTextBox();
+            textbox.SetBounds(0, 25, 600, 425);
+            scriptframe.Controls.Add(textbox);
+
+            Button saveb = new Button();
+            Button loadb = new Button();
+            Button saveasb = new Button();
+            Button runb = new Button();
+
+            saveb.SetBounds(5, 2, 22, 22);
+            ss.Controls.Add(saveb);
+            tooltip.SetToolTip(saveb, "Save");
+            saveb.Image = img_save;
+            saveb.ImageAlign = ContentAlignment.MiddleCenter;
+
+            loadb.SetBounds(34, 2, 22, 22);
+            ss.Controls.Add(loadb);
+            tooltip.SetToolTip(loadb, "Load from a text file");
+            loadb.Image = img_open;
+            loadb.ImageAlign = ContentAlignment.MiddleCenter;
+
+            saveasb.SetBounds(58, 2, 22, 22);
+            ss.Controls.Add(saveasb);
+            saveasb.Image = img_saveas;
+            saveasb.ImageAlign = ContentAlignment.MiddleCenter;
+            tooltip.SetToolTip(saveasb, "Save to a text file");
+
+            runb.SetBounds(109, 2, 22, 22);
+            ss.Controls.Add(runb);
+            runb.Image = img_run;
+            runb.ImageAlign = ContentAlignment.MiddleCenter;
+            tooltip.SetToolTip(runb, "Run");
+
+            Panel fpanel = new Panel();
+            fpanel.BorderStyle = BorderStyle.Fixed3D;
+            fpanel.AutoScroll = true;
+            fpanel.SetBounds(600, 25, 195, 425);
+            scriptframe.Controls.Add(fpanel);
+
+            Panel infopanel = new Panel();
+            infopanel.BorderStyle = BorderStyle.Fixed3D;
+            infopanel.AutoScroll = true;
+            infopanel.SetBounds(0, 450, 795, 100);
+            scriptframe.Controls.Add(infopanel);
+
+            StatusBar status = new StatusBar();
+            StatusBarPanel sbp1 = new StatusBarPanel();
+            StatusBarPanel sbp2 = new StatusBarPanel();
+            StatusBarPanel sbp3 = new StatusBarPanel();
+
+            sbp1.Width = 100;
+            sbp2.Width = 100;
+            sbp3.Width = 100;
+
+            status.Panels.Add(sbp1);
+            status.Panels.Add(sbp2);
+            status.Panels.Add(sbp3);
+
+            status.ShowPanels = true;
+
+            scriptframe.Controls.Add(status);
+
+            // Functions are sorted once when the dialog is built; the labels below are laid out in
+            // that order and are matched by index.
+            Function[] tlist = new Function[functions.Count];
+            for (int i = 0; i < tlist.Length; i++)
+            {
+                tlist[i] = (Function) functions[i];
+            }
+            Array.Sort(tlist);
+            
+            functions = new ArrayList();
+            
+            foreach (Function f1 in tlist)
+            {
+                functions.Add(f1);
+            }
+
+            Font font0 = new Font(FontFamily.GenericMonospace, 10);
+            Font functionf = new Font(FontFamily.GenericMonospace, 10, FontStyle.Regular);
+            Font fontbold = new Font(FontFamily.GenericMonospace, 10, FontStyle.Bold);
+            Font fontitalic = new Font(FontFamily.GenericMonospace, 10, FontStyle.Italic);
+            
+            Color col0 = Color.Black;
+            Color functionc = Color.Red;
+            Color quotec = Color.Blue;
+            Color sheetc = Color.DarkMagenta;
+
+            ArrayList words = new ArrayList();
+
+            foreach (String str in colornames)
+            {
+                words.Add(str);
+            }
+
+            String[] s11 = { "topleft", "topcenter", "topright", "middleleft", "middlecenter", 
+                         "middleright", "bottomright", "bottomcenter", "bottomleft", "reverse", 
+                         "bold", "italic", "underline", "rowdel", "coldel", "time", "date", 
+                         "fulltime", "full" };
+
+            foreach (String str in s11)
+            {
+                words.Add(str);
+            }
+
+            string[] keywords = new string[words.Count];
+
+            for (int i = 0; i < keywords.Length; i++)
+            {
+                keywords[i] = (String)words[i];
+            }
+
+            textbox.TabStop = false;
+
+            for (int i = 0; i < functions.Count; i++)
+            {
+                Function f1 = (Function)functions[i];
+                
+                Label t1 = new Label();
+                t1.SetBounds(3, 3 + i * 16, 180, 16);
+                fpanel.Controls.Add(t1);
+
+                // The label keeps its function's index in the sorted list.
+                t1.Tag = (Object)i;
+
+                String argl = "()";
+                if (f1.arguments != null)
+                {
+                    argl = "(" + f1.arguments.Length + ")";
+                }
+                t1.Text = f1.Name + "   " + argl;
+
+                t1.MouseEnter += delegate(Object sender, EventArgs e) {
+                    Label l1 = (Label)sender;
+                    l1.BackColor = Color.DarkBlue;
+                    l1.ForeColor = Color.White;
+                };
+                t1.MouseLeave += delegate(Object sender, EventArgs e) {
+                    Label l1 = (Label)sender;
+                    l1.BackColor = Color.White;
+                    l1.ForeColor = Color.Black;
+                };
+
+                t1.MouseDown += delegate(Object sender, MouseEventArgs e) {
+                    functionbox.SelectedText += f1.getText();
+                    // Steps the caret back one character, which for text ending in ')' puts it
+                    // inside the parentheses.
+                    functionbox.Select(functionbox.SelectionStart - 1, 0);
+                    functionbox.Invalidate();
+                };
+            }
+            
+            functionbox.TextChanged += delegate(Object sender, EventArgs e) { 
+                foreach (Label l1 in fpanel.Controls)
+                {
+                    l1.BackColor = Color.White;
+                    l1.ForeColor = Color.Black; 
+                }
+                String subs = "";
+                String str = functionbox.Text;
+                int j = 0;
+                if (str.Length == 0)
+                {
+                    return;
+                }
+                // The name part is the text before the first '(', or the whole text when there is
+                // none.
+                for (; j < str.Length; j++)
+                {
+                    if (str[j] == '(')
+                    {
+                        break;
+                    }
+                }
+                if (j == str.Length)
+                {
+                    subs = str;
+                }
+                else
+                {
+                    subs = str.Substring(0, j);
+                }
+                for (int i = 0; i < functions.Count; i++)
+                {
+                    Function f1 = (Function)functions[i];
+                    // Functions whose names start with the typed prefix are highlighted; this
+                    // relies on fpanel holding only the function labels, in list order.
+                    if (f1.Name.IndexOf(subs) == 0)
+                    {
+                        ((Label)fpanel.Controls[i]).BackColor = Color.DarkRed;
+                        ((Label)fpanel.Controls[i]).ForeColor = Color.White;
+                    }
+                }
+            };
+
+            int scrollp = -1;
+
+            EventHandler cursorchanger = null;
+            
+            EventHandler textchanger = (EventHandler) delegate {
+                String str = textbox.Text;
+                str = str.Replace("\n", "");
+                if (str.Length > 0)
+                {
+                    // Finds the line with the smallest end offset in the text, which for
+                    // non-negative lengths is the first line.
+                    int minln = 100000;
+                    int line = 0;
+                    int charcount = 0;
+                    String[] lines = textbox.Lines;
+                    for (int j = 0; j < textbox.Lines.Length; j++)
+                    {
+                        if (minln > charcount + lines[j].Length)
+                        {
+                            minln = charcount + lines[j].Length; 
+                            line = j;
+                        }
+                        charcount += lines[j].Length + 1;
+                    }
+                    if (minln < 0)
+                    {
+                        textbox.Text = str;
+                        textbox.Select(0, 0);
+                        return;
+                    }
+                    String loc = lines[line];
+                    loc = loc.Replace("\n", "");
+                    sbp1.Text = "" + (line + 1);
+                    int i = 0;
+                    for (; i < loc.Length; i++)
+                    {
+                        if (loc[i] == ' ' || loc[i] == ')' || loc[i] == '(')
+                        {
+                            break;
+                        }
+                    }
+                    functionbox.Text = loc.Substring(0, i);
+                    if (i < loc.Length)
+                    {
+                        if (loc[i] == '(')
+                        {
+                            int j = 0;
+                            // Counts the commas after the first character to tell how many
+                            // arguments have been typed so far.
+                            for (int k = 1; k < loc.Length; k++)
+                            {
+                                if (loc[k] == ',')
+                                {
+                                    j++;
+                                }
+                            }
+                            // When fewer commas have been typed than there are suggestions, the
+                            // suggestion rows are redrawn, leaving out the header row 0.
+                            if (j < src)
+                            {
+                                infopanel.Controls.Clear();
+                                for (int k = 1; k < suggestions.Length; k++)
+                                {
+                                    addSuggestion(infopanel, 1, 23 + (k - 1) * 20, k, suggestions);
+                                }
+                            }
+                        }
+                    }
+                }
+                else
+                {
+                    infopanel.Controls.Clear();
+                    functionbox.Text = "";
+                    sbp1.Text = "1";
+                }
+            };
+
+            String comment = null;
+            String comstring = null;
+
+            cursorchanger = (EventHandler) delegate {
+                infopanel.Controls.Clear();
+                
+                suggestions = findSuggestions(textbox);
+
+                if (suggestions != null)
+                {
+                    src = suggestions.Length;
+                    addSuggestion(infopanel, 1, 3, 0, suggestions);
+                    for (int i = 1; i < suggestions.Length; i++)
+                    {
+                        addSuggestion(infopanel, 1, 23 + (i - 1) * 20, i, suggestions);
+                    }
+                }
+            };
+
+            textbox.TextChanged += textchanger;
+
+            textbox.KeyDown += delegate(Object sender, KeyEventArgs e) {
+                if (e.KeyCode == Keys.Enter)
+                {
+                    // The new line's indent copies the leading spaces and tabs of the line the
+                    // caret was on.
+                    int cpos = textbox.SelectionStart;
+                    
+                    int line = textbox.GetLineFromCharIndex(cpos);
+                    String[] lines = textbox.Lines;
+                    String sstr = lines[line];
+                    int cnt = 0;
+                    for (; cnt < sstr.Length; cnt++)
+                    {
+                        if (sstr[cnt] != ' ' && sstr[cnt] != '\t')
+                        {
+                            break;
+                        }
+                    }
+
+                    textbox.AppendText(sstr.Substring(0, cnt));
+                    cnt = 0; 
+                    for (; cnt < sstr.Length; cnt++)
+                    {
+                        if (sstr[cnt] != ' ' && sstr[cnt] != '\t')
+                        {
+                            break;
+                        }
+                    }
+                    textbox.Select(cpos + cnt, 0);
+                }
+                else if (e.KeyCode == Keys.Tab)
+                {
+                    if (e.Shift == false)
+                    {
+                        // Suppressed so the box inserts four spaces instead of moving the focus.
+                        e.SuppressKeyPress = true;
+                        textbox.SelectedText = "    ";
+                    }
+                    else
+                    {
+                        e.SuppressKeyPress = true;
+                        int cnt = textbox.SelectionStart;
+                        int line = textbox.GetLineFromCharIndex(cnt);
+                        String[] lines = textbox.Lines;
+                        String sstr = lines[line];
+                        int cnt1 = 0;
+                        for (; cnt1 < sstr.Length; cnt1++)
+                        {
+                            if (sstr[cnt1] != ' ' && sstr[cnt1] != '\t')
+                            {
+                                break;
+                            }
+                        }
+                        // Shift+Tab removes four characters from the start of the line only when
+                        // it has at least four indent characters; the text is rebuilt line by line
+                        // and the caret moves back four.
+                        if (cnt1 >= 4)
+                        {
+                            lines[line] = lines[line].Substring(4);
+                            textbox.Text = "";
+                            for (int i = 0; i < lines.Length - 1; i++)
+                            {
+                                textbox.AppendText(lines[i] + '\n');
+                            }
+                            textbox.AppendText(lines[lines.Length - 1]);
+                            textbox.Select(cnt - 4, 0);
+                        }
+                    }
+                }
+            };
+
+            textbox.MouseDown += delegate(Object sender, MouseEventArgs e) {
+                if (e.Button == MouseButtons.Left)
+                {
+                    // The suggestion refresh can move the selection, so it is saved here and
+                    // restored afterwards.
+                    int s1 = textbox.SelectionStart;
+                    int s2 = textbox.SelectionLength;
+                    
+                    cursorchanger.Invoke(textbox, null);
+
+                    textbox.Select(s1, s2);
+                }
+            };
+
+            cursorchanger.Invoke(this, null);
+
+            scriptframe.Resize += delegate { stretchComponents(scriptframe, 13); };
+            
+            saveb.Click += delegate(Object sender, EventArgs e) {
+                // Tag holds the path of the last file loaded or saved-as; without one, Save asks
+                // for a file name.
+                if (textbox.Tag != null)
+                {
+                    StreamWriter sw = new StreamWriter((String)textbox.Tag, false, Encoding.UTF8);
+                    sw.Write(textbox.Text);
+                    sw.Close();
+                }
+                else
+                {
+                    SaveFileDialog sd = new SaveFileDialog();
+                    sd.Filter = "Script (*.script)|*.script";
+                    sd.DefaultExt = "script";
+                    if (sd.ShowDialog() == DialogResult.OK)
+                    {
+                        String n1 = sd.FileName;
+                        StreamWriter sw = new StreamWriter(n1, false, Encoding.UTF8);
+                        sw.Write(textbox.Text);
+                        sw.Close();
+                    }
+                }
+            };
+            runb.Click += (EventHandler)delegate {
+                // The script position is reset so each run starts at the top.
+                scrp = 0;
+                startScript(textbox.Text, textbox, sbp1, sbp2, sbp3, sbp1);
+            };
+            loadb.Click += delegate(Object sender, EventArgs e) {
+                OpenFileDialog fd = new OpenFileDialog();
+                fd.Filter = "Script (*.script)|*.script";
+                fd.DefaultExt = "script";
+                if (fd.ShowDialog() == DialogResult.OK)
+                {
+                    String n1 = fd.FileName;
+                    String text = System.IO.File.ReadAllText(n1);
+                    textbox.Text = text;
+                    textbox.Tag = n1;
+                }
+            };
+
+            saveasb.Click += delegate(Object sender, EventArgs e) {
+                SaveFileDialog sd = new SaveFileDialog();
+                sd.Filter = "Script (*.script)|*.script";
+                sd.DefaultExt = "script";
+                if (sd.ShowDialog() == DialogResult.OK)
+                {
+                    String n1 = sd.FileName;
+                    StreamWriter sw = new StreamWriter(n1, false, Encoding.UTF8);
+                    sw.Write(textbox.Text);
+                    sw.Close();
+                    textbox.Tag = n1;
+                }
+            };
+
+            scriptframe.Shown += delegate { functionbox.Select(0, 0); };
+            // Closing only hides the form, so the same instance is shown on the next call.
+            scriptframe.Closing += (CancelEventHandler) delegate {
+                scriptframe.Hide();
+            };
+        }
+
+        scriptframe.ShowDialog();
+    }
+
+    
+    private void addFunctionControls(Panel panel, Function f1)
+    {
+        // Old controls are disposed before the panel is cleared, since Clear alone would leave
+        // them undisposed.
+        foreach (Control c1 in panel.Controls)
+        {
+            c1.Dispose();
+        }
+        panel.Controls.Clear();
+        PictureBox sr = new PictureBox();
+        PictureBox tr = new PictureBox();
+        
+        sr.SetBounds(2, 2, 16, 16);
+        panel.Controls.Add(sr);
+
+        if (f1.Type == Function.Sheet)
+        {
+            sr.Image = img_sheet;
+        }
+        else if (f1.Type == Function.Range)
+        {
+            sr.Image = img_range;
+        }
+        else if (f1.Type == Function.Value)
+        {
+            sr.Image = img_value;
+        }
+        else if (f1.Type == Function.Cell)
+        {
+            sr.Image = img_cell;
+        }
+
+        tr.SetBounds(20, 2, 16, 16);
+        panel.Controls.Add(tr);
+
+        if (f1.Return == Function.Bool)
+        {
+            tr.Image = img_bool;
+        }
+        else if (f1.Return == Function.DateTime)
+        {
+            tr.Image = img_datetime;
+        }
+        else if (f1.Return == Function.Integer)
+        {
+            tr.Image = img_integer;
+        }
+        else if (f1.Return == Function.Action)
+        {
+            tr.Image = img_action;
+        }
+        else if (f1.Return == Function.Number)
+        {
+            tr.Image = img_number;
+        }
+        else if (f1.Return == Function.String)
+        {
+            tr.Image = img_string;
+        }
+        else if (f1.Return == Function.List)
+        {
+            tr.Image = img_list;
+        }
+
+        Label rl0 = new Label();
+        rl0.Font = new Font(FontFamily.GenericSerif, 10, FontStyle.Bold);
+        rl0.SetBounds(60, 2, 120, 20);
+        rl0.Text = f1.Name;
+        panel.Controls.Add(rl0);
+
+        if (f1.arguments != null)
+        {
+            PictureBox[] pb = new PictureBox[f1.arguments.Length];
+            
+            for (int i = 0; i < pb.Length; i++)
+            {
+                pb[i] = new PictureBox();
+                // Argument icons are 18 pixels apart, starting at x = 180; the third sits at 216.
+                pb[i].SetBounds(180 + i * 18, 2, 18, 18);
+
+                if (f1.arguments[i] == Function.Column)
+                {
+                    pb[i].Image = img_column;
+                }
+                else if (f1.arguments[i] == Function.DateTime)
+                {
+                    pb[i].Image = img_datetime;
+                }
+                else if (f1.arguments[i] == Function.Identifier)
+                {
+                    pb[i].Image = img_identifier;
+                }
+                else if (f1.arguments[i] == Function.Integer)
+                {
+                    pb[i].Image = img_integer;
+                }
+                else if (f1.arguments[i] == Function.Number)
+                {
+                    pb[i].Image = img_number;
+                }
+                else if (f1.arguments[i] == Function.Range)
+                {
+                    pb[i].Image = img_range;
+                }
+                else if (f1.arguments[i] == Function.String)
+                {
+                    pb[i].Image = img_string;
+                }
+                else if (f1.arguments[i] == Function.Color)
+                {
+                    pb[i].Image = img_color;
+                }
+                else if (f1.arguments[i] == Function.Cell)
+                {
+                    pb[i].Image = img_cell;
+                }
+                else if (f1.arguments[i] == Function.List)
+                {
+                    pb[i].Image = img_list;
+                }
+
+                panel.Controls.Add(pb[i]);
+            }
+        }
+
+        // Vertical offset below the header row; it moves down by 25 when an options line is shown.
+        int count = 25;
+        if (f1.options != null)
+        {
+            PictureBox pb0 = new PictureBox();
+            pb0.SetBounds(2, count, 16, 16);
+            pb0.Image = img_identifier;
+            panel.Controls.Add(pb0);
+
+            Label ll0 = new Label();
+            ll0.SetBounds(20, count, panel.Width - 40, 20);
+
+            String aaa = "";
+            // Joins the options with ", " and no trailing separator, so {"a","b"} becomes "a, b".
+            for (int i = 0; i < f1.options.Length - 1; i++)
+            {
+                aaa += f1.options[i] + ", ";
+            }
+            aaa += f1.options[f1.options.Length - 1];
+            ll0.Text = aaa;
+
+            ll0.ForeColor = Color.DarkRed;
+            panel.Controls.Add(ll0);
+            count += 25;
+        }
+
+        Label l4 = new Label();
+        l4.SetBounds(2, count, panel.Width - 40, 50);
+        l4.Text = f1.Description;
+        panel.Controls.Add(l4);
+    }
+
+    private String htmlFormat(String str)
+    {
+        // Line breaks, tabs and carriage returns are dropped before entity decoding, so
+        // "a\n&amp;b" becomes "a&b".
+        str = str.Trim();
+        str = str.Replace("\n" , "");
+        str = str.Replace("\t", "");
+        str = str.Replace("" + '\r', "");
+        return HttpUtility.HtmlDecode(str);
+    }
+
+    private void showHtmlFrame() 
+    {
+        if (htmlframe == null)
+        {
+            htmlframe = new Form();
+            htmlframe.Size = new Size(500, 300);
+            htmlframe.Text = "HTML";
+            htmlframe.MinimumSize = new Size(500, 300);
+
+            addLabel(htmlframe, new Rectangle(5, 5, 60, 20), "Page:");
+
+            TextBox pagebox = new TextBox();
+            pagebox.SetBounds(70, 5, 350, 20);
+            htmlframe.Controls.Add(pagebox);
+
+            Button openbutton = new Button();
+            Button savebutton = new Button();
+            
+            // Running y position for the right-hand column of controls; each step adds that
+            // control's height plus a gap.
+            int co = 35;
+
+            openbutton.SetBounds(430, 5, 25, 25);
+            openbutton.Image = img_open;
+            htmlframe.Controls.Add(openbutton);
+
+            savebutton.SetBounds(460, 5, 25, 25);
+            savebutton.Image = img_save;
+            htmlframe.Controls.Add(savebutton);
+
+            Label sheetl = new Label();
+            sheetl.Bounds = new Rectangle(400, co, 80, 20);
+            sheetl.Text = "Sheet:";
+            htmlframe.Controls.Add(sheetl);
+
+            co += 20;
+
+            ComboBox sheetbox = new ComboBox();
+            sheetbox.SetBounds(400, co, 80, 20);
+            co += 30;
+            
+            // Sheet numbers are rebuilt on every show, since sheets may have been added or removed
+            // while the dialog was hidden; the current sheet is preselected.
+            htmlframe.Shown += delegate { 
+                sheetbox.Items.Clear();
+                for (int i = 0; i < workbook.sheetcount; i++)
+                {
+                    sheetbox.Items.Add("" + (i + 1));
+                    if (curindex == i)
+                    {
+                        sheetbox.SelectedIndex = i;
+                    }
+                }
+            };
+
+            htmlframe.Controls.Add(sheetbox);
+
+            Button loadb = new Button();
+            Button impb = new Button();
+            Button expb = new Button();
+            Button prev = new Button();
+
+            loadb.Text = "Load";
+            loadb.SetBounds(400, co, 60, 25);
+            htmlframe.Controls.Add(loadb);
+            co += 90;
+
+            prev.Text = "Preview";
+            prev.SetBounds(400, co, 60, 25);
+            htmlframe.Controls.Add(prev);
+            co += 30;
+
+            impb.Text = "Import";
+            impb.SetBounds(400, co, 60, 25);
+            htmlframe.Controls.Add(impb);
+            co += 30;
+
+            expb.Text = "Export";
+            expb.SetBounds(400, co, 60, 25);
+            htmlframe.Controls.Add(expb);
+            co += 30;
+
+            Panel infopanel = new Panel();
+            infopanel.SetBounds(5, 40, 380, 210);
+            htmlframe.Controls.Add(infopanel);
+
+            infopanel.BorderStyle = BorderStyle.Fixed3D;
+            infopanel.AutoScroll = true;
+
+            CheckBox[] checkboxes = null;
+            Label[] l1 = null;
+            Label[] l2 = null;
+            Label[] l3 = null;
+            Label[] l4 = null;
+
+            WebBrowser controller = new WebBrowser();
+            
+            HtmlNode[] nodes = null;
+
+            openbutton.Click += delegate(Object sender, EventArgs e) {
+                OpenFileDialog of = new OpenFileDialog();
+                of.Filter = "Settings (*.hhtml)|*.hhtml";
+                if (of.ShowDialog() == DialogResult.OK)
+                {
+                    String n1 = of.FileName;
+                    String s1 = System.IO.File.ReadAllText(n1);
+                    pagebox.Text = s1;
+                }
+            };
+
+            savebutton.Click += delegate(Object sender, EventArgs e) {
+                SaveFileDialog sd = new SaveFileDialog();
+                sd.Filter = "Hosted HTML File (*.hhtml)|*.hhtml";
+
+                if (pagebox.Text.Length == 0)
+                {
+                    MessageBox.Show("No URL Given!", "Error", MessageBoxButtons.OK);
+                    return;
+                }
+
+                // Saving also refreshes the preview browser with the current markup when it
+                // already holds a document.
+                if (controller.Document != null)
+                {
+                    controller.Document.OpenNew(false);
+                    controller.Document.Write(htmlFormat(pagebox.Text));
+                }
+
+                if (sd.ShowDialog() == DialogResult.OK)
+                {
+                    String n1 = sd.FileName;
+                    String s1 = pagebox.Text;
+                    System.IO.File.WriteAllText(n1, s1);
+                }
+            };
+            
+            EventHandler stretcher = delegate { stretchComponents(htmlframe, 13); }; 
+
+            htmlframe.Resize += stretcher;
+
+            loadb.Click += delegate(Object sender, EventArgs e) {
+                // An empty page box only removes the rows built by the previous load and builds
+                // nothing new.
+                if (pagebox.Text.Length == 0)
+                {
+                    if (checkboxes != null)
+                    {
+                        foreach (CheckBox cb1 in checkboxes)
+                        {
+                            infopanel.Controls.Remove(cb1);
+                        }
+                    } 
+                    if (l1 != null)
+                    {
+                        foreach (Label q1 in l1)
+                        {
+                            infopanel.Controls.Remove(q1);
+                        }
+                    }
+                    if (l2 != null)
+                    {
+                        foreach (Label q1 in l2)
+                        {
+                            infopanel.Controls.Remove(q1);
+                        }
+                    }
+                    if (l3 != null)
+                    {
+                        foreach (Label q1 in l3)
+                        {
+                            infopanel.Controls.Remove(q1);
+                        }
+                    }
+                    if (l4 != null)
+                    {
+                        foreach (Label q1 in l4)
+                        {
+                            infopanel.Controls.Remove(q1);
+                        }
+                    }
+                    return;
+                }
+
+                int k = 35;
+
+                // A fresh browser for each load; Preview and Export write into and read from this
+                // instance.
+                controller = new WebBrowser();
+
+                int index = sheetbox.SelectedIndex;
+
+                // Without a chosen sheet nothing is parsed and the existing rows stay as they
+                // were.
+                if (index == -1)
+                {
+                    return;
+                }
+
+                HtmlAgilityPack.HtmlDocument doc = new HtmlAgilityPack.HtmlDocument();
+                doc.LoadHtml(htmlFormat(pagebox.Text));
+                
+                if (checkboxes != null)
+                {
+                    checkboxes = new CheckBox[0];
+                    infopanel.Controls.Clear();
+                } 
+                if (l1 != null)
+                {
+                    l1 = new Label[0];
+                }
+                if (l2 != null)
+                {
+                    l2 = new Label[0];
+                }
+                if (l3 != null)
+                {
+                    l3 = new Label[0];
+                }
+                if (l4 != null)
+                {
+                    l4 = new Label[0];
+                }
+                
+                // One row of controls per top-level node of the parsed document, so the checkbox
+                // index equals the child-node index.
+                checkboxes = new CheckBox[doc.DocumentNode.ChildNodes.Count];
+                l1 = new Label[doc.DocumentNode.ChildNodes.Count];
+                l2 = new Label[doc.DocumentNode.ChildNodes.Count];
+                l3 = new Label[doc.DocumentNode.ChildNodes.Count];
+                l4 = new Label[doc.DocumentNode.ChildNodes.Count];
+
+                for (int j = 0; j < checkboxes.Length; j++)
+                {
+                    // Copied into a local so each CheckedChanged handler keeps its own row instead
+                    // of the loop variable's final value.
+                    int row = j;
+                    checkboxes[j] = new CheckBox();
+                    checkboxes[j].SetBounds(5, k + j * 20, 25, 20);
+
+                    checkboxes[j].CheckedChanged += delegate(Object sender0, EventArgs e0) {
+                        l1[row].Visible = checkboxes[row].Checked;
+                        l2[row].Visible = checkboxes[row].Checked;
+                        l3[row].Visible = checkboxes[row].Checked;
+                        l4[row].Visible = checkboxes[row].Checked;
+                        if (checkboxes[row].Checked == true)
+                        {
+                            workbook.sheets[index].Deselect();
+                        }
+                        // Runs whether the box was checked or cleared; a check clears the sheet
+                        // selection first, so only the latest row's block stays selected.
+                        workbook.sheets[index].Select(row, row + 5, 1, 1);
+                        workbook.sheets[index].Invalidate();
+                    };
+
+                    l1[j] = new Label();
+                    l2[j] = new Label();
+                    l3[j] = new Label();
+                    l4[j] = new Label();
+
+                    l1[j].SetBounds(35, k + j * 20, 25, 20);
+                    l2[j].SetBounds(65, k + j * 20, 25, 20);
+                    l3[j].SetBounds(95, k + j * 20, 150, 20);
+                    l4[j].SetBounds(250, k + j * 20, 120, 20);
+
+                    infopanel.Controls.Add(checkboxes[j]);
+                }
+
+                for (int j = 0; j < checkboxes.Length; j++)
+                {
+                    HtmlNode hdn1 = doc.DocumentNode.ChildNodes[j];
+                    
+                    l1[j].Text = hdn1.Name;
+                    l2[j].Text = "" + hdn1.ChildNodes.Count;
+                    
+                    String s0 = "";
+                    for (int l = 0; l < hdn1.ChildNodes.Count; l++)
+                    {
+                        HtmlNode hdn2 = hdn1.ChildNodes[l];
+                        s0 += hdn2.Name;
+                        if (l + 1 < hdn1.ChildNodes.Count)
+                        {
+                            s0 += ", ";
+                        }
+                    }
+
+                    l3[j].Text = s0;
+                    l4[j].Text = "Construct Text";
+                    infopanel.Controls.Add(l1[j]);
+                    infopanel.Controls.Add(l2[j]);
+                    infopanel.Controls.Add(l3[j]);
+                    infopanel.Controls.Add(l4[j]);
+                }
+            };
+
+            impb.Click += delegate(Object sender, EventArgs e) {
+                if (workbook.sheets[curindex].graphics == null) return;
+
+                HtmlAgilityPack.HtmlDocument doc = new HtmlAgilityPack.HtmlDocument();
+                doc.LoadHtml(htmlFormat(pagebox.Text));
+
+                nodes = new HtmlNode[doc.DocumentNode.ChildNodes.Count];
+                for (int i = 0; i < nodes.Length; i++)
+                {
+                    nodes[i] = doc.DocumentNode.ChildNodes[i];
+                }
+            };
+
+            prev.Click += delegate(Object sender, EventArgs e) {
+                controller.Document.OpenNew(false);
+                controller.Document.Write(htmlFormat(pagebox.Text));
+
+                showWeb(controller);
+            };
+
+            expb.Click += delegate(Object sender, EventArgs e) {
+                if (checkboxes == null) return;
+
+                int index = sheetbox.SelectedIndex;
+
+                // Blocks the UI thread until the browser has a body; a document that never gets
+                // one keeps this loop running.
+                while (controller.Document == null || controller.Document.Body == null)
+                {
+                    Thread.Sleep(100);
+                }
+
+                for (int i = 0; i < checkboxes.Length; i++)
+                {
+                    if (checkboxes[i].Checked == true)
+                    {
+                        // The element is taken by position in the browser's flattened element
+                        // list, offset by four, not by the checkbox's parsed node, so the two
+                        // lists must stay in step for the right element to be exported.
+                        HtmlElement node = controller.Document.Body.All[i + 4];
+
+                        String txt = node.TagName.ToLower().Trim();
+
+                        if (node != null)
+                        {
+                            txt = "<" + txt + ">" + htmlFormat(node.InnerHtml) + "</" + txt + ">";
+                        }
+                        else
+                        {
+                            txt = "Not allocated properly.";
+                        }
+
+                        // The target cell for checkbox i is named by colornames[i], so the number
+                        // of exportable rows is bounded by the length of that array.
+                        String range = colornames[i];
+
+                        Sheet sheet = (Sheet) workbook.sheets[index];
+
+                        Cell c1 = sheet.cells[sheet.Referer(range)];
+                        c1.Text = txt;
+
+                        sheet.cells[sheet.Referer(range)] = c1;
+                    }
+                }
+
+                workbook.sheets[index].Invalidate();
+                curindex = index;
+                s1.Invalidate();
+                updateGraphics();
+
+                // The browser is disposed here, yet the frame is kept for reuse; Load creates a
+                // new browser before the next export.
+                controller.Dispose();
+                htmlframe.Close();
+            };
+        }
+
+        htmlframe.ShowDialog();
+    }
+}
