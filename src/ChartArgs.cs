@@ -58,8 +58,7 @@ class ChartArgs
 
     /// <summary>
     /// Copies the settings and makes fresh arrays for colors and labels, so editing the copy leaves
-    /// the source alone. Throws if colors or labels is null. The title, axis labels, axis flags and
-    /// bounds are not copied and stay at their defaults.
+    /// the source alone. Throws if colors or labels is null.
     /// </summary>
     public ChartArgs Clone()
     {
@@ -84,6 +83,15 @@ class ChartArgs
         ret.style2 = this.style2;
         ret.style2idx = this.style2idx;
         ret.type = this.type;
+        ret.title = this.title;
+        ret.xlabel = this.xlabel;
+        ret.ylabel = this.ylabel;
+        ret.xaxis = this.xaxis;
+        ret.yaxis = this.yaxis;
+        ret.xmin = this.xmin;
+        ret.xmax = this.xmax;
+        ret.ymin = this.ymin;
+        ret.ymax = this.ymax;
         ret.colors = new Color[this.colors.Length];
          for (int i = 0; i < this.colors.Length; i++) ret.colors[i] = this.colors[i];
         ret.labels = new string[this.labels.Length];

@@ -33,6 +33,7 @@ class DataLog
         if (!c1.Equals(c2)) return;
       }
       acts.Remove(l2);
+      index--;
       
     }
     

@@ -80,5 +80,13 @@ class Function: IComparable
 
         return f;
     }
+
+    /// <summary>
+    /// The text a click on the function's label inserts: its name and empty parentheses.
+    /// </summary>
+    public string getText()
+    {
+        return Name + "()";
+    }
     
 }

@@ -20,6 +20,8 @@ class Settings
 
     public Color cellcolor;
     public Color textcolor;
+    public Color innercolor;
+    public Color outtercolor;
     public bool modified;
 
     public Settings()
@@ -39,6 +41,8 @@ class Settings
         rowheight = 20;
         cellcolor = Color.White;
         textcolor = Color.Black;
+        innercolor = Color.WhiteSmoke;
+        outtercolor = Color.SteelBlue;
         modified = false;
     }
 

@@ -9,16 +9,11 @@ using System.Collections;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 using HtmlAgilityPack;
-using GeneralMatrix;
+using DotNetMatrix;
 using LumenWorks.Framework.IO.Csv;
 
 public partial class XSheet : Form
 {
-    private DataGridView[] grid;
-    private TabControl tabcontrol;
-    private Form chartframe;
-    private String filepath;
-    private ArrayList colorlist;
 
     /// <summary>
     /// Builds the chart dialog on the first call only and keeps it in chartframe, so every later
@@ -44,7 +39,7 @@ public partial class XSheet : Form
         int w1, h1;
         String[] slabels;
         Color[] scolors;
-        PictureMouser mouser;
+        MouseEventHandler mouser;
         Font font1, font2, font3;
         // plotter starts as null because the load handler uses it before it is assigned. The
         // handler reads the captured variable only when clicked, after the assignment near the end
@@ -56,6 +51,8 @@ public partial class XSheet : Form
             w1 = 600;
             h1 = 400;
             chartframe = new Form();
+            ChartDialog cd = new ChartDialog();
+            cd.owner = this;
             chartframe.Size = new Size(w1, h1);
             chartframe.Text = "Plot";
             chartframe.MinimumSize = new Size(600, 400);
@@ -226,7 +223,41 @@ public partial class XSheet : Form
             for (int i = colorlist.Count; i < scolors.Length; i++)
                 scolors[i] = Color.Black;
 
-            styleadder = new EventHandler(addstyle);
+            cd.tabchart = tabchart;
+            cd.preview = preview;
+            cd.sbpanel1 = sbpanel1;
+            cd.rb_line = rb_line;
+            cd.rb_bar = rb_bar;
+            cd.rb_pie = rb_pie;
+            cd.tb_name = tb_name;
+            cd.sheetbox = sheetbox;
+            cd.col1box = col1box;
+            cd.col2box = col2box;
+            cd.namebox = namebox;
+            cd.row1box = row1box;
+            cd.row2box = row2box;
+            cd.x1box = x1box;
+            cd.x2box = x2box;
+            cd.y1box = y1box;
+            cd.y2box = y2box;
+            cd.cb_domain = cb_domain;
+            cd.domainbox = domainbox;
+            cd.cb_xlabel = cb_xlabel;
+            cd.xlabelbox = xlabelbox;
+            cd.piebox = piebox;
+            cd.stylepanel = stylepanel;
+            cd.tb_title = tb_title;
+            cd.tb_xlabel = tb_xlabel;
+            cd.tb_ylabel = tb_ylabel;
+            cd.cb_xaxis = cb_xaxis;
+            cd.cb_yaxis = cb_yaxis;
+            cd.cb_grid = cb_grid;
+            cd.style1box = style1box;
+            cd.style2box = style2box;
+            cd.slabels = slabels;
+            cd.scolors = scolors;
+            styleadder = new EventHandler(cd.AddSeriesStyles);
+            cd.styleadder = styleadder;
             cb_domain.CheckedChanged += styleadder;
             col1box.SelectedIndexChanged += styleadder;
             col2box.SelectedIndexChanged += styleadder;
@@ -235,14 +266,15 @@ public partial class XSheet : Form
             domainbox.SelectedIndexChanged += new EventHandler(
                 delegate(Object o, EventArgs e)
                 {
-                    getstyles();
+                    cd.DomainChanged(o, e);
                 }
             );
-            piestyleadder = new EventHandler(addpiestyle);
+            piestyleadder = new EventHandler(cd.AddPieStyles);
+            cd.piestyleadder = piestyleadder;
             row1box.TextChanged += piestyleadder;
             row2box.TextChanged += piestyleadder;
             EventHandler ehstyler;
-            ehstyler = new EventHandler(stylelist);
+            ehstyler = new EventHandler(cd.ChartTypeChanged);
             // Called once before any radio button handler is attached, so the style list matches
             // the default line-graph choice.
             ehstyler.Invoke(this, null);
@@ -261,7 +293,8 @@ public partial class XSheet : Form
             // The plot is sized from the sheet tab control, not from the chart form. It sits 25
             // pixels down to leave room for the Print and Save buttons.
             plot.SetBounds(0, 25, tabcontrol.Width, tabcontrol.Height);
-            buttonPrint.Click += new EventHandler(
+            buttonPrint.Click += cd.PrintChart;
+            EventHandler printing = new EventHandler(
                 delegate(Object o, EventArgs e)
                 {
                     PrintDocument pdoc = new PrintDocument();
@@ -278,7 +311,8 @@ public partial class XSheet : Form
                     dlg.ShowDialog();
                 }
             );
-            buttonSave.Click += new EventHandler(
+            buttonSave.Click += cd.SaveChart;
+            EventHandler saving = new EventHandler(
                 delegate(Object o, EventArgs e)
                 {
                     SaveFileDialog fd = new SaveFileDialog();
@@ -311,7 +345,8 @@ public partial class XSheet : Form
             ok.Text = "Plot";
             ok.SetBounds(w1 - 90, h1 - 120, 60, 25);
             p1.Controls.Add(ok);
-            reset.Click += new EventHandler(
+            reset.Click += cd.ResetStyles;
+            EventHandler resetting = new EventHandler(
                 delegate(Object o, EventArgs e)
                 {
                     // Reset restores the control defaults and rebuilds the color table from
@@ -345,7 +380,7 @@ public partial class XSheet : Form
                     cb_grid.Checked = false;
                     style1box.SelectedIndex = 0;
                     style2box.SelectedIndex = 0;
-                    stylelist(null, null);
+                    cd.ChartTypeChanged(null, null);
                 }
             );
             cancel.Click += new EventHandler(
@@ -360,226 +395,21 @@ public partial class XSheet : Form
             font1 = new Font(FontFamily.GenericSerif, 8);
             font2 = new Font(FontFamily.GenericSerif, 10);
             font3 = new Font(FontFamily.GenericSerif, 16);
+            cd.plot = plot;
+            cd.w1 = w1;
+            cd.h1 = h1;
+            cd.reset = reset;
+            cd.cancel = cancel;
+            cd.ok = ok;
+            cd.mouser = mouser;
+            cd.font1 = font1;
+            cd.font2 = font2;
+            cd.font3 = font3;
             loadbutton.Click += new EventHandler(
-                delegate(Object o, EventArgs e)
-                {
-                    int j, k;
-                    DataGridView outgrid = null;
-                    Char[] c;
-                    String s;
-                    ArrayList slist;
-
-                    // Loads a saved chart from "charts\<name>.plt" under the current directory.
-                    // Each line is a tag and value read with getTag and getValue, and unknown tags
-                    // are ignored.
-                    if (namebox.SelectedIndex >= 0)
-                    {
-                        String fn;
-                        if (Directory.Exists(Directory.GetCurrentDirectory() + @"\charts"))
-                        {
-                            fn = Directory.GetCurrentDirectory() + @"\charts\" + namebox.Text + ".plt";
-                            if (File.Exists(fn))
-                            {
-                                StreamReader sr = new StreamReader(fn);
-                                s = "";
-                                while (s != null)
-                                {
-                                    s = sr.ReadLine();
-                                    if (s != null)
-                                    {
-                                        c = s.ToCharArray();
-                                        k = 0;
-                                        for (j = 0; j < c.Length; j++)
-                                            if (c[j] != ' ')
-                                                k++;
-                                        // A line made only of spaces, or an empty line, ends the
-                                        // read. Anything after it in the file is never applied.
-                                        if (k == 0)
-                                            break;
-                                        switch (getTag(s))
-                                        {
-                                            case "sheet":
-                                                // Sheet, name and style values are applied only when
-                                                // the text matches an existing combo entry. A
-                                                // missing entry leaves the current choice in place.
-                                                j = findInString(sheetbox, getValue(s));
-                                                if (j >= 0)
-                                                    sheetbox.SelectedIndex = j;
-                                                break;
-                                            case "name":
-                                                j = findInString(namebox, getValue(s));
-                                                if (j >= 0)
-                                                    namebox.SelectedIndex = j;
-                                                break;
-                                            case "x1":
-                                                x1box.Text = getValue(s);
-                                                break;
-                                            case "x2":
-                                                x2box.Text = getValue(s);
-                                                break;
-                                            case "y1":
-                                                y1box.Text = getValue(s);
-                                                break;
-                                            case "y2":
-                                                y2box.Text = getValue(s);
-                                                break;
-                                            case "xlabel":
-                                                tb_xlabel.Text = getValue(s);
-                                                break;
-                                            case "ylabel":
-                                                tb_ylabel.Text = getValue(s);
-                                                break;
-                                            case "title":
-                                                tb_title.Text = getValue(s);
-                                                break;
-                                            case "xaxis":
-                                                // Only the exact text "True" checks a box. Any other
-                                                // value clears it.
-                                                if (getValue(s) == "True")
-                                                    cb_xaxis.Checked = true;
-                                                else
-                                                    cb_xaxis.Checked = false;
-                                                break;
-                                            case "yaxis":
-                                                if (getValue(s) == "True")
-                                                    cb_yaxis.Checked = true;
-                                                else
-                                                    cb_yaxis.Checked = false;
-                                                break;
-                                            case "grid":
-                                                if (getValue(s) == "True")
-                                                    cb_grid.Checked = true;
-                                                else
-                                                    cb_grid.Checked = false;
-                                                break;
-                                            case "style1":
-                                                j = findInString(style1box, getValue(s));
-                                                if (j >= 0)
-                                                    style1box.SelectedIndex = j;
-                                                break;
-                                            case "style2":
-                                                j = findInString(style2box, getValue(s));
-                                                if (j >= 0)
-                                                    style2box.SelectedIndex = j;
-                                                break;
-                                            case "type":
-                                                // The type value is compared with all three names,
-                                                // so an unknown value leaves the current chart type
-                                                // as it is.
-                                                if (getValue(s) == "line")
-                                                    rb_line.Checked = true;
-                                                if (getValue(s) == "bar")
-                                                    rb_bar.Checked = true;
-                                                if (getValue(s) == "pie")
-                                                    rb_pie.Checked = true;
-                                                break;
-                                            case "data":
-                                                // Finds the sheet named in sheetbox. When it is the
-                                                // active tab, that grid is used as it stands.
-                                                // Otherwise its contents are copied into the active
-                                                // tab's grid, which is hidden during the copy to
-                                                // avoid redrawing each cell.
-                                                for (j = 0; j < grid.Length; j++)
-                                                    if (grid[j].Site.Name == sheetbox.Text)
-                                                    {
-                                                        if (j == tabcontrol.SelectedIndex)
-                                                            outgrid = grid[j];
-                                                        else
-                                                        {
-                                                            int i1, i2, i3;
-                                                            outgrid = grid[tabcontrol.SelectedIndex];
-                                                            outgrid.Visible = false;
-                                                            outgrid.ColumnCount = grid[j].ColumnCount;
-                                                            outgrid.RowCount = grid[j].RowCount;
-                                                            for (i1 = 0; i1 < grid[j].ColumnCount; i1++)
-                                                            {
-                                                                outgrid.Columns[i1].Width = grid[j].Columns[i1].Width;
-                                                                for (i2 = 0; i2 < grid[j].RowCount; i2++)
-                                                                {
-                                                                    // The data value is a per-column mask. A '0' at
-                                                                    // column i keeps that column's values, and any other
-                                                                    // character blanks it. The mask is indexed by
-                                                                    // column, so it must be at least as long as the
-                                                                    // sheet's column count.
-                                                                    c = getValue(s).ToCharArray();
-                                                                    if (c[i1] == '0')
-                                                                    {
-                                                                        outgrid[i1, i2].Value = grid[j][i1, i2].Value;
-                                                                        // For a kept column, any cell that is empty in the
-                                                                        // source also clears the rest of its row and column
-                                                                        // in the copy.
-                                                                        for (i3 = 0; i3 < grid[j].ColumnCount; i3++)
-                                                                            if (grid[j][i3, i2].Value == null)
-                                                                                outgrid[i3, i2].Value = null;
-                                                                        for (i3 = 0; i3 < grid[j].RowCount; i3++)
-                                                                            if (grid[j][i1, i3].Value == null)
-                                                                                outgrid[i1, i3].Value = null;
-                                                                    }
-                                                                    else
-                                                                        outgrid[i1, i2].Value = null;
-                                                                }
-                                                            }
-                                                            outgrid.Visible = true;
-                                                        }
-                                                    }
-                                                break;
-                                            case "domain":
-                                                if ((domainbox.Items.Count == 0) || (sheetbox.SelectedIndex == 0))
-                                                    domainbox.SelectedIndex = 0;
-                                                break;
-                                            case "stylelist":
-                                                // stylelist needs outgrid, which only a preceding
-                                                // data line sets, so data must come before stylelist
-                                                // in the file.
-                                                j = outgrid.Rows[0].Cells.Count;
-                                                string s2 = getValue(s);
-                                                slist = new ArrayList();
-                                                // Labels are separated by ';' and every label,
-                                                // including the last, must end with one. For example
-                                                // "A;B;" gives the labels A and B.
-                                                while (s2.Length > 0)
-                                                {
-                                                    k = findChar(s2, ';');
-                                                    slist.Add(s2.Substring(0, k));
-                                                    s2 = s2.Substring(k + 1);
-                                                }
-                                                // The label and color arrays are resized to the
-                                                // width of outgrid's first row. A cell that holds a
-                                                // value takes the colorlist entry at the same index,
-                                                // and an empty cell takes black.
-                                                slabels = new String[j];
-                                                scolors = new Color[j];
-                                                slist.CopyTo(slabels);
-                                                for (j = 0; j < outgrid.Rows[0].Cells.Count; j++)
-                                                {
-                                                    if (outgrid.Rows[0].Cells[j].Value != null)
-                                                    {
-                                                        scolors[j] = (Color)colorlist[j];
-                                                    }
-                                                    else
-                                                        scolors[j] = Color.Black;
-                                                }
-                                                break;
-                                        }
-                                    }
-                                }
-                                sr.Close();
-                                // After loading, the second style copies the first, and the chart
-                                // is plotted right away through plotter.
-                                style2box.Text = style1box.Text;
-                                plotter(null, null);
-                            }
-                            else
-                            {
-                                MessageBox.Show("This chart doesn't exist.");
-                            }
-                        }
-                        else
-                            MessageBox.Show("Found no charts.");
-                    }
-                }
+                cd.LoadChart
             );
-            delbutton.Click += new EventHandler(
+            delbutton.Click += cd.DeleteChart;
+            EventHandler deleting = new EventHandler(
                 delegate(Object o, EventArgs e)
                 {
                     // Deletes the selected chart file if it is there. If no .plt files remain, the
@@ -605,514 +435,9 @@ public partial class XSheet : Form
                 }
             );
             plotter = new EventHandler(
-                delegate(Object o, EventArgs e)
-                {
-                    // Draws the chart described by the setup tab. Drawing goes through a Graphics
-                    // from the sheet tab control, and the result lands in plot.Image or
-                    // plot.BackgroundImage.
-                    int nc, nr;
-                    int i, j, k, l;
-                    int px, by, bw, bh;
-                    DataGridView pgrid = null;
-                    DataGridView xgrid = null;
-                    ArrayList list, xlist;
-                    double n, nn;
-                    double x, y;
-                    int vb;
-                    double d, bxR, byR;
-                    String s = "";
-                    Graphics g;
-
-                    g = tabcontrol.CreateGraphics();
-                    nc = 0;
-                    bxR = 1d;
-                    byR = 1d;
-                    // With axes or a grid on, the plot height is scaled by byR to leave room for
-                    // tick labels. For example, h1 = 400 gives byR = 301 / 330 ≈ 0.912.
-                    if (cb_grid.Checked || cb_xaxis.Checked || cb_yaxis.Checked)
-                    {
-                        nc = 80;
-                        byR = (double)(h1 - 99) / (double)(h1 - 70);
-                    }
-                    nr = 0;
-                    // nc and nr are overwritten here by the column and row counts of the chosen
-                    // sheet's DataTable. The 80 set above never survives this step.
-                    using (System.Data.DataTable dtab = (System.Data.DataTable)grid[sheetbox.SelectedIndex].DataSource)
-                    {
-                        nc = dtab.Columns.Count;
-                        nr = dtab.Rows.Count;
-                    }
-                    // vb is the extra width a pie chart gets for its labels: 140 pixels below 64
-                    // rows, 240 at 64 or more. Later it is reused to hold slice sizes.
-                    if (nr < 64)
-                        vb = 140;
-                    else
-                        vb = 240;
-                    plot.BackColor = Color.White;
-                    // The top margin by is 60 when there is a title and 45 without one, so the
-                    // title row at y = 25 stays clear.
-                    if (tb_title.Text.Length > 0)
-                        by = 60;
-                    else
-                        by = 45;
-                    switch (rb_pie.Checked)
-                    {
-                        case false:
-                            if (cb_xaxis.Checked)
-                            {
-                                // Line and bar charts use the full width less 80 pixels and start
-                                // 65 pixels in. An x axis takes 25 pixels of height instead of 10.
-                                bw = w1 - 80;
-                                bh = (int)((double)(h1 - 70 - by - 25) * byR);
-                            }
-                            else
-                            {
-                                bw = w1 - 80;
-                                bh = (int)((double)(h1 - 70 - by - 10) * byR);
-                            }
-                            px = 65;
-                            break;
-                        default:
-                            // A pie chart is square in area. On a form wider than its height plus
-                            // 40, bw is the height plus vb; otherwise it is the form width. px
-                            // centers the box horizontally within w1.
-                            if (chartframe.Width > chartframe.Height + 40)
-                                bw = chartframe.Height + vb;
-                            else
-                                bw = chartframe.Width;
-                            bh = bw - vb;
-                            if (tb_title.Text.Length > 0)
-                                by = 60;
-                            else
-                                by = 45;
-                            px = (w1 - bw) / 2;
-                            break;
-                    }
-                    list = new ArrayList();
-                    xlist = new ArrayList();
-                    if (grid.Length > 0)
-                    {
-                        {
-                            // Without a domain column, only the header of the first selected
-                            // column becomes the series name and x label. Column 0 gets a "column
-                            // " prefix.
-                            if (!cb_domain.Checked)
-                            {
-                                for (i = 0; i < grid.Length; i++)
-                                    if (grid[i].Site.Name == sheetbox.Text)
-                                    {
-                                        pgrid = grid[i];
-
-                                        list.Add(pgrid[col1box.SelectedIndex, 0].Value.ToString());
-                                        if (col1box.SelectedIndex == 0)
-                                            list[list.Count - 1] = "column " + list[list.Count - 1];
-
-                                        xlist.Add(pgrid[col1box.SelectedIndex, 0].Value.ToString());
-                                        if (col1box.SelectedIndex == 0)
-                                            xlist[xlist.Count - 1] = "column " + xlist[xlist.Count - 1];
-                                        break;
-                                    }
-                            }
-                            else if (!cb_xlabel.Checked)
-                            {
-                                for (i = 0; i < grid.Length; i++)
-                                    if (grid[i].Site.Name == sheetbox.Text)
-                                    {
-                                        pgrid = grid[i];
-                                        s = domainbox.Text;
-                                        j = col1box.SelectedIndex;
-                                        xgrid = pgrid;
-                                        // Domain index 1 uses just the first column's header.
-                                        // "Index" names every column after the first through the
-                                        // last. Any other value is looked up as a header name, and
-                                        // a new grid is built from the first column's data.
-                                        if (domainbox.SelectedIndex == 1)
-                                        {
-                                            list.Add(pgrid[col1box.SelectedIndex, 0].Value.ToString());
-                                            if (col1box.SelectedIndex == 0)
-                                                list[list.Count - 1] = "column " + list[list.Count - 1];
-                                        }
-                                        else
-                                        {
-                                            column c1 = new column(col1box.SelectedIndex, pgrid);
-                                            if (s == "Index")
-                                            {
-                                                for (j = col1box.SelectedIndex + 1; j <= col2box.SelectedIndex; j++)
-                                                {
-                                                    list.Add(pgrid[j, 0].Value.ToString());
-                                                    if (col1box.SelectedIndex == 0)
-                                                        list[list.Count - 1] = "column " + list[list.Count - 1];
-                                                }
-                                            }
-                                            else
-                                            {
-                                                for (j = 0; j < grid[i].ColumnCount; j++)
-                                                    if (s == pgrid[j, 0].Value.ToString())
-                                                        break;
-                                                xgrid = pgrid;
-                                                pgrid = new DataGridView();
-                                                column c2 = new column(j, xgrid);
-                                                int h = Math.Min(c1.data.Length, c2.data.Length);
-                                                // Fewer than two shared rows raises error 20, and
-                                                // the row count is then forced to 2 so the grid
-                                                // still has something to draw.
-                                                if (h < 2)
-                                                {
-                                                    jerror e1 = new jerror(20);
-                                                    h = 2;
-                                                }
-                                                pgrid.ColumnCount = col2box.SelectedIndex - col1box.SelectedIndex + 1;
-                                                pgrid.RowCount = h;
-                                                k = 0;
-                                                while (k < pgrid.RowCount)
-                                                {
-                                                    pgrid[0, k].Value = c1.data[k];
-                                                    l = 1;
-                                                    while (l <= col2box.SelectedIndex - col1box.SelectedIndex)
-                                                    {
-                                                        pgrid[l, k].Value = c1.data[l - 1];
-                                                        l++;
-                                                    }
-                                                    k++;
-                                                }
-                                                for (j = col1box.SelectedIndex + 1; j <= col2box.SelectedIndex; j++)
-                                                {
-                                                    list.Add(xgrid[j, 0].Value.ToString());
-                                                    if (j == 0)
-                                                        list[list.Count - 1] = "column " + list[list.Count - 1];
-                                                }
-                                            }
-                                        }
-                                    }
-                            }
-                            else
-                            {
-                                for (i = 0; i < grid.Length; i++)
-                                    if (grid[i].Site.Name == sheetbox.Text)
-                                    {
-                                        pgrid = grid[i];
-                                        s = domainbox.Text;
-                                        j = col1box.SelectedIndex;
-                                        xgrid = pgrid;
-                                        if (domainbox.SelectedIndex == 1)
-                                        {
-                                            list.Add(pgrid[col1box.SelectedIndex, 0].Value.ToString());
-                                            if (col1box.SelectedIndex == 0)
-                                                list[list.Count - 1] = "column " + list[list.Count - 1];
-                                        }
-                                        else
-                                        {
-                                            column c1 = new column(col1box.SelectedIndex, pgrid);
-                                            if (s == "Index")
-                                            {
-                                                for (j = col1box.SelectedIndex + 1; j <= col2box.SelectedIndex; j++)
-                                                {
-                                                    list.Add(pgrid[j, 0].Value.ToString());
-                                                    if (col1box.SelectedIndex == 0)
-                                                        list[list.Count - 1] = "column " + list[list.Count - 1];
-                                                }
-                                            }
-                                            else
-                                            {
-                                                for (j = 0; j < grid[i].ColumnCount; j++)
-                                                    if (s == pgrid[j, 0].Value.ToString())
-                                                        break;
-                                                xgrid = pgrid;
-                                                pgrid = new DataGridView();
-                                                column c2 = new column(j, c1.data.Length, xgrid);
-                                                int h = Math.Min(c1.data.Length, c2.data.Length);
-                                                if (h < 2)
-                                                {
-                                                    jerror e1 = new jerror(20);
-                                                    h = 2;
-                                                }
-                                                pgrid.ColumnCount = col2box.SelectedIndex - col1box.SelectedIndex + 1;
-                                                pgrid.RowCount = h;
-                                                bool b = true;
-                                                k = 0;
-                                                while (k < pgrid.RowCount)
-                                                {
-                                                    pgrid[0, k].Value = c1.data[k];
-                                                    l = 0;
-                                                    while (l <= col2box.SelectedIndex - col1box.SelectedIndex)
-                                                    {
-                                                        if (domainbox.Text == "Index")
-                                                        {
-                                                            if (b)
-                                                            {
-                                                                pgrid[l, k].Value = c1.data[0];
-                                                                b = false;
-                                                            }
-                                                            else
-                                                                pgrid[l, k].Value = c1.data[l];
-                                                        }
-                                                        else
-                                                            pgrid[l, k].Value = c1.data[l - 1];
-                                                        l++;
-                                                    }
-                                                    k++;
-                                                }
-                                                for (j = col1box.SelectedIndex + 1; j <= col2box.SelectedIndex; j++)
-                                                {
-                                                    list.Add(xgrid[j, 0].Value.ToString());
-                                                    if (j == 0)
-                                                        list[list.Count - 1] = "column " + list[list.Count - 1];
-                                                }
-                                            }
-                                        }
-                                        // The label column is always searched in the sheet chosen
-                                        // in sheetbox, whatever grid the domain step left in
-                                        // xgrid.
-                                        for (i = 0; i < grid.Length; i++)
-                                            if (grid[i].Site.Name == sheetbox.Text)
-                                            {
-                                                xgrid = grid[i];
-                                                break;
-                                            }
-                                        s = xlabelbox.Text;
-                                        j = col1box.SelectedIndex;
-                                        if (xlabelbox.SelectedIndex == 1)
-                                            xlist.Add(xgrid[col1box.SelectedIndex, 0].Value.ToString());
-                                        else
-                                        {
-                                            column c1 = new column(col1box.SelectedIndex, xgrid);
-                                            if (s == "Index")
-                                            {
-                                                for (j = col1box.SelectedIndex + 1; j <= col2box.SelectedIndex; j++)
-                                                {
-                                                    xlist.Add(xgrid[j, 0].Value.ToString());
-                                                    if (col1box.SelectedIndex == 0)
-                                                        xlist[xlist.Count - 1] = "column " + xlist[xlist.Count - 1];
-                                                }
-                                            }
-                                            else
-                                            {
-                                                for (j = 0; j < grid[i].ColumnCount; j++)
-                                                    if (s == xgrid[j, 0].Value.ToString())
-                                                        break;
-                                                column c2 = new column(j, c1.data.Length, xgrid);
-                                                k = Math.Min(c1.data.Length, c2.data.Length);
-                                                // The same two-row minimum and error 20 apply to the
-                                                // label column.
-                                                if (k < 2)
-                                                {
-                                                    jerror e1 = new jerror(20);
-                                                    k = 2;
-                                                }
-                                                pgrid.ColumnCount = col2box.SelectedIndex - col1box.SelectedIndex + 1;
-                                                pgrid.RowCount = k;
-                                                bool b = true;
-                                                k = 0;
-                                                while (k < pgrid.RowCount)
-                                                {
-                                                    pgrid[0, k].Value = c1.data[k];
-                                                    l = 0;
-                                                    while (l <= col2box.SelectedIndex - col1box.SelectedIndex)
-                                                    {
-                                                        if (xlabelbox.Text == "Index")
-                                                        {
-                                                            if (b)
-                                                            {
-                                                                pgrid[l, k].Value = c1.data[0];
-                                                                b = false;
-                                                            }
-                                                            else
-                                                                pgrid[l, k].Value = c1.data[l];
-                                                        }
-                                                        else
-                                                            pgrid[l, k].Value = c1.data[l - 1];
-                                                        l++;
-                                                    }
-                                                    k++;
-                                                }
-                                                for (j = col1box.SelectedIndex + 1; j <= col2box.SelectedIndex; j++)
-                                                {
-                                                    xlist.Add(xgrid[j, 0].Value.ToString());
-                                                    if (j == 0)
-                                                        xlist[xlist.Count - 1] = "column " + xlist[xlist.Count - 1];
-                                                }
-                                            }
-                                        }
-                                    }
-                            }
-                            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
-                            // The whole w1 × h1 area is cleared to white before the title and
-                            // chart are drawn.
-                            g.FillRectangle(new SolidBrush(Color.White), 0, 0, w1, h1);
-                            if (tb_title.Text.Length > 0)
-                                RotatableClass.tester.drawString(g, tb_title.Text, new Rectangle(0, 25, w1, 20), font3, new SolidBrush(Color.Black), StringAlignment.Center, 0);
-                            switch (rb_bar.Checked)
-                            {
-                                case false:
-                                    switch (rb_pie.Checked)
-                                    {
-                                        case false:
-                                            if (!cb_xlabel.Checked)
-                                            {
-                                                // Without a label column, the x labels come from
-                                                // xlist and the domain flag is whether the first
-                                                // domain entry is chosen. With a label column, the x
-                                                // labels come from the grid in xgrid.
-                                                plot.Image = graphLine(g, px, by, (int)((double)(bw) * bxR), bh, pgrid, slabels, scolors,
-                                                    cb_xaxis.Checked, cb_yaxis.Checked, cb_grid.Checked, xlist.ToArray(), domainbox.SelectedIndex == 0, tb_xlabel.Text, tb_ylabel.Text);
-                                            }
-                                            else
-                                            {
-                                                plot.Image = graphLine(g, px, by, (int)((double)(bw) * bxR), bh, pgrid, slabels, scolors,
-                                                    cb_xaxis.Checked, cb_yaxis.Checked, cb_grid.Checked, xgrid, tb_xlabel.Text, tb_ylabel.Text);
-                                            }
-                                            break;
-                                        case true:
-                                            s = "";
-                                            x = 1;
-                                            y = 0;
-                                            for (i = 0; i < grid.Length; i++)
-                                                if (grid[i].Site.Name == sheetbox.Text)
-                                                {
-                                                    pgrid = grid[i];
-                                                    break;
-                                                }
-                                            // The pie total is the sum of the labels of the
-                                            // selected columns. Each label must parse as a number,
-                                            // and there must be as many labels as selected
-                                            // columns.
-                                            for (i = 0; i < col2box.SelectedIndex - col1box.SelectedIndex + 1; i++)
-                                            {
-                                                y += Convert.ToDouble(slabels[i]);
-                                            }
-                                            RotatableClass.tester.graphPie(g,
-                                                px + 30, by + 30, bw - 60, bw - 60,
-                                                1, pgrid, col2box.SelectedIndex - col1box.SelectedIndex + 1,
-                                                x1box.Text, x2box.Text, y1box.Text, y2box.Text,
-                                                null, font1, font2,
-                                                scolors, slabels, paddit(y.ToString(), 10, true),
-                                                tb_title.Text, tb_xlabel.Text, tb_ylabel.Text,
-                                                cb_xaxis.Checked, cb_yaxis.Checked, cb_grid.Checked);
-                                            plot.BackgroundImage = (Image)tabcontrol.BackgroundImage.Clone();
-                                            break;
-                                    }
-                                    break;
-                                case true:
-                                    // For a bar chart, a two-row grid is built with one column per
-                                    // value from the first selected column. Row 0 holds headers
-                                    // and row 1 values. Column 0 of both rows holds the domain
-                                    // index as text.
-                                    j = 0;
-                                    s = domainbox.SelectedIndex.ToString();
-                                    for (i = 0; i < grid.Length; i++)
-                                        if (grid[i].Site.Name == sheetbox.Text)
-                                        {
-                                            pgrid = new DataGridView();
-                                            outcolumn opcol = new outcolumn(col1box.SelectedIndex, grid[i]);
-                                            pgrid.ColumnCount = opcol.data.Length + 1;
-                                            pgrid.RowCount = 2;
-                                            pgrid[0, 0].Value = s;
-                                            pgrid[0, 1].Value = s;
-                                            for (j = 1; j <= opcol.data.Length; j++)
-                                            {
-                                                pgrid[j, 1].Value = opcol.data[j - 1];
-                                                pgrid[j, 0].Value = grid[i][j + col1box.SelectedIndex - 1, 0].Value;
-                                            }
-                                        }
-                                    RotatableClass.tester.graphBar(g,
-                                        px, by, bw, bh,
-                                        1, pgrid, col2box.SelectedIndex - col1box.SelectedIndex,
-                                        x1box.Text, x2box.Text, y1box.Text, y2box.Text,
-                                        null, font1, font2,
-                                        scolors, slabels,
-                                        tb_title.Text, tb_xlabel.Text, tb_ylabel.Text,
-                                        cb_xaxis.Checked, cb_yaxis.Checked, cb_grid.Checked);
-                                    xgrid = pgrid;
-                                    break;
-                            }
-                            plot.BackgroundImage = (Image)tabcontrol.BackgroundImage.Clone();
-                            switch (rb_pie.Checked)
-                            {
-                                case true:
-                                    // Pie labels are placed only when the domain index is 0. x
-                                    // counts the cells in row 1 plus one, and y starts from the "Y
-                                    // max" text plus the row-1 values of the first sheet.
-                                    if (s == "0")
-                                    {
-                                        x = 1;
-                                        y = y2box.Text.ConvertDouble();
-                                        for (i = 0; i < pgrid.Rows[1].Cells.Count; i++)
-                                        {
-                                            y += grid[0][i, 1].Value.ToString().ConvertDouble();
-                                            x += 1;
-                                        }
-                                        xgrid = grid[this.tabcontrol.SelectedIndex];
-
-                                        numberLabel[] lbl = new numberLabel[20];
-                                        // One square is laid out per selected column, using
-                                        // getPieBounds.
-                                        Rectangle[] rect = getPieBounds(col2box.SelectedIndex - col1box.SelectedIndex + 1, w1, h1, px, by);
-                                        double ym;
-                                        Font fnt;
-                                        if (tb_title.Name.Length > 0)
-                                            ym = 254 - by;
-                                        else
-                                            ym = 240;
-                                        for (i = 1; i <= col2box.SelectedIndex - col1box.SelectedIndex; i++)
-                                        {
-                                            lbl[i] = new numberLabel();
-                                        }
-                                        for (i = 0; i <= col2box.SelectedIndex - col1box.SelectedIndex; i++)
-                                        {
-                                            nn = grid[0][col1box.SelectedIndex + i, 1].Value.ToString().ConvertDouble() * y;
-                                            for (j = 0; j <= col2box.SelectedIndex - col1box.SelectedIndex; j++)
-                                            {
-                                                n = RotatableClass.tester.mlog((grid[0][col1box.SelectedIndex + i, 1].Value.ToString().ConvertDouble() * y) / (x - 1) + 1, 2);
-                                                fnt = new Font(FontFamily.GenericSerif, font1.Size + (float)n);
-                                                switch ((int)(x - 1))
-                                                {
-                                                    case 1:
-                                                        d = (double)lbl[i + 1].gwidth(xgrid[col1box.SelectedIndex + i, 0].Value.ToString(), fnt, g) + 15;
-                                                        break;
-                                                    case 2:
-                                                        d = (double)lbl[i + 1].gwidth(xgrid[col1box.SelectedIndex + i, 0].Value.ToString(), fnt, g) + 15;
-                                                        break;
-                                                    case 3:
-                                                        d = (double)lbl[i + 1].gwidth(xgrid[col1box.SelectedIndex + i, 0].Value.ToString(), fnt, g) + 15;
-                                                        break;
-                                                    default:
-                                                        d = (double)lbl[i + 1].gwidth(xgrid[col1box.SelectedIndex + i, 0].Value.ToString(), fnt, g, (int)Math.Ceiling((double)(x - 1) / (8 - grid[0].ColumnCount))) + 15;
-                                                        break;
-                                                }
-                                                // A slice worth less than 0.01 of the average, or a
-                                                // negative one, counts as 0. Otherwise vb is the
-                                                // slice's share scaled to 360.
-                                                if (((grid[0][col1box.SelectedIndex + i, 1].Value.ToString().ConvertDouble()) * y) / (x - 1) < 0.01)
-                                                    vb = 0;
-                                                else
-                                                    vb = (int)((grid[0][col1box.SelectedIndex + i, 1].Value.ToString().ConvertDouble()) * y * 360 / (x - 1));
-                                                if (vb < 0)
-                                                    vb = 0;
-                                                // A label is drawn only when 2π times its width plus
-                                                // 15 pixels is greater than vb. Otherwise the label
-                                                // is cleared.
-                                                if (3.14159265 * 2 * d > vb)
-                                                {
-                                                    lbl[i + 1].plotLabel(g, xgrid[col1box.SelectedIndex + i, 0].Value.ToString(), (int)((double)rect[i].X + (double)rect[i].Y / 2d), (int)((double)rect[i].Y / 2d + rect[i].Y), (double)vb, fnt, 0, paddit(grid[0][col1box.SelectedIndex + i, 1].Value.ToString(), 10, true));
-                                                }
-                                                else
-                                                    lbl[i + 1].clear();
-                                            }
-                                        }
-                                    }
-                                    break;
-                                default:
-                                    break;
-                            }
-                        }
-                    }
-                    else
-                    {
-                        // Error 11 is raised when there are no sheets at all.
-                        jerror e1 = new jerror(11);
-                    }
-                }
+                cd.DrawChart
             );
+            cd.plotter = plotter;
             ok.Click += plotter;
             chartframe.Shown += new EventHandler(
                 delegate(Object o, EventArgs e)
@@ -1124,8 +449,6 @@ public partial class XSheet : Form
                     tabchart.Width = chartframe.Width - 5;
                     tabchart.Height = chartframe.Height - 30;
                     styleadder(null, null);
-                    tb_name.Text = "(New Chart)";
-                    namebox.Text = tb_name.Text;
                 }
             );
             EventHandler resizing = new EventHandler(
@@ -1160,7 +483,8 @@ public partial class XSheet : Form
                     h1 = tabcontrol.Height;
                 }
             );
-            chartframe.Resize += resizing;
+            chartframe.Shown += cd.RefreshChartDialog;
+            chartframe.Resize += cd.ResizeChartDialog;
         }
         chartframe.ShowDialog();
     }

@@ -91,7 +91,7 @@ public partial class XSheet : Form
                             Font f = cs.Font;
                             sb.Append("<cell>\n" + val + "\n" + i + "," + j + "\n" + getAlignment(cs.Alignment) + "\n" + cs.BackColor.R + "," + cs.BackColor.G + "," + cs.BackColor.B + "\n" + cs.ForeColor.R + "," + cs.ForeColor.G + "," + cs.ForeColor.B + "\n" + f.FontFamily.Name + "," + f.Size + "," + f.Style + "\n</cell>\n");
                         }
-                        else if (val.Length > 0) sb.Append("<cell>\n" + c.Value + "\n" + i + "," + j + "\n</cell>\n");
+                        else if (val.Length > 0) sb.Append("<cell>\n" + val + "\n" + i + "," + j + "\n</cell>\n");
                     }
                 }
             }
@@ -126,8 +126,7 @@ public partial class XSheet : Form
                         DataGridViewCell c = dgv[i, j];
                         String val = "" + c.Value;
                         val = val.Replace(">", "#tag#");
-                        // As in mode 1's plain branch, the unescaped c.Value is written here.
-                        if (val.Length > 0) sb.Append("<cell>\n" + c.Value + "\n" + i + "," + j + "\n</cell>\n");
+                        if (val.Length > 0) sb.Append("<cell>\n" + val + "\n" + i + "," + j + "\n</cell>\n");
                     }
                 }
             }
@@ -183,6 +182,7 @@ public partial class XSheet : Form
     /// <summary>
     /// Adds path to the recent-files menu once; a path that is already listed is left alone and
     /// does not mark settings as modified.
+    /// The item opens an .xs or a .csv file as loadSettings' items do.
     /// </summary>
     private void addFile(String path)
     {
@@ -195,8 +195,7 @@ public partial class XSheet : Form
         // sheet is then reset, so loading cannot be undone.
         mi.Click += delegate(Object sender1, EventArgs e1)
         {
-            filepath = path;
-            loadFile();
+            new RecentFileOpener { owner = this, path = path }.OpenFile(sender1, e1);
             DataLog dl = (DataLog)grid[0].Tag;
             dl.index = -1;
             dl.acts = new ArrayList();
@@ -400,12 +399,14 @@ public partial class XSheet : Form
                     {
                         StringBuilder sb = new StringBuilder();
                         // Lines are collected up to the first one containing "</script>", each
-                        // with '\n' added back. "#tag#" is not turned back into '>' here.
+                        // with '\n' added back; the last '\n' is the one saveFile put before
+                        // </script>. "#tag#" is turned back into '>'.
                         for (int k = i + 1; arr[k].IndexOf("</script>") == -1; k++)
                         {
                             sb.Append(arr[k] + "\n");
                         }
-                        script = sb.ToString();
+                        if (sb.Length > 0) sb.Length--;
+                        script = sb.ToString().Replace("#tag#", ">");
                     }
                     else if (tag.Equals("<chart>")) ch = new ChartArgs();
                     else if (tag.Equals("</chart>")) chartlist.Add(ch.Clone());
@@ -559,8 +560,17 @@ public partial class XSheet : Form
                 }
                 sbox[0].Select();
             };
-            sheetbox.SelectedIndexChanged += new EventHandler(a1);
-            a1(this, null);
+            // The dialog's object lays out the name boxes and builds the workbook in place.
+            NewWorkbookDialog nd = new NewWorkbookDialog();
+            nd.owner = this;
+            nd.sheetbox = sheetbox;
+            nd.colbox = colbox;
+            nd.rowbox = rowbox;
+            nd.namepanel = namepanel;
+            nd.names = names;
+            nd.textchanger = textchanger;
+            sheetbox.SelectedIndexChanged += new EventHandler(nd.SheetCountChanged);
+            nd.SheetCountChanged(this, null);
             Button b1 = new Button();
             Button b2 = new Button();
             b1.SetBounds(105, 270, 60, 25);
@@ -573,16 +583,7 @@ public partial class XSheet : Form
             {
                 newframe.Close();
             };
-            b1.Click += delegate(Object sender1, EventArgs e1)
-            {
-                // Sheet 0 is skipped, so its name in settings is never changed by this dialog.
-                for (int i = 1; i < 32; i++) settings.sheetnames[i] = names[i];
-                // int.Parse throws on a column or row text that is not a number, and the dialog
-                // offers no check before this.
-                XSheet xs = new XSheet(int.Parse(sheetbox.SelectedItem + ""), int.Parse(colbox.Text), int.Parse(rowbox.Text));
-                xs.Show();
-                newframe.Close();
-            };
+            b1.Click += new EventHandler(nd.CreateClicked);
         }
         newframe.ShowDialog();
     }

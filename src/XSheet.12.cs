@@ -89,10 +89,10 @@ public partial class XSheet : Form {
 		grid1.RowHeadersWidthSizeMode = DataGridViewRowHeadersWidthSizeMode.DisableResizing;
 		grid1.ClipboardCopyMode = DataGridViewClipboardCopyMode.EnableWithoutHeaderText;
 		grid1.Size = new Size(tabcontrol.Width-15,tabcontrol.Height-35);
-		grid1.SelectionChanged += events.selectionChanged;
-		grid1.ColumnHeaderMouseClick += events.columnHeaderMouseClick;
-		grid1.RowHeaderMouseClick += events.rowHeaderMouseClick;
-		grid1.CellEndEdit += events.cellEndEdit;
+		grid1.SelectionChanged += events.Scrolled;
+		grid1.ColumnHeaderMouseClick += events.ColumnHeaderClicked;
+		grid1.RowHeaderMouseClick += events.RowHeaderClicked;
+		grid1.CellEndEdit += events.CellValueChanged;
 		for(i=0;i<grid1.ColumnCount;i++) for(int j=0;j<grid1.RowCount;j++) grid1[i,j].Style = style0.Clone() as DataGridViewCellStyle;
 		// The undo log starts with an empty action at index 0; undo stops there, so this base
 		// entry is never rolled back.
@@ -122,10 +122,10 @@ public partial class XSheet : Form {
 				log.Add(new DataCell(i,j,cdata[i,j]));
 			}
 		}
-		dlog.acts.Add(log);
 		dlog.index++;
 		if(dlog.acts.Count>dlog.index) 
-			dlog.acts.RemoveRange(dlog.index+1, dlog.acts.Count-dlog.index-1);
+			dlog.acts.RemoveRange(dlog.index, dlog.acts.Count-dlog.index);
+		dlog.acts.Add(log);
 	}
 	/// <summary>
 	/// Rebuilds the state before the current action: cells touched by any action up to the current
@@ -182,7 +182,7 @@ public partial class XSheet : Form {
 		log.Add(new DataCell(x1, y1, ""+grd[x1,y1].Value));
 		dlog.index++;
 		if(dlog.acts.Count>dlog.index) 
-			dlog.acts.RemoveRange(dlog.index+1, dlog.acts.Count-dlog.index-1);
+			dlog.acts.RemoveRange(dlog.index, dlog.acts.Count-dlog.index);
 		dlog.acts.Add(log);
 		dlog.Trim();
 		if(dlog.acts.Count>0) modified = true;
@@ -617,6 +617,15 @@ public partial class XSheet : Form {
 
 			public void moveBefore(object sender, EventArgs e){
 				parent.owner.moveSheetBefore(idx, (int)((ToolStripItem)sender).Tag);
+			}
+			public void moveAfter(object sender, EventArgs e){
+				parent.owner.moveSheetTo(idx, sender);
+			}
+			public void copyTo(object sender, EventArgs e){
+				parent.owner.copySheetTo(idx, sender);
+			}
+			public void swapWith(object sender, EventArgs e){
+				parent.owner.swapSheetWith(idx, sender);
 			}
 		}
 	}

@@ -3,8 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 
-using Utilities;
-using _Library;
 
 public partial class XSheet : Form
 {
@@ -118,17 +116,17 @@ public partial class XSheet : Form
     /// </summary>
     private void moveSheetTo(int idx, object sender)
     {
-        moveSheetAfter(idx, (int)((Control)sender).Tag);
+        moveSheetAfter(idx, (int)((ToolStripItem)sender).Tag);
     }
 
     private void copySheetTo(int idx, object sender)
     {
-        copy(grid[idx], grid[(int)((Control)sender).Tag], true);
+        copy(grid[(int)((ToolStripItem)sender).Tag], grid[idx], true);
     }
 
     private void swapSheetWith(int idx, object sender)
     {
-        swapSheet(idx, (int)((Control)sender).Tag);
+        swapSheet(idx, (int)((ToolStripItem)sender).Tag);
     }
 
     /// <summary>
@@ -503,7 +501,7 @@ public partial class XSheet : Form
             fontnamebox.SelectedIndex = fontnamebox.Items.IndexOf(style0.Font.FontFamily.Name);
         else fontnamebox.SelectedItem = "Arial";
 
-        fontsizebox.SelectedItem = "" + style0.Font.Size;
+        fontsizebox.SelectedItem = (int) style0.Font.Size;
 
         int pos = 0;
 

@@ -202,7 +202,7 @@ public partial class XSheet : Form
             set0.textcolor = textP.BackColor;
             set0.cellcolor = cellP.BackColor;
             set0.font = "" + fontbox.SelectedItem;
-            set0.fontsize = (float)fontsizebox.SelectedItem;
+            set0.fontsize = (int)fontsizebox.SelectedItem;
             set0.fontstyle = System.Drawing.FontStyle.Regular;
             if (fontstylebox.SelectedItem == "Italic")
                 set0.fontstyle = System.Drawing.FontStyle.Italic;
@@ -222,6 +222,7 @@ public partial class XSheet : Form
             // the settings are applied.
             sheet0.settings = set0.Clone();
             sheet0.settings.modified = true;
+            sheet0.optionsframe.Close();
         }
 
         public Settings set0;
@@ -258,17 +259,17 @@ public partial class XSheet : Form
         public void ApplyProperties(object a, System.EventArgs e)
         {
             // Save the updated data
-            fb.filesettings.Author = t_author.Text;
-            fb.filesettings.Category = t_category.Text;
-            fb.filesettings.Comments = t_comments.Text;
-            fb.filesettings.Company = t_company.Text;
-            fb.filesettings.Keywords = t_keywords.Text;
-            fb.filesettings.Subject = t_subject.Text;
-            fb.filesettings.Title = t_title.Text;
+            fb.filesettings.Author = fb.t_author.Text;
+            fb.filesettings.Category = fb.t_category.Text;
+            fb.filesettings.Comments = fb.t_comments.Text;
+            fb.filesettings.Company = fb.t_company.Text;
+            fb.filesettings.Keywords = fb.t_keywords.Text;
+            fb.filesettings.Subject = fb.t_subject.Text;
+            fb.filesettings.Title = fb.t_title.Text;
             int rows = -1;
             int cols = -1;
             DataGridViewCellStyle dcs = new DataGridViewCellStyle();
-            if (!int.TryParse(t_rows.Text, out rows))
+            if (!int.TryParse(fb.t_rows.Text, out rows))
             {
                 MessageBox.Show("Style: Invalid number of rows specified!", "Error");
                 return;
@@ -278,7 +279,7 @@ public partial class XSheet : Form
                 MessageBox.Show("Style: The number of rows must be between 100 and 10,000!", "Error");
                 return;
             }
-            if (!int.TryParse(t_cols.Text, out cols))
+            if (!int.TryParse(fb.t_cols.Text, out cols))
             {
                 MessageBox.Show("Style: Invalid number of columns specified!", "Error");
                 return;
@@ -297,27 +298,27 @@ public partial class XSheet : Form
             // Determine the selected alignment:
             for (i = 0; i < 9; i++)
             {
-                if (rb_align[i].Checked)
+                if (fb.rb_align[i].Checked)
                 {
                     align = i;
                     break;
                 }
             }
             dcs.Alignment = fb.setAlignment(align);
-            dcs.BackColor = cellP.BackColor;
-            dcs.ForeColor = textP.BackColor;
+            dcs.BackColor = fb.cellP.BackColor;
+            dcs.ForeColor = fb.textP.BackColor;
             System.Drawing.FontStyle style = FontStyle.Regular;
-            if (fontstylebox.SelectedIndex == 1)
+            if (fb.fontstylebox.SelectedIndex == 1)
                 style = System.Drawing.FontStyle.Italic;
-            else if (fontstylebox.SelectedIndex == 2)
+            else if (fb.fontstylebox.SelectedIndex == 2)
                 style = System.Drawing.FontStyle.Bold;
-            else if (fontstylebox.SelectedIndex == 3)
+            else if (fb.fontstylebox.SelectedIndex == 3)
                 style = System.Drawing.FontStyle.Underline;
             // Building the font can throw for an unsupported family, style or size; the properties
             // are then left unchanged.
             try
             {
-                dcs.Font = new System.Drawing.Font("" + fontbox.SelectedItem, float.Parse("" + fontsizebox.SelectedItem), style);
+                dcs.Font = new System.Drawing.Font("" + fb.fontnamebox.SelectedItem, float.Parse("" + fb.fontsizebox.SelectedItem), style);
             }
             catch (Exception)
             {
@@ -386,6 +387,8 @@ public partial class XSheet : Form
             // Close the dialog:
             fb.propframe.Close();
         }
+
+        public XSheet fb;
     }
 
     /// <summary>
@@ -508,7 +511,7 @@ public partial class XSheet : Form
                     // column, last row; a selection or trimming replaces it.
                     range = new int[] { 0, 0, sheet0.grid[idx].ColumnCount - 1, sheet0.grid[idx].RowCount - 1 };
                     if (select[idx])
-                        range = sheet0.getSelection(sheet0.grid[idx]);
+                        range = sheet0.getSelection(sheet0.grid[idx]) ?? range;
                     if (cb_trim.Checked)
                         range = sheet0.trim(sheet0.grid[idx], range);
                     // x1 and y1 are the top-left cell of the current page; they move on after each
@@ -759,7 +762,7 @@ public partial class XSheet : Form
             {
                 range = new int[] { 0, 0, sheet0.grid[idx].ColumnCount - 1, sheet0.grid[idx].RowCount - 1 };
                 if (select[idx])
-                    range = sheet0.getSelection(sheet0.grid[idx]);
+                    range = sheet0.getSelection(sheet0.grid[idx]) ?? range;
                 if (cb_trim.Checked)
                     range = sheet0.trim(sheet0.grid[idx], range);
                 x1 = range[0];
@@ -908,6 +911,7 @@ public partial class XSheet : Form
             DataGridView cur = sheet0.grid[idx];
             // printer is expected to call PrintPage, which reads the state set above.
             doc.PrintPage += printer;
+            dialog1.Document = doc;
             if (dialog1.ShowDialog() == DialogResult.OK)
             {
                 doc.Print();

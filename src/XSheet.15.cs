@@ -5,7 +5,6 @@ using System.Web;
 using System.Runtime.InteropServices;
 using System.Drawing.Printing;
 using HtmlAgilityPack;
-using JAMA;
 using Microsoft.Win32;
 using LumenWorks.Framework.IO.Csv;
 
@@ -89,7 +88,7 @@ public partial class XSheet: Form
 				// With a domain column checked, the column at that offset is plotted along the x
 				// axis and gets no label or colour row, so its labelbox and colorbox entries stay
 				// null.
-				if (domainbox.SelectedIndex == i && cb_domain.Checked) continue;
+				if (domainbox.SelectedIndex == i + first && cb_domain.Checked) continue;
 				owner.addLabel(stylepanel, new Rectangle(5, y, 30, 20), owner.colnames[i + first] + ":");
 				labelbox[i] = new TextBox();
 				// Each row shows a label for the spreadsheet column first+i and a text box tagged
@@ -108,7 +107,7 @@ public partial class XSheet: Form
 					slabels[index] = box.Text;
 				};
 				labelbox[i].TextChanged += labelChanged;
-				if (slabels[i] != null) labelbox[i].Text = slabels[i + first];
+				if (slabels[i + first] != null) labelbox[i].Text = slabels[i + first];
 				stylepanel.Controls.Add(labelbox[i]);
 				colorbox[i] = new Panel();
 				colorbox[i].SetBounds(200, y, 40, 24);
@@ -369,7 +368,7 @@ public partial class XSheet: Form
 			}
 			if (chart.type == ChartArgs.Pie) {
 				if (chart.labelrow >= 0) {
-					piebox.Text = "" + chart.labelrow;
+					piebox.Text = "" + (chart.labelrow + 1);
 					cb_xlabel.Checked = true;
 				} else cb_xlabel.Checked = false;
 			} else {

@@ -13,7 +13,7 @@ using LumenWorks.Framework.IO.Csv;
 public partial class XSheet : Form
 {
     // Chart command form //
-    private sealed partial class ChartForm
+    private sealed partial class ChartDialog
     {
     public void DrawChart(object sender, EventArgs e)
     {
@@ -22,7 +22,7 @@ public partial class XSheet : Form
             MessageBox.Show("Sheet is not selected!", "Error");
             return;
         }
-        DataGridView grid = mainform.grid[sheetbox.SelectedIndex];
+        DataGridView grid = owner.grid[sheetbox.SelectedIndex];
         int row1=-1;
         int row2=-1;
         int col1=-1;
@@ -86,12 +86,12 @@ public partial class XSheet : Form
         // The text boxes take one-based row numbers, while the grid is indexed from zero.
         row1 --;
         row2 --;
-        if ((row1 < 0) || (row1 > grid.RowCount))
+        if ((row1 < 0) || (row1 >= grid.RowCount))
         {
             MessageBox.Show("Invalid first row specified!", "Error");
             return;
         }
-        if ((row2 < 0) || (row2 > grid.RowCount))
+        if ((row2 < 0) || (row2 >= grid.RowCount))
         {
             MessageBox.Show("Invalid last row specified!", "Error");
             return;
@@ -267,14 +267,14 @@ public partial class XSheet : Form
             v.row1 = row1;
             v.col2 = col2;
             v.row2 = row2;
-            v.sheet = mainform.tabcontrol.SelectedIndex;
+            v.sheet = owner.tabcontrol.SelectedIndex;
             // The stored limits are the final bounds, which equal the user's values whenever those
             // flags are set.
             if (isxmin) {v.isxmin = true; v.xmin = d_xmin;}
             if (isxmax) {v.isxmax = true; v.xmax = d_xmax;}
             if (isymin) {v.isymin = true; v.ymin = d_ymin;}
             if (isymax) {v.isymax = true; v.ymax = d_ymax;}
-            v.domaincol = domaincol;
+            v.domaincol = domaincol + col1;
             if (outdata1 != null) v.labelcol = xlabelbox.SelectedIndex;
             v.title = tb_title.Text;
             v.xlabel = tb_xlabel.Text;
@@ -292,30 +292,31 @@ public partial class XSheet : Form
             // with the same name.
             if (! namebox.Items.Contains(v.name))
             {
-                mainform.chartlist.Add(v);
+                owner.chartlist.Add(v);
                 namebox.Items.Add(v.name);
+                namebox.SelectedItem = v.name;
             }
             else
             {
                 int idx = -1;
-                for (int i = 0; i < mainform.chartlist.Count; i ++)
+                for (int i = 0; i < owner.chartlist.Count; i ++)
                 {
-                    ChartArgs v1 = (ChartArgs)mainform.chartlist[i];
+                    ChartArgs v1 = (ChartArgs)owner.chartlist[i];
                     if (v1.name.Equals(tb_name.Text)) {idx = i; break;}
                 }
                 if (idx >= 0)
-                    mainform.chartlist[idx] = v.Clone();
+                    owner.chartlist[idx] = v.Clone();
             }
         }
-        plot.Size = mainform.chartframe.Size;
-        plot.Image = new Bitmap(mainform.chartframe.Width-10, mainform.chartframe.Height-75);
+        plot.Size = owner.chartframe.Size;
+        plot.Image = new Bitmap(owner.chartframe.Width-10, owner.chartframe.Height-75);
         img = plot.Image;
         Graphics g1 = Graphics.FromImage(img);
         g1.Clear(Color.White);
         g1.DrawRectangle(new Pen(Color.Black), bx1, by1, img.Width - bx1 - bx2,
             img.Height - by1 - by2);
-        fstrx = "";
-        fstry = "";
+        fstrx = "{0}";
+        fstry = "{0}";
         // The number format follows the range: whole numbers above 1000, three decimals above 1,
         // and the default format otherwise.
         if (d_xrange > 1000) fstrx = "{0:0.}";
@@ -325,15 +326,15 @@ public partial class XSheet : Form
         // The old handler is removed before a new one is attached, so redrawing does not stack
         // mouse handlers on the picture.
         plot.MouseMove -= mouser;
-        mouser = new MouseEventHandler(plot_MouseMove);
+        mouser = new MouseEventHandler(ShowCoordinates);
         plot.MouseMove += mouser;
         Pen aPen = new Pen(Color.Black);
         Brush fBrush = new SolidBrush(Color.Black);
         // About one tick mark per 30 pixels of plot area.
         int xcnt = (img.Width - bx1 - bx2)/30;
         int ycnt = (img.Height - by1 - by2)/30;
-        double[] xmarks = mainform.getMarks(d_xmin, d_xmax, xcnt);
-        double[] ymarks = mainform.getMarks(d_ymin, d_ymax, ycnt);
+        double[] xmarks = owner.getMarks(d_xmin, d_xmax, xcnt);
+        double[] ymarks = owner.getMarks(d_ymin, d_ymax, ycnt);
         // ruled lines
         if (cb_grid.Checked)
         {
@@ -605,12 +606,12 @@ public partial class XSheet : Form
         }
         row1 --;
         row2 --;
-        if ((row1 < 0) || (row1 > grid.RowCount))
+        if ((row1 < 0) || (row1 >= grid.RowCount))
         {
             MessageBox.Show("Invalid first row specified!", "Error");
             return;
         }
-        if ((row2 < 0) || (row2 > grid.RowCount))
+        if ((row2 < 0) || (row2 >= grid.RowCount))
         {
             MessageBox.Show("Invalid last row specified!", "Error");
             return;
@@ -633,7 +634,7 @@ public partial class XSheet : Form
         // When labels are off, labelrow becomes -2 here and stays below zero, so no labels are
         // read.
         labelrow --;
-        if (cb_xlabel.Checked && ((labelrow < 0) || (labelrow > grid.RowCount)))
+        if (cb_xlabel.Checked && ((labelrow < 0) || (labelrow >= grid.RowCount)))
         {
             MessageBox.Show("Label row is invalid!", "Error");
             return;
@@ -647,13 +648,13 @@ public partial class XSheet : Form
         if ((tb_name.Text != null) && (tb_name.Text.Length > 0))
         {
             ChartArgs v = new ChartArgs();
-            if (rb_line.Checked) v.type = ChartArgs.Line; else v.type = ChartArgs.Bar;
+            v.type = ChartArgs.Pie;
             v.name = tb_name.Text;
             v.col1 = col1;
             v.row1 = row1;
             v.col2 = col2;
             v.row2 = row2;
-            v.sheet = mainform.tabcontrol.SelectedIndex;
+            v.sheet = owner.tabcontrol.SelectedIndex;
             isxmin = false;
             isymin = false;
             isxmax = false;
@@ -671,19 +672,22 @@ public partial class XSheet : Form
             for (int i = 0; i < slabels.Length; i ++) v.labels[i] = "" + slabels[i];
             if (! namebox.Items.Contains(v.name))
             {
-                mainform.chartlist.Add(v);
+                owner.chartlist.Add(v);
                 namebox.Items.Add(v.name);
+                namebox.SelectedItem = v.name;
             }
             else
             {
-                int idx1 =  mainform.chartlist.IndexOf(v);
+                int idx1 = -1;
+                for (int i = 0; i < owner.chartlist.Count; i ++)
+                    if (((ChartArgs)owner.chartlist[i]).name.Equals(v.name)) idx1 = i;
                 if (idx1 >= 0)
-                    mainform.chartlist[idx1] = v;
+                    owner.chartlist[idx1] = v;
             }
         }
         Pen aPen = new Pen(Color.Black);
-        plot.Size = mainform.chartframe.Size;
-        plot.Image = new Bitmap(mainform.chartframe.Width-15, mainform.chartframe.Height-98);
+        plot.Size = owner.chartframe.Size;
+        plot.Image = new Bitmap(owner.chartframe.Width-15, owner.chartframe.Height-98);
         Image img1 = plot.Image;
         Graphics g1 = Graphics.FromImage(img1);
         g1.Clear(Color.White);
@@ -696,7 +700,7 @@ public partial class XSheet : Form
             MessageBox.Show("Number of columns for a pie chart must not be greater than 16!", "Error");
             return;
         }
-        Rectangle[] rects = mainform.getPieBounds(cnt, 
+        Rectangle[] rects = owner.getPieBounds(cnt, 
             img1.Width - bx1 - bx2,
             img1.Height - by1 - by2,bx1,by1);
         double[,] data = new double[col2-col1+1, row2-row1+1];

@@ -6,14 +6,14 @@ using System.Windows.Forms;
 public partial class XSheet : Form
     {
 
-        private sealed partial class ad
+        private sealed partial class ChartDialog
         {
             public void RefreshChartDialog(object a, EventArgs e)
             {
                 // Only as many names as the first sheet has columns. Other sheets may have a
                 // different width.
-                string[] colnames = new string[ja.grid[0].ColumnCount];
-                for (int i = 0; i < colnames.Length; i++) colnames[i] = ja.colnames[i];
+                string[] colnames = new string[owner.grid[0].ColumnCount];
+                for (int i = 0; i < colnames.Length; i++) colnames[i] = owner.colnames[i];
 
                 col1box.Items.Clear();
                 col2box.Items.Clear();
@@ -29,12 +29,12 @@ public partial class XSheet : Form
                 domainbox.Items.AddRange(colnames);
                 xlabelbox.Items.AddRange(colnames);
                 sheetbox.Items.Clear();
-                for (int i = 0; i < ja.tabcontrol.TabPages.Count; i++) sheetbox.Items.Add(ja.tabcontrol.TabPages[i].Text);
-                sheetbox.SelectedIndex = ja.tabcontrol.SelectedIndex;
+                for (int i = 0; i < owner.tabcontrol.TabPages.Count; i++) sheetbox.Items.Add(owner.tabcontrol.TabPages[i].Text);
+                sheetbox.SelectedIndex = owner.tabcontrol.SelectedIndex;
 
                 // A selection gives indices for col1, row1, col2 and row2. Rows are 0-based, so
                 // they are shown plus 1.
-                int[] idx = ja.getSelection(ja.grid[ja.tabcontrol.SelectedIndex]);
+                int[] idx = owner.getSelection(owner.grid[owner.tabcontrol.SelectedIndex]);
                 if (idx != null)
                 {
                     col1box.SelectedIndex = idx[0];
@@ -45,26 +45,26 @@ public partial class XSheet : Form
                 }
 
                 namebox.Items.Clear();
-                foreach (ChartArgs carg in ja.chartlist) namebox.Items.Add(carg.name);
+                foreach (ChartArgs carg in owner.chartlist) namebox.Items.Add(carg.name);
 
             }
 
             public void ResizeChartDialog(object a, EventArgs e)
             {
-                w1 = ja.chartframe.Width;
-                h1 = ja.chartframe.Height;
+                w1 = owner.chartframe.Width;
+                h1 = owner.chartframe.Height;
 
                 // The buttons are placed from the right and bottom edges so they follow the frame
                 // size.
                 reset.Location = new Point(w1 - 220, h1 - 120);
                 cancel.Location = new Point(w1 - 155, h1 - 120);
                 ok.Location = new Point(w1 - 90, h1 - 120);
-                tabchart.Width = ja.chartframe.Width;
-                tabchart.Height = ja.chartframe.Height - 50;
+                tabchart.Width = owner.chartframe.Width;
+                tabchart.Height = owner.chartframe.Height - 50;
                 stylepanel.Height = h1 - 210;
 
                 // Redraws only when the preview tab is showing an existing plot.
-                if (plot != null && plot.Image != null && tabchart.SelectedTab == preview) plotter(ja, null);
+                if (plot != null && plot.Image != null && tabchart.SelectedTab == preview) plotter(owner, null);
             }
 
             public void LabelChanged(object sender, EventArgs e)
@@ -114,18 +114,11 @@ public partial class XSheet : Form
                 }
             }
 
-            internal sealed class PlotBorders
-            {
                 public int bx1;
                 public int bx2;
                 public int by1;
                 public int by2;
-            }
 
-            internal sealed class PlotCoordinates
-            {
-                public PlotBorders borders;
-                public ad owner;
                 public double d_xmin;
                 public double d_ymax;
                 public double d_xrange;
@@ -142,13 +135,12 @@ public partial class XSheet : Form
                     // Maps a pixel to data units inside the plot borders. For example, bx1=50, a
                     // plot 400 px wide, xrange=10 and xmin=0 turns X=250 into 5. y is flipped
                     // because pixel rows grow downward.
-                    double x = (X - borders.bx1) * d_xrange / (img.Width - borders.bx1 - borders.bx2) + d_xmin;
-                    double y = d_ymax - (Y - borders.by1) * d_yrange / (img.Height - borders.by1 - borders.by2);
+                    double x = (X - bx1) * d_xrange / (img.Width - bx1 - bx2) + d_xmin;
+                    double y = d_ymax - (Y - by1) * d_yrange / (img.Height - by1 - by2);
 
-                    owner.sbpanel1.Text = (String.Format(fstrx, x) + "," + String.Format(fstry, y));
+                    sbpanel1.Text = (String.Format(fstrx, x) + "," + String.Format(fstry, y));
 
                 }
-            }
         }
 
         private sealed class RecentFileOpener

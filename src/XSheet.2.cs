@@ -189,7 +189,7 @@ public partial class XSheet : Form
             // A single empty parameter queues the formula's own row in rowlist instead of deleting
             // anything now.
             if ( param.Length == 1 && param[0].Length==0) 
-                rowlist.Add( row );
+                { if ( run ) rowlist.Add( row ); }
             else
             {
                 int[] del = new int[param.Length];
@@ -217,7 +217,7 @@ public partial class XSheet : Form
             // Like rowdel, an empty single parameter queues the current column in collist for
             // later.
             if ( param.Length == 1 && param[0].Length==0) 
-                collist.Add( col );
+                { if ( run ) collist.Add( col ); }
             else
             {
                 int[] del = new int[param.Length];
@@ -845,9 +845,7 @@ public partial class XSheet : Form
                 if ( !Double.TryParse( param[2], out mult ))
                     return Error.Number;
             GeneralMatrix identity;
-            // Parameters are read as rows then columns, but Identity is given (cols, rows), so a
-            // non-square request yields a matrix with those dimensions swapped.
-            identity = GeneralMatrix.Identity( cols, rows );
+            identity = GeneralMatrix.Identity( rows, cols );
             identity = identity.Multiply( mult );
             if ( !run ) return RET;
             for( int colnum = col; colnum < col+identity.ColumnDimension; colnum++ )
@@ -882,10 +880,8 @@ public partial class XSheet : Form
                 if ( ( range2[2]-range2[0] != range1[2]-range1[0] ) ||  ( range2[3]-range2[1] != range1[3]-range1[1] ) ) return Error.MatrixSize;
 
             GeneralMatrix G1 = new GeneralMatrix( range1[3]-range1[1]+1, range1[2]-range1[0]+1 ); 
-            // G2 is built with G1's dimensions even for mxmul, so the second operand is read in
-            // the first range's shape, not its own. Only a square first range gives the usual
-            // product.
-            GeneralMatrix G2 = new GeneralMatrix( G1.RowDimension, G1.ColumnDimension);
+            // G2 takes the second range's own shape, which for mxmul differs from the first's.
+            GeneralMatrix G2 = new GeneralMatrix( range2[3]-range2[1]+1, range2[2]-range2[0]+1 );
             for( int colnum = 0; colnum < G1.ColumnDimension; colnum++ )
                 for( int rownum = 0; rownum < G1.RowDimension; rownum++ )
                 {
@@ -893,9 +889,13 @@ public partial class XSheet : Form
                     // Cells that do not parse as numbers are read as 0 instead of raising an
                     // error.
                     Double.TryParse( ""+grid[sheetnum1][colnum+range1[0],rownum+range1[1]].Value, out f );
+                    G1.SetElement( rownum, colnum, f );
+                }
+            for( int colnum = 0; colnum < G2.ColumnDimension; colnum++ )
+                for( int rownum = 0; rownum < G2.RowDimension; rownum++ )
+                {
                     double f2;
                     Double.TryParse( ""+grid[sheetnum2][colnum+range2[0],rownum+range2[1]].Value, out f2 );
-                    G1.SetElement( rownum, colnum, f );
                     G2.SetElement( rownum, colnum, f2 );
                 }
             if ( fname.Equals("mxadd") ) G1 = G1.Add( G2 );
@@ -1371,6 +1371,6 @@ public partial class XSheet : Form
             if ( c1 == null || c2 == null ) return Error.CurrSymb;
             return ""+(f*c1.price/c2.price);
         }
-        return ERR;
+        return sheetFunctions( sheet, col, row, fname, param, ref tokens, run );
     }
 }

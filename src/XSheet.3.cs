@@ -433,7 +433,7 @@ public partial class XSheet : Form {
 		Application.Run(new XSheet());
 	}
 	public XSheet() : base() {
-		root = Application.StartupPath + "\\";
+		root = Application.StartupPath + Path.DirectorySeparatorChar;
 
 		AutoScaleBaseSize = new System.Drawing.Size(5, 13);     //Sets the base size used for auto scaling.
 		BackColor = Color.White;                                //Sets the background color of main window to white.
@@ -464,7 +464,7 @@ public partial class XSheet : Form {
 		//SIZE AND SET GRID
 		MinimumSize = new Size(700, 500);                   //Minimum of width and height will be 700x500px
 		WindowState = FormWindowState.Maximized;            //The width and height will be maximized.
-		Icon = new Icon(root + "Components\\Icons\\icon2.ico");
+		Icon = new Icon(root + "Components/Icons/icon2.ico");
 		//INITIALIZATION VARIABLES
 		tooltip = new ToolTip();
 		//Set save mode to the SAVE command.
@@ -518,6 +518,7 @@ public partial class XSheet : Form {
 
 		// Order matters here. loadSettings fills m1_recent, so the menu must exist first, and
 		// loadGrid reads the sheet counts and names that loadSettings sets.
+		screen = Screen.PrimaryScreen.Bounds;
 		loadImages();
 		loadMenu();
 		loadToolBar();
@@ -526,7 +527,6 @@ public partial class XSheet : Form {
 		loadFunctions();                                    //Loads built-in functions
 		loadTabMenu();                                      //Loads tab menu (the menu appears when clicked to a sheet name).
 		loadPromptDialog();
-		screen = Screen.PrimaryScreen.Bounds;
 		rand = new Random();                                //Initialize random generator.
 		filesettings = new FileSettings();
 		modified = false;
@@ -647,52 +647,52 @@ public partial class XSheet : Form {
 	}
 	private void loadImages() {
 		//Loading File images on the class
-		img_check = Image.FromFile(root + "Components\\Icons\\check.png");
-		img_color = Image.FromFile(root + "Components\\Icons\\color.png");
-		img_copy = Image.FromFile(root + "Components\\Icons\\copy.png");
-		img_currency = Image.FromFile(root + "Components\\Icons\\currency.png");
-		img_cut = Image.FromFile(root + "Components\\Icons\\cut.png");
-		img_delete = Image.FromFile(root + "Components\\Icons\\delete.png");
-		img_exit = Image.FromFile(root + "Components\\Icons\\exit.png");
-		img_find = Image.FromFile(root + "Components\\Icons\\find.png");
-		img_formula = Image.FromFile(root + "Components\\Icons\\formula.png");
-		img_html = Image.FromFile(root + "Components\\Icons\\html.png");
-		img_import = Image.FromFile(root + "Components\\Icons\\import.png");
-		img_new = Image.FromFile(root + "Components\\Icons\\new.png");
-		img_open = Image.FromFile(root + "Components\\Icons\\open.png");
-		img_paste = Image.FromFile(root + "Components\\Icons\\paste.png");
-		img_plot = Image.FromFile(root + "Components\\Icons\\plot.png");
-		img_print = Image.FromFile(root + "Components\\Icons\\print.png");
-		img_redo = Image.FromFile(root + "Components\\Icons\\redo.png");
-		img_run = Image.FromFile(root + "Components\\Icons\\run.png");
-		img_save = Image.FromFile(root + "Components\\Icons\\save.png");
-		img_saveas = Image.FromFile(root + "Components\\Icons\\saveas.png");
-		img_script = Image.FromFile(root + "Components\\Icons\\script.png");
-		img_search = Image.FromFile(root + "Components\\Icons\\search.png");
-		img_sort = Image.FromFile(root + "Components\\Icons\\sort.png");
-		img_sum = Image.FromFile(root + "Components\\Icons\\sum.png");
-		img_undo = Image.FromFile(root + "Components\\Icons\\undo.png");
+		img_check = Image.FromFile(root + "Components/Icons/check.png");
+		img_color = Image.FromFile(root + "Components/Icons/color.png");
+		img_copy = Image.FromFile(root + "Components/Icons/copy.png");
+		img_currency = Image.FromFile(root + "Components/Icons/currency.png");
+		img_cut = Image.FromFile(root + "Components/Icons/cut.png");
+		img_delete = Image.FromFile(root + "Components/Icons/delete.png");
+		img_exit = Image.FromFile(root + "Components/Icons/exit.png");
+		img_find = Image.FromFile(root + "Components/Icons/find.png");
+		img_formula = Image.FromFile(root + "Components/Icons/formula.png");
+		img_html = Image.FromFile(root + "Components/Icons/html.png");
+		img_import = Image.FromFile(root + "Components/Icons/import.png");
+		img_new = Image.FromFile(root + "Components/Icons/new.png");
+		img_open = Image.FromFile(root + "Components/Icons/open.png");
+		img_paste = Image.FromFile(root + "Components/Icons/paste.png");
+		img_plot = Image.FromFile(root + "Components/Icons/plot.png");
+		img_print = Image.FromFile(root + "Components/Icons/print.png");
+		img_redo = Image.FromFile(root + "Components/Icons/redo.png");
+		img_run = Image.FromFile(root + "Components/Icons/run.png");
+		img_save = Image.FromFile(root + "Components/Icons/save.png");
+		img_saveas = Image.FromFile(root + "Components/Icons/saveas.png");
+		img_script = Image.FromFile(root + "Components/Icons/script.png");
+		img_search = Image.FromFile(root + "Components/Icons/search.png");
+		img_sort = Image.FromFile(root + "Components/Icons/sort.png");
+		img_sum = Image.FromFile(root + "Components/Icons/sum.png");
+		img_undo = Image.FromFile(root + "Components/Icons/undo.png");
 
-		img_help = Image.FromFile(root + "Components\\Icons\\help.png");
-		img_info = Image.FromFile(root + "Components\\Icons\\info.png");
-		img_action = Image.FromFile(root + "Components\\Icons\\action.png");
-		img_datetime = Image.FromFile(root + "Components\\Icons\\datetime.png");
-		img_sheet = Image.FromFile(root + "Components\\Icons\\sheet.png");
-		img_range = Image.FromFile(root + "Components\\Icons\\range.png");
-		img_column = Image.FromFile(root + "Components\\Icons\\column.png");
-		img_string = Image.FromFile(root + "Components\\Icons\\string.png");
-		img_integer = Image.FromFile(root + "Components\\Icons\\integer.png");
-		img_number = Image.FromFile(root + "Components\\Icons\\number.png");
-		img_bool = Image.FromFile(root + "Components\\Icons\\bool.png");
-		img_identifier = Image.FromFile(root + "Components\\Icons\\identifier.png");
-		img_condition = Image.FromFile(root + "Components\\Icons\\condition.png");
-		img_color = Image.FromFile(root + "Components\\Icons\\color.png");
-		img_cell = Image.FromFile(root + "Components\\Icons\\cell.png");
-		img_value = Image.FromFile(root + "Components\\Icons\\value.png");
-		img_list = Image.FromFile(root + "Components\\Icons\\list.png");
-		img_row = Image.FromFile(root + "Components\\Icons\\row.png");
-		img_swap = Image.FromFile(root + "Components\\Icons\\swap.png");
-		img_left = Image.FromFile(root + "Components\\Icons\\left.png");
-		img_right = Image.FromFile(root + "Components\\Icons\\right.png");
+		img_help = Image.FromFile(root + "Components/Icons/help.png");
+		img_info = Image.FromFile(root + "Components/Icons/info.png");
+		img_action = Image.FromFile(root + "Components/Icons/action.png");
+		img_datetime = Image.FromFile(root + "Components/Icons/datetime.png");
+		img_sheet = Image.FromFile(root + "Components/Icons/sheet.png");
+		img_range = Image.FromFile(root + "Components/Icons/range.png");
+		img_column = Image.FromFile(root + "Components/Icons/column.png");
+		img_string = Image.FromFile(root + "Components/Icons/string.png");
+		img_integer = Image.FromFile(root + "Components/Icons/integer.png");
+		img_number = Image.FromFile(root + "Components/Icons/number.png");
+		img_bool = Image.FromFile(root + "Components/Icons/bool.png");
+		img_identifier = Image.FromFile(root + "Components/Icons/identifier.png");
+		img_condition = Image.FromFile(root + "Components/Icons/condition.png");
+		img_color = Image.FromFile(root + "Components/Icons/color.png");
+		img_cell = Image.FromFile(root + "Components/Icons/cell.png");
+		img_value = Image.FromFile(root + "Components/Icons/value.png");
+		img_list = Image.FromFile(root + "Components/Icons/list.png");
+		img_row = Image.FromFile(root + "Components/Icons/row.png");
+		img_swap = Image.FromFile(root + "Components/Icons/swap.png");
+		img_left = Image.FromFile(root + "Components/Icons/left.png");
+		img_right = Image.FromFile(root + "Components/Icons/right.png");
 	}
 }

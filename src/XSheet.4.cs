@@ -116,12 +116,12 @@ public partial class XSheet : Form
         x1 += dif1;
         toolpanel.Controls.Add(b_search);
 
-        ComboBox searchbox = new ComboBox();
+        searchbox = new ComboBox();
         searchbox.SetBounds(x1, 3, 150, 20);
         x1 += 155;
         toolpanel.Controls.Add(searchbox);
 
-        CheckBox col_search = new CheckBox();
+        col_search = new CheckBox();
         col_search.SetBounds(x1, 3, 110, 20);
         col_search.Text = "Current Column";
         col_search.Checked = false;
@@ -301,6 +301,8 @@ public partial class XSheet : Form
 
         toolpanel.SetBounds(0,24,screen.Width,55);
         this.Controls.Add(toolpanel);
+        // Where the menu strip is taller than 24 pixels, the tool panel stays on top of it.
+        toolpanel.BringToFront();
         // Widths are derived from screen, e.g. a 1024 px screen gives formulabox width 1024 - 132
         // - 8 = 884. Grids take the screen height minus 130 for the toolbar and tabs.
         toolpanelresizer = new EventHandler(delegate(object a, EventArgs e)//resizes toolpanel items to accomodate the screen
@@ -324,12 +326,6 @@ public partial class XSheet : Form
         b_save.Click += delegate(object a, EventArgs e)
         {
             showSaveFrame(false);
-        };
-        // A second Return handler on searchbox is attached further down, so Return opens the find
-        // frame from both handlers.
-        searchbox.KeyDown += delegate(Object a, KeyEventArgs e)
-        {
-            if (e.KeyCode == Keys.Return) showFindFrame();
         };
         b_open.Click += delegate(object a, EventArgs e) {
             OpenFileDialog open = new OpenFileDialog();
@@ -380,6 +376,7 @@ public partial class XSheet : Form
             // these two colours must stay in step with it.
             if (b.BackColor == Color.LightGray) b.BackColor = Color.White;
             else b.BackColor = Color.LightGray;
+            fontsetter(sender, e);
         };
 
         b_bold.Click += sbuttons;
@@ -427,6 +424,7 @@ public partial class XSheet : Form
         {
             // Line number -1 and false run the formula as a check only; the result text is shown
             // as is.
+            sheetdata = new Hashtable();
             string error = execute(formulabox.Text,-1,false);
             System.Windows.Forms.MessageBox.Show(error, "Errors");
         };
@@ -463,6 +461,10 @@ public partial class XSheet : Form
         {
             showChartFrame();
         };
+        b_print.Click += delegate(Object a, EventArgs e)
+        {
+            showPrintFrame();
+        };
         b_sum.Click += delegate(Object a, EventArgs e)
         {
             DataGridView selected = grid[tabcontrol.SelectedIndex];
@@ -496,13 +498,10 @@ public partial class XSheet : Form
             logChange(selected, log);
         };
 
-        // Captured by the closures below; leaving the search box resets the position.
-        int findpos = -1;
-        String keyword = "";
-        searchbox.KeyDown += delegate(Object a, KeyEventArgs e)
-        {
-            if(e.KeyValue==13)showFindFrame();
-        };
+        // Return searches the current sheet and steps through the matches (search_KeyDown);
+        // changing the text or leaving the search box resets the position.
+        searchbox.KeyDown += search_KeyDown;
+        searchbox.TextChanged += searchbox_TextChanged;
         searchbox.Leave += delegate(Object a, EventArgs e)
         {
             findpos = -1;

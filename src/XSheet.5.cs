@@ -11,7 +11,7 @@ using System.Resources;
 using LumenWorks.Framework.IO.Csv;
 using System.Runtime.Serialization.Formatters.Binary;
 using HtmlAgilityPack;
-using GeneralMatrix;
+using DotNetMatrix;
 
 public partial class XSheet:Form {
 	private void loadMenu() {
@@ -329,6 +329,11 @@ public partial class XSheet:Form {
 		m1_properties.Click+=delegate {showPropertiesFrame();};
 		//Exit
 		m1_exit.Click+=delegate {Close();};
+		//Close: the same closing, with its save prompt
+		m1_close.Click+=delegate {Close();};
+		//Sort
+		m4_sort.Click+=delegate {showSortFrame();};
+		m4_nsort.Click+=delegate {showSortFrame();};
 		
 		//Script
 		m4_script.Click+=delegate {showScriptFrame();};
@@ -356,7 +361,7 @@ public partial class XSheet:Form {
 			
 			// add logo
 			Image img=Image.FromFile(
-				root+@"Components\Icons\logo.png"
+				root+"Components/Icons/logo.png"
 			);
 			// The logo is drawn onto a 100x100 grey bitmap, inset 5 pixels on each side at 90x90.
 			PictureBox pic=new PictureBox();
@@ -425,7 +430,8 @@ public partial class XSheet:Form {
 			);
 			ystart+=50;
 			
-			Button license=new Button(),ok=new Button();
+			license=new Button();
+			Button ok=new Button();
 			license.SetBounds(140,ystart,70,25);
 			license.Text="License";
 			aboutframe.Controls.Add(license);
@@ -437,13 +443,13 @@ public partial class XSheet:Form {
 			};
 			
 			// license text
-			RichTextBox lbox=new RichTextBox();
+			lbox=new RichTextBox();
 			lbox.SetBounds(300,10,290,270);
 			lbox.ReadOnly=true;
 			aboutframe.Controls.Add(lbox);
 			// The license text is read only on the first click. Once it is non-empty, the file is
 			// never read again.
-			string ltext="";
+			license.Click+=license_Click;
 			license.Click+=delegate {
 				if(ltext.Equals("")) {
 					StreamReader reader=new StreamReader(
@@ -471,14 +477,14 @@ public partial class XSheet:Form {
 			helpframe.Size=new Size(600,400);
 			helpframe.MinimumSize=new Size(600,400);
 			helpframe.Text="Contents";
-			SplitContainer split=new SplitContainer();
+			split=new SplitContainer();
 			split.SetBounds(0,0,575,370);
 			helpframe.Controls.Add(split);
 			split.Panel1MinSize=100;
 			split.SplitterDistance=200;
 			
 			//create tree
-			TreeView tree=new TreeView();
+			tree=new TreeView();
 			
 			TreeNode 
 				n_xss=new TreeNode("XSS"), 
@@ -495,6 +501,13 @@ public partial class XSheet:Form {
 				n_xss_conditions=new TreeNode("Conditions"),
 				n_xss_examples=new TreeNode("Examples"),
 				n_xss_reference=new TreeNode("Function Reference");
+			this.n_xss=n_xss; this.n_xss_intro=n_xss_intro; this.n_xss_running=n_xss_running;
+			this.n_xss_structure=n_xss_structure; this.n_xss_rightside=n_xss_rightside;
+			this.n_xss_datatypes=n_xss_datatypes; this.n_xss_operators=n_xss_operators;
+			this.n_xss_cells=n_xss_cells; this.n_xss_functions=n_xss_functions;
+			this.n_xss_rfunctions=n_xss_rfunctions; this.n_xss_ranges=n_xss_ranges;
+			this.n_xss_conditions=n_xss_conditions; this.n_xss_examples=n_xss_examples;
+			this.n_xss_reference=n_xss_reference;
 			n_xss.Nodes.Add(n_xss_intro);
 			n_xss.Nodes.Add(n_xss_running);
 			n_xss.Nodes.Add(n_xss_structure);
@@ -527,40 +540,15 @@ public partial class XSheet:Form {
 			split.Panel1.Controls.Add(tree);
 			
 			// create doc box
-			RichTextBox docbox=new RichTextBox();
+			docbox=new RichTextBox();
 			docbox.SetBounds(0,0,375,370);
 			docbox.ReadOnly=true;
-			WebBrowser browser=new WebBrowser();
+			browser=new WebBrowser();
 			browser.SetBounds(0,0,370,370);
 			//display
-			tree.AfterSelect+=delegate {
-				string s=tree.SelectedNode.Text;
-				switch(s) {
-					case "XSS":
-					case "Introduction":
-					case "Running XSS":
-					case "Structure":
-					case "Right-Side":
-					case "Data Types":
-					case "Binary Operators":
-					case "Cell References":
-					case "Function Reference":
-					case "Functions":
-					case "Range Functions":
-					case "Ranges":
-					case "Conditions":
-					case "Examples":
-						browser.Url=new Uri(root+@"Components\XSS\"+s+".html");
-						if(!split.Panel2.Controls.Contains(browser))
-							split.Panel2.Controls.Add(browser);
-						break;
-					default:
-						browser.Url=new Uri(root+@"Components\XSS\"+tree.SelectedNode.Text+".html");
-						if(!split.Panel2.Controls.Contains(browser))
-							split.Panel2.Controls.Add(browser);
-						break;
-				}
-			};
+			tree.AfterSelect+=tree_AfterSelect;
+			split.SplitterMoved+=hsplit_SplitterMoved;
+			helpframe.Resize+=helpframe_Resize;
 			// Keeps the browser inside the right panel with a 5-pixel margin after the splitter
 			// moves or the window is resized.
 			split.SplitterMoved+=delegate {

@@ -21,9 +21,10 @@ public partial class XSheet : Form {
       optionsframe.MaximizeBox = false;
       optionsframe.FormBorderStyle = FormBorderStyle.FixedDialog;
 
-      // Used only to fill in the controls. The OK handler builds a fresh Settings object instead
-      // of editing this clone.
+      // Fills in the controls. The handlers of p (XSheet.14.cs) edit this clone, and OK hands a
+      // copy of it to settings.
       Settings set0 = settings.Clone();
+      p pp = new p();
 
       var tabctrl = new TabControl();
       tabctrl.SetBounds(5, 5, 480, 350);
@@ -43,7 +44,7 @@ public partial class XSheet : Form {
       // Offers counts from 1 to 32, matching the 32 name boxes below. The OK handler indexes
       // namesbox by set.sheetnames.Length, so that array must not be longer than 32.
       for (int a = 0; a < 32; a++) sheetbox.Items.Add(a + 1);
-      sheetbox.SelectedIndex = 0;
+      sheetbox.SelectedIndex = set0.sheets - 1;
 
       // NUMBER OF COLUMNS AND ROWS INTERFACE
       addLabel(page0, new Rectangle(120, 12, 55, 20), "Columns:");
@@ -123,17 +124,20 @@ public partial class XSheet : Form {
       textP.BackColor = set0.textcolor;
       // Hovering shows the inverted colour. For example, (10,20,30) becomes (245,235,225); alpha
       // is kept.
-      textP.MouseEnter += (a, e) => {
+      textP.MouseEnter += pp.TextColorMouseEnter;
+      textP.MouseLeave += pp.TextColorMouseLeave;
+      textP.Click += pp.TextColorClick;
+      EventHandler textenter = (a, e) => {
         Panel p = (Panel)a;
         p.BackColor = Color.FromArgb(p.BackColor.A, 255 - p.BackColor.R, 255 - p.BackColor.G, 255 - p.BackColor.B);
       };
       // Inverting twice gives back the original colour, so leaving the panel restores what
       // MouseEnter changed.
-      textP.MouseLeave += (a, e) => {
+      EventHandler textleave = (a, e) => {
         Panel p = (Panel)a;
         p.BackColor = Color.FromArgb(p.BackColor.A, 255 - p.BackColor.R, 255 - p.BackColor.G, 255 - p.BackColor.B);
       };
-      textP.Click += (a, e) => {
+      EventHandler textclick = (a, e) => {
         ColorDialog cd = new ColorDialog();
         if (cd.ShowDialog() == DialogResult.OK) {
           Panel p = (Panel)a;
@@ -148,9 +152,9 @@ public partial class XSheet : Form {
           textP.BackColor = Color.FromArgb(r, g, b);
         }
       };
-      textR.TextChanged += textrgb;
-      textG.TextChanged += textrgb;
-      textB.TextChanged += textrgb;
+      textR.TextChanged += pp.TextColorChanged;
+      textG.TextChanged += pp.TextColorChanged;
+      textB.TextChanged += pp.TextColorChanged;
 
       // CELL COLOR INTERFACE
       var cellR = new TextBox();
@@ -178,17 +182,20 @@ public partial class XSheet : Form {
       cellP.SetBounds(200, 105, 40, 30);
       stylegroup.Controls.Add(cellP);
       cellP.BackColor = set0.cellcolor;
-      cellP.MouseEnter += (a, e) => {
+      cellP.MouseEnter += pp.CellColorMouseEnter;
+      cellP.MouseLeave += pp.CellColorMouseLeave;
+      cellP.Click += pp.CellColorClick;
+      EventHandler cellenter = (a, e) => {
         Panel p = (Panel)a;
         p.BackColor = Color.FromArgb(p.BackColor.A, 255 - p.BackColor.R, 255 - p.BackColor.G, 255 - p.BackColor.B);
       };
 
-      cellP.MouseLeave += (a, e) => {
+      EventHandler cellleave = (a, e) => {
         Panel p = (Panel)a;
         p.BackColor = Color.FromArgb(p.BackColor.A, 255 - p.BackColor.R, 255 - p.BackColor.G, 255 - p.BackColor.B);
       };
 
-      cellP.Click += (a, e) => {
+      EventHandler cellclick = (a, e) => {
         ColorDialog cd = new ColorDialog();
         if (cd.ShowDialog() == DialogResult.OK) {
           Panel p = (Panel)a;
@@ -202,9 +209,9 @@ public partial class XSheet : Form {
           cellP.BackColor = Color.FromArgb(r, g, b);
         }
       };
-      cellR.TextChanged += cellrgb;
-      cellG.TextChanged += cellrgb;
-      cellB.TextChanged += cellrgb;
+      cellR.TextChanged += pp.CellColorChanged;
+      cellG.TextChanged += pp.CellColorChanged;
+      cellB.TextChanged += pp.CellColorChanged;
 
       // FONT SETTING INTERFACE
       var fontbox = new ComboBox();
@@ -229,7 +236,7 @@ public partial class XSheet : Form {
         fontsizebox.Items.Add(options[a]);
       // The items are boxed ints, so the int 10 matches by value. Without that, no size would be
       // selected.
-      fontsizebox.SelectedItem = 10;
+      fontsizebox.SelectedItem = (int)set0.fontsize;
 
       fontstylebox.SetBounds(165, 145, 80, 20);
       stylegroup.Controls.Add(fontstylebox);
@@ -264,6 +271,14 @@ public partial class XSheet : Form {
       // set0.alignment must lie in 0..8, or this indexing throws.
       rb_align[set0.alignment].Checked = true;
 
+      // p checks and applies the settings from these controls.
+      pp.set0 = set0; pp.colbox = colbox; pp.rowbox = rowbox; pp.sheetbox = sheetbox; pp.names = namesbox;
+      pp.t_colwidth = t_colwidth; pp.t_rowheight = t_rowheight;
+      pp.textR = textR; pp.textG = textG; pp.textB = textB; pp.textP = textP;
+      pp.cellR = cellR; pp.cellG = cellG; pp.cellB = cellB; pp.cellP = cellP;
+      pp.fontbox = fontbox; pp.fontsizebox = fontsizebox; pp.fontstylebox = fontstylebox;
+      pp.rb_align = rb_align; pp.sheet0 = this;
+
       // OK AND CANCEL BUTTONS
       Button cancel = new Button(), ok = new Button();
       cancel.SetBounds(360, 365, 60, 25);
@@ -274,10 +289,11 @@ public partial class XSheet : Form {
       optionsframe.Controls.Add(ok);
 
       cancel.Click += (a, e) => { optionsframe.Close(); };
+      ok.Click += pp.ApplySettings;
+      // Not hooked: p.ApplySettings above has the fuller checks and marks the settings modified.
       // Checks run in order, and the first failure shows an error and returns with the dialog
-      // still open. settings is replaced only after every field has passed, and show(set) runs
-      // before the assignment.
-      ok.Click += (o, e) => {
+      // still open. settings is replaced only after every field has passed.
+      EventHandler okinline = (o, e) => {
         int n;
         Settings set = new Settings();
 
@@ -380,7 +396,6 @@ public partial class XSheet : Form {
           if (rb_align[a].Checked) set.alignment = (byte)a;
         }
 
-        show(set);
         settings = set;
         optionsframe.Close();
       };
@@ -546,16 +561,16 @@ public partial class XSheet : Form {
       var rb_perbase = new RadioButton();
       var rb_basein = new RadioButton();
       rb_perbase.SetBounds(330, 5, 160, 20);
-      rb_perbase.Text = "Units per base currency";
+      rb_perbase.Text = "Base currency per unit";
       currframe.Controls.Add(rb_perbase);
       rb_basein.SetBounds(330, 30, 160, 20);
-      rb_basein.Text = "Base currency per unit";
+      rb_basein.Text = "Units per base currency";
       currframe.Controls.Add(rb_basein);
       rb_perbase.Checked = true;
 
       // calcrate is the price of the selected base symbol, and stays 1 if it is not found.
-      // Example: with a base price of 2 and a unit price of 5, "units per base" shows 2.5 and
-      // "base per unit" shows 0.4.
+      // Prices are US dollars per unit. Example: with a base price of 2 and a unit price of 5,
+      // "base per unit" shows 2.5 and "units per base" shows 0.4.
       var recalc = new EventHandler((o, e) => {
         double calcrate = 1;
 
@@ -747,10 +762,14 @@ public partial class XSheet : Form {
       // boxes get the sorted names, and the new-name box is cleared.
       var sheetadder = new EventHandler((a, e) => {
         sheetbox.Items.Clear();
+        // activesheets holds the tab names in tab order.
+        ArrayList activesheets = new ArrayList();
+        foreach (TabPage page in tabcontrol.TabPages) activesheets.Add(page.Text);
         object[] arr = new object[activesheets.Count];
         activesheets.CopyTo(arr);
         Array.Sort(arr);
         sheetbox.Items.AddRange(arr);
+        insertbox.Items.Clear(); insertbox.Items.AddRange(arr);
         // Insert defaults to the last sheet in name order.
         sheetbox.SelectedIndex = 0; insertbox.SelectedIndex = sheetbox.Items.Count - 1;
         movebox.Items.Clear(); movebox.Items.AddRange(arr); movebox.SelectedIndex = 0;
@@ -762,6 +781,8 @@ public partial class XSheet : Form {
 
       cancel.Click += (a, e) => { sheetframe.Close(); };
       ok.Click += (o, e) => {
+        ArrayList activesheets = new ArrayList();
+        foreach (TabPage page in tabcontrol.TabPages) activesheets.Add(page.Text);
         if (sheetbox.Items.Count == 0) {
           showChildError("There are no sheets to modify.");
           return;
@@ -769,12 +790,6 @@ public partial class XSheet : Form {
 
         if (rb_insert.Checked) {
           if (t_newname.TextLength > 0 && !activesheets.Contains(t_newname.Text)) {
-            // Every sheet gets addback before the insertion and addfront after it, so the two
-            // calls must stay paired around the change.
-            foreach (KeyValuePair<object, Sheet> kvp in sheets) {
-              kvp.Value.addback();
-            }
-
             for (int a = 0; a < sheetbox.Items.Count; a++) {
               if (t_newname.Text.CompareTo(sheetbox.Items[a]) < 0)
                 continue;
@@ -784,9 +799,6 @@ public partial class XSheet : Form {
                 showChildError("A sheet with this name already exists.");
                 return;
               }
-              sheetbox.SelectedIndex = a;
-              insertbox.SelectedIndex = a;
-              cb_insert.SelectedIndex = cb_insert.SelectedIndex == 0 ? 1 : 0;
               break;
             }
 
@@ -794,18 +806,12 @@ public partial class XSheet : Form {
             // sheet in activesheets. Its window is named "Sheet" plus that position.
             int index = 1 + (cb_insert.SelectedIndex == 0 ?
               activesheets.IndexOf((string)insertbox.SelectedItem) : activesheets.IndexOf((string)insertbox.SelectedItem));
-            addsheet(t_newname.Text, index);
+            insertSheetBefore(cb_insert.SelectedIndex == 0 ? index - 1 : index, t_newname.Text);
 
             string sheetwnd = "Sheet" + index;
             activesheets.Insert(index, t_newname.Text);
-            createSheet(sheetwnd, t_newname.Text);
 
             sheetbox.SelectedItem = t_newname.Text;
-
-            foreach (KeyValuePair<object, Sheet> kvp in sheets) {
-              kvp.Value.addfront();
-            }
-            importall(sheet.name);
           } else if (activesheets.Contains(t_newname.Text)) {
             showChildError("A sheet with such name already exists.");
             return;
@@ -833,6 +839,7 @@ public partial class XSheet : Form {
           // +2 offset appears for delete, clear and swap.
           int ind = checked(2 + (operation.Equals("Before") ? activesheets.IndexOf(movebox.SelectedItem) :
             activesheets.IndexOf(movebox.SelectedItem)));
+          int src = activesheets.IndexOf(nameofwindow);
 
           activesheets.RemoveAt(activesheets.IndexOf(nameofwindow));
 
@@ -843,70 +850,51 @@ public partial class XSheet : Form {
             return;
           }
 
-          if (ind == 0)
-            changeback();
-          else {
-            while (ind-- > 1)
-              changefront();
-          }
+          if (operation.Equals("Before"))
+            moveSheetBefore(src, ind - 2);
+          else
+            moveSheetAfter(src, ind - 2);
 
           activesheets.Insert(checked(ind - 1), (string)sheetbox.SelectedItem);
         } else if (rb_delete.Checked) {
           // When the shown sheet is being deleted, a neighbouring tab is selected first: tab 0 if
           // it is last in the list, otherwise the next one (or the previous one when it is first).
-          if (sheet.name.Equals(sheetbox.SelectedItem)) {
+          if (tabcontrol.SelectedTab.Text.Equals(sheetbox.SelectedItem)) {
             if (sheetbox.SelectedIndex == sheetbox.Items.Count - 1)
-              tabControl.SelectTab(0);
+              tabcontrol.SelectTab(0);
             else
-              tabControl.SelectTab(checked((int)(sheetbox.SelectedIndex == 0 ?
+              tabcontrol.SelectTab(checked((int)(sheetbox.SelectedIndex == 0 ?
                 sheetbox.SelectedIndex + 1 : sheetbox.SelectedIndex - 1)));
           }
 
           // The window index is taken before the name is removed from activesheets, because
           // removal shifts later positions.
-          string index = "" + (checked(2 + activesheets.IndexOf((string)sheetbox.SelectedItem)));
-          deletesheet(index);
+          int index = activesheets.IndexOf((string)sheetbox.SelectedItem);
+          deleteSheet(index);
           activesheets.RemoveAt(activesheets.IndexOf((string)sheetbox.SelectedItem));
-          lastsheetname = -1;
 
           // The sheet name has already been removed from activesheets at this point, even when the
           // window did not close.
-          if (!sheetClosed(index)) {
+          if (tabcontrol.TabPages.Count != activesheets.Count) {
             showChildError("Sheet could not be removed properly.");
             return;
           }
         } else if (rb_clear.Checked) {
           // Clear keeps the sheet and its name; only the contents are cleared through the window
           // index.
-          string index = "" + (checked(2 + activesheets.IndexOf((string)sheetbox.SelectedItem)));
-          clearsheet(index);
-          lastsheetname = -1;
+          int index = activesheets.IndexOf((string)sheetbox.SelectedItem);
+          clear(grid[index], 0, 0, grid[index].ColumnCount - 1, grid[index].RowCount - 1);
         } else if (rb_copy.Checked) {
-          if (sheet.columns != 256) {
-            showChildError("Cannot create a new sheet while another sheet has columns exceeding 32.");
-            return;
-          }
-
           if (t_newname.TextLength > 0 && !activesheets.Contains(t_newname.Text)) {
-            foreach (KeyValuePair<object, Sheet> kvp in sheets) {
-              kvp.Value.addback();
-            }
-
             int index = checked(activesheets.IndexOf((string)copybox.SelectedItem) + 1);
 
             string wnd2 = "Sheet" + index;
-            addsheetfromfile(t_newname.Text,
-              wnd2, index);
+            insertSheetBefore(index, t_newname.Text);
+            copy(grid[index], grid[index - 1], false);
 
             activesheets.Insert(index, t_newname.Text);
 
             sheetbox.SelectedItem = t_newname.Text;
-
-            foreach (KeyValuePair<object, Sheet> kvp in sheets) {
-              kvp.Value.addfront();
-            }
-            
-            importall(sheet.name);
           } else if (activesheets.Contains(t_newname.Text)) {
             showChildError("A sheet with such name already exists.");
             return;
@@ -926,26 +914,23 @@ public partial class XSheet : Form {
 
           // Keeps the current sheet's cached name in step when the shown sheet is the one being
           // renamed.
-          if (sheet.name.Equals(sheetbox.SelectedItem)) {
-            sheet.name = newname;
+          if (tabcontrol.SelectedTab.Text.Equals(sheetbox.SelectedItem)) {
+            tabcontrol.SelectedTab.Text = newname;
           }
 
           activesheets[activesheets.IndexOf((object) sheetbox.SelectedItem)] = newname;
-          lastsheetname = -1;
           
           // The container is looked up by the old name. activesheets already holds the new name,
           // so lookups must not rely on it.
-          sheets[getSheetContainerByName((string) sheetbox.SelectedItem)].name = newname;
-          tabControl.TabPages[getSheetContainerByName((string) sheetbox.SelectedItem)].Text = newname;
+          foreach (TabPage page in tabcontrol.TabPages) if (page.Text.Equals(sheetbox.SelectedItem)) page.Text = newname;
         } else if (rb_swap.Checked) {
           // Window names are computed before swapSheets, and the name list is swapped afterwards.
           // This keeps the window indices tied to the old positions.
           string wnd1 = "Sheet" + checked(2 + activesheets.IndexOf((string)sheetbox.SelectedItem));
           string wnd2 = "Sheet" + checked(2 + activesheets.IndexOf((string)swapbox.SelectedItem));
 
-          swapSheets(wnd1, wnd2);
+          swapSheet(activesheets.IndexOf((string)sheetbox.SelectedItem), activesheets.IndexOf((string)swapbox.SelectedItem));
 
-          lastsheetname = -1;
           int ind1 = checked(2 + activesheets.IndexOf((string)sheetbox.SelectedItem)),
             ind2 = checked(2 + activesheets.IndexOf((string)swapbox.SelectedItem));
 
@@ -954,7 +939,7 @@ public partial class XSheet : Form {
         }
 
         // Reselects the current sheet so the view reflects whatever changed.
-        sheetClicked(sheet.name);
+        scroll(grid[tabcontrol.SelectedIndex]);
         sheetframe.Close();
       };
     }
@@ -962,7 +947,8 @@ public partial class XSheet : Form {
   }
 
   /// <summary>
-  /// The prompt accepts any integer or decimal. Integers must lie in 0..columns and not above 255.
+  /// The prompt accepts any text that is not empty and keeps it in prompt.Name, where its callers
+  /// read it. Integers must lie in 0..columns and not above 255.
   /// Non-integers such as 3.5 skip the range check.
   /// </summary>
   void loadPromptDialog() {
@@ -974,6 +960,7 @@ public partial class XSheet : Form {
     var textbox = new TextBox();
     textbox.SetBounds(5, 5, 380, 20);
     prompt.Controls.Add(textbox);
+    textbox.TextChanged += (a, e) => { prompt.Name = textbox.Text; };
 
     var ok = new Button(); var cancel = new Button();
     ok.SetBounds(260, 35, 60, 25);
@@ -985,7 +972,7 @@ public partial class XSheet : Form {
 
     ok.Click += (a, e) => {
       int index; double num;
-      if (textbox.Text.Length == 0 || (!int.TryParse(textbox.Text, out index) && !double.TryParse(textbox.Text, out num))) {
+      if (textbox.Text.Length == 0) {
         showChildError("Err #VALUE1: Argument required.");
         return;
       }
@@ -1002,7 +989,7 @@ public partial class XSheet : Form {
     textbox.KeyDown += (a, k) => {
       int index; double num;
       if (k.KeyCode == Keys.Enter) {
-        if (textbox.Text.Length == 0 || (!int.TryParse(textbox.Text, out index) && !double.TryParse(textbox.Text, out num))) {
+        if (textbox.Text.Length == 0) {
           showChildError("Err #VALUE1: Argument required.");
           return;
         }
@@ -1016,8 +1003,15 @@ public partial class XSheet : Form {
       }
     };
 
-    ok.DialogResult = DialogResult.OK;
+    // OK closes the prompt itself once the text has passed the checks.
     cancel.DialogResult = DialogResult.Cancel;
+  }
+
+  /// <summary>
+  /// Reports a mistake found by a dialog, as the program's other errors are shown.
+  /// </summary>
+  void showChildError(string msg) {
+    MessageBox.Show(msg, "Error");
   }
 
 
@@ -1088,30 +1082,37 @@ public partial class XSheet : Form {
       cb_start.CheckedChanged += (a, e) => { tb_start.Enabled = !tb_start.Enabled; };
       cancel.Click += (a, e) => { fillframe.Close(); };
       ok.Click += (o, e) => {
-        // Cell keys have the form "column$row", and the selected cell is split on '$'.
-        string[] names = sheet.getSelectedCell().Split('$');
-        string sx = names[0], sy = names[1];
+        // The series fills the selection of the shown sheet and is logged for undo, as the Insert
+        // menu's edits are. Down and Right start from its top-left cell, Up and Left from its
+        // bottom-right cell; each cell adds the horizontal step per column and the vertical step
+        // per row it lies away from that cell.
+        DataGridView g = grid[tabcontrol.SelectedIndex];
+        string[,] u = getData(g);
+        int[] s = getSelection(g);
+        if (s == null) return;
+        int sx = rb_down.Checked || rb_right.Checked ? s[0] : s[2];
+        int sy = rb_down.Checked || rb_right.Checked ? s[1] : s[3];
         int xstep, ystep;
         double startval;
+        xstep = 0; ystep = 0;
         if (rb_down.Checked || rb_up.Checked) {
           int b;
-          // A row part that is not numeric ends the fill silently.
-          if (!int.TryParse(sy, out b)) return;
+          b = sy;
           if (cb_ystep.Checked) {
             if (!int.TryParse(tb_ystep.Text, out ystep)) return;
-            else b += ystep;
           }
           if (cb_start.Checked) {
             if (!double.TryParse(tb_start.Text, out startval)) return;
-            ((Cell)sheet.data[sx + "$" + sy]).writetolabelmem(startval);
+            g[sx, sy].Value = printDouble(startval);
           }
           double num;
-          if (!double.TryParse(sheet.gettolabelmem(sx + "$" + sy), out num)) return;
+          // A start cell that is not numeric ends the fill silently.
+          if (!double.TryParse("" + g[sx, sy].Value, out num)) return;
           // Down walks to higher row numbers and Up to lower ones. The loop stops at the first row
-          // key missing from sheet.data.
+          // outside the selection.
           int step = rb_down.Checked ? 1 : -1;
           while (true) {
-            if (!sheet.data.ContainsKey(sx + "$" + checked(b - step)))
+            if (b < s[1] || b > s[3])
               break;
 
             int xoffset = 0;
@@ -1121,85 +1122,49 @@ public partial class XSheet : Form {
             }
 
             while (true) {
-              string nxtcell = (rb_down.Checked ? xnext(sx, xoffset) : xprev(sx, xoffset)) + "$" + checked(b - step);
-              string prvcell = sx + "$" + checked(b - step);
+              int x = sx + xoffset;
 
-              if (!sheet.data.ContainsKey(nxtcell))
+              if (x < s[0] || x > s[2])
                 break;
 
-              string value = sheet.gettolabelmem(prvcell);
-              // The inner walk stops at the first missing cell or non-numeric source value.
-              if (double.TryParse(value, out num)) {
-                ((Cell)sheet.data[nxtcell]).writetolabelmem(num);
-                xoffset += (int)(rb_down.Checked ? 1 : -1);
-              } else {
-                break;
-              }
+              g[x, b].Value = printDouble(num + step * ((b - sy) * ystep + xoffset * xstep));
+              xoffset += (int)(rb_down.Checked ? 1 : -1);
             }
             b += (int)(rb_down.Checked ? 1 : -1);
           }
-          if (rb_up.Checked) {
-            // After an upward fill, cells from the stop row up to the starting row are removed
-            // from both the panel and sheet.data.
-            for (int n = 1; b - n <= int.Parse(sy); n = checked(n + 1)) {
-              string cname;
-              if (sheet.data.ContainsKey(cname = (sx + "$" + (b - n)))) {
-                sheet.panel.Controls.Remove((Cell)sheet.data[cname]);
-                sheet.data.Remove(cname);
-              }
-            }
-          }
         } else if (rb_right.Checked || rb_left.Checked) {
           int a = 1;
-          // A column part that is not numeric falls back to 27.
-          if (!int.TryParse(sx, out a)) a = 27;
+          a = sx;
           if (cb_xstep.Checked) {
             if (!int.TryParse(tb_xstep.Text, out xstep)) return;
-            else a += xstep;
           }
           if (cb_start.Checked) {
             if (!double.TryParse(tb_start.Text, out startval)) return;
-            ((Cell)sheet.data[a + "$" + sy]).writetolabelmem(startval);
+            g[sx, sy].Value = printDouble(startval);
           }
           double num;
-          if (!double.TryParse(sheet.gettolabelmem(a + "$" + sy), out num)) return;
+          if (!double.TryParse("" + g[sx, sy].Value, out num)) return;
           int step = rb_right.Checked ? 1 : -1;
           while (true) {
-            if (!sheet.data.ContainsKey((a - step) + "$" + sy))
+            if (a < s[0] || a > s[2])
               break;
             int yoffset = 0;
             if (cb_ystep.Checked)
               if (!int.TryParse(tb_ystep.Text, out ystep)) return;
 
             while (true) {
-              string nxtcell = (a + "$" + checked(int.Parse(sy) + yoffset));
-              string prvcell = (a - step) + "$" + sy;
+              int y = sy + yoffset;
 
-              if (!sheet.data.ContainsKey(nxtcell))
+              if (y < s[1] || y > s[3])
                 break;
 
-              string value = sheet.gettolabelmem(prvcell);
-              if (double.TryParse(value, out num)) {
-                ((Cell)sheet.data[nxtcell]).writetolabelmem(num);
-                yoffset += (int)(rb_right.Checked ? 1 : -1);
-              } else {
-                break;
-              }
+              g[a, y].Value = printDouble(num + step * ((a - sx) * xstep + yoffset * ystep));
+              yoffset += (int)(rb_right.Checked ? 1 : -1);
             }
             a += rb_right.Checked ? 1 : -1;
           }
-          // After a leftward fill, cells up to column 27 on the selected row are removed from the
-          // panel and the data map.
-          if (rb_left.Checked) {
-            for (int n = 1; a - n <= 27; n++) {
-              string cname;
-              if (sheet.data.ContainsKey(cname = ((a - n) + "$" + sy))) {
-                sheet.panel.Controls.Remove((Cell)sheet.data[cname]);
-                sheet.data.Remove(cname);
-              }
-            }
-          }
         }
+        logChange(g, u);
         fillframe.Close();
       };
     }

@@ -129,10 +129,14 @@ public partial class XSheet : Form
             String keyword = null;
             int findpos = 0;
             int[] locs = null;
-            EventHandler locator = null;
+            // The range boxes' cells {x1, y1, x2, y2} while Range is ticked, else null (whole sheet);
+            // found holds the matches of the last search, in find()'s order over the sheets searched.
+            int[] range = null;
+            ArrayList found = new ArrayList();
+            Func<String, bool, bool, bool, DataGridView, bool> findAction = null;
 
             findgrid.SelectionChanged += delegate(Object sender, EventArgs e) {
-                int sr = findgrid.SelectedRows[0].Index;
+                int sr = (locs != null && findgrid.SelectedRows.Count > 0 && findgrid.SelectedRows[0].Index < locs.Length) ? findgrid.SelectedRows[0].Index : -1;
 				if (sr >= 0){
 					findpos = locs[sr];
 				}
@@ -169,6 +173,19 @@ public partial class XSheet : Form
 
             findframe.Shown += delegate(Object sender, EventArgs e) {
                 findbox.SelectAll();
+                // The range boxes start on the whole of the current sheet.
+                DataGridView g = grid[tabcontrol.SelectedIndex];
+                x1box.Items.Clear();
+                x2box.Items.Clear();
+                for (int i = 0; i < g.ColumnCount; i++)
+                {
+                    x1box.Items.Add(colnames[i]);
+                    x2box.Items.Add(colnames[i]);
+                }
+                x1box.SelectedIndex = 0;
+                x2box.SelectedIndex = g.ColumnCount - 1;
+                y1box.Text = "1";
+                y2box.Text = "" + g.RowCount;
             };
 
             // Initial state: no keyword, no search position, no results.
@@ -176,45 +193,88 @@ public partial class XSheet : Form
             findpos = -1;
             locs = null;
 
-            locator = delegate(Object sender, EventArgs e) {
-                TextBox tb = (TextBox) sender;
-                findbox.Text = keyword;
-                findpos = locs[findgrid.SelectedRows[0].Index];
-                
-                if (cb_range.Checked == true){
-                    gridRange(findgrid, x1box.SelectedIndex, x2box.SelectedIndex, 
-                              Parse(y1box.Text) - 1, Parse(y2box.Text) - 1);
-                    worksheet.Select(x1box.SelectedIndex, x2box.SelectedIndex, 
-                                     Parse(y1box.Text) - 1, Parse(y2box.Text) - 1);
-                }
-                
-                bool result = findAction(findbox.Text, cb_case.Checked, cb_entire.Checked, 
-                                         cb_sheet.Checked, findgrid);
-                // Strips the flagexp pattern from whichever text box raised the event.
-                tb.Text = worksheet.flagexp.Replace(tb.Text, "");
-                if (result == true)
+            // Finds text on the current sheet, or on every sheet, within range. With findpos at -1 it
+            // takes the first match after the current cell, wrapping to the first, as the toolbar's
+            // search box steps; otherwise match number findpos. The match is selected and scrolled to
+            // (Find Next moves the current cell onto it), listed in the next empty row of fg, and
+            // that row is selected; keyword becomes text.
+            findAction = delegate(String text, bool case1, bool entire1, bool sheet1, DataGridView fg) {
+                found = new ArrayList();
+                if (text.Length == 0) return false;
+                for (int s = 0; s < grid.Length; s++)
                 {
-                    findpos += locs[findgrid.SelectedRows[0].Index];
-                    findgrid.ClearSelection();
-                    findgrid.Rows[findgrid.SelectedRows[0].Index].Selected = true;
-                    findgrid.FirstDisplayedScrollingRowIndex = findgrid.SelectedRows[0].Index;
+                    if (sheet1 && s != tabcontrol.SelectedIndex) continue;
+                    int[] r = new int[] { 0, 0, grid[s].ColumnCount - 1, grid[s].RowCount - 1 };
+                    if (range != null)
+                    {
+                        r[0] = range[0];
+                        r[1] = range[1];
+                        r[2] = Math.Min(range[2], r[2]);
+                        r[3] = Math.Min(range[3], r[3]);
+                    }
+                    Location[] l = find(s, text, r, case1, entire1);
+                    if (l != null) found.AddRange(l);
                 }
-                
-                worksheet.Invalidate();
+                int pos = findpos;
+                DataGridViewCell cc = grid[tabcontrol.SelectedIndex].CurrentCell;
+                if (pos < 0)
+                {
+                    pos = 0;
+                    for (int i = 0; cc != null && i < found.Count; i++)
+                    {
+                        Location f = (Location)found[i];
+                        if (f.Sheet > tabcontrol.SelectedIndex || (f.Sheet == tabcontrol.SelectedIndex && 
+                            (f.Column > cc.ColumnIndex || (f.Column == cc.ColumnIndex && f.Row > cc.RowIndex))))
+                        {
+                            pos = i;
+                            break;
+                        }
+                    }
+                }
+                if (pos >= found.Count) return false;
+
+                Location loc = (Location)found[pos];
+                keyword = text;
+                tabcontrol.SelectedIndex = loc.Sheet;
+                DataGridView temp = grid[loc.Sheet];
+                if (findpos < 0)
+                {
+                    temp.ClearSelection();
+                    temp.CurrentCell = temp[loc.Column, loc.Row];
+                }
+                temp[loc.Column, loc.Row].Selected = true;
+                temp.FirstDisplayedScrollingColumnIndex = loc.Column;
+                temp.FirstDisplayedScrollingRowIndex = loc.Row;
+
+                int row = 0;
+                while (row < fg.RowCount && fg[0, row].Value != null) row++;
+                if (row == fg.RowCount)
+                {
+                    fg.Rows.Add();
+                    fg.Rows[row].HeaderCell.Value = "" + (row + 1);
+                }
+                fg[0, row].Value = tabcontrol.TabPages[loc.Sheet].Text;
+                fg[1, row].Value = colnames[loc.Column];
+                fg[2, row].Value = loc.Row + 1;
+                if (locs == null || locs.Length < fg.RowCount) Array.Resize(ref locs, fg.RowCount);
+                locs[row] = pos;
+                fg.ClearSelection();
+                fg.Rows[row].Selected = true;
+                return true;
             };
 
-
             findnextbutton.Click += delegate(Object sender, EventArgs e) {
-                worksheet.Deselect();
-                worksheet.Invalidate();
-                worksheet.cells[mex, mey].Selected = true;
+                grid[tabcontrol.SelectedIndex].ClearSelection();
+                range = null;
+                grid[tabcontrol.SelectedIndex].Invalidate();
+                grid[tabcontrol.SelectedIndex].CurrentCell.Selected = true;
                 if (cb_range.Checked == true)
                 {
-                    worksheet.Select(x1box.SelectedIndex, x2box.SelectedIndex, 
-                                     Parse(y1box.Text) - 1, Parse(y2box.Text) - 1);
+                    range = new int[] { x1box.SelectedIndex, int.Parse(y1box.Text) - 1, 
+                                        x2box.SelectedIndex, int.Parse(y2box.Text) - 1 };
                 }
 
-                // -1 makes findAction start from the beginning of the searched area.
+                // -1 makes findAction start after the current cell.
                 findpos = -1;
                 if (findbox.Text != "")
                 {
@@ -222,25 +282,23 @@ public partial class XSheet : Form
                                         cb_sheet.Checked, findgrid);
                     if (result == true)
                     {
-                        findpos += locs[findgrid.SelectedRows[0].Index];
-                        findgrid.ClearSelection();
-                        findgrid.Rows[findgrid.SelectedRows[0].Index].Selected = true;
                         findgrid.FirstDisplayedScrollingRowIndex = findgrid.SelectedRows[0].Index;
                     }
 
-                    worksheet.Invalidate();
+                    grid[tabcontrol.SelectedIndex].Invalidate();
                 }
             };
 
             findallbutton.Click += delegate(Object sender, EventArgs e) {
-                worksheet.Deselect();
+                grid[tabcontrol.SelectedIndex].ClearSelection();
+                range = null;
                 if (cb_range.Checked == true)
                 {
-                    worksheet.Select(x1box.SelectedIndex, x2box.SelectedIndex, 
-                                     Parse(y1box.Text) - 1, Parse(y2box.Text) - 1);
+                    range = new int[] { x1box.SelectedIndex, int.Parse(y1box.Text) - 1, 
+                                        x2box.SelectedIndex, int.Parse(y2box.Text) - 1 };
                 }
 
-                findpos = -1;
+                findpos = 0;
                 findgrid.Rows.Clear();
                 // The grid is reset to 50 empty, numbered rows before each Find All.
                 for (int i = 0; i < 50; i++)
@@ -270,35 +328,43 @@ public partial class XSheet : Form
                         findgrid.RowHeadersWidth = 50;
                     }
                 }
-                worksheet.Invalidate();
+                grid[tabcontrol.SelectedIndex].Invalidate();
             };
 
             replacebutton.Click += delegate(Object sender, EventArgs e) {
-                worksheet.Deselect();
-                if (cb_range.Checked == true)
+                grid[tabcontrol.SelectedIndex].ClearSelection();
+                // Without Range ticked the range is the whole sheet.
                 {
-                    Cell[][] cell = worksheet.cells;
+                    DataGridView cell = grid[tabcontrol.SelectedIndex];
+                    string[,] u = getData(cell);
                     int wx1 = x1box.SelectedIndex;
                     int wx2 = x2box.SelectedIndex;
-                    int wy1 = Parse(y1box.Text) - 1;
-                    int wy2 = Parse(y2box.Text) - 1;
+                    int wy1 = int.Parse(y1box.Text) - 1;
+                    int wy2 = int.Parse(y2box.Text) - 1;
+                    if (cb_range.Checked == false)
+                    {
+                        wx1 = 0;
+                        wx2 = cell.ColumnCount - 1;
+                        wy1 = 0;
+                        wy2 = cell.RowCount - 1;
+                    }
 
                     bool check = false;
 
-                    for (int i = 0; i < cell.Length; i++)
+                    for (int i = 0; i < cell.ColumnCount; i++)
                     {
-                        for (int j = 0; j < cell[i].Length; j++)
+                        for (int j = 0; j < cell.RowCount; j++)
                         {
                             // Only cells whose column index lies in x1..x2 and row index in y1..y2
                             // are replaced; rows typed by the user are one-based, hence the minus
                             // one above.
                             if (wx1 <= i && i <= wx2 && wy1 <= j && j <= wy2)
                             {
-                                if (cell[i][j].Tag.IndexOf(keyword) >= 0)
+                                if (keyword != "" && ("" + cell[i, j].Value).IndexOf(keyword) >= 0)
                                 {
                                     check = true;
-                                    cell[i][j].Selected = true;
-                                    cell[i][j].Tag = cell[i][j].Tag.Replace(keyword, replacebox.Text);
+                                    cell[i, j].Selected = true;
+                                    cell[i, j].Value = ("" + cell[i, j].Value).Replace(keyword, replacebox.Text);
                                 }
                             }
                         }
@@ -308,6 +374,8 @@ public partial class XSheet : Form
                     if (check == true)
                     {
                         keyword = replacebox.Text;
+                        logChange(cell, u);
+                        modified = true;
                     }
                     else
                     {
@@ -315,34 +383,41 @@ public partial class XSheet : Form
                         MessageBox.Show(findbox.Text, "Find not perfomed.");
                     }
                 }
-                worksheet.Invalidate();
+                grid[tabcontrol.SelectedIndex].Invalidate();
             };
             
             replaceallbutton.Click += delegate(Object sender, EventArgs e) {
                 findpos = -1;
-                worksheet.Deselect();
+                grid[tabcontrol.SelectedIndex].ClearSelection();
+                range = null;
                 if (cb_range.Checked == true)
                 {
-                    worksheet.Select(x1box.SelectedIndex, x2box.SelectedIndex, 
-                                     Parse(y1box.Text) - 1, Parse(y2box.Text) - 1);
+                    range = new int[] { x1box.SelectedIndex, int.Parse(y1box.Text) - 1, 
+                                        x2box.SelectedIndex, int.Parse(y2box.Text) - 1 };
                 }
 
                 // Find All runs first so the results grid lists the matches before their text is
                 // replaced.
                 findallbutton.PerformClick();
 
-                for (int i = 0; i < worksheet.cellcount; i++)
+                // The matches Find All listed; each sheet changed is logged for undo.
+                Hashtable logs = new Hashtable();
+                for (int i = 0; i < found.Count; i++)
                 {
-                    Cell tmp = worksheet.cells[i];
-                    if (tmp.Tag.IndexOf(keyword) >= 0)
+                    Location tmp = (Location)found[i];
+                    DataGridViewCell c = grid[tmp.Sheet][tmp.Column, tmp.Row];
+                    if (("" + c.Value).IndexOf(keyword) >= 0)
                     {
-                        tmp.Selected = true;
-                        tmp.Tag = tmp.Tag.Replace(keyword, replacebox.Text);
+                        if (!logs.ContainsKey(tmp.Sheet)) logs[tmp.Sheet] = getData(grid[tmp.Sheet]);
+                        c.Selected = true;
+                        c.Value = ("" + c.Value).Replace(keyword, replacebox.Text);
                     }
                 }
+                foreach (int sh in logs.Keys) logChange(grid[sh], (string[,])logs[sh]);
+                if (logs.Count > 0) modified = true;
                 // Keeps keyword in step with the text now in the cells, as Replace does.
                 keyword = replacebox.Text;
-                worksheet.Invalidate();
+                grid[tabcontrol.SelectedIndex].Invalidate();
             };
 
             cancelbutton.Click += (EventHandler) delegate { findframe.Close(); };
@@ -731,6 +806,9 @@ public partial class XSheet : Form
             };
 
             int scrollp = -1;
+            // The function whose controls the info panel shows, and its argument count plus one.
+            Function suggestions = null;
+            int src = 1;
 
             EventHandler cursorchanger = null;
             
@@ -739,15 +817,15 @@ public partial class XSheet : Form
                 str = str.Replace("\n", "");
                 if (str.Length > 0)
                 {
-                    // Finds the line with the smallest end offset in the text, which for
-                    // non-negative lengths is the first line.
+                    // Finds the line with the smallest end offset at or after the caret, the line
+                    // the caret is on.
                     int minln = 100000;
                     int line = 0;
                     int charcount = 0;
                     String[] lines = textbox.Lines;
                     for (int j = 0; j < textbox.Lines.Length; j++)
                     {
-                        if (minln > charcount + lines[j].Length)
+                        if (minln > charcount + lines[j].Length && charcount + lines[j].Length >= textbox.SelectionStart)
                         {
                             minln = charcount + lines[j].Length; 
                             line = j;
@@ -786,15 +864,11 @@ public partial class XSheet : Form
                                     j++;
                                 }
                             }
-                            // When fewer commas have been typed than there are suggestions, the
-                            // suggestion rows are redrawn, leaving out the header row 0.
+                            // While fewer commas have been typed than the function has arguments plus
+                            // one, the info panel is redrawn for the function before the caret.
                             if (j < src)
                             {
-                                infopanel.Controls.Clear();
-                                for (int k = 1; k < suggestions.Length; k++)
-                                {
-                                    addSuggestion(infopanel, 1, 23 + (k - 1) * 20, k, suggestions);
-                                }
+                                cursorchanger.Invoke(textbox, null);
                             }
                         }
                     }
@@ -817,12 +891,8 @@ public partial class XSheet : Form
 
                 if (suggestions != null)
                 {
-                    src = suggestions.Length;
-                    addSuggestion(infopanel, 1, 3, 0, suggestions);
-                    for (int i = 1; i < suggestions.Length; i++)
-                    {
-                        addSuggestion(infopanel, 1, 23 + (i - 1) * 20, i, suggestions);
-                    }
+                    src = 1 + (suggestions.arguments == null ? 0 : suggestions.arguments.Length);
+                    addFunctionControls(infopanel, suggestions);
                 }
             };
 
@@ -915,8 +985,6 @@ public partial class XSheet : Form
 
             cursorchanger.Invoke(this, null);
 
-            scriptframe.Resize += delegate { stretchComponents(scriptframe, 13); };
-            
             saveb.Click += delegate(Object sender, EventArgs e) {
                 // Tag holds the path of the last file loaded or saved-as; without one, Save asks
                 // for a file name.
@@ -941,9 +1009,9 @@ public partial class XSheet : Form
                 }
             };
             runb.Click += (EventHandler)delegate {
-                // The script position is reset so each run starts at the top.
-                scrp = 0;
-                startScript(textbox.Text, textbox, sbp1, sbp2, sbp3, sbp1);
+                // The editor's text becomes the workbook's script and is run from the top.
+                script = textbox.Text;
+                run();
             };
             loadb.Click += delegate(Object sender, EventArgs e) {
                 OpenFileDialog fd = new OpenFileDialog();
@@ -973,6 +1041,8 @@ public partial class XSheet : Form
             };
 
             scriptframe.Shown += delegate { functionbox.Select(0, 0); };
+            // The editor shows the workbook's script each time it opens.
+            scriptframe.Shown += delegate { textbox.Text = script; };
             // Closing only hides the form, so the same instance is shown on the next call.
             scriptframe.Closing += (CancelEventHandler) delegate {
                 scriptframe.Hide();
@@ -983,6 +1053,24 @@ public partial class XSheet : Form
     }
 
     
+    /// <summary>
+    /// The function named just before the last '(' ahead of the caret, or null.
+    /// </summary>
+    private Function findSuggestions(RichTextBox textbox)
+    {
+        String str = textbox.Text.Substring(0, textbox.SelectionStart);
+        int end = str.LastIndexOf('(');
+        if (end < 0) return null;
+        int start = end;
+        while (start > 0 && Char.IsLetterOrDigit(str[start - 1])) start--;
+        String name = str.Substring(start, end - start);
+        foreach (Function f1 in functions)
+        {
+            if (f1.Name.Equals(name)) return f1;
+        }
+        return null;
+    }
+
     private void addFunctionControls(Panel panel, Function f1)
     {
         // Old controls are disposed before the panel is cleared, since Clear alone would leave
@@ -1140,6 +1228,20 @@ public partial class XSheet : Form
         panel.Controls.Add(l4);
     }
 
+    /// <summary>
+    /// Shows the browser in a small window of its own until that window is closed.
+    /// </summary>
+    private void showWeb(WebBrowser browser)
+    {
+        Form webframe = new Form();
+        webframe.Size = new Size(640, 480);
+        webframe.Text = "Preview";
+        browser.Dock = DockStyle.Fill;
+        webframe.Controls.Add(browser);
+        webframe.ShowDialog();
+        webframe.Controls.Remove(browser);
+    }
+
     private String htmlFormat(String str)
     {
         // Line breaks, tabs and carriage returns are dropped before entity decoding, so
@@ -1196,10 +1298,10 @@ public partial class XSheet : Form
             // while the dialog was hidden; the current sheet is preselected.
             htmlframe.Shown += delegate { 
                 sheetbox.Items.Clear();
-                for (int i = 0; i < workbook.sheetcount; i++)
+                for (int i = 0; i < grid.Length; i++)
                 {
                     sheetbox.Items.Add("" + (i + 1));
-                    if (curindex == i)
+                    if (tabcontrol.SelectedIndex == i)
                     {
                         sheetbox.SelectedIndex = i;
                     }
@@ -1286,10 +1388,6 @@ public partial class XSheet : Form
                     System.IO.File.WriteAllText(n1, s1);
                 }
             };
-            
-            EventHandler stretcher = delegate { stretchComponents(htmlframe, 13); }; 
-
-            htmlframe.Resize += stretcher;
 
             loadb.Click += delegate(Object sender, EventArgs e) {
                 // An empty page box only removes the rows built by the previous load and builds
@@ -1351,6 +1449,8 @@ public partial class XSheet : Form
 
                 HtmlAgilityPack.HtmlDocument doc = new HtmlAgilityPack.HtmlDocument();
                 doc.LoadHtml(htmlFormat(pagebox.Text));
+                ArrayList tables = new ArrayList();
+                loadHtmlTables(doc.DocumentNode, ref tables);
                 
                 if (checkboxes != null)
                 {
@@ -1374,13 +1474,13 @@ public partial class XSheet : Form
                     l4 = new Label[0];
                 }
                 
-                // One row of controls per top-level node of the parsed document, so the checkbox
-                // index equals the child-node index.
-                checkboxes = new CheckBox[doc.DocumentNode.ChildNodes.Count];
-                l1 = new Label[doc.DocumentNode.ChildNodes.Count];
-                l2 = new Label[doc.DocumentNode.ChildNodes.Count];
-                l3 = new Label[doc.DocumentNode.ChildNodes.Count];
-                l4 = new Label[doc.DocumentNode.ChildNodes.Count];
+                // One row of controls per table of the parsed document, so the checkbox index
+                // equals the table index.
+                checkboxes = new CheckBox[tables.Count];
+                l1 = new Label[tables.Count];
+                l2 = new Label[tables.Count];
+                l3 = new Label[tables.Count];
+                l4 = new Label[tables.Count];
 
                 for (int j = 0; j < checkboxes.Length; j++)
                 {
@@ -1397,12 +1497,13 @@ public partial class XSheet : Form
                         l4[row].Visible = checkboxes[row].Checked;
                         if (checkboxes[row].Checked == true)
                         {
-                            workbook.sheets[index].Deselect();
+                            grid[index].ClearSelection();
                         }
                         // Runs whether the box was checked or cleared; a check clears the sheet
                         // selection first, so only the latest row's block stays selected.
-                        workbook.sheets[index].Select(row, row + 5, 1, 1);
-                        workbook.sheets[index].Invalidate();
+                        for (int c = row; c <= row + 5 && c < grid[index].ColumnCount; c++)
+                            grid[index][c, 1].Selected = true;
+                        grid[index].Invalidate();
                     };
 
                     l1[j] = new Label();
@@ -1420,7 +1521,7 @@ public partial class XSheet : Form
 
                 for (int j = 0; j < checkboxes.Length; j++)
                 {
-                    HtmlNode hdn1 = doc.DocumentNode.ChildNodes[j];
+                    HtmlNode hdn1 = (HtmlNode)tables[j];
                     
                     l1[j].Text = hdn1.Name;
                     l2[j].Text = "" + hdn1.ChildNodes.Count;
@@ -1446,21 +1547,20 @@ public partial class XSheet : Form
             };
 
             impb.Click += delegate(Object sender, EventArgs e) {
-                if (workbook.sheets[curindex].graphics == null) return;
-
                 HtmlAgilityPack.HtmlDocument doc = new HtmlAgilityPack.HtmlDocument();
                 doc.LoadHtml(htmlFormat(pagebox.Text));
+                ArrayList tables = new ArrayList();
+                loadHtmlTables(doc.DocumentNode, ref tables);
 
-                nodes = new HtmlNode[doc.DocumentNode.ChildNodes.Count];
+                nodes = new HtmlNode[tables.Count];
                 for (int i = 0; i < nodes.Length; i++)
                 {
-                    nodes[i] = doc.DocumentNode.ChildNodes[i];
+                    nodes[i] = (HtmlNode)tables[i];
                 }
             };
 
             prev.Click += delegate(Object sender, EventArgs e) {
-                controller.Document.OpenNew(false);
-                controller.Document.Write(htmlFormat(pagebox.Text));
+                controller.DocumentText = htmlFormat(pagebox.Text);
 
                 showWeb(controller);
             };
@@ -1470,23 +1570,21 @@ public partial class XSheet : Form
 
                 int index = sheetbox.SelectedIndex;
 
-                // Blocks the UI thread until the browser has a body; a document that never gets
-                // one keeps this loop running.
-                while (controller.Document == null || controller.Document.Body == null)
+                // The tables are read as Import reads them when Import was not pressed.
+                if (nodes == null)
                 {
-                    Thread.Sleep(100);
+                    impb.PerformClick();
                 }
+                string[,] u = getData(grid[index]);
 
                 for (int i = 0; i < checkboxes.Length; i++)
                 {
                     if (checkboxes[i].Checked == true)
                     {
-                        // The element is taken by position in the browser's flattened element
-                        // list, offset by four, not by the checkbox's parsed node, so the two
-                        // lists must stay in step for the right element to be exported.
-                        HtmlElement node = controller.Document.Body.All[i + 4];
+                        // The table of checkbox i, as Import read it.
+                        HtmlNode node = nodes[i];
 
-                        String txt = node.TagName.ToLower().Trim();
+                        String txt = node.Name.ToLower().Trim();
 
                         if (node != null)
                         {
@@ -1497,23 +1595,19 @@ public partial class XSheet : Form
                             txt = "Not allocated properly.";
                         }
 
-                        // The target cell for checkbox i is named by colornames[i], so the number
-                        // of exportable rows is bounded by the length of that array.
-                        String range = colornames[i];
+                        // The target cell for checkbox i is row 1 of column colnames[i].
+                        String range = colnames[i];
 
-                        Sheet sheet = (Sheet) workbook.sheets[index];
+                        int[] cell = getCell("$" + range.ToLower() + "1");
 
-                        Cell c1 = sheet.cells[sheet.Referer(range)];
-                        c1.Text = txt;
-
-                        sheet.cells[sheet.Referer(range)] = c1;
+                        grid[index][cell[0], cell[1]].Value = txt;
                     }
                 }
 
-                workbook.sheets[index].Invalidate();
-                curindex = index;
-                s1.Invalidate();
-                updateGraphics();
+                logChange(grid[index], u);
+                modified = true;
+                grid[index].Invalidate();
+                tabcontrol.SelectedIndex = index;
 
                 // The browser is disposed here, yet the frame is kept for reuse; Load creates a
                 // new browser before the next export.

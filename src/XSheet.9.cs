@@ -6,7 +6,10 @@ using System.IO;
 using System.Text;
 using System.Web;
 using System.Net;
+using System.Data;
 using HtmlAgilityPack;
+using ExcelDataReader;
+using LumenWorks.Framework.IO.Csv;
 
 public partial class XSheet : Form
 {
@@ -475,6 +478,9 @@ public partial class XSheet : Form
 			// Shared by the Load, Preview and Import handlers: Load fills it and the other two
 			// parse it.
 			string text = "";
+			// The cells Load reads from a .csv, .xml, .xls, .xlsx or .html file; Preview and Import
+			// take them in place of text split by the delimiters.
+			string[,] filedata = null;
 			
 			file_open.Click += delegate(object s0, EventArgs e0)
 			{
@@ -486,63 +492,64 @@ public partial class XSheet : Form
 			// load button
 			loadbtn.Click += delegate(object s0, EventArgs e0)
 			{
+				text = "";
+				filedata = null;
 				if (rb_file.Checked)
 				{
 					FileInfo f = new FileInfo(filebox.Text);
 					if (!f.Exists) return;
 					string ext = f.Extension.ToLower();
-					Workbook wb;
-					Worksheet ws;
-					int rmax,cmax;
+					ArrayList rows = new ArrayList();
 					switch(ext)
 					{
 						case ".csv":
 							if ((int)sheetbox.SelectedIndex < 0) return;
-							// These bounds are replaced by the out arguments of loadWorkbook
-							// before they are read.
-							cmax = defaultCols;
-							rmax = defaultRows;
-							if (cellbox.Text.Length > 0)
+							CsvReader csv = new CsvReader(new StreamReader(filebox.Text),false);
+							while(csv.ReadNextRecord())
 							{
-								int[] cell = getCell(cellbox.Text.ToUpper());
-								if (cell[0] >= 0)
-								{
-									cmax = Math.Max(cmax,cell[0] + 1);
-									rmax = Math.Max(rmax,cell[1] + 1);
-								}
+								string[] arr = new string[csv.FieldCount];
+								for(int i = 0;i < arr.Length;i++) arr[i] = csv[i];
+								rows.Add(arr);
 							}
-							ws = new Worksheet("Sheet1");
-							wb = new Workbook();
-							wb.Worksheets.Add(ws);
-							ws.ReadCSV(filebox.Text);
-							loadWorkbook(wb,text,out cmax,out rmax);
-							setFormTitle();
+							csv.Dispose();
+							filedata = loadWorkbook(rows);
 							break;
 						case ".xml":
 							if ((int)sheetbox.SelectedIndex < 0) return;
-							ws = new Worksheet("Sheet1");
-							wb = new Workbook();
-							wb.Worksheets.Add(ws);
-							ws.ReadXML(filebox.Text);
-							loadWorkbook(wb,text,out cmax,out rmax);
+							DataSet ds = new DataSet();
+							ds.ReadXml(filebox.Text);
+							DataTable dt = ds.Tables[0];
+							// The column names come first, as a header row.
+							string[] names = new string[dt.Columns.Count];
+							for(int i = 0;i < names.Length;i++) names[i] = dt.Columns[i].ColumnName;
+							rows.Add(names);
+							foreach(DataRow dr in dt.Rows) rows.Add(Array.ConvertAll(dr.ItemArray,v => v + ""));
+							filedata = loadWorkbook(rows);
 							break;
 						case ".xls":
 						case ".xlsx":
 							if ((int)sheetbox.SelectedIndex < 0) return;
-							wb = new Workbook();
-							wb.Open(filebox.Text);
-							loadWorkbook(wb,text,out cmax,out rmax);
+							// The first worksheet is read.
+							Stream st = File.Open(filebox.Text,FileMode.Open,FileAccess.Read);
+							IExcelDataReader xr = ExcelReaderFactory.CreateReader(st);
+							while(xr.Read())
+							{
+								string[] arr = new string[xr.FieldCount];
+								for(int i = 0;i < arr.Length;i++) arr[i] = xr.GetValue(i) + "";
+								rows.Add(arr);
+							}
+							xr.Close();
+							st.Close();
+							filedata = loadWorkbook(rows);
 							break;
 						case ".xs":
-							wb = new Workbook();
-							wb.Open(filebox.Text);
-							loadWorkbook(wb,text,out cmax,out rmax);
-							break;
+							// A workbook file is opened as File > Open opens it.
+							filepath = filebox.Text;
+							loadFile();
+							importframe.Close();
+							return;
 						case ".html":
 							if ((int)sheetbox.SelectedIndex < 0) return;
-							ws = new Worksheet("Sheet1");
-							wb = new Workbook();
-							wb.Worksheets.Add(ws);
 							ArrayList nodes = getHtmlTables(filebox.Text);
 							if (nodes == null) return;
 							if ((int)nodes.Count == 0)
@@ -554,10 +561,15 @@ public partial class XSheet : Form
 							{
 								HtmlNode h = (HtmlNode)nodes[0];
 								text = h.InnerHtml;
+								foreach(HtmlNode tr in h.Descendants("tr"))
+								{
+									ArrayList cells = new ArrayList();
+									foreach(HtmlNode td in tr.ChildNodes)
+										if (td.Name.Equals("td") || td.Name.Equals("th")) cells.Add(htmlFormat(td.InnerText));
+									rows.Add((string[])cells.ToArray(typeof(string)));
+								}
 							}
-							ws.ReadHTML(text);
-							loadWorkbook(wb,text,out cmax,out rmax);
-							setFormTitle();
+							filedata = loadWorkbook(rows);
 							break;
 						default:
 							if ((int)sheetbox.SelectedIndex < 0) return;
@@ -571,7 +583,7 @@ public partial class XSheet : Form
 				{
 					// The clipboard path takes the text as is; Load must be pressed before Preview
 					// or Import sees it.
-					text = Clipboard.GetData(DataFormats.Text).ToString();
+					text = Clipboard.GetText();
 				}
 				table.Columns.Clear();
 				table.Rows.Clear();
@@ -584,48 +596,51 @@ public partial class XSheet : Form
 				{
 					for(int i = 0;i < itembox.Items.Count;i++)
 					{
-						// TAB and SPACE are stored as strings, so this cast throws for them and
-						// Load returns before filling the preview.
-						delims[i] = (char)itembox.Items[i];
+						// TAB and SPACE are stored as their names.
+						delims[i] = itembox.Items[i].Equals("TAB") ? '\t' : itembox.Items[i].Equals("SPACE") ? ' ' : (char)itembox.Items[i];
 					}
 				}
 				catch(Exception e)
 				{
 					return;
 				}
-				int[] startcell = getCell((string)cellbox.Text.ToUpper());
-				if (startcell[0] == -1) startcell = new int[]{0,0};
+				int[] startcell = getCell("$" + cellbox.Text.ToLower());
+				if (startcell == null) startcell = new int[]{0,0};
 				
 				DataGridView gr = grid[sheetbox.SelectedIndex];
 				
 				// The target sheet grows to contain the start cell.
 				while(startcell[0] >= gr.ColumnCount)
 				{
-					addNewColumn("Column"+grid[0].ColumnCount,"Column"+grid[0].ColumnCount);
+					gr.Columns.Add(colnames[gr.ColumnCount],colnames[gr.ColumnCount]);
+					for(int j = 0;j < gr.RowCount;j++) gr[gr.ColumnCount - 1,j].Style = style0.Clone();
 				}
 				while(startcell[1] >= gr.RowCount)
 				{
-					addNewRow();
+					int nr = gr.Rows.Add();
+					for(int i = 0;i < gr.ColumnCount;i++) gr[i,nr].Style = style0.Clone();
 				}
 				if (startcell[0] < 0) startcell[0] = 0;
 				if (startcell[1] < 0) startcell[1] = 0;
 				
-				if (rb_file.Checked && filebox.Text.ToLower().EndsWith(".csv"))
+				// Nothing was loaded.
+				if (text.Length == 0 && filedata == null)
 				{
 				}
 				else
 				{
 					string[,] data = getTableData(text,delims,delim.Checked);
+					if (filedata != null) data = filedata;
 					for(int i = 0;i < 6;i++)
 					{
-						if (!table.Columns[i + 1].HeaderText.Contains("Column")) continue;
+						if (!table.Columns[i].HeaderText.Contains("Column")) continue;
 						char cur = (char)(65 + i);
 						// When the data fits inside the sheet, a header shows the value of the
 						// target cell in the last data row of that column.
 						if (startcell[1] + data.GetLength(1) - 1 < gr.RowCount &&
 							startcell[0] + i < gr.ColumnCount)
-								table.Columns[i + 1].HeaderText = (string)gr[startcell[0] + i,startcell[1] + data.GetLength(1) - 1].Value + "";
-						else table.Columns[i + 1].HeaderText =  "Column " + cur;
+								table.Columns[i].HeaderText = (string)gr[startcell[0] + i,startcell[1] + data.GetLength(1) - 1].Value + "";
+						else table.Columns[i].HeaderText =  "Column " + cur;
 					}
 					for(int i = 0;i < data.GetLength(1);i++)
 					{
@@ -658,7 +673,7 @@ public partial class XSheet : Form
 				{
 					for(int i = 0;i < itembox.Items.Count;i++)
 					{
-						delims[i] = (char)itembox.Items[i];
+						delims[i] = itembox.Items[i].Equals("TAB") ? '\t' : itembox.Items[i].Equals("SPACE") ? ' ' : (char)itembox.Items[i];
 					}
 				}
 				catch(Exception e)
@@ -666,18 +681,19 @@ public partial class XSheet : Form
 					MessageBox.Show("Please select valid delimiters!");
 					return;
 				}
-				// Preview appends rows without clearing earlier ones.
+				table.Rows.Clear();
 				string[,] data = getTableData(text,delims,delim.Checked);
-				int[] startcell = getCell((string)cellbox.Text.ToUpper());
-				if (startcell[0] == -1) startcell = new int[]{0,0};
+				if (filedata != null) data = filedata;
+				int[] startcell = getCell("$" + cellbox.Text.ToLower());
+				if (startcell == null) startcell = new int[]{0,0};
 				for(int i = 0;i < 6;i++)
 				{
 					char cur = (char)(65 + i);
 					DataGridView gr = grid[sheetbox.SelectedIndex];
 					if (startcell[1] + data.GetLength(1) - 1 < gr.RowCount &&
 						startcell[0] + i < gr.ColumnCount)
-							table.Columns[i + 1].HeaderText = (string)gr[startcell[0] + i,startcell[1] + data.GetLength(1) - 1].Value + "";
-					else table.Columns[i + 1].HeaderText = "Column " + cur;
+							table.Columns[i].HeaderText = (string)gr[startcell[0] + i,startcell[1] + data.GetLength(1) - 1].Value + "";
+					else table.Columns[i].HeaderText = "Column " + cur;
 				}
 				for(int i = 0;i < data.GetLength(1);i++)
 				{
@@ -695,7 +711,7 @@ public partial class XSheet : Form
 			// import button
 			importbtn.Click += delegate(object s0, EventArgs e0)
 			{
-				if (rb_file.Checked && filebox.Text.ToLower().EndsWith(".csv"))
+				if (text.Length == 0 && filedata == null)
 				{
 				}
 				else
@@ -705,7 +721,7 @@ public partial class XSheet : Form
 					{
 						for(int i = 0;i < itembox.Items.Count;i++)
 						{
-							delims[i] = (char)itembox.Items[i];
+							delims[i] = itembox.Items[i].Equals("TAB") ? '\t' : itembox.Items[i].Equals("SPACE") ? ' ' : (char)itembox.Items[i];
 						}
 					}
 					catch(Exception e)
@@ -718,29 +734,32 @@ public partial class XSheet : Form
 					int sheetint = sheetbox.SelectedIndex;
 
 					// load area
-					int[] startcell = getCell((string)cellbox.Text.ToUpper());
-					if (startcell[0] == -1) startcell = new int[]{0,0};
+					int[] startcell = getCell("$" + cellbox.Text.ToLower());
+					if (startcell == null) startcell = new int[]{0,0};
 
 					// get data
 					string[,] data = getTableData(text,delims,delim.Checked);
+					if (filedata != null) data = filedata;
 
 					// insert data
 					DataGridView sheet = grid[sheetint];
+					string[,] before = getData(sheet);
 					for(int i = 0;i < data.GetLength(1);i++)
 					{
 						int rowpos = i + startcell[1];
-						// Data beyond defaultRows or defaultCols is cut off, measured from the
+						// Data beyond the sheet's rows or columns is cut off, measured from the
 						// start cell; empty values leave the target cell unchanged.
-						if (rowpos >= defaultRows) break;
+						if (rowpos >= sheet.RowCount) break;
 						for(int j = 0;j < data.GetLength(0);j++)
 						{
 							int colpos = j + startcell[0];
-							if (colpos >= defaultCols) break;
+							if (colpos >= sheet.ColumnCount) break;
 							if (data[j,i].Length < 1) continue;
 							sheet[colpos,rowpos].Value = data[j,i];
 						}
 					}
-					markSaved(false);
+					logChange(sheet,before);
+					modified = true;
 					importframe.Close();
 				}
 			};
@@ -754,8 +773,8 @@ public partial class XSheet : Form
 	
 	/// <summary>
 	/// Splits text into lines on '\n' and each line on the delimiters; the result is indexed
-	/// [column, row] and padded with "" to the widest line. A trailing '\r' stays in the last field
-	/// of each line. With merge set, runs of delimiters act as one and leading or trailing
+	/// [column, row] and padded with "" to the widest line. A trailing '\r' is dropped from each
+	/// line. With merge set, runs of delimiters act as one and leading or trailing
 	/// delimiters add no empty field.
 	/// </summary>
 	string[,] getTableData(string text,char[] delims,bool merge)
@@ -765,6 +784,7 @@ public partial class XSheet : Form
 		int maxcol = 0;
 		for(int i = 0;i < rows.Length;i++)
 		{
+			rows[i] = rows[i].TrimEnd('\r');
 			string[] row = rows[i].Split(delims,merge ? StringSplitOptions.RemoveEmptyEntries : StringSplitOptions.None);
 			if (row.Length > maxcol) maxcol = row.Length;
 			
@@ -784,6 +804,21 @@ public partial class XSheet : Form
 			}
 		}
 		return longtable;
+	}
+	
+	/// <summary>
+	/// The rows the Import dialog's Load reads from a file, each a string[], as getTableData gives
+	/// its result: indexed [column, row] and padded with "" to the widest row.
+	/// </summary>
+	string[,] loadWorkbook(ArrayList rows)
+	{
+		int maxcol = 0;
+		foreach(string[] row in rows) if (row.Length > maxcol) maxcol = row.Length;
+		string[,] data = new string[maxcol,rows.Count];
+		for(int r = 0;r < rows.Count;r++)
+			for(int c = 0;c < maxcol;c++)
+				data[c,r] = c < ((string[])rows[r]).Length ? ((string[])rows[r])[c] : "";
+		return data;
 	}
 	
 	void showSortFrame()
@@ -824,7 +859,7 @@ public partial class XSheet : Form
 			upperrow.SetBounds(90,80,80,20);
 			sortframe.Controls.Add(upperrow);
 			
-			addLabel(sortframe,new Rectangle(5,105,80,20),"Upper Column:");
+			addLabel(sortframe,new Rectangle(5,105,80,20),"Lower Row:");
 			
 			
 			lowerrow.SetBounds(90,105,80,20);
@@ -885,9 +920,9 @@ public partial class XSheet : Form
 				DataGridView sheet = grid[tabcontrol.SelectedIndex];
 				for(int i = 0;i < sheet.ColumnCount;i++)
 				{
-					leftcol.Items.Add("Column " + (char)(65 + i));
-					rightcol.Items.Add("Column " + (char)(65 + i));
-					sortcol.Items.Add("Column " + (char)(65 + i));
+					leftcol.Items.Add("Column " + colnames[i]);
+					rightcol.Items.Add("Column " + colnames[i]);
+					sortcol.Items.Add("Column " + colnames[i]);
 				}
 			};
 			
@@ -902,12 +937,9 @@ public partial class XSheet : Form
 				int l,r;
 				try
 				{
-					// The chosen index is adjusted by 25 for every 26 entries; for index 30 this
-					// gives 30 + 1 * 25 = 55.
-					int cl = leftcol.SelectedIndex 
-						+ ((int)leftcol.SelectedIndex == 0 ? 0 : (int)leftcol.SelectedIndex/26) * 25;
-					int cr = rightcol.SelectedIndex 
-						+ ((int)rightcol.SelectedIndex == 0 ? 0 : (int)rightcol.SelectedIndex/26) * 25;
+					// The lists hold one entry per column, so the index is the column.
+					int cl = leftcol.SelectedIndex;
+					int cr = rightcol.SelectedIndex;
 					l = Math.Min(cl,cr);
 					r = Math.Max(cl,cr);
 				}
@@ -920,8 +952,9 @@ public partial class XSheet : Form
 				int row1,row2;
 				try
 				{
-					row1 = Int32.Parse((string)upperrow.Text);
-					row2 = Int32.Parse((string)lowerrow.Text);
+					// Rows are given as the row headers number them, from 1.
+					row1 = Int32.Parse((string)upperrow.Text) - 1;
+					row2 = Int32.Parse((string)lowerrow.Text) - 1;
 					// Negative rows end the handler without a message.
 					if (row1 < 0 || row2 < 0) return;
 					int top = Math.Min(row1,row2);
@@ -933,9 +966,10 @@ public partial class XSheet : Form
 					MessageBox.Show("Invalid row selection");
 					return;
 				}
-				int scol = (int)sortcol.SelectedIndex + ((int)sortcol.SelectedIndex == 0 ? 0 : (int)sortcol.SelectedIndex/26) * 25;
+				int scol = (int)sortcol.SelectedIndex;
 				// SORT NOW
 				DataGridView sheet = grid[sheetbox.SelectedIndex];
+				string[,] before = getData(sheet);
 				
 				// backup sheet
 				ArrayList backup = new ArrayList();
@@ -961,17 +995,15 @@ public partial class XSheet : Form
 				{
 					for(int i = 0; i < col.Length - 1;i++)
 					{
-						// Rows inside row1..row2 are skipped in the bubble sort, so the sort runs
-						// over the rows outside that range; swaps can still move values across it
-						// from its neighbours.
-						if (row1 <= i && i <= row2) continue;
+						// Only the rows inside row1..row2 take part in the bubble sort.
+						if (i < row1 || i > row2) continue;
 						for(int j = 0;j < col.Length - 1;j++)
 						{
-							if (row1 <= j && j <= row2) continue;
-							// Numeric sort parses each value as an integer, so an empty or
-							// non-numeric cell throws.
-							int x = Int32.Parse((string)col[j]);
-							int y = Int32.Parse((string)col[j + 1]);
+							if (j < row1 || j >= row2) continue;
+							// An empty or non-numeric cell counts as the largest number.
+							double x,y;
+							if (!Double.TryParse(col[j],out x)) x = Double.MaxValue;
+							if (!Double.TryParse(col[j + 1],out y)) y = Double.MaxValue;
 							if (cb_asc.Checked)
 							{
 								if (x > y)
@@ -1005,10 +1037,10 @@ public partial class XSheet : Form
 				{
 					for(int i = 0; i < col.Length - 1;i++)
 					{
-						if (row1 <= i && i <= row2) continue;
+						if (i < row1 || i > row2) continue;
 						for(int j = 0;j < col.Length - 1;j++)
 						{
-							if (row1 <= j && j <= row2) continue;
+							if (j < row1 || j >= row2) continue;
 							string x = (string)col[j];
 							string y = (string)col[j + 1];
 							if (cb_asc.Checked)
@@ -1044,9 +1076,8 @@ public partial class XSheet : Form
 				// print sorted sheets
 				for(int i = 0;i < idlist.Count;i++)
 				{
-					// The rows of row1..row2 keep their values only when the whole width of the
-					// sheet is selected.
-					if (l <= 0 && r >= sheet.ColumnCount - 1 && row1 <= i && i <= row2) continue;
+					// Only the rows of row1..row2 are rewritten.
+					if (i < row1 || i > row2) continue;
 					string[] row = (string[])backup[Int32.Parse((string)idlist[i])];
 					for(int j = l;j <= r;j++)
 					{
@@ -1056,7 +1087,8 @@ public partial class XSheet : Form
 					}
 				}
 				
-				markSaved(false);
+				logChange(sheet,before);
+				modified = true;
 				
 				
 				
@@ -1138,21 +1170,34 @@ public partial class XSheet : Form
 			
 			ok.Click += delegate(object s0, EventArgs e0)
 			{
+				// The dialog is built once, so the call's saveas comes through Tag.
+				saveas = (bool)saveframe.Tag;
+				// A file name is asked for Save As and for a workbook that has none yet.
+				if (saveas || filepath == null)
+				{
+					SaveFileDialog sd = new SaveFileDialog();
+					sd.Filter = rb_csv.Checked ? "CSV files (*.csv)|*.csv|HTML files (*.html)|*.html" : "XSheet files (*.xs)|*.xs";
+					if (sd.ShowDialog() != DialogResult.OK) return;
+					filepath = sd.FileName;
+				}
 				if (rb_csv.Checked)
 				{
-					saveCSV();
+					if (filepath.ToLower().EndsWith(".html")) exportHtml(filepath);
+					else saveCSV();
+					modified = false;
+					saveframe.Close();
 				}
 				else
 				{
-					makeStyle();
-					// Save As writes immediately; a plain save only records the chosen mode, which
-					// later calls apply without the dialog.
+					// Save As writes with the chosen mode; a plain save also records it, and later
+					// saves apply it without the dialog.
 					if (saveas)
 					{
 						int sm = 0;
-						// Mode 1 saves all styles, 2 styles for non-empty cells, and 0 no style.
+						// Mode 1 saves all styles, 2 styles for non-empty cells, and 3 no style.
 						if (rb_style1.Checked) sm = 1;
 						else if (rb_style2.Checked) sm = 2;
+						else if (rb_style3.Checked) sm = 3;
 						saveFile(sm,false);
 					}
 					else
@@ -1160,8 +1205,11 @@ public partial class XSheet : Form
 						int sm = savemode;
 						if (rb_style1.Checked) sm = 1;
 						else if (rb_style2.Checked) sm = 2;
+						else if (rb_style3.Checked) sm = 3;
 						savemode = sm;
+						saveFile(savemode,true);
 					}
+					modified = false;
 					if (cb.Checked)
 					{
 						FileInfo f = new FileInfo(Application.ExecutablePath);
@@ -1179,12 +1227,15 @@ public partial class XSheet : Form
 		}
 		// The dialog appears only while no mode is set or for Save As; otherwise the file's
 		// extension chooses the format.
+		saveframe.Tag = saveas;
 		if (savemode == 0 || saveas) saveframe.ShowDialog();
 		else
 		{
 			FileInfo f = new FileInfo(filepath);
 			if (f.Extension == ".xs") saveFile(savemode,true);
+			else if (f.Extension == ".html") exportHtml(filepath);
 			else saveCSV();
+			modified = false;
 		}
 	}
 }

@@ -47,10 +47,9 @@ public partial class XSheet : Form
 
 		EventHandler selchanged = delegate(object sender, EventArgs e)
 		{
-			// The sheet index comes from the first char of the control Name, which is set to
-			// (char)n when the grid is built; the Name must not be changed elsewhere or this
-			// lookup breaks.
-			int idx = ((Control)sender).Name[0];
+			// The sheet index is the grid's place in grid[], which follows the tab order after
+			// sheets are inserted, moved or deleted.
+			int idx = Array.IndexOf(grid, sender);
 			scroll(grid[idx]);
 		};
 
@@ -117,7 +116,7 @@ public partial class XSheet : Form
 			// right click menus for the row header
 			grid[n].RowHeaderMouseClick += delegate(object sender, DataGridViewCellMouseEventArgs e)
 			{
-				int idx = ((Control)sender).Name[0];
+				int idx = Array.IndexOf(grid, sender);
 				grid[idx].SelectionMode = DataGridViewSelectionMode.RowHeaderSelect;
 				if (e.Button == MouseButtons.Right)
 					rowClick(grid[idx], e);
@@ -126,7 +125,7 @@ public partial class XSheet : Form
 			// right click menus for the column header
 			grid[n].ColumnHeaderMouseClick += delegate(object sender, DataGridViewCellMouseEventArgs e)
 			{
-				int idx = ((Control)sender).Name[0];
+				int idx = Array.IndexOf(grid, sender);
 				grid[idx].SelectionMode = DataGridViewSelectionMode.ColumnHeaderSelect;
 				if (e.Button == MouseButtons.Right)
 					columnClick(grid[idx], e);
@@ -135,7 +134,7 @@ public partial class XSheet : Form
 			// log cell change
 			DataGridViewCellEventHandler CellEndEdit = delegate(object sender, DataGridViewCellEventArgs e)
 			{
-				int idx = ((Control)sender).Name[0];
+				int idx = Array.IndexOf(grid, sender);
 				cellChanged(grid[idx],e.ColumnIndex, e.RowIndex);
 			};
 			grid[n].CellEndEdit += CellEndEdit;
@@ -211,24 +210,35 @@ public partial class XSheet : Form
 			Console.WriteLine(r.X + "," + r.Y);
 		}
 
-		// Runs each time the tab menu opens and currently does nothing.
+		// The handler finds the tab that was clicked and fills the move, copy and swap submenus
+		// with the other sheets.
+		TabMenuHandler tabhandler = new TabMenuHandler();
+		tabhandler.owner = this;
+		tabhandler.tabstrip = tabstrip;
+		tabhandler.i_movebefore = i_movebefore;
+		tabhandler.i_moveafter = i_moveafter;
+		tabhandler.i_copy = i_copy;
+		tabhandler.i_swap = i_swap;
 		tabstrip.Opened += delegate
 		{
+			tabhandler.tabstripOpening(tabstrip, EventArgs.Empty);
 		};
 
-		i_insertafter.Click += delegate
+		// The menu's insert and rename go to the handler, which asks for a name and checks it;
+		// these unchecked versions are kept but not attached.
+		EventHandler insertAfterUnchecked = delegate
 		{
 			// The new sheet is named after the tab count plus one, so the name can repeat one that
 			// already exists after deletes or renames.
 			insertSheetAfter(tabcontrol.SelectedIndex, "Sheet " + (tabcontrol.TabCount + 1));
 		};
 
-		i_insertbefore.Click += delegate
+		EventHandler insertBeforeUnchecked = delegate
 		{
 			insertSheetBefore(tabcontrol.SelectedIndex, "Sheet " + (tabcontrol.TabCount + 1));
 		};
 
-		i_rename.Click += delegate
+		EventHandler renameUnchecked = delegate
 		{
 			DialogBox db = new DialogBox();
 			db.Initialise(0, "Rename Tab", "Sheet Name", tabcontrol.SelectedTab.Text, 250, 65, 150, new Font(settings.font, settings.fontsize, settings.fontstyle), settings.textcolor, settings.innercolor, settings.outtercolor);
@@ -254,6 +264,9 @@ public partial class XSheet : Form
 			tabcontrol.Controls.Add(db);
 			db.BringToFront();
 		};
+		i_insertafter.Click += tabhandler.insertAfter;
+		i_insertbefore.Click += tabhandler.insertBefore;
+		i_rename.Click += tabhandler.rename;
 
 		i_delete.Click += delegate
 		{
@@ -262,6 +275,7 @@ public partial class XSheet : Form
 		};
 		i_clear.Click += delegate
 		{
+			tabhandler.clearSheet(i_clear, EventArgs.Empty);
 		};
 
 		// control the context menu to open when tab strip is right clicked
@@ -274,7 +288,7 @@ public partial class XSheet : Form
 
 				// Opens the menu only for a click inside the selected tab's header, measured from
 				// its rectangle.
-				if (e.X > r.X && e.X < r.Width)
+				if (e.X > r.X && e.X < r.Right)
 					if (e.Y > 0 && e.Y < r.Height)
 						tabstrip.Show(tabcontrol, e.X, e.Y);
 			}
@@ -395,6 +409,12 @@ public partial class XSheet : Form
 
 		for (int n = 0; n < grid.Length; n++)
 			grid[n] = (DataGridView)grids[n];
+	}
+
+	private bool IsInt(string str)
+	{
+		int n;
+		return int.TryParse(str, out n);
 	}
 
 	// dynamic methods for grid row header context menu

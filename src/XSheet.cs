@@ -97,14 +97,14 @@ public partial class XSheet : Form
 		}
 		int index = str.IndexOf("=");
 		if (index == -1)
-			return Error.EqualSign; //syntactically incorrect
+			return "Error on line " + line + ":" + Error.Description(Error.EqualSign); //syntactically incorrect
 		int sheet = 0;
 		int par = str.IndexOf("{");
 		if (par >= 0 && par < index)
 		{ //sheet specified
 			int par2 = str.IndexOf("}", par);
 			if (par2 == -1)
-				return Error.SheetClosingBrace;
+				return "Error on line " + line + ":" + Error.Description(Error.SheetClosingBrace);
 			sheet = getSheetIndex(sheet, str.Substring(par + 1, par2 - par - 1));
 		}
 		int[] select = {0, 0, 0, 0};
@@ -113,10 +113,10 @@ public partial class XSheet : Form
 		{ //range specified
 			int par2 = str.IndexOf(")", par);
 			if (par2 == -1)
-				return Error.RangeClosingBrace;
+				return "Error on line " + line + ":" + Error.Description(Error.RangeClosingBrace);
 			select = getRange(str.Substring(par + 1, par2 - par - 1));
 			if (select == null)
-				return Error.Range;
+				return "Error on line " + line + ":" + Error.Description(Error.Range);
 		}
 		// Cell data is stored once per sheet and reused by the later lines of the same run.
 		if (!sheetdata.ContainsKey(sheet))
@@ -429,6 +429,11 @@ public partial class XSheet : Form
 			// Must match the marker used by getTokens and insertTokens. A non-numeric result is
 			// stored as a token so that its characters cannot be taken for operators later.
 			string notation = "" + (char)241;
+			// A minus at the start or right after a comparison or logical operator is a sign:
+			// a 0 is put before it, so -5 gives 0-5 and 2>-1 gives 2>0-1.
+			for (i = str.Length - 1; i >= 0; i--)
+				if (str[i] == MIN && (i == 0 || (str[i - 1] != MIN && Array.IndexOf(OPS, str[i - 1]) >= 0)))
+					str = str.Insert(i, "0");
 			while ((str.IndexOf(PLUS) >= 0) || (str.IndexOf(MIN) >= 0))
 			{
 				pos = str.IndexOf(MIN);

@@ -303,13 +303,11 @@ private string substitute(int sheet, int col, int row, string str, ref ArrayList
 }
 
 /// <summary>
-/// Names are lowercased, so variable lookup ignores case. A name runs over lowercase letters and
-/// digits only. A lone '@' is removed, and so is an unknown name.
+/// Names are lowercased, so variable lookup ignores case; the rest of the text keeps its case. A
+/// name runs over letters and digits only. A lone '@' is removed, and so is an unknown name.
 /// </summary>
 private string insertVariables(string str)
 {
-    str = str.ToLower();
-
     while(str.IndexOf("@") >= 0)
     {   
         int idx = str.IndexOf("@");
@@ -320,7 +318,7 @@ private string insertVariables(string str)
             if (i < str.Length)
             {
                 if ((str[i] >= '0' && str[i] <= '9') ||
-                (str[i] >= 'a' && str[i] <= 'z'))
+                (str[i] >= 'a' && str[i] <= 'z') || (str[i] >= 'A' && str[i] <= 'Z'))
                 endidx = i+1;
                 else {
                     endidx = i;
@@ -335,7 +333,7 @@ private string insertVariables(string str)
         }
         else
         {
-             string vname = str.Substring(idx+1,endidx-idx-1);
+             string vname = str.Substring(idx+1,endidx-idx-1).ToLower();
              Console.WriteLine(vname + "," + variables[vname]);
              if (variables.ContainsKey(vname))
                 str = strreplace(str, idx, endidx-1, "" + variables[vname]);
@@ -544,10 +542,7 @@ else if (fname.IndexOf("delete") >= 0)
     if (!run)
         return RET;
 
-    TabPage tp = tabcontrol.TabPages[sheet];
-    tabcontrol.TabPages.Remove(tp);
-    tp.Dispose();
-    tp = null;
+    deleteSheet(sheet);
     return RET;
 }
 else if (fname.IndexOf("insertafter") >= 0)
@@ -575,15 +570,9 @@ else if (fname.IndexOf("insertafter") >= 0)
     if (!run)
         return RET;
         
-    TabPage ntp = new TabPage(n);
-    DataGridView dg = newGrid();
-    ntp.Controls.Add(dg);
-            
-    // Inserting at sheet+1 places the new page after the current one. insertbefore uses sheet
-    // itself.
-    tabcontrol.TabPages.Insert(sheet+1,ntp);
+    insertSheetAfter(sheet, n);
 
-    return "DONE";
+    return RET;
 }
 else if (fname.IndexOf("insertbefore") >= 0)
 {
@@ -610,12 +599,8 @@ else if (fname.IndexOf("insertbefore") >= 0)
     if (!run)
         return RET;
         
-    TabPage ntp = new TabPage(n);
-    DataGridView dg = newGrid();
-    ntp.Controls.Add(dg);
-
-    tabcontrol.TabPages.Insert(sheet,ntp);
-    return "DONE";
+    insertSheetBefore(sheet, n);
+    return RET;
 }
 else if (fname.IndexOf("rename") >= 0)
 {

@@ -34,7 +34,7 @@ public partial class XSheet : Form {
 
 		int y1 = 10;
 
-		Label l_file = addLabel(t1, new Rectangle(5, y1, 250, 20), "");
+		l_file = addLabel(t1, new Rectangle(5, y1, 250, 20), "");
 		y1 += 30;
 		l_file.Font = new Font(t1.Font.FontFamily, 12, FontStyle.Bold);
 		addLabel(t1, new Rectangle(5, y1, 75, 20), "Type:"); y1 += 25;
@@ -48,8 +48,8 @@ public partial class XSheet : Form {
 
 		y1 = 40;
 
-		Label l_type = new Label(), l_size = new Label(), l_location = new Label(), l_datacells = new Label();
-		Label l_created = new Label(), l_characters = new Label(), l_modified = new Label(), l_accessed = new Label();
+		l_type = new Label(); l_size = new Label(); l_location = new Label(); l_datacells = new Label();
+		l_created = new Label(); l_characters = new Label(); l_modified = new Label(); l_accessed = new Label();
 		l_type.SetBounds(80, y1, 180, 20); t1.Controls.Add(l_type); y1 += 25;
 		l_size.SetBounds(80, y1, 180, 20); t1.Controls.Add(l_size); y1 += 25;
 		l_location.SetBounds(80, y1, 180, 45); t1.Controls.Add(l_location); y1 += 50;
@@ -61,10 +61,10 @@ public partial class XSheet : Form {
 
 		y1 = 10;
 
-		TextBox t_title = new TextBox(), t_subject = new TextBox();
-		TextBox t_author = new TextBox(), t_company = new TextBox();
-		TextBox t_category = new TextBox(), t_keywords = new TextBox();
-		TextBox t_comments = new TextBox();
+		t_title = new TextBox(); t_subject = new TextBox();
+		t_author = new TextBox(); t_company = new TextBox();
+		t_category = new TextBox(); t_keywords = new TextBox();
+		t_comments = new TextBox();
 		addLabel(t2, new Rectangle(5, y1, 60, 20), "Title:");
 		t_title.SetBounds(70, y1, 190, 20); t2.Controls.Add(t_title); y1 += 25;
 		addLabel(t2, new Rectangle(5, y1, 60, 20), "Subject:");
@@ -80,23 +80,21 @@ public partial class XSheet : Form {
 		addLabel(t2, new Rectangle(5, y1, 65, 20), "Comments:");
 		t_comments.SetBounds(70, y1, 190, 70); t2.Controls.Add(t_comments); t_comments.Multiline = true;
 
-		TextBox t_cols = new TextBox(), t_rows = new TextBox();
+		t_cols = new TextBox(); t_rows = new TextBox();
 		addLabel(t4, new Rectangle(5, 17, 80, 20), "Columns:"); t_cols.SetBounds(85, 15, 35, 20); t4.Controls.Add(t_cols);
 		addLabel(t4, new Rectangle(130, 17, 70, 20), "Rows:"); t_rows.SetBounds(205, 15, 35, 20); t4.Controls.Add(t_rows);
 
-		TextBox textR = new TextBox(), textG = new TextBox(), textB = new TextBox();
+		textR = new TextBox(); textG = new TextBox(); textB = new TextBox();
 		addLabel(t4, new Rectangle(5, 67, 70, 20), "Text Color:");
 		addLabel(t4, new Rectangle(80, 47, 40, 17), "Red"); addLabel(t4, new Rectangle(120, 47, 40, 17), "Green"); addLabel(t4, new Rectangle(160, 47, 40, 17), "Blue");
 		textR.SetBounds(80, 65, 30, 20); t4.Controls.Add(textR); textG.SetBounds(120, 65, 30, 20); t4.Controls.Add(textG); textB.SetBounds(160, 65, 30, 20); t4.Controls.Add(textB);
-		Panel textP = new Panel();
+		textP = new Panel();
 		textP.SetBounds(200, 55, 40, 30); t4.Controls.Add(textP);
 		textP.MouseEnter += delegate(object a, EventArgs e) { textP.Cursor = cur_zoomin; };
 		textP.MouseLeave += delegate(object a, EventArgs e) { textP.Cursor = Cursors.Default; };
 		textP.Click += delegate(object a, EventArgs e) {
 			ColorDialog cd = new ColorDialog();
-			// Putting "0" in front makes an empty box parse as 0. Values above 255 or text that is
-			// not a number make FromArgb or Parse throw.
-			cd.Color = Color.FromArgb(int.Parse("0" + textR.Text), int.Parse("0" + textG.Text), int.Parse("0" + textB.Text));
+			cd.Color = textP.BackColor;
 			DialogResult dr = cd.ShowDialog();
 			if (dr == DialogResult.OK) {
 				textR.Text = cd.Color.R + "";
@@ -104,29 +102,22 @@ public partial class XSheet : Form {
 				textB.Text = cd.Color.B + "";
 			}
 		};
-		EventHandler textlistener = delegate(object a, EventArgs e) {
-			// The swatch turns white until all three channel boxes have text in them.
-			if (textR.Text.Equals("") || textG.Text.Equals("") || textB.Text.Equals("")) {
-				textP.BackColor = Color.White;
-			} else {
-				textP.BackColor = Color.FromArgb(int.Parse("0" + textR.Text), int.Parse("0" + textG.Text), int.Parse("0" + textB.Text));
-			}
-		};
+		EventHandler textlistener = colorChanger;
 		textR.TextChanged += textlistener;
 		textG.TextChanged += textlistener;
 		textB.TextChanged += textlistener;
 
-		TextBox cellR = new TextBox(), cellG = new TextBox(), cellB = new TextBox();
+		cellR = new TextBox(); cellG = new TextBox(); cellB = new TextBox();
 		addLabel(t4, new Rectangle(5, 117, 70, 20), "Cell Color:");
 		addLabel(t4, new Rectangle(80, 97, 40, 17), "Red"); addLabel(t4, new Rectangle(120, 97, 40, 17), "Green"); addLabel(t4, new Rectangle(160, 97, 40, 17), "Blue");
 		cellR.SetBounds(80, 115, 30, 20); t4.Controls.Add(cellR); cellG.SetBounds(120, 115, 30, 20); t4.Controls.Add(cellG); cellB.SetBounds(160, 115, 30, 20); t4.Controls.Add(cellB);
-		Panel cellP = new Panel();
+		cellP = new Panel();
 		cellP.SetBounds(200, 105, 40, 30); t4.Controls.Add(cellP);
 		cellP.MouseEnter += delegate(object a, EventArgs e) { cellP.Cursor = cur_zoomin; };
 		cellP.MouseLeave += delegate(object a, EventArgs e) { cellP.Cursor = Cursors.Default; };
 		cellP.Click += delegate(object a, EventArgs e) {
 			ColorDialog cd = new ColorDialog();
-			cd.Color = Color.FromArgb(int.Parse("0" + cellR.Text), int.Parse("0" + cellG.Text), int.Parse("0" + cellB.Text));
+			cd.Color = cellP.BackColor;
 			DialogResult dr = cd.ShowDialog();
 			if (dr == DialogResult.OK) {
 				cellR.Text = cd.Color.R + "";
@@ -134,26 +125,20 @@ public partial class XSheet : Form {
 				cellB.Text = cd.Color.B + "";
 			}
 		};
-		EventHandler celllistener = delegate(object a, EventArgs e) {
-			if (cellR.Text.Equals("") || cellG.Text.Equals("") || cellB.Text.Equals("")) {
-				cellP.BackColor = Color.White;
-			} else {
-				cellP.BackColor = Color.FromArgb(int.Parse("0" + cellR.Text), int.Parse("0" + cellG.Text), int.Parse("0" + cellB.Text));
-			}
-		};
+		EventHandler celllistener = cellColorChanger;
 		cellR.TextChanged += celllistener;
 		cellG.TextChanged += celllistener;
 		cellB.TextChanged += celllistener;
 
-		ComboBox fontbox = new ComboBox();
-		ComboBox fontsizebox = new ComboBox();
-		ComboBox fontstylebox = new ComboBox();
+		fontnamebox = new ComboBox();
+		fontsizebox = new ComboBox();
+		fontstylebox = new ComboBox();
 
-		fontbox.SetBounds(5, 145, 100, 20);
-		t4.Controls.Add(fontbox);
+		fontnamebox.SetBounds(5, 145, 100, 20);
+		t4.Controls.Add(fontnamebox);
 		System.Drawing.Text.InstalledFontCollection customFonts = new System.Drawing.Text.InstalledFontCollection();
 		for (int i = 0; i < customFonts.Families.Length; i++) {
-			fontbox.Items.Add(customFonts.Families[i].Name);
+			fontnamebox.Items.Add(customFonts.Families[i].Name);
 		}
 
 		fontsizebox.SetBounds(110, 145, 50, 20);
@@ -169,7 +154,7 @@ public partial class XSheet : Form {
 		gb.SetBounds(10, 175, 85, 90);
 		gb.Text = "Alignment";
 		t4.Controls.Add(gb);
-		RadioButton[] rb_align = new RadioButton[9];
+		rb_align = new RadioButton[9];
 		for (int i = 0; i < 9; i++) {
 			rb_align[i] = new RadioButton();
 			rb_align[i].Size = new Size(20, 20);
@@ -187,64 +172,23 @@ public partial class XSheet : Form {
 		rb_align[8].Location = new Point(60, 65);
 
 		addLabel(t3, new Rectangle(5, 10, 70, 20), "Property:");
-		ComboBox propbox = new ComboBox();
+		propbox = new ComboBox();
 		propbox.SetBounds(80, 10, 150, 20);
 		foreach (string prop in new string[] { "Non-empty Cells", "Numeric Cells", "Characters", "Letters", "Digits" }) propbox.Items.Add(prop);
 		t3.Controls.Add(propbox);
 		propbox.SelectedIndex = 0;
 
-		Panel propanel = new Panel();
+		propanel = new Panel();
 		propanel.SetBounds(5, 35, 260, 235);
 		propanel.BorderStyle = BorderStyle.Fixed3D;
 		propanel.BackColor = Color.White;
 		t3.Controls.Add(propanel);
 		propanel.AutoScroll = true;
 
-		Label[,] l_sheets = null, l_stats = null;
-		EventHandler statchanger;
-
-		statchanger = delegate(object a, EventArgs e) {
-			// The 32-slot label arrays are made once and reused each time the dialog is shown,
-			// which matches the fixed 32-sheet grid array.
-			if (l_sheets == null) {
-				l_sheets = new Label[32, 2];
-				l_stats = new Label[32, 2];
-				
-				for (int i = 0; i < 32; i++) {
-					l_sheets[i, 0] = new Label();
-					l_sheets[i, 1] = new Label();
-					
-					l_stats[i, 0] = new Label();
-					l_stats[i, 1] = new Label();
-				}
-			}
-			
-			propanel.Controls.Clear();
-			
-			int y = 5;
-			for (int i = 0; i < 32; i++) {
-				// The check here uses ">" where the print dialog uses ">=". Sheets with no grid
-				// are skipped, so their rows are not drawn at all.
-				if ((i > tabs.TabPages.Count) || (grid[i] == null)) continue;
-				l_sheets[i, 0].Text = tabs.TabPages[i].Text + ":";
-				// getProperty returns a fraction, which is shown as a percentage with two
-				// decimals. For example, 0.4567 shows as "45.67 %".
-				l_sheets[i, 1].Text = (100.0 * getProperty(propbox.SelectedIndex, i)).ToString("0.00") + " %";
-				
-				l_sheets[i, 0].SetBounds(5, y, 80, 20);
-				l_sheets[i, 1].SetBounds(180, y, 60, 20);
-				
-				propanel.Controls.Add(l_sheets[i, 0]);
-				propanel.Controls.Add(l_sheets[i, 1]);
-				
-				y += 25;
-			}
-		};
-		
 		propbox.SelectedIndexChanged += statchanger;
 		// The statistics are worked out again on every Shown event, so they reflect sheets added
 		// after the dialog was first built.
-		propframe.Shown += delegate(object a, EventArgs e) { statchanger(null, null); };
+		propframe.Shown += delegate(object a, EventArgs e) { updateSheetProperties(); };
 
 		Button b_1 = new Button(), b_2 = new Button();
 		b_1.SetBounds(155, 315, 60, 25);
@@ -254,8 +198,7 @@ public partial class XSheet : Form {
 		b_2.Text = "Cancel";
 		propframe.Controls.Add(b_2);
 		b_2.Click += delegate(object a, EventArgs e) { propframe.Close(); };
-		b_1.Click += delegate(object a, EventArgs e) {
-		};
+		b_1.Click += new m { fb = this }.ApplyProperties;
 
 		}
 
@@ -288,8 +231,8 @@ public partial class XSheet : Form {
 
 	if (printframe == null) {
 
-		cur_zoomin = new Cursor(root + @"Components\Icons\zoomin.cur");
-		cur_zoomout = new Cursor(root + @"Components\Icons\zoomout.cur");
+		cur_zoomin = new Cursor(root + "Components/Icons/zoomin.cur");
+		cur_zoomout = new Cursor(root + "Components/Icons/zoomout.cur");
 
 		printframe = new Form();
 		printframe.Size = new Size(280, 345);
@@ -329,10 +272,11 @@ public partial class XSheet : Form {
 		printframe.Controls.Add(sheetpanel);
 		sheetpanel.AutoScroll = true;
 
-		CheckBox[] cb_sheet = null, cb_selection = null;
 		bool[] sheetc = new bool[32];
 		bool[] select = new bool[32];
 		for (int i = 0; i < 32; i++) sheetc[i] = true;
+#if false
+		CheckBox[] cb_sheet = null, cb_selection = null;
 
 		// The checkbox list is rebuilt on every Shown event so that it follows the current tabs.
 		// sheetc and select hold the default checked states.
@@ -370,6 +314,7 @@ public partial class XSheet : Form {
 				cb_selection[i].Visible = (grid[i].SelectedCells.Count > 0) ? true : false;
 			}
 		};
+#endif
 		
 		Button b_1 = new Button(), b_2 = new Button(), b_3 = new Button();
 		b_1.SetBounds(205, 5, 60, 25);
@@ -415,10 +360,12 @@ public partial class XSheet : Form {
 
 		// The page size is read once from the default printer when the dialog is built. The
 		// preview bitmap is drawn at that size.
-		Rectangle bounds = new PrintDialog().PrinterSettings.DefaultPageSettings.Bounds;
+		Rectangle bounds = new Rectangle(0, 0, 850, 1100);
+		try { bounds = new PrintDialog().PrinterSettings.DefaultPageSettings.Bounds; } catch (Exception) { }
 		int pagewidth = bounds.Width;
 		int pageheight = bounds.Height;
 
+#if false
 		int[] range = null;
 
 		int idx = -1, pagenum = 0, x1 = -1;
@@ -627,6 +574,20 @@ public partial class XSheet : Form {
 			pd.PrintPage += printer;
 			pd.Print();
 		};
+#endif
+
+		n nn = new n { cb_headers = cb_headers, cb_trim = cb_trim, scalebox = scalebox, sheetpanel = sheetpanel, sheetc = sheetc, select = select,
+			previewframe = previewframe, nextpage = t_1, prevpage = t_2, pagepanel = pagepanel, pagebox = pagebox, pnum = pnum,
+			pagewidth = pagewidth, pageheight = pageheight, sheet0 = this };
+		nn.previewer = nn.DrawPreviewPage;
+		nn.printer = nn.PrintPage;
+		printframe.Shown += nn.BuildSheetList;
+		b_3.Click += nn.ShowPreview;
+		previewframe.Shown += nn.ShowFirstPage;
+		t_1.Click += nn.ShowNextPage;
+		t_2.Click += nn.ShowPreviousPage;
+		pagebox.Click += nn.ToggleZoom;
+		b_1.Click += nn.Print;
 
 		b_2.Click += delegate(object a, EventArgs e) { printframe.Close(); };
 

@@ -1,0 +1,289 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+
+// Jobs 3, 4, 14 and 15: Open (.xs, .csv, recent files), Save and Save As, Import and Sort.
+public class FileTests
+{
+    static ToolStripMenuItem Menu(XSheet x, string top, string item)
+    {
+        foreach (ToolStripItem t in x.MainMenuStrip.Items)
+            if (t.Text == top)
+                foreach (ToolStripItem i in ((ToolStripMenuItem)t).DropDownItems)
+                    if (i.Text == item) return (ToolStripMenuItem)i;
+        throw new ArgumentException(item);
+    }
+
+    static T First<T>(Control c) where T : Control
+    {
+        foreach (Control child in c.Controls)
+        {
+            if (child is T) return (T)child;
+            T t = First<T>(child);
+            if (t != null) return t;
+        }
+        return null;
+    }
+
+    // Answers an open or save file dialog with a full file name.
+    static Action<Form> FileName(string path)
+    {
+        return f =>
+        {
+            First<ComboBox>(f).Text = path;
+            foreach (string b in new[] { "&Open", "&Save", "Open", "Save" })
+                if (Ui.Find<Button>(f, b) != null) { Ui.Find<Button>(f, b).PerformClick(); return; }
+            throw new ArgumentException("no Open/Save button in " + f.Text);
+        };
+    }
+
+    static string Temp(string name)
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "xsheet-filetests");
+        Directory.CreateDirectory(dir);
+        return Path.Combine(dir, name);
+    }
+
+    static string V(DataGridView g, int col, int row) { return "" + g[col, row].Value; }
+
+    // The Import dialog: file or clipboard text, target sheet and cell, delimiters, then Load and Import.
+    static Action<Form> Import(string file, int sheet, string cell, params string[] delims)
+    {
+        return f =>
+        {
+            TextBox filebox = null, cellbox = null;
+            foreach (Control c in f.Controls)
+                if (c is TextBox) { if (c.Width > 300) filebox = (TextBox)c; else cellbox = (TextBox)c; }
+            filebox.Text = file;
+            First<ComboBox>(f).SelectedIndex = sheet;
+            cellbox.Text = cell;
+            ListBox list = null, items = null;
+            foreach (Control c in f.Controls)
+                if (c is ListBox) { if (list == null) list = (ListBox)c; else items = (ListBox)c; }
+            foreach (string d in delims)
+            {
+                list.ClearSelected();
+                list.SelectedIndex = d.Length == 1 ? list.Items.IndexOf(d[0]) : list.Items.IndexOf(d);
+                Ui.Find<Button>(f, "Add").PerformClick();
+            }
+            Ui.Find<Button>(f, "Load").PerformClick();
+            Ui.Find<Button>(f, "Import").PerformClick();
+        };
+    }
+
+    // The Sort dialog on the current sheet: columns by index, rows as the row headers number them.
+    static Action<Form> Sort(int left, int right, string upper, string lower, int col, bool asc, bool numeric)
+    {
+        return f =>
+        {
+            var boxes = new System.Collections.Generic.List<ComboBox>();
+            var texts = new System.Collections.Generic.List<TextBox>();
+            foreach (Control c in f.Controls)
+            {
+                if (c is ComboBox) boxes.Add((ComboBox)c);
+                if (c is TextBox) texts.Add((TextBox)c);
+            }
+            boxes[1].SelectedIndex = left;
+            boxes[2].SelectedIndex = right;
+            boxes[3].SelectedIndex = col;
+            texts[0].Text = upper;
+            texts[1].Text = lower;
+            Ui.Find<CheckBox>(f, "Sort Ascending").Checked = asc;
+            Ui.Find<CheckBox>(f, "Numeric Sort").Checked = numeric;
+            Ui.Find<Button>(f, "OK").PerformClick();
+        };
+    }
+
+    [Fact]
+    public void OpenLoadsAnXsWorkbook()
+    {
+        string path = Temp("open.xs");
+        File.WriteAllText(path, "<xsheet>\n<sheets>\n2\n<columns>\n4\n<rows>\n20\n<alignment>\n3\n" +
+            "<backcolor>\n255,255,255\n<forecolor>\n0,0,0\n<font>\nArial,10,Regular\n<title>\nA #tag# B\n" +
+            "<grid>\n<name>\nData\n<colwidth>\n90,80,70,60\n<cell>\nhello\n1,2\n</cell>\n" +
+            "<cell>\nred\n0,0\n3\n255,0,0\n0,0,255\nArial,12,Bold\n</cell>\n</grid>\n" +
+            "<grid>\n<name>\nMore\n<colwidth>\n50,50,50,50\n</grid>\n<script>\n@a=1\n</script>\n");
+        XSheet x = Ui.Start();
+        Ui.Modal(() => Menu(x, "File", "Open").PerformClick(), FileName(path));
+        TabControl tabs = Ui.Get<TabControl>(x, "tabcontrol");
+        Assert.Equal(new[] { "Data", "More" }, new[] { tabs.TabPages[0].Text, tabs.TabPages[1].Text });
+        DataGridView g = Ui.Grid(x, 0);
+        Assert.Equal(4, g.ColumnCount);
+        Assert.Equal(90, g.Columns[0].Width);
+        Assert.Equal("hello", V(g, 1, 2));
+        Assert.Equal(System.Drawing.Color.FromArgb(255, 0, 0), g[0, 0].Style.BackColor);
+        Assert.True(g[0, 0].Style.Font.Bold);
+        Assert.Equal("@a=1", Ui.Get<string>(x, "script"));
+        Assert.Equal("A > B", Ui.Get<FileSettings>(x, "filesettings").Title);
+        x.Hide();
+    }
+
+    [Fact]
+    public void RecentFilesItemReopensACsvFile()
+    {
+        string path = Temp("recent.csv");
+        File.WriteAllText(path, "a,b\n1,2\n");
+        XSheet x = Ui.Start();
+        Ui.Call(x, "addFile", path);
+        ToolStripMenuItem recent = Ui.Get<ToolStripMenuItem>(x, "m1_recent");
+        ToolStripItem item = null;
+        foreach (ToolStripItem i in recent.DropDownItems) if (i.Text == path) item = i;
+        item.PerformClick();
+        Assert.Equal("b", V(Ui.Grid(x, 0), 1, 0));
+        Assert.Equal("2", V(Ui.Grid(x, 0), 1, 1));
+        x.Hide();
+    }
+
+    [Fact]
+    public void SaveAsAsksAFileNameAndWritesTheChosenStyleMode()
+    {
+        string path = Temp("saveas.xs");
+        File.Delete(path);
+        XSheet x = Ui.Start();
+        DataGridView g = Ui.Grid(x, 0);
+        g[1, 1].Value = "a>b";
+        g[2, 3].Style.BackColor = System.Drawing.Color.Yellow;
+        Ui.Set(x, "modified", true);
+        var seen = Ui.Modal(() => Menu(x, "File", "Save As").PerformClick(), f =>
+        {
+            Ui.Find<RadioButton>(f, "Do not save style").Checked = true;
+            Ui.Find<Button>(f, "OK").PerformClick();
+        }, FileName(path));
+        Assert.Equal(2, seen.Count);
+        string text = File.ReadAllText(path);
+        Assert.Contains("<cell>\na#tag#b\n1,1\n</cell>\n", text);
+        Assert.DoesNotContain("255,255,0", text);
+        Assert.False(Ui.Get<bool>(x, "modified"));
+        Assert.Equal(path, Ui.Get<string>(x, "filepath"));
+
+        g[1, 1].Value = "";
+        Ui.Call(x, "loadFile");
+        Assert.Equal("a>b", V(Ui.Grid(x, 0), 1, 1));
+        x.Hide();
+    }
+
+    [Fact]
+    public void PlainSaveWritesOnFirstUseThenSavesWithoutTheDialog()
+    {
+        string path = Temp("plain.xs");
+        File.Delete(path);
+        XSheet x = Ui.Start();
+        Ui.Set(x, "filepath", path);
+        Ui.Grid(x, 0)[0, 0].Value = "one";
+        var seen = Ui.Modal(() => Menu(x, "File", "Save").PerformClick(),
+            f => Ui.Find<Button>(f, "OK").PerformClick());
+        Assert.Single(seen);
+        Assert.Contains("<savemode>\n1\n", File.ReadAllText(path));
+
+        Ui.Grid(x, 0)[0, 0].Value = "two";
+        seen = Ui.Modal(() => Menu(x, "File", "Save").PerformClick());
+        Assert.Empty(seen);
+        Assert.Contains("<cell>\ntwo\n0,0\n", File.ReadAllText(path));
+        x.Hide();
+    }
+
+    [Fact]
+    public void SaveAsCsvAndHtmlWriteTheirFormatsAndCloseTheDialog()
+    {
+        XSheet x = Ui.Start();
+        Ui.Grid(x, 0)[0, 0].Value = "x, y";
+        Ui.Grid(x, 0)[1, 0].Value = "<b>";
+        foreach (string name in new[] { "saveas.csv", "saveas.html" })
+        {
+            string path = Temp(name);
+            File.Delete(path);
+            var seen = Ui.Modal(() => Menu(x, "File", "Save As").PerformClick(), f =>
+            {
+                Ui.Find<RadioButton>(f, "Save as CSV").Checked = true;
+                Ui.Find<Button>(f, "OK").PerformClick();
+            }, FileName(path));
+            Assert.Equal(2, seen.Count);
+            Assert.False(Ui.Get<Form>(x, "saveframe").Visible);
+        }
+        Assert.StartsWith("\"x, y\",<b>", File.ReadAllText(Temp("saveas.csv")));
+        Assert.Contains("<td>x, y</td>\n<td>&lt;b&gt;</td>", File.ReadAllText(Temp("saveas.html")));
+        x.Hide();
+    }
+
+    [Fact]
+    public void ScriptWithGreaterThanComesBackAsItWas()
+    {
+        string path = Temp("script.xs");
+        XSheet x = Ui.Start();
+        Ui.Set(x, "filepath", path);
+        Ui.Set(x, "script", "{1}(A1)=#if($b1>2,1,0)\n@v=3");
+        Ui.Call(x, "saveFile", 2, false);
+        Ui.Set(x, "script", "");
+        Ui.Call(x, "loadFile");
+        Assert.Equal("{1}(A1)=#if($b1>2,1,0)\n@v=3", Ui.Get<string>(x, "script"));
+        x.Hide();
+    }
+
+    [Fact]
+    public void ImportPutsTabDelimitedTextIntoTheChosenSheetAtTheStartCell()
+    {
+        string path = Temp("import.txt");
+        File.WriteAllText(path, "a\tb\r\n1\t2\r\n");
+        XSheet x = Ui.Start();
+        var seen = Ui.Modal(() => Menu(x, "Insert", "Import").PerformClick(), Import(path, 1, "B3", "TAB"));
+        Assert.Single(seen);
+        DataGridView g = Ui.Grid(x, 1);
+        Assert.Equal(new[] { "a", "b", "1", "2" }, new[] { V(g, 1, 2), V(g, 2, 2), V(g, 1, 3), V(g, 2, 3) });
+        Assert.Equal("", V(Ui.Grid(x, 0), 1, 2));
+        Assert.True(Ui.Get<bool>(x, "modified"));
+        x.Hide();
+    }
+
+    [Fact]
+    public void ImportReadsCsvFieldsWithQuotedCommas()
+    {
+        string path = Temp("import.csv");
+        File.WriteAllText(path, "id,name\n1,\"Smith, John\"\n");
+        XSheet x = Ui.Start();
+        Ui.Modal(() => Menu(x, "Insert", "Import").PerformClick(), Import(path, 0, "C2"));
+        DataGridView g = Ui.Grid(x, 0);
+        Assert.Equal("name", V(g, 3, 1));
+        Assert.Equal("Smith, John", V(g, 3, 2));
+        x.Hide();
+    }
+
+    [Fact]
+    public void ImportPreviewWithoutDelimitersSaysSo()
+    {
+        XSheet x = Ui.Start();
+        var seen = Ui.Modal(() => Menu(x, "Insert", "Import").PerformClick(),
+            f => { Ui.Find<Button>(f, "Preview").PerformClick(); f.Close(); },
+            box => box.Close());
+        Assert.Contains("No delimiters specified!", seen[1]);
+        x.Hide();
+    }
+
+    [Fact]
+    public void SortOrdersOnlyTheChosenRowsAsText()
+    {
+        XSheet x = Ui.Start();
+        DataGridView g = Ui.Grid(x, 0);
+        string[] vals = { "top", "pear", "apple", "fig", "end" };
+        for (int i = 0; i < vals.Length; i++) { g[0, i].Value = vals[i]; g[1, i].Value = "" + i; }
+        Ui.Modal(() => Menu(x, "Tools", "Sort").PerformClick(), Sort(0, 1, "2", "4", 0, true, false));
+        Assert.Equal(new[] { "top", "apple", "fig", "pear", "end" }, new[] { V(g, 0, 0), V(g, 0, 1), V(g, 0, 2), V(g, 0, 3), V(g, 0, 4) });
+        Assert.Equal(new[] { "0", "2", "3", "1", "4" }, new[] { V(g, 1, 0), V(g, 1, 1), V(g, 1, 2), V(g, 1, 3), V(g, 1, 4) });
+        Assert.True(Ui.Get<bool>(x, "modified"));
+        x.Hide();
+    }
+
+    [Fact]
+    public void NumericSortTakesDecimalsAndPutsEmptyCellsLastBothWays()
+    {
+        XSheet x = Ui.Start();
+        DataGridView g = Ui.Grid(x, 0);
+        string[] vals = { "10", "", "2.5", "-1", "3" };
+        for (int i = 0; i < vals.Length; i++) g[0, i].Value = vals[i];
+        Ui.Modal(() => Menu(x, "Tools", "Numeric Sort").PerformClick(), Sort(0, 0, "1", "5", 0, true, true));
+        Assert.Equal(new[] { "-1", "2.5", "3", "10", "" }, new[] { V(g, 0, 0), V(g, 0, 1), V(g, 0, 2), V(g, 0, 3), V(g, 0, 4) });
+        Ui.Modal(() => Menu(x, "Tools", "Numeric Sort").PerformClick(), Sort(0, 0, "1", "5", 0, false, true));
+        Assert.Equal(new[] { "", "10", "3", "2.5", "-1" }, new[] { V(g, 0, 0), V(g, 0, 1), V(g, 0, 2), V(g, 0, 3), V(g, 0, 4) });
+        x.Hide();
+    }
+}

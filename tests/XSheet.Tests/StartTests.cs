@@ -1,0 +1,34 @@
+using System.Windows.Forms;
+using Xunit;
+
+public class StartTests
+{
+    [Fact]
+    public void MainWindowHasMenuToolbarFormulaBoxAndDefaultSheets()
+    {
+        XSheet x = Ui.Start();
+        Assert.Equal(new[] { "File", "Edit", "Insert", "Tools", "Help" },
+            new[] { x.MainMenuStrip.Items[0].Text, x.MainMenuStrip.Items[1].Text, x.MainMenuStrip.Items[2].Text,
+                    x.MainMenuStrip.Items[3].Text, x.MainMenuStrip.Items[4].Text });
+        Panel toolbar = Ui.Get<Panel>(x, "toolpanel");
+        Assert.True(toolbar.Visible);
+        Assert.Equal(Screen.PrimaryScreen.Bounds.Width, toolbar.Width);
+        Assert.True(Ui.Get<TextBox>(x, "formulabox").Width > 500);
+        TabControl tabs = Ui.Get<TabControl>(x, "tabcontrol");
+        Assert.Equal(new[] { "Sheet 1", "Sheet 2", "Sheet 3" },
+            new[] { tabs.TabPages[0].Text, tabs.TabPages[1].Text, tabs.TabPages[2].Text });
+        Assert.Equal(10, Ui.Grid(x, 0).ColumnCount);
+        Assert.Equal("100", Ui.Grid(x, 2).Rows[99].HeaderCell.Value);
+        x.Hide();
+    }
+
+    [Fact]
+    public void OneLineScriptRunsIntoItsCell()
+    {
+        XSheet x = Ui.Start();
+        Ui.Set(x, "script", "(B2)=1+2*3");
+        Ui.Call(x, "run");
+        Assert.Equal("7", "" + Ui.Grid(x, 0)[1, 1].Value);
+        x.Hide();
+    }
+}

@@ -1,0 +1,112 @@
+// Helpers for driving the program's own XSheet form in tests: reflection on its private members,
+// and answering the modal dialogs that a job opens (Form.ShowDialog, MessageBox.Show).
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+static class Ui
+{
+    const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+    /// <summary>A new main window, shown, as `mono XSheet.exe` builds it.</summary>
+    public static XSheet Start()
+    {
+        var x = new XSheet();
+        x.Show();
+        Application.DoEvents();
+        return x;
+    }
+
+    public static object Get(object o, string name)
+    {
+        Type t = o as Type ?? o.GetType();
+        object target = o is Type ? null : o;
+        for (; t != null; t = t.BaseType)
+        {
+            FieldInfo f = t.GetField(name, All);
+            if (f != null) return f.GetValue(target);
+            PropertyInfo p = t.GetProperty(name, All);
+            if (p != null) return p.GetValue(target);
+        }
+        throw new MissingMemberException(name);
+    }
+
+    public static T Get<T>(object o, string name) { return (T)Get(o, name); }
+
+    public static void Set(object o, string name, object value)
+    {
+        for (Type t = o.GetType(); t != null; t = t.BaseType)
+        {
+            FieldInfo f = t.GetField(name, All);
+            if (f != null) { f.SetValue(o, value); return; }
+        }
+        throw new MissingMemberException(name);
+    }
+
+    /// <summary>Calls a private method by name, chosen by its argument count.</summary>
+    public static object Call(object o, string name, params object[] args)
+    {
+        foreach (MethodInfo m in o.GetType().GetMethods(All))
+            if (m.Name == name && m.GetParameters().Length == args.Length)
+            {
+                try { return m.Invoke(o, args); }
+                catch (TargetInvocationException e) { throw e.InnerException; }
+            }
+        throw new MissingMethodException(name);
+    }
+
+    public static DataGridView Grid(XSheet x, int sheet) { return Get<DataGridView[]>(x, "grid")[sheet]; }
+
+    /// <summary>
+    /// Runs trigger, which opens modal dialogs; each dialog that comes up is handed, in turn, to
+    /// the next of the steps (on the UI thread, inside the dialog's own loop). A step closes its
+    /// dialog, e.g. by a button's PerformClick. Returns the captions of the dialogs seen.
+    /// </summary>
+    public static List<string> Modal(Action trigger, params Action<Form>[] steps)
+    {
+        var seen = new List<string>();
+        var handled = new HashSet<Form>();
+        int next = 0;
+        var timer = new Timer { Interval = 50 };
+        timer.Tick += (s, e) =>
+        {
+            foreach (Form f in Application.OpenForms)
+            {
+                if (!f.Modal || !f.Visible || handled.Contains(f)) continue;
+                handled.Add(f);
+                seen.Add(f.Text + ": " + Texts(f));
+                if (next < steps.Length) steps[next++](f);
+                else f.Close();
+                return;
+            }
+        };
+        timer.Start();
+        try { trigger(); }
+        finally { timer.Stop(); timer.Dispose(); }
+        return seen;
+    }
+
+    /// <summary>The texts of a form's labels and buttons (a MessageBox's message among them).</summary>
+    public static string Texts(Control c)
+    {
+        string s = "";
+        foreach (Control child in c.Controls) s += child.Text + " " + Texts(child);
+        return s;
+    }
+
+    /// <summary>A control of a form found by its Text (a button's caption, say).</summary>
+    public static T Find<T>(Control c, string text) where T : Control
+    {
+        foreach (Control child in c.Controls)
+        {
+            if (child is T && child.Text == text) return (T)child;
+            T t = Find<T>(child, text);
+            if (t != null) return t;
+        }
+        return null;
+    }
+}
