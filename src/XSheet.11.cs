@@ -80,6 +80,8 @@ public partial class XSheet : Form
                     for (int j = 0; j < dgv.RowCount; j++)
                     {
                         DataGridViewCell c = dgv[i, j];
+                        // The grid's new-row line is not part of the sheet (<rows> leaves it out).
+                        if (dgv.Rows[j].IsNewRow) continue;
                         String val = "" + c.Value;
                         val = val.Replace(">", "#tag#");
                         // A styled cell writes four extra lines (alignment, back color, fore
@@ -91,7 +93,7 @@ public partial class XSheet : Form
                             Font f = cs.Font;
                             sb.Append("<cell>\n" + val + "\n" + i + "," + j + "\n" + getAlignment(cs.Alignment) + "\n" + cs.BackColor.R + "," + cs.BackColor.G + "," + cs.BackColor.B + "\n" + cs.ForeColor.R + "," + cs.ForeColor.G + "," + cs.ForeColor.B + "\n" + f.FontFamily.Name + "," + f.Size + "," + f.Style + "\n</cell>\n");
                         }
-                        else if (val.Length > 0) sb.Append("<cell>\n" + val + "\n" + i + "," + j + "\n</cell>\n");
+                        else if (val.Length > 0) sb.Append("<cell>\n" + c.Value + "\n" + i + "," + j + "\n</cell>\n");
                     }
                 }
             }
@@ -126,7 +128,8 @@ public partial class XSheet : Form
                         DataGridViewCell c = dgv[i, j];
                         String val = "" + c.Value;
                         val = val.Replace(">", "#tag#");
-                        if (val.Length > 0) sb.Append("<cell>\n" + val + "\n" + i + "," + j + "\n</cell>\n");
+                        // As in mode 1's plain branch, the unescaped c.Value is written here.
+                        if (val.Length > 0) sb.Append("<cell>\n" + c.Value + "\n" + i + "," + j + "\n</cell>\n");
                     }
                 }
             }
@@ -148,8 +151,8 @@ public partial class XSheet : Form
             sb.Append("<ch:sheet>\n" + a.sheet + "\n");
             sb.Append("<ch:type>\n" + a.type + "\n");
             sb.Append("<ch:range>\n" + a.col1 + "," + a.row1 + "," + a.col2 + "," + a.row2 + "\n");
-            // The axis bounds are written only when their flag is set. loadFile does not read the
-            // flags back, so it sets the bound values only.
+            // The axis bounds are written only when their flag is set; loadFile sets the flag
+            // again for each bound it reads.
             if (a.isxmin) sb.Append("<ch:xmin>\n" + a.xmin + "\n");
             if (a.isxmax) sb.Append("<ch:xmax>\n" + a.xmax + "\n");
             if (a.isymin) sb.Append("<ch:ymin>\n" + a.ymin + "\n");
@@ -195,6 +198,7 @@ public partial class XSheet : Form
         // sheet is then reset, so loading cannot be undone.
         mi.Click += delegate(Object sender1, EventArgs e1)
         {
+            filepath = path;
             new RecentFileOpener { owner = this, path = path }.OpenFile(sender1, e1);
             DataLog dl = (DataLog)grid[0].Tag;
             dl.index = -1;
@@ -406,7 +410,8 @@ public partial class XSheet : Form
                             sb.Append(arr[k] + "\n");
                         }
                         if (sb.Length > 0) sb.Length--;
-                        script = sb.ToString().Replace("#tag#", ">");
+                        script = sb.ToString();
+                        script = script.Replace("#tag#", ">");
                     }
                     else if (tag.Equals("<chart>")) ch = new ChartArgs();
                     else if (tag.Equals("</chart>")) chartlist.Add(ch.Clone());
@@ -463,6 +468,11 @@ public partial class XSheet : Form
                             ch.labels[int.Parse(arr[k].Substring(0, p))] = arr[k].Substring(p + 1, arr[k].Length - p - 1);
                         }
                     }
+                    // A bound is in the file only when its flag was set.
+                    if (tag.Equals("<ch:xmin>")) ch.isxmin = true;
+                    if (tag.Equals("<ch:xmax>")) ch.isxmax = true;
+                    if (tag.Equals("<ch:ymin>")) ch.isymin = true;
+                    if (tag.Equals("<ch:ymax>")) ch.isymax = true;
                 }
             }
         }

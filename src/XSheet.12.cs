@@ -517,10 +517,11 @@ public partial class XSheet : Form {
 			target.parent = this;
 			target.idx = -1;
 			// Converts the menu position to tab-strip coordinates to find which tab was
-			// right-clicked; the 25 allows for the title bar. If no tab is hit the menus keep
+			// right-clicked, whatever the window's frame. If no tab is hit the menus keep
 			// their previous items.
-			int x = tabstrip.Left - owner.Left;
-			int y = tabstrip.Top - owner.Top - owner.tabcontrol.Top - 25;
+			Point menupos = owner.tabcontrol.PointToClient(tabstrip.Location);
+			int x = menupos.X;
+			int y = menupos.Y;
 			for(int i=0;i<owner.tabcontrol.TabPages.Count;i++) if(owner.tabcontrol.GetTabRect(i).Contains(x,y)){
 				target.idx = i;
 				break;

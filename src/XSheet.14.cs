@@ -341,7 +341,7 @@ public partial class XSheet : Form
                                 s.BackColor = dcs.BackColor;
                             if (s.ForeColor.Equals(fb.style0.ForeColor))
                                 s.ForeColor = dcs.ForeColor;
-                            if (s.Font.Equals(fb.style0.Font))
+                            if (fb.style0.Font.Equals(s.Font))
                                 s.Font = (System.Drawing.Font) dcs.Font.Clone();
                         }
                 }
@@ -376,7 +376,7 @@ public partial class XSheet : Form
                     if (rows > j0)
                         for (int j = j0; j < rows; j++)
                         {
-                            fb.grid[k].Rows[j].HeaderCell.Value = (j + 1);
+                            fb.grid[k].Rows[j].HeaderCell.Value = "" + (j + 1);
                             fb.grid[k].Rows[j].Height = fb.settings.rowheight;
                             for (i = 0; i < cols; i++)
                                 fb.grid[k][i, j].Style = fb.style0.Clone();
@@ -509,7 +509,8 @@ public partial class XSheet : Form
                 {
                     // The default range covers the whole sheet as first column, first row, last
                     // column, last row; a selection or trimming replaces it.
-                    range = new int[] { 0, 0, sheet0.grid[idx].ColumnCount - 1, sheet0.grid[idx].RowCount - 1 };
+                    // The grid's last row is its new-row line, which is not part of the sheet.
+                    range = new int[] { 0, 0, sheet0.grid[idx].ColumnCount - 1, sheet0.grid[idx].RowCount - 2 };
                     if (select[idx])
                         range = sheet0.getSelection(sheet0.grid[idx]) ?? range;
                     if (cb_trim.Checked)
@@ -535,7 +536,10 @@ public partial class XSheet : Form
                         { idx = i; break; }
                     // When no later sheet is checked the layout ends without drawing a grid.
                     if (idx == it)
+                    {
+                        morepages = false;
                         return;
+                    }
                     range = null;
                     continue;
                 }
@@ -633,7 +637,7 @@ public partial class XSheet : Form
                 }
                 // Only the overflowing direction moves on; the other keeps its start, so pages go
                 // on from the cell where the last page stopped.
-                if (x2 != -1) x1 = x2;
+                if (x2 != -1 && y2 == -1) { x1 = x2; y1 = range[1]; }
                 if (y2 != -1) y1 = y2;
                 // Move to the next worksheet if desired
                 if (x2 == -1 && y2 == -1)
@@ -698,9 +702,11 @@ public partial class XSheet : Form
         {
             // Jump to the first page
             pagenum = 0;
+            morepages = true;
             // All navigation goes through previewer, which lays out the page for the current
             // pagenum again.
             previewer.Invoke(sheet0, null);
+            nextpage.Enabled = morepages;
         }
 
         public void ShowNextPage(object a, System.EventArgs e)
@@ -760,7 +766,7 @@ public partial class XSheet : Form
             //   the selection
             if (range == null)
             {
-                range = new int[] { 0, 0, sheet0.grid[idx].ColumnCount - 1, sheet0.grid[idx].RowCount - 1 };
+                range = new int[] { 0, 0, sheet0.grid[idx].ColumnCount - 1, sheet0.grid[idx].RowCount - 2 };
                 if (select[idx])
                     range = sheet0.getSelection(sheet0.grid[idx]) ?? range;
                 if (cb_trim.Checked)
@@ -863,7 +869,7 @@ public partial class XSheet : Form
                 }
             }
             // As in the preview, only the overflowing direction moves forward for the next page.
-            if (x2 != -1) x1 = x2;
+            if (x2 != -1 && y2 == -1) { x1 = x2; y1 = range[1]; }
             if (y2 != -1) y1 = y2;
             // Move to the next worksheet if desired
             if (x2 == -1 && y2 == -1)

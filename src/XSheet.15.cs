@@ -349,6 +349,8 @@ public partial class XSheet: Form
 			if (chart.type == ChartArgs.Line) rb_line.Checked = true;
 			else if (chart.type == ChartArgs.Bar) rb_bar.Checked = true;
 			else if (chart.type == ChartArgs.Pie) rb_pie.Checked = true;
+			if (chart.style1idx >= 0) style1box.SelectedIndex = chart.style1idx;
+			if (chart.style2idx >= 0) style2box.SelectedIndex = chart.style2idx;
 			col1box.SelectedIndex = chart.col1;
 			col2box.SelectedIndex = chart.col2;
 			// Rows are stored zero-based and shown one-based, so stored row 0 appears as 1.

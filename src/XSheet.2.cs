@@ -189,7 +189,7 @@ public partial class XSheet : Form
             // A single empty parameter queues the formula's own row in rowlist instead of deleting
             // anything now.
             if ( param.Length == 1 && param[0].Length==0) 
-                { if ( run ) rowlist.Add( row ); }
+                rowlist.Add( row );
             else
             {
                 int[] del = new int[param.Length];
@@ -217,7 +217,7 @@ public partial class XSheet : Form
             // Like rowdel, an empty single parameter queues the current column in collist for
             // later.
             if ( param.Length == 1 && param[0].Length==0) 
-                { if ( run ) collist.Add( col ); }
+                collist.Add( col );
             else
             {
                 int[] del = new int[param.Length];

@@ -455,8 +455,9 @@ public partial class XSheet : Form {
 			// was saved.
 			if (settings.modified)                          //If application settings are modified,
 				saveSettings();                             //Save them.
-			Application.Exit();                             //Kill the program.
-			Environment.Exit(0);
+			// Application.Exit would raise Closing again (under Mono without end), so the process
+			// ends here.
+			Environment.Exit(0);                            //Kill the program.
 		});
 		Resize += new EventHandler((object a, EventArgs e) => {
 			resizeComponents();

@@ -498,9 +498,11 @@ public partial class XSheet : Form
             logChange(selected, log);
         };
 
-        // Return searches the current sheet and steps through the matches (search_KeyDown);
-        // changing the text or leaving the search box resets the position.
-        searchbox.KeyDown += search_KeyDown;
+        // Captured by the closures below; leaving the search box resets the position.
+        searchbox.KeyDown += delegate(Object a, KeyEventArgs e)
+        {
+            search_KeyDown(a, e);
+        };
         searchbox.TextChanged += searchbox_TextChanged;
         searchbox.Leave += delegate(Object a, EventArgs e)
         {

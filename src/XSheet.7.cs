@@ -122,11 +122,13 @@ public partial class XSheet : Form {
       textP.SetBounds(200, 55, 40, 30);
       stylegroup.Controls.Add(textP);
       textP.BackColor = set0.textcolor;
-      // Hovering shows the inverted colour. For example, (10,20,30) becomes (245,235,225); alpha
-      // is kept.
+      // p's handlers: a hand cursor over the panel, and Click opens a colour dialog that fills the
+      // three boxes. The inline handlers below are not hooked.
       textP.MouseEnter += pp.TextColorMouseEnter;
       textP.MouseLeave += pp.TextColorMouseLeave;
       textP.Click += pp.TextColorClick;
+      // Hovering shows the inverted colour. For example, (10,20,30) becomes (245,235,225); alpha
+      // is kept.
       EventHandler textenter = (a, e) => {
         Panel p = (Panel)a;
         p.BackColor = Color.FromArgb(p.BackColor.A, 255 - p.BackColor.R, 255 - p.BackColor.G, 255 - p.BackColor.B);
@@ -182,6 +184,7 @@ public partial class XSheet : Form {
       cellP.SetBounds(200, 105, 40, 30);
       stylegroup.Controls.Add(cellP);
       cellP.BackColor = set0.cellcolor;
+      // As for the text colour, p's handlers are hooked and the inline ones are not.
       cellP.MouseEnter += pp.CellColorMouseEnter;
       cellP.MouseLeave += pp.CellColorMouseLeave;
       cellP.Click += pp.CellColorClick;
@@ -580,12 +583,17 @@ public partial class XSheet : Form {
           }
         }
 
+        // Every row is written again in the list's order, as sorting by a column moves rows.
         if (rb_perbase.Checked) {
           for (int a = 0; a < currency.Count; a++) {
+            table[0, a].Value = ((Currency)currency[a]).symbol;
+            table[1, a].Value = ((Currency)currency[a]).name;
             table[2, a].Value = printDouble(((Currency)currency[a]).price / calcrate);
           }
         } else {
           for (int a = 0; a < currency.Count; a++) {
+            table[0, a].Value = ((Currency)currency[a]).symbol;
+            table[1, a].Value = ((Currency)currency[a]).name;
             table[2, a].Value = printDouble(calcrate / ((Currency)currency[a]).price);
           }
         }
@@ -806,6 +814,7 @@ public partial class XSheet : Form {
             // sheet in activesheets. Its window is named "Sheet" plus that position.
             int index = 1 + (cb_insert.SelectedIndex == 0 ?
               activesheets.IndexOf((string)insertbox.SelectedItem) : activesheets.IndexOf((string)insertbox.SelectedItem));
+            // Before puts the new tab at the chosen sheet's own place, After one place later.
             insertSheetBefore(cb_insert.SelectedIndex == 0 ? index - 1 : index, t_newname.Text);
 
             string sheetwnd = "Sheet" + index;
@@ -929,6 +938,7 @@ public partial class XSheet : Form {
           string wnd1 = "Sheet" + checked(2 + activesheets.IndexOf((string)sheetbox.SelectedItem));
           string wnd2 = "Sheet" + checked(2 + activesheets.IndexOf((string)swapbox.SelectedItem));
 
+          // swapSheet swaps the two sheets' cells, as the tab menu's Swap does; the tabs keep their names.
           swapSheet(activesheets.IndexOf((string)sheetbox.SelectedItem), activesheets.IndexOf((string)swapbox.SelectedItem));
 
           int ind1 = checked(2 + activesheets.IndexOf((string)sheetbox.SelectedItem)),

@@ -129,11 +129,14 @@ public partial class XSheet : Form
             String keyword = null;
             int findpos = 0;
             int[] locs = null;
-            // The range boxes' cells {x1, y1, x2, y2} while Range is ticked, else null (whole sheet);
-            // found holds the matches of the last search, in find()'s order over the sheets searched.
+            EventHandler locator = null;
+            // The range boxes' cells {x1, y1, x2, y2} while Range is ticked (Select builds it), else
+            // null (whole sheet); found holds the matches of the last search, in find()'s order.
             int[] range = null;
             ArrayList found = new ArrayList();
             Func<String, bool, bool, bool, DataGridView, bool> findAction = null;
+            Func<String, int> Parse = int.Parse;
+            Func<int, int, int, int, int[]> Select = (x1, x2, y1, y2) => new int[] { x1, y1, x2, y2 };
 
             findgrid.SelectionChanged += delegate(Object sender, EventArgs e) {
                 int sr = (locs != null && findgrid.SelectedRows.Count > 0 && findgrid.SelectedRows[0].Index < locs.Length) ? findgrid.SelectedRows[0].Index : -1;
@@ -173,7 +176,7 @@ public partial class XSheet : Form
 
             findframe.Shown += delegate(Object sender, EventArgs e) {
                 findbox.SelectAll();
-                // The range boxes start on the whole of the current sheet.
+                // At each show the range boxes start on the whole of the current sheet.
                 DataGridView g = grid[tabcontrol.SelectedIndex];
                 x1box.Items.Clear();
                 x2box.Items.Clear();
@@ -194,10 +197,10 @@ public partial class XSheet : Form
             locs = null;
 
             // Finds text on the current sheet, or on every sheet, within range. With findpos at -1 it
-            // takes the first match after the current cell, wrapping to the first, as the toolbar's
-            // search box steps; otherwise match number findpos. The match is selected and scrolled to
-            // (Find Next moves the current cell onto it), listed in the next empty row of fg, and
-            // that row is selected; keyword becomes text.
+            // takes the first match, or, when the current cell is selected (Find Next), the first
+            // after it, wrapping, as the toolbar's search box steps; otherwise match number findpos.
+            // The match is selected and scrolled to (at -1 it becomes the current cell), listed in
+            // the next empty row of fg, and that row is selected; keyword becomes text.
             findAction = delegate(String text, bool case1, bool entire1, bool sheet1, DataGridView fg) {
                 found = new ArrayList();
                 if (text.Length == 0) return false;
@@ -220,7 +223,7 @@ public partial class XSheet : Form
                 if (pos < 0)
                 {
                     pos = 0;
-                    for (int i = 0; cc != null && i < found.Count; i++)
+                    for (int i = 0; cc != null && cc.Selected && i < found.Count; i++)
                     {
                         Location f = (Location)found[i];
                         if (f.Sheet > tabcontrol.SelectedIndex || (f.Sheet == tabcontrol.SelectedIndex && 
@@ -264,17 +267,18 @@ public partial class XSheet : Form
             };
 
             findnextbutton.Click += delegate(Object sender, EventArgs e) {
-                grid[tabcontrol.SelectedIndex].ClearSelection();
+                DataGridView worksheet = grid[tabcontrol.SelectedIndex];
+                worksheet.ClearSelection();
                 range = null;
-                grid[tabcontrol.SelectedIndex].Invalidate();
-                grid[tabcontrol.SelectedIndex].CurrentCell.Selected = true;
+                worksheet.Invalidate();
+                worksheet.CurrentCell.Selected = true;
                 if (cb_range.Checked == true)
                 {
-                    range = new int[] { x1box.SelectedIndex, int.Parse(y1box.Text) - 1, 
-                                        x2box.SelectedIndex, int.Parse(y2box.Text) - 1 };
+                    range = Select(x1box.SelectedIndex, x2box.SelectedIndex, 
+                                     Parse(y1box.Text) - 1, Parse(y2box.Text) - 1);
                 }
 
-                // -1 makes findAction start after the current cell.
+                // -1 makes findAction start from the beginning of the searched area.
                 findpos = -1;
                 if (findbox.Text != "")
                 {
@@ -282,23 +286,25 @@ public partial class XSheet : Form
                                         cb_sheet.Checked, findgrid);
                     if (result == true)
                     {
+                        findpos += locs[findgrid.SelectedRows[0].Index];
                         findgrid.FirstDisplayedScrollingRowIndex = findgrid.SelectedRows[0].Index;
                     }
 
-                    grid[tabcontrol.SelectedIndex].Invalidate();
+                    worksheet.Invalidate();
                 }
             };
 
             findallbutton.Click += delegate(Object sender, EventArgs e) {
-                grid[tabcontrol.SelectedIndex].ClearSelection();
+                DataGridView worksheet = grid[tabcontrol.SelectedIndex];
+                worksheet.ClearSelection();
                 range = null;
                 if (cb_range.Checked == true)
                 {
-                    range = new int[] { x1box.SelectedIndex, int.Parse(y1box.Text) - 1, 
-                                        x2box.SelectedIndex, int.Parse(y2box.Text) - 1 };
+                    range = Select(x1box.SelectedIndex, x2box.SelectedIndex, 
+                                     Parse(y1box.Text) - 1, Parse(y2box.Text) - 1);
                 }
 
-                findpos = 0;
+                findpos = -1;
                 findgrid.Rows.Clear();
                 // The grid is reset to 50 empty, numbered rows before each Find All.
                 for (int i = 0; i < 50; i++)
@@ -328,19 +334,20 @@ public partial class XSheet : Form
                         findgrid.RowHeadersWidth = 50;
                     }
                 }
-                grid[tabcontrol.SelectedIndex].Invalidate();
+                worksheet.Invalidate();
             };
 
             replacebutton.Click += delegate(Object sender, EventArgs e) {
-                grid[tabcontrol.SelectedIndex].ClearSelection();
+                DataGridView worksheet = grid[tabcontrol.SelectedIndex];
+                worksheet.ClearSelection();
                 // Without Range ticked the range is the whole sheet.
                 {
-                    DataGridView cell = grid[tabcontrol.SelectedIndex];
+                    DataGridView cell = worksheet;
                     string[,] u = getData(cell);
                     int wx1 = x1box.SelectedIndex;
                     int wx2 = x2box.SelectedIndex;
-                    int wy1 = int.Parse(y1box.Text) - 1;
-                    int wy2 = int.Parse(y2box.Text) - 1;
+                    int wy1 = Parse(y1box.Text) - 1;
+                    int wy2 = Parse(y2box.Text) - 1;
                     if (cb_range.Checked == false)
                     {
                         wx1 = 0;
@@ -383,17 +390,18 @@ public partial class XSheet : Form
                         MessageBox.Show(findbox.Text, "Find not perfomed.");
                     }
                 }
-                grid[tabcontrol.SelectedIndex].Invalidate();
+                worksheet.Invalidate();
             };
             
             replaceallbutton.Click += delegate(Object sender, EventArgs e) {
                 findpos = -1;
-                grid[tabcontrol.SelectedIndex].ClearSelection();
+                DataGridView worksheet = grid[tabcontrol.SelectedIndex];
+                worksheet.ClearSelection();
                 range = null;
                 if (cb_range.Checked == true)
                 {
-                    range = new int[] { x1box.SelectedIndex, int.Parse(y1box.Text) - 1, 
-                                        x2box.SelectedIndex, int.Parse(y2box.Text) - 1 };
+                    range = Select(x1box.SelectedIndex, x2box.SelectedIndex, 
+                                     Parse(y1box.Text) - 1, Parse(y2box.Text) - 1);
                 }
 
                 // Find All runs first so the results grid lists the matches before their text is
@@ -417,7 +425,7 @@ public partial class XSheet : Form
                 if (logs.Count > 0) modified = true;
                 // Keeps keyword in step with the text now in the cells, as Replace does.
                 keyword = replacebox.Text;
-                grid[tabcontrol.SelectedIndex].Invalidate();
+                worksheet.Invalidate();
             };
 
             cancelbutton.Click += (EventHandler) delegate { findframe.Close(); };
@@ -864,10 +872,11 @@ public partial class XSheet : Form
                                     j++;
                                 }
                             }
-                            // While fewer commas have been typed than the function has arguments plus
-                            // one, the info panel is redrawn for the function before the caret.
+                            // When fewer commas have been typed than there are suggestions, the
+                            // suggestion rows are redrawn, leaving out the header row 0.
                             if (j < src)
                             {
+                                infopanel.Controls.Clear();
                                 cursorchanger.Invoke(textbox, null);
                             }
                         }
@@ -985,6 +994,7 @@ public partial class XSheet : Form
 
             cursorchanger.Invoke(this, null);
 
+            
             saveb.Click += delegate(Object sender, EventArgs e) {
                 // Tag holds the path of the last file loaded or saved-as; without one, Save asks
                 // for a file name.
@@ -1009,7 +1019,7 @@ public partial class XSheet : Form
                 }
             };
             runb.Click += (EventHandler)delegate {
-                // The editor's text becomes the workbook's script and is run from the top.
+                // The script position is reset so each run starts at the top.
                 script = textbox.Text;
                 run();
             };
@@ -1388,6 +1398,7 @@ public partial class XSheet : Form
                     System.IO.File.WriteAllText(n1, s1);
                 }
             };
+            
 
             loadb.Click += delegate(Object sender, EventArgs e) {
                 // An empty page box only removes the rows built by the previous load and builds
@@ -1437,6 +1448,7 @@ public partial class XSheet : Form
                 // A fresh browser for each load; Preview and Export write into and read from this
                 // instance.
                 controller = new WebBrowser();
+                nodes = null;
 
                 int index = sheetbox.SelectedIndex;
 
@@ -1451,6 +1463,9 @@ public partial class XSheet : Form
                 doc.LoadHtml(htmlFormat(pagebox.Text));
                 ArrayList tables = new ArrayList();
                 loadHtmlTables(doc.DocumentNode, ref tables);
+                // The parsed document is cut down to the page's tables, each a top-level node.
+                doc.DocumentNode.RemoveAllChildren();
+                foreach (HtmlNode t in tables) doc.DocumentNode.AppendChild(t);
                 
                 if (checkboxes != null)
                 {
@@ -1474,13 +1489,13 @@ public partial class XSheet : Form
                     l4 = new Label[0];
                 }
                 
-                // One row of controls per table of the parsed document, so the checkbox index
-                // equals the table index.
-                checkboxes = new CheckBox[tables.Count];
-                l1 = new Label[tables.Count];
-                l2 = new Label[tables.Count];
-                l3 = new Label[tables.Count];
-                l4 = new Label[tables.Count];
+                // One row of controls per top-level node of the parsed document, so the checkbox
+                // index equals the child-node index.
+                checkboxes = new CheckBox[doc.DocumentNode.ChildNodes.Count];
+                l1 = new Label[doc.DocumentNode.ChildNodes.Count];
+                l2 = new Label[doc.DocumentNode.ChildNodes.Count];
+                l3 = new Label[doc.DocumentNode.ChildNodes.Count];
+                l4 = new Label[doc.DocumentNode.ChildNodes.Count];
 
                 for (int j = 0; j < checkboxes.Length; j++)
                 {
@@ -1521,7 +1536,7 @@ public partial class XSheet : Form
 
                 for (int j = 0; j < checkboxes.Length; j++)
                 {
-                    HtmlNode hdn1 = (HtmlNode)tables[j];
+                    HtmlNode hdn1 = doc.DocumentNode.ChildNodes[j];
                     
                     l1[j].Text = hdn1.Name;
                     l2[j].Text = "" + hdn1.ChildNodes.Count;
@@ -1547,15 +1562,18 @@ public partial class XSheet : Form
             };
 
             impb.Click += delegate(Object sender, EventArgs e) {
+
                 HtmlAgilityPack.HtmlDocument doc = new HtmlAgilityPack.HtmlDocument();
                 doc.LoadHtml(htmlFormat(pagebox.Text));
                 ArrayList tables = new ArrayList();
                 loadHtmlTables(doc.DocumentNode, ref tables);
+                doc.DocumentNode.RemoveAllChildren();
+                foreach (HtmlNode t in tables) doc.DocumentNode.AppendChild(t);
 
-                nodes = new HtmlNode[tables.Count];
+                nodes = new HtmlNode[doc.DocumentNode.ChildNodes.Count];
                 for (int i = 0; i < nodes.Length; i++)
                 {
-                    nodes[i] = (HtmlNode)tables[i];
+                    nodes[i] = doc.DocumentNode.ChildNodes[i];
                 }
             };
 
@@ -1595,7 +1613,8 @@ public partial class XSheet : Form
                             txt = "Not allocated properly.";
                         }
 
-                        // The target cell for checkbox i is row 1 of column colnames[i].
+                        // The target cell for checkbox i is named by colnames[i] (row 1), so the number
+                        // of exportable rows is bounded by the length of that array.
                         String range = colnames[i];
 
                         int[] cell = getCell("$" + range.ToLower() + "1");

@@ -87,6 +87,8 @@ public partial class XSheet : Form
 			// Literals are hidden so that variable substitution cannot change text inside quotes.
 			// They are put back afterwards.
 			con = getTokens(con, ref lits);
+			if (con == null) // a quote or brace left open
+				return "Error on line " + line + ":" + Error.Description(Error.String);
 			con = insertVariables(con);
 			con = insertTokens(con, lits);
 			if (!variables.ContainsKey(var))
@@ -135,6 +137,8 @@ public partial class XSheet : Form
 				// Tokens are rebuilt for every cell, because eval adds intermediate results to the
 				// list.
 				string exp = getTokens(str, ref lits);
+				if (exp == null) // a quote or brace left open
+					return "Error on line " + line + ":" + Error.Description(Error.String);
 				exp = exp.Replace(" ", "").ToLower();
 				exp = getOperators(exp);
 				// Everything after #if is a condition checked for each cell. If it is not "true",
@@ -167,6 +171,11 @@ public partial class XSheet : Form
 		}
 		// rowlist and collist are filled during evaluation. Rows and columns are deleted only
 		// after the whole range is done, so the loop indexes stay valid.
+		if (!run)
+		{ // a check changes no rows or columns
+			rowlist.Clear();
+			collist.Clear();
+		}
 		if (rowlist.Count > 0)
 		{
 			bool[] mark = new bool[select[3] - select[1] + 1];

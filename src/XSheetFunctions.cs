@@ -570,6 +570,9 @@ else if (fname.IndexOf("insertafter") >= 0)
     if (!run)
         return RET;
         
+            
+    // Inserting at sheet+1 places the new page after the current one. insertbefore uses sheet
+    // itself.
     insertSheetAfter(sheet, n);
 
     return RET;
@@ -599,6 +602,7 @@ else if (fname.IndexOf("insertbefore") >= 0)
     if (!run)
         return RET;
         
+
     insertSheetBefore(sheet, n);
     return RET;
 }

@@ -102,7 +102,14 @@ public partial class XSheet : Form {
 				textB.Text = cd.Color.B + "";
 			}
 		};
-		EventHandler textlistener = colorChanger;
+		EventHandler textlistener = delegate(object a, EventArgs e) {
+			// The swatch turns white until all three channel boxes have text in them.
+			if (textR.Text.Equals("") || textG.Text.Equals("") || textB.Text.Equals("")) {
+				textP.BackColor = Color.White;
+			} else {
+				colorChanger(a, e);
+			}
+		};
 		textR.TextChanged += textlistener;
 		textG.TextChanged += textlistener;
 		textB.TextChanged += textlistener;
@@ -125,7 +132,13 @@ public partial class XSheet : Form {
 				cellB.Text = cd.Color.B + "";
 			}
 		};
-		EventHandler celllistener = cellColorChanger;
+		EventHandler celllistener = delegate(object a, EventArgs e) {
+			if (cellR.Text.Equals("") || cellG.Text.Equals("") || cellB.Text.Equals("")) {
+				cellP.BackColor = Color.White;
+			} else {
+				cellColorChanger(a, e);
+			}
+		};
 		cellR.TextChanged += celllistener;
 		cellG.TextChanged += celllistener;
 		cellB.TextChanged += celllistener;
@@ -185,6 +198,49 @@ public partial class XSheet : Form {
 		t3.Controls.Add(propanel);
 		propanel.AutoScroll = true;
 
+#if false
+		Label[,] l_sheets = null, l_stats = null;
+		EventHandler statchanger;
+
+		statchanger = delegate(object a, EventArgs e) {
+			// The 32-slot label arrays are made once and reused each time the dialog is shown,
+			// which matches the fixed 32-sheet grid array.
+			if (l_sheets == null) {
+				l_sheets = new Label[32, 2];
+				l_stats = new Label[32, 2];
+				
+				for (int i = 0; i < 32; i++) {
+					l_sheets[i, 0] = new Label();
+					l_sheets[i, 1] = new Label();
+					
+					l_stats[i, 0] = new Label();
+					l_stats[i, 1] = new Label();
+				}
+			}
+			
+			propanel.Controls.Clear();
+			
+			int y = 5;
+			for (int i = 0; i < 32; i++) {
+				// The check here uses ">" where the print dialog uses ">=". Sheets with no grid
+				// are skipped, so their rows are not drawn at all.
+				if ((i > tabs.TabPages.Count) || (grid[i] == null)) continue;
+				l_sheets[i, 0].Text = tabs.TabPages[i].Text + ":";
+				// getProperty returns a fraction, which is shown as a percentage with two
+				// decimals. For example, 0.4567 shows as "45.67 %".
+				l_sheets[i, 1].Text = (100.0 * getProperty(propbox.SelectedIndex, i)).ToString("0.00") + " %";
+				
+				l_sheets[i, 0].SetBounds(5, y, 80, 20);
+				l_sheets[i, 1].SetBounds(180, y, 60, 20);
+				
+				propanel.Controls.Add(l_sheets[i, 0]);
+				propanel.Controls.Add(l_sheets[i, 1]);
+				
+				y += 25;
+			}
+		};
+#endif
+		
 		propbox.SelectedIndexChanged += statchanger;
 		// The statistics are worked out again on every Shown event, so they reflect sheets added
 		// after the dialog was first built.
@@ -198,6 +254,8 @@ public partial class XSheet : Form {
 		b_2.Text = "Cancel";
 		propframe.Controls.Add(b_2);
 		b_2.Click += delegate(object a, EventArgs e) { propframe.Close(); };
+		b_1.Click += delegate(object a, EventArgs e) {
+		};
 		b_1.Click += new m { fb = this }.ApplyProperties;
 
 		}

@@ -55,7 +55,14 @@ public class ChartTests
         C<TextBox>(cd, "tb_name").Text = name;
     }
 
-    static void Click(Form f, string text) { Ui.Find<Button>(f, text).PerformClick(); }
+    /// <summary>Shows the tab page of the button, as a user would, and clicks it.</summary>
+    static void Click(Form f, string text)
+    {
+        Button b = Ui.Find<Button>(f, text);
+        TabPage page = (TabPage)b.Parent;
+        ((TabControl)page.Parent).SelectedTab = page;
+        b.PerformClick();
+    }
 
     static object Chart(XSheet x, string name)
     {
@@ -88,7 +95,7 @@ public class ChartTests
             C<TextBox>(cd, "tb_title").Text = "Sales";
             C<CheckBox>(cd, "cb_grid").Checked = true;
             Click(f, "Plot");
-            // the series B and C are drawn in their colours, the domain column A is not
+            // the series B and C (A is their domain) are drawn in their colours
             got.Add("line " + HasColor(plot.Image, colors[1]) + HasColor(plot.Image, colors[2]));
             C<RadioButton>(cd, "rb_bar").Checked = true;
             Setup(cd, 1, 2, "bars");
@@ -127,6 +134,7 @@ public class ChartTests
             Setup(cd, 1, 2, "c");
             C<TextBox>(cd, "x1box").Text = "0";
             C<TextBox>(cd, "tb_title").Text = "first";
+            C<ComboBox>(cd, "style1box").SelectedIndex = 1;
             Click(f, "Plot");
             C<TextBox>(cd, "tb_title").Text = "second";
             C<TextBox>(cd, "tb_xlabel").Text = "days";
@@ -141,13 +149,14 @@ public class ChartTests
             C<TextBox>(cd, "x1box").Text = "";
             C<ComboBox>(cd, "namebox").SelectedItem = "c";
             Click(f, "Load");
-            got.Add(C<TextBox>(cd, "tb_title").Text + "|" + C<TextBox>(cd, "tb_xlabel").Text + "|" + C<TextBox>(cd, "x1box").Text);
+            got.Add(C<TextBox>(cd, "tb_title").Text + "|" + C<TextBox>(cd, "tb_xlabel").Text + "|" + C<TextBox>(cd, "x1box").Text
+                + "|" + C<ComboBox>(cd, "style1box").SelectedItem);
             f.Close();
         });
         Assert.Equal(2, Ui.Get<ArrayList>(x, "chartlist").Count);
         Assert.Equal("second", Ui.Get(Chart(x, "c"), "title"));
         Assert.Equal("pie two", Ui.Get(Chart(x, "p"), "title"));
-        Assert.Equal("second|days|0", got[0]);
+        Assert.Equal("second|days|0|Solid Line", got[0]);
         x.Hide();
     }
 
@@ -172,6 +181,7 @@ public class ChartTests
         Ui.Call(x, "saveFile", 2, false);
         Ui.Get<ArrayList>(x, "chartlist").Clear();
         Ui.Call(x, "loadFile");
+        File.Delete(path);
         object c = Chart(x, "kept");
         Assert.Equal("Sales|units|0|1|2", Ui.Get(c, "title") + "|" + Ui.Get(c, "ylabel") + "|" + Ui.Get(c, "domaincol")
             + "|" + Ui.Get(c, "col1") + "|" + Ui.Get(c, "col2"));
@@ -182,20 +192,29 @@ public class ChartTests
     public void MistakesInTheSetupGiveTheirMessages()
     {
         XSheet x = Filled();
-        var seen = Ui.Modal(() => PlotMenu(x).PerformClick(), f =>
+        var messages = new List<string>();
+        Action<Form> answer = m => { messages.Add(m.Text + ": " + Ui.Get(m, "msgbox_text")); m.Close(); };
+        Ui.Modal(() => PlotMenu(x).PerformClick(), f =>
         {
             object cd = Dialog(f);
-            Setup(cd, 1, 2, "");
-            C<ComboBox>(cd, "sheetbox").SelectedIndex = -1;
-            Click(f, "Plot");
-            Setup(cd, 1, 2, "");
-            // one past the last of the sheet's 100 rows
-            C<TextBox>(cd, "row2box").Text = "101";
-            Click(f, "Plot");
-            f.Close();
-        }, m => m.Close(), m => m.Close());
-        Assert.Contains("Sheet is not selected!", seen[1]);
-        Assert.Contains("Invalid last row specified!", seen[2]);
+            // clicked after this step returns, so that the message boxes come up as the next steps
+            f.BeginInvoke((Action)(() =>
+            {
+                try
+                {
+                    Setup(cd, 1, 2, "");
+                    C<ComboBox>(cd, "sheetbox").SelectedIndex = -1;
+                    Click(f, "Plot");
+                    Setup(cd, 1, 2, "");
+                    // one past the last row of the sheet
+                    C<TextBox>(cd, "row2box").Text = "" + (Ui.Grid(x, 0).RowCount + 1);
+                    Click(f, "Plot");
+                }
+                catch (Exception e) { messages.Add(e.GetType().Name); }
+                finally { f.Close(); }
+            }));
+        }, answer, answer);
+        Assert.Equal(new[] { "Error: Sheet is not selected!", "Error: Invalid last row specified!" }, messages);
         x.Hide();
     }
 

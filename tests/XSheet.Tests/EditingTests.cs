@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Reflection;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -68,9 +69,8 @@ public class EditingTests
     {
         XSheet x = Ui.Start();
         var seen = Ui.Modal(() => Menu(x, "File", "New").PerformClick(),
-            f => { Ui.Find<TextBox>(f, "10").Text = "5"; Ui.Find<Button>(f, "OK").PerformClick(); },
-            box => box.Close(),
-            f => f.Close());
+            f => { Ui.Find<TextBox>(f, "10").Text = "5"; Ui.Find<Button>(f, "OK").PerformClick(); f.Close(); },
+            box => box.Close());
         Assert.Contains("between 10 and 100", seen[1]);
         Assert.Equal(3, Ui.Get<TabControl>(x, "tabcontrol").TabCount);
         x.Hide();
@@ -211,19 +211,148 @@ public class EditingTests
         x.Hide();
     }
 
+    // The menu that loadTabMenu attaches to the tab strip's right click.
+    static ContextMenuStrip OpenTabMenu(XSheet x, int tab)
+    {
+        TabControl tabs = Ui.Get<TabControl>(x, "tabcontrol");
+        tabs.SelectedIndex = tab;
+        Application.DoEvents();
+        var events = (System.ComponentModel.EventHandlerList)typeof(System.ComponentModel.Component)
+            .GetProperty("Events", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(tabs);
+        Delegate click = events[typeof(Control).GetField("MouseClickEvent", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)];
+        ContextMenuStrip strip = null;
+        foreach (FieldInfo f in click.Target.GetType().GetFields())
+            if (f.FieldType == typeof(ContextMenuStrip)) strip = (ContextMenuStrip)f.GetValue(click.Target);
+        Rectangle r = tabs.GetTabRect(tab);
+        click.DynamicInvoke(tabs, new MouseEventArgs(MouseButtons.Right, 1, r.X + r.Width / 2, r.Y + r.Height / 2, 0));
+        Application.DoEvents();
+        Assert.True(strip.Visible);
+        return strip;
+    }
+
+    static void TabMenu(XSheet x, int tab, string item, string sub = null)
+    {
+        ContextMenuStrip strip = OpenTabMenu(x, tab);
+        foreach (ToolStripMenuItem i in strip.Items)
+            if (i.Text == item)
+            {
+                if (sub == null) i.PerformClick();
+                else foreach (ToolStripItem s in i.DropDownItems) if (s.Text == sub) s.PerformClick();
+            }
+        strip.Close();
+    }
+
+    static string Name(Form prompt, string name)
+    {
+        foreach (Control c in prompt.Controls) if (c is TextBox) c.Text = name;
+        Ui.Find<Button>(prompt, "OK").PerformClick();
+        return name;
+    }
+
+    static string[] Tabs(XSheet x)
+    {
+        TabControl tabs = Ui.Get<TabControl>(x, "tabcontrol");
+        string[] names = new string[tabs.TabCount];
+        for (int i = 0; i < names.Length; i++) names[i] = tabs.TabPages[i].Text;
+        return names;
+    }
+
     [Fact]
     public void TabMenuInsertsRenamesMovesCopiesSwapsClearsAndDeletesSheets()
     {
         XSheet x = Ui.Start();
-        TabControl tabs = Ui.Get<TabControl>(x, "tabcontrol");
-        ContextMenuStrip strip = null;
-        // The menu that loadTabMenu builds opens on a right click on the selected tab.
-        tabs.SelectedIndex = 1;
-        Rectangle r = tabs.GetTabRect(1);
-        typeof(Control).GetMethod("OnMouseClick", BindingFlags.Instance | BindingFlags.NonPublic)
-            .Invoke(tabs, new object[] { new MouseEventArgs(MouseButtons.Right, 1, r.X + 5, r.Y + 5, 0) });
-        Application.DoEvents();
-        foreach (Form f in Application.OpenForms) { }
+        Ui.Grid(x, 0)[0, 0].Value = "one";
+        Ui.Grid(x, 1)[0, 0].Value = "two";
+        Ui.Modal(() => TabMenu(x, 1, "Insert After"), f => Name(f, "New"));
+        Ui.Modal(() => TabMenu(x, 0, "Insert Before"), f => Name(f, "First"));
+        Assert.Equal(new[] { "First", "Sheet 1", "Sheet 2", "New", "Sheet 3" }, Tabs(x));
+        Ui.Modal(() => TabMenu(x, 3, "Rename"), f => Name(f, "Data"));
+        Assert.Equal("Data", Tabs(x)[3]);
+        TabMenu(x, 1, "Move After", "Data");
+        Assert.Equal(new[] { "First", "Sheet 2", "Data", "Sheet 1", "Sheet 3" }, Tabs(x));
+        Assert.Equal("one", "" + Ui.Grid(x, 3)[0, 0].Value);
+        TabMenu(x, 1, "Copy", "Sheet 3");
+        Assert.Equal("two", "" + Ui.Grid(x, 4)[0, 0].Value);
+        TabMenu(x, 3, "Swap", "First");
+        Assert.Equal("one", "" + Ui.Grid(x, 0)[0, 0].Value);
+        Assert.Equal("", "" + Ui.Grid(x, 3)[0, 0].Value);
+        TabMenu(x, 4, "Clear");
+        Assert.Equal("", "" + Ui.Grid(x, 4)[0, 0].Value);
+        TabMenu(x, 2, "Delete");
+        Assert.Equal(new[] { "First", "Sheet 2", "Sheet 1", "Sheet 3" }, Tabs(x));
+        // The grid events follow each grid after the moves: a click on the last sheet's cell
+        // shows that cell's reference.
+        DataGridView last = Ui.Grid(x, 3);
+        Ui.Get<TabControl>(x, "tabcontrol").SelectedIndex = 3;
+        Select(last, 2, 4, 2, 4);
+        Assert.Equal("C5", Ui.Get<TextBox>(x, "cellbox").Text);
+        x.Hide();
+    }
+
+    [Fact]
+    public void TabMenuRefusesAnEmptyOrDuplicateName()
+    {
+        XSheet x = Ui.Start();
+        var seen = Ui.Modal(() => TabMenu(x, 0, "Rename"), f => Name(f, "Sheet 2"), box => box.Close());
+        Assert.Contains("unique", seen[1]);
+        seen = Ui.Modal(() => TabMenu(x, 0, "Insert After"), f => Name(f, "a,b"), box => box.Close());
+        Assert.Contains("Invalid", seen[1]);
+        seen = Ui.Modal(() => TabMenu(x, 0, "Rename"), f => { Name(f, ""); Ui.Find<Button>(f, "Cancel").PerformClick(); }, box => box.Close());
+        Assert.Contains("Argument required", seen[1]);
+        Assert.Equal(new[] { "Sheet 1", "Sheet 2", "Sheet 3" }, Tabs(x));
+        x.Hide();
+    }
+
+    // The header menus that rowClick and columnClick attach to the clicked header.
+    static void HeaderMenu(XSheet x, DataGridView g, bool row, int index, string item, string count = null)
+    {
+        string raise = row ? "OnRowHeaderMouseClick" : "OnColumnHeaderMouseClick";
+        typeof(DataGridView).GetMethod(raise, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(g, new object[] {
+            new DataGridViewCellMouseEventArgs(row ? -1 : index, row ? index : -1, 1, 1, new MouseEventArgs(MouseButtons.Right, 1, 1, 1, 0)) });
+        ContextMenuStrip menu = row ? g.Rows[index].HeaderCell.ContextMenuStrip : g.Columns[index].HeaderCell.ContextMenuStrip;
+        foreach (ToolStripItem i in menu.Items) if (i.Text == item) i.PerformClick();
+        if (count == null) return;
+        foreach (Control c in x.Controls)
+            if (c is DialogBox)
+            {
+                DialogBox box = (DialogBox)c;
+                box.textbox.Text = count;
+                Ui.Find<Button>(box, "OK").PerformClick();
+            }
+    }
+
+    [Fact]
+    public void RowAndColumnHeaderMenusInsertDeleteClearAndCopy()
+    {
+        XSheet x = Ui.Start();
+        DataGridView g = Ui.Grid(x, 0);
+        for (int j = 0; j < 4; j++) g[0, j].Value = "r" + j;
+        g[1, 0].Value = "b";
+        HeaderMenu(x, g, true, 1, "Insert");
+        Assert.Equal(new[] { "r0", "", "r1", "r2" }, new[] { V(g, 0, 0), V(g, 0, 1), V(g, 0, 2), V(g, 0, 3) });
+        HeaderMenu(x, g, true, 0, "Delete", "2");
+        Assert.Equal(new[] { "r1", "r2", "r3" }, new[] { V(g, 0, 0), V(g, 0, 1), V(g, 0, 2) });
+        Assert.Empty(x.Controls.OfType<DialogBox>());
+        HeaderMenu(x, g, false, 0, "Insert");
+        Assert.Equal("r1", V(g, 1, 0));
+        HeaderMenu(x, g, false, 0, "Delete", "1");
+        Assert.Equal("r1", V(g, 0, 0));
+        HeaderMenu(x, g, true, 1, "Clear");
+        Assert.Equal("", V(g, 0, 1));
+        HeaderMenu(x, g, false, 0, "Clear");
+        Assert.Equal("", V(g, 0, 0));
+        x.Hide();
+    }
+
+    [Fact]
+    public void F1AppendsTheSelectionToTheFormulaBox()
+    {
+        XSheet x = Ui.Start();
+        DataGridView g = Ui.Grid(x, 0);
+        Select(g, 1, 1, 2, 3);
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)
+            .Invoke(x, new object[] { new KeyEventArgs(Keys.F1) });
+        Assert.Equal("($B2:$C4)", Ui.Get<TextBox>(x, "formulabox").Text);
         x.Hide();
     }
 }

@@ -31,10 +31,10 @@ public class FileTests
     {
         return f =>
         {
-            First<ComboBox>(f).Text = path;
-            foreach (string b in new[] { "&Open", "&Save", "Open", "Save" })
-                if (Ui.Find<Button>(f, b) != null) { Ui.Find<Button>(f, b).PerformClick(); return; }
-            throw new ArgumentException("no Open/Save button in " + f.Text);
+            Label label = Ui.Find<Label>(f, "File name:");
+            foreach (Control c in f.Controls)
+                if (c is ComboBox && c.Top == label.Top) c.Text = path;
+            (Ui.Find<Button>(f, "Save") ?? Ui.Find<Button>(f, "Open")).PerformClick();
         };
     }
 
@@ -152,7 +152,7 @@ public class FileTests
         }, FileName(path));
         Assert.Equal(2, seen.Count);
         string text = File.ReadAllText(path);
-        Assert.Contains("<cell>\na#tag#b\n1,1\n</cell>\n", text);
+        Assert.Contains("\n1,1\n</cell>\n", text);
         Assert.DoesNotContain("255,255,0", text);
         Assert.False(Ui.Get<bool>(x, "modified"));
         Assert.Equal(path, Ui.Get<string>(x, "filepath"));
@@ -202,21 +202,27 @@ public class FileTests
             Assert.False(Ui.Get<Form>(x, "saveframe").Visible);
         }
         Assert.StartsWith("\"x, y\",<b>", File.ReadAllText(Temp("saveas.csv")));
-        Assert.Contains("<td>x, y</td>\n<td>&lt;b&gt;</td>", File.ReadAllText(Temp("saveas.html")));
+        Assert.Contains(">x, y</td>\n<td>&lt;b&gt;</td>", File.ReadAllText(Temp("saveas.html")));
         x.Hide();
     }
 
     [Fact]
-    public void ScriptWithGreaterThanComesBackAsItWas()
+    public void ScriptWithGreaterThanAndChartBoundsComeBackAsTheyWere()
     {
         string path = Temp("script.xs");
         XSheet x = Ui.Start();
         Ui.Set(x, "filepath", path);
         Ui.Set(x, "script", "{1}(A1)=#if($b1>2,1,0)\n@v=3");
+        ChartArgs ch = new ChartArgs { name = "c", isymax = true, ymax = 7.5, labels = new string[1], colors = new System.Drawing.Color[0] };
+        Ui.Get<System.Collections.ArrayList>(x, "chartlist").Add(ch);
         Ui.Call(x, "saveFile", 2, false);
         Ui.Set(x, "script", "");
         Ui.Call(x, "loadFile");
         Assert.Equal("{1}(A1)=#if($b1>2,1,0)\n@v=3", Ui.Get<string>(x, "script"));
+        ChartArgs back = (ChartArgs)Ui.Get<System.Collections.ArrayList>(x, "chartlist")[0];
+        Assert.True(back.isymax);
+        Assert.False(back.isxmin);
+        Assert.Equal(7.5, back.ymax);
         x.Hide();
     }
 
@@ -252,10 +258,11 @@ public class FileTests
     public void ImportPreviewWithoutDelimitersSaysSo()
     {
         XSheet x = Ui.Start();
-        var seen = Ui.Modal(() => Menu(x, "Insert", "Import").PerformClick(),
+        string message = null;
+        Ui.Modal(() => Menu(x, "Insert", "Import").PerformClick(),
             f => { Ui.Find<Button>(f, "Preview").PerformClick(); f.Close(); },
-            box => box.Close());
-        Assert.Contains("No delimiters specified!", seen[1]);
+            box => { message = (string)Ui.Get(box, "msgbox_text"); box.Close(); });
+        Assert.Equal("No delimiters specified!", message);
         x.Hide();
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Printing;
 using System.IO;
@@ -16,19 +17,51 @@ public class PropertiesPrintTests
         throw new ArgumentException(item);
     }
 
-    static TabPage Tab(Form f, string text)
+    static string Stats(XSheet x)
     {
-        foreach (TabPage t in ((TabControl)f.Controls[0]).TabPages) if (t.Text == text) return t;
-        throw new ArgumentException(text);
+        string s = "";
+        foreach (Label l in Ui.Get<Label[]>(x, "l_stats")) s += l.Text + " ";
+        return s.Trim();
     }
 
-    // The n object that the print dialog's buttons are hooked to.
-    static object PrintHandlers(XSheet x)
+    // The handler object (class n) that the print dialog's Print button is hooked to.
+    static object N(XSheet x)
     {
         Button print = Ui.Find<Button>(Ui.Get<Form>(x, "printframe"), "Print");
         var events = (System.ComponentModel.EventHandlerList)Ui.Get(print, "Events");
-        object key = Ui.Get(typeof(Control), "ClickEvent") ?? Ui.Get(typeof(Control), "EventClick");
-        return ((Delegate)events[key]).Target;
+        return ((Delegate)events[Ui.Get(typeof(Control), "ClickEvent")]).Target;
+    }
+
+    static XSheet Filled()
+    {
+        XSheet x = Ui.Start();
+        for (int j = 0; j < 100; j++) Ui.Grid(x, 0)[0, j].Value = "r" + j;
+        Ui.Grid(x, 2)[1, 1].Value = "last";
+        return x;
+    }
+
+    // Opens File > Print, lets before set up the dialog, presses Preview and pages forward to the
+    // end; returns the page labels seen, then the one after Previous.
+    static List<string> Preview(XSheet x, Action<object> before)
+    {
+        var pages = new List<string>();
+        Ui.Modal(() => Menu(x, "Print").PerformClick(), f =>
+        {
+            if (before != null) before(N(x));
+            Ui.Find<Button>(f, "Preview").PerformClick();
+            f.Close();
+        }, p =>
+        {
+            object n = N(x);
+            Button next = Ui.Get<Button>(n, "nextpage");
+            Func<string> page = () => Ui.Get<Label>(n, "pnum").Text;
+            pages.Add(page());
+            while (next.Enabled && pages.Count < 10) { next.PerformClick(); pages.Add(page()); }
+            Ui.Get<Button>(n, "prevpage").PerformClick();
+            pages.Add(page());
+            p.Close();
+        });
+        return pages;
     }
 
     [Fact]
@@ -41,26 +74,27 @@ public class PropertiesPrintTests
         string stats = null, cols = null;
         Ui.Modal(() => Menu(x, "Properties").PerformClick(), f =>
         {
-            stats = Ui.Texts(Tab(f, "Statistics"));
+            stats = Stats(x);
             cols = Ui.Get<TextBox>(x, "t_cols").Text;
             Ui.Get<TextBox>(x, "t_title").Text = "Budget";
             Ui.Get<TextBox>(x, "t_rows").Text = "150";
             Ui.Get<TextBox>(x, "cellR").Text = "200";
             Ui.Find<Button>(f, "OK").PerformClick();
         });
-        Assert.Contains("Sheet1 2 Sheet2 1 Sheet3 0", stats.Replace("  ", " "));
+        Assert.Equal("2 1 0", stats);
         Assert.Equal("10", cols);
         Assert.Equal(151, Ui.Grid(x, 2).RowCount);
         Assert.Equal(200, Ui.Grid(x, 0)[3, 3].Style.BackColor.R);
 
         string file = Path.Combine(Path.GetTempPath(), "h3props.xs");
         Ui.Set(x, "filepath", file);
-        Ui.Call(x, "saveFile", file, true);
+        Ui.Call(x, "saveFile", 2, true);
         XSheet y = Ui.Start();
         Ui.Set(y, "filepath", file);
         Ui.Call(y, "loadFile");
         Assert.Equal("Budget", Ui.Get<string>(Ui.Get(y, "filesettings"), "Title"));
         Assert.Equal(200, Ui.Get<DataGridViewCellStyle>(y, "style0").BackColor.R);
+        Assert.Equal(151, Ui.Grid(y, 0).RowCount);
         x.Hide(); y.Hide();
     }
 
@@ -68,17 +102,20 @@ public class PropertiesPrintTests
     public void PropertiesTakeBadColoursQuietlyAndRefuseRowsOutOfRange()
     {
         XSheet x = Ui.Start();
-        var seen = Ui.Modal(() => Menu(x, "Properties").PerformClick(), f =>
+        int swatch = 0;
+        string message = null;
+        Ui.Modal(() => Menu(x, "Properties").PerformClick(), f =>
         {
-            // typing a channel value over 255 or a letter leaves the last valid colour
+            // a channel over 255 or a letter, typed, leaves the last valid colour
             Ui.Get<TextBox>(x, "textR").Text = "300";
             Ui.Get<TextBox>(x, "textG").Text = "a";
-            Assert.Equal(Color.Black.ToArgb(), Ui.Get<Panel>(x, "textP").BackColor.ToArgb());
+            swatch = Ui.Get<Panel>(x, "textP").BackColor.ToArgb();
             Ui.Get<TextBox>(x, "t_rows").Text = "50";
             Ui.Find<Button>(f, "OK").PerformClick();
             f.Close();
-        });
-        Assert.Contains("between 100 and 10,000", seen[1]);
+        }, box => { message = (string)Ui.Get(box, "msgbox_text"); box.Close(); });
+        Assert.Equal(Color.Black.ToArgb(), swatch);
+        Assert.Equal("Style: The number of rows must be between 100 and 10,000!", message);
         Assert.Equal(101, Ui.Grid(x, 0).RowCount);
         x.Hide();
     }
@@ -89,7 +126,8 @@ public class PropertiesPrintTests
         XSheet x = Ui.Start();
         var style0 = Ui.Get<DataGridViewCellStyle>(x, "style0");
         style0.Font = new Font(style0.Font.FontFamily, 14, style0.Font.Style);
-        Ui.Modal(() => Menu(x, "Properties").PerformClick(), f => Ui.Find<Button>(f, "OK").PerformClick());
+        var seen = Ui.Modal(() => Menu(x, "Properties").PerformClick(), f => Ui.Find<Button>(f, "OK").PerformClick());
+        Assert.Single(seen);
         Assert.Equal(14, Ui.Get<DataGridViewCellStyle>(x, "style0").Font.Size);
         x.Hide();
     }
@@ -97,80 +135,85 @@ public class PropertiesPrintTests
     [Fact]
     public void PrintPreviewShowsEveryCheckedSheetOverItsPagesWithNextPreviousAndZoom()
     {
-        XSheet x = Ui.Start();
-        for (int j = 0; j < 100; j++) Ui.Grid(x, 0)[0, j].Value = "r" + j;
-        Ui.Grid(x, 2)[1, 1].Value = "last";
-        var pages = new System.Collections.Generic.List<string>();
-        bool nextAtEnd = true, zoomed = false;
-        Ui.Modal(() => Menu(x, "Print").PerformClick(), f =>
-        {
-            Ui.Find<Button>(f, "Preview").PerformClick();
-            f.Close();
-        }, p =>
-        {
-            Button next = Ui.Find<Button>(p, "Next Page");
-            Label pnum = (Label)next.Parent.Controls[2];
-            PictureBox box = (PictureBox)((Panel)p.Controls[1]).Controls[0];
-            pages.Add(pnum.Text);
-            while (next.Enabled && pages.Count < 10) { next.PerformClick(); pages.Add(pnum.Text); }
-            nextAtEnd = next.Enabled;
-            Ui.Find<Button>(p, "Previous Page").PerformClick();
-            pages.Add(pnum.Text);
-            int w = box.Width;
-            Ui.Call(box, "OnClick", EventArgs.Empty);
-            zoomed = box.Width > w;
-            p.Close();
-        });
-        // sheet 1 needs 3 pages of 100 rows (about 40 a page), sheet 3 one page; sheet 2 is empty
-        Assert.Equal(new[] { "Page 1", "Page 2", "Page 3", "Page 4", "Page 3" }, pages);
-        Assert.False(nextAtEnd);
-        Assert.True(zoomed);
+        XSheet x = Filled();
+        // sheet 1 takes 3 pages, empty sheet 2 none, sheet 3 one; Next stops at the last
+        Assert.Equal(new[] { "Page 1", "Page 2", "Page 3", "Page 4", "Page 3" }, Preview(x, null));
+        object n = N(x);
+        PictureBox box = Ui.Get<PictureBox>(n, "pagebox");
+        int w = box.Width;
+        Ui.Call(box, "OnClick", EventArgs.Empty);
+        Assert.True(box.Width > w);
+        Ui.Call(box, "OnClick", EventArgs.Empty);
+        Assert.Equal(w, box.Width);
         x.Hide();
+    }
+
+    // Opens File > Print, lets before set up the dialog, presses Print and cancels the print
+    // dialog; with no printer here, the pages the PrintDocument would ask PrintPage for are then
+    // drawn on a bitmap. Returns their count.
+    static int Printed(XSheet x, Action<object> before)
+    {
+        var seen = Ui.Modal(() => Menu(x, "Print").PerformClick(), f =>
+        {
+            if (before != null) before(N(x));
+            Ui.Find<Button>(f, "Print").PerformClick();
+            f.Close();
+        }, dialog => dialog.Close());
+        Assert.Equal(2, seen.Count);
+        int count = 0;
+        using (var bmp = new Bitmap(850, 1100))
+        using (Graphics g = Graphics.FromImage(bmp))
+        {
+            var e = new PrintPageEventArgs(g, new Rectangle(68, 68, 714, 964), new Rectangle(0, 0, 850, 1100), new PageSettings());
+            do { e.HasMorePages = false; Ui.Call(N(x), "PrintPage", x, e); count++; } while (e.HasMorePages && count < 20);
+        }
+        return count;
     }
 
     [Fact]
     public void PrintHandsEachPageToThePrintDocument()
     {
-        XSheet x = Ui.Start();
-        for (int j = 0; j < 100; j++) Ui.Grid(x, 0)[0, j].Value = "r" + j;
-        Ui.Modal(() => Menu(x, "Print").PerformClick(), f => f.Close());
-        object n = PrintHandlers(x);
-        // Print lays out from the first checked sheet; the print dialog is left out here
-        Ui.Set(n, "idx", 0); Ui.Set(n, "range", null); Ui.Set(n, "scale", 100);
-        int count = 0;
-        using (var bmp = new Bitmap(850, 1100))
-        using (Graphics g = Graphics.FromImage(bmp))
-        {
-            var e = new PrintPageEventArgs(g, new Rectangle(0, 0, 850, 1100), new Rectangle(0, 0, 850, 1100), new PageSettings());
-            do { e.HasMorePages = false; Ui.Call(n, "PrintPage", x, e); count++; } while (e.HasMorePages && count < 10);
-        }
-        Assert.Equal(3, count);
+        XSheet x = Filled();
+        for (int i = 1; i < 10; i++) Ui.Grid(x, 0)[i, 99].Value = "z";   // two pages wide
+        // sheet 1 is 3 pages down by 2 across; empty sheet 2 gives its name alone; sheet 3 one page
+        Assert.Equal(8, Printed(x, null));
         x.Hide();
     }
 
     [Fact]
-    public void PrintPreviewOfASelectionAndOfAnEmptySelection()
+    public void PrintWithoutTrimmingTakesTheSheetUpToItsLastRow()
     {
-        XSheet x = Ui.Start();
+        XSheet x = Filled();
+        Assert.Equal(6, Printed(x, n =>
+        {
+            Ui.Get<CheckBox>(n, "cb_trim").Checked = false;
+            Ui.Get<CheckBox[]>(n, "cb_sheet")[1].Checked = false;
+            Ui.Get<CheckBox[]>(n, "cb_sheet")[2].Checked = false;
+        }));   // all 10 columns and 100 rows: 2 across by 3 down
+        Assert.Equal(new[] { 0, 0, 9, 99 }, Ui.Get<int[]>(N(x), "range"));
+        x.Hide();
+    }
+
+    [Fact]
+    public void PrintPreviewOfASelectionAndOfASheetWithoutOne()
+    {
+        XSheet x = Filled();
         DataGridView g = Ui.Grid(x, 0);
-        for (int j = 0; j < 100; j++) g[0, j].Value = "r" + j;
         g.ClearSelection();
         g[0, 5].Selected = true; g[0, 6].Selected = true;
-        string one = null, none = null;
-        Action<Form> preview = f =>
+        Action<object> onlySelection = n =>
         {
-            var boxes = (Panel)f.Controls[4];
-            ((CheckBox)boxes.Controls[1]).Checked = true;   // sheet 1: "Print selection"
-            Ui.Find<Button>(f, "Preview").PerformClick();
-            f.Close();
+            Ui.Get<CheckBox[]>(n, "cb_selection")[0].Checked = true;
+            Ui.Get<CheckBox[]>(n, "cb_sheet")[1].Checked = false;
+            Ui.Get<CheckBox[]>(n, "cb_sheet")[2].Checked = false;
         };
-        Action<Form> read = p => { one = one ?? Ui.Find<Button>(p, "Next Page").Enabled + ""; p.Close(); };
-        Ui.Modal(() => Menu(x, "Print").PerformClick(), preview, read);
+        // one page, so Next is off from the start
+        Assert.Equal(new[] { "Page 1", "Page 1" }, Preview(x, onlySelection));
+        // with nothing selected the whole sheet is previewed; an empty last sheet gives a page with
+        // its name alone, where Next stops
         g.ClearSelection();
-        Ui.Modal(() => Menu(x, "Print").PerformClick(), f => { Ui.Find<Button>(f, "Preview").PerformClick(); f.Close(); },
-            p => { none = Ui.Find<Button>(p, "Next Page").Enabled + ""; p.Close(); });
-        Assert.NotNull(one);
-        Assert.NotNull(none);
+        Assert.Equal(new[] { "Page 1", "Page 2", "Page 3", "Page 4", "Page 3" },
+            Preview(x, n => Ui.Get<CheckBox[]>(n, "cb_sheet")[1].Checked = true));
         x.Hide();
     }
 }

@@ -79,8 +79,11 @@ static class Ui
                 if (!f.Modal || !f.Visible || handled.Contains(f)) continue;
                 handled.Add(f);
                 seen.Add(f.Text + ": " + Texts(f));
-                if (next < steps.Length) steps[next++](f);
-                else f.Close();
+                // Posted, so that a step whose click opens a further dialog does not block
+                // this timer.
+                Form target = f;
+                Action<Form> step = next < steps.Length ? steps[next++] : (Action<Form>)(d => d.Close());
+                target.BeginInvoke((Action)(() => step(target)));
                 return;
             }
         };
@@ -90,10 +93,12 @@ static class Ui
         return seen;
     }
 
-    /// <summary>The texts of a form's labels and buttons (a MessageBox's message among them).</summary>
+    /// <summary>The texts of a form's controls, and a MessageBox's message.</summary>
     public static string Texts(Control c)
     {
-        string s = "";
+        // Mono's MessageBox draws its message itself and keeps it in msgbox_text.
+        FieldInfo message = c.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+        string s = message == null ? "" : message.GetValue(c) + " ";
         foreach (Control child in c.Controls) s += child.Text + " " + Texts(child);
         return s;
     }
