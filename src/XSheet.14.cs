@@ -201,7 +201,10 @@ public partial class XSheet : Form
             set0.rowheight = rowh;
             set0.textcolor = textP.BackColor;
             set0.cellcolor = cellP.BackColor;
-            set0.font = "" + fontbox.SelectedItem;
+            // With no font chosen (the saved one not installed) the saved font stays, as the
+            // dialog's inline handler had it.
+            if (fontbox.SelectedItem != null)
+                set0.font = "" + fontbox.SelectedItem;
             set0.fontsize = (int)fontsizebox.SelectedItem;
             set0.fontstyle = System.Drawing.FontStyle.Regular;
             if (fontstylebox.SelectedItem == "Italic")

@@ -198,6 +198,7 @@ public partial class XSheet : Form {
 		t3.Controls.Add(propanel);
 		propanel.AutoScroll = true;
 
+// The statistics handler below is superseded by statchanger (XSheet.13.cs); kept out of the build.
 #if false
 		Label[,] l_sheets = null, l_stats = null;
 		EventHandler statchanger;
@@ -333,6 +334,7 @@ public partial class XSheet : Form {
 		bool[] sheetc = new bool[32];
 		bool[] select = new bool[32];
 		for (int i = 0; i < 32; i++) sheetc[i] = true;
+// The checkbox list below is superseded by n.BuildSheetList; kept out of the build.
 #if false
 		CheckBox[] cb_sheet = null, cb_selection = null;
 
@@ -423,6 +425,7 @@ public partial class XSheet : Form {
 		int pagewidth = bounds.Width;
 		int pageheight = bounds.Height;
 
+// The preview and print delegates below are superseded by class n's handlers; kept out of the build.
 #if false
 		int[] range = null;
 

@@ -10,15 +10,6 @@ using Xunit;
 // Jobs 10 Fill, 11 Sheet management, 20 Currency, 21 Options, and the text prompt of the tab menu.
 public class DialogTests
 {
-    static ToolStripMenuItem Menu(XSheet x, string top, string item)
-    {
-        foreach (ToolStripItem t in x.MainMenuStrip.Items)
-            if (t.Text == top)
-                foreach (ToolStripItem i in ((ToolStripMenuItem)t).DropDownItems)
-                    if (i.Text == item) return (ToolStripMenuItem)i;
-        throw new ArgumentException(item);
-    }
-
     static List<T> All<T>(Control c) where T : Control
     {
         var list = new List<T>();
@@ -28,14 +19,6 @@ public class DialogTests
             list.AddRange(All<T>(child));
         }
         return list;
-    }
-
-    static void Select(DataGridView g, int x1, int y1, int x2, int y2)
-    {
-        g.ClearSelection();
-        g.CurrentCell = g[x1, y1];
-        for (int i = x1; i <= x2; i++)
-            for (int j = y1; j <= y2; j++) g[i, j].Selected = true;
     }
 
     // Ui.Modal with each step guarded: a failing step closes its dialog, and the failure is
@@ -64,16 +47,6 @@ public class DialogTests
         x.Hide();
     }
 
-    static string V(DataGridView g, int col, int row) { return "" + g[col, row].Value; }
-
-    static string[] Tabs(XSheet x)
-    {
-        var tabs = Ui.Get<TabControl>(x, "tabcontrol");
-        var names = new string[tabs.TabCount];
-        for (int i = 0; i < names.Length; i++) names[i] = tabs.TabPages[i].Text;
-        return names;
-    }
-
     // ---------------------------------------------------------------- Options (job 21)
 
     static string SettingsFile { get { return Path.Combine(Application.StartupPath, "Components", "settings.dat"); } }
@@ -84,7 +57,7 @@ public class DialogTests
         XSheet x = Ui.Start();
         try
         {
-            Modal(() => Menu(x, "Tools", "Options").PerformClick(), f =>
+            Modal(() => Ui.Menu(x, "Tools", "Options").PerformClick(), f =>
             {
                 Ui.Find<ComboBox>(f, "3").SelectedItem = 4;        // sheets
                 Ui.Find<TextBox>(f, "10").Text = "12";              // columns
@@ -103,7 +76,7 @@ public class DialogTests
             Ui.Call(x, "saveSettings");
             End(x);
             XSheet next = Ui.Start();
-            Assert.Equal(new[] { "Data", "Sheet 2", "Sheet 3", "Sheet 4" }, Tabs(next));
+            Assert.Equal(new[] { "Data", "Sheet 2", "Sheet 3", "Sheet 4" }, Ui.Tabs(next));
             Assert.Equal(12, Ui.Grid(next, 0).ColumnCount);
             End(next);
         }
@@ -118,7 +91,7 @@ public class DialogTests
         Ui.Set(settings, "sheets", 5);
         Ui.Set(settings, "fontsize", 12f);
         string sheets = null, size = null;
-        Modal(() => Menu(x, "Tools", "Options").PerformClick(), f =>
+        Modal(() => Ui.Menu(x, "Tools", "Options").PerformClick(), f =>
         {
             List<ComboBox> boxes = All<ComboBox>(f);
             sheets = boxes[0].Text;
@@ -137,7 +110,7 @@ public class DialogTests
         XSheet x = Ui.Start();
         object before = Ui.Get(x, "settings");
         var messages = new List<string>();
-        Modal(() => Menu(x, "Tools", "Options").PerformClick(), f =>
+        Modal(() => Ui.Menu(x, "Tools", "Options").PerformClick(), f =>
         {
             Ui.Find<TextBox>(f, "10").Text = "5";
             Ui.Find<Button>(f, "OK").PerformClick();
@@ -195,7 +168,7 @@ public class DialogTests
         {
             XSheet x = Ui.Start();
             Dictionary<string, string> usd = null, perUnit = null, perBase = null, reloaded = null;
-            Modal(() => Menu(x, "Tools", "Currency").PerformClick(), f =>
+            Modal(() => Ui.Menu(x, "Tools", "Currency").PerformClick(), f =>
             {
                 DataGridView table = All<DataGridView>(f)[0];
                 usd = Prices(table);
@@ -220,8 +193,8 @@ public class DialogTests
 
             Ui.Set(x, "script", "($A1)=currency(10,usd,eur)\n($A2)=currency(5,gbp,gbp)");
             Ui.Call(x, "run");
-            Assert.Equal("10.8", V(Ui.Grid(x, 0), 0, 0));
-            Assert.Equal("5", V(Ui.Grid(x, 0), 0, 1));
+            Assert.Equal("10.8", Ui.V(Ui.Grid(x, 0), 0, 0));
+            Assert.Equal("5", Ui.V(Ui.Grid(x, 0), 0, 1));
             End(x);
         }
     }
@@ -234,7 +207,7 @@ public class DialogTests
             XSheet x = Ui.Start();
             string[] desc = null, asc = null;
             Dictionary<string, string> after = null;
-            Modal(() => Menu(x, "Tools", "Currency").PerformClick(), f =>
+            Modal(() => Ui.Menu(x, "Tools", "Currency").PerformClick(), f =>
             {
                 DataGridView table = All<DataGridView>(f)[0];
                 Action clickPrice = () => Ui.Call(table, "OnColumnHeaderMouseClick",
@@ -265,7 +238,7 @@ public class DialogTests
             XSheet x = Ui.Start();
             Ui.Set(x, "script", "($A1)=currency(1,usd,eur)");
             Ui.Call(x, "run");
-            Assert.Equal("ERROR CurrNull", V(Ui.Grid(x, 0), 0, 0));
+            Assert.Equal("ERROR CurrNull", Ui.V(Ui.Grid(x, 0), 0, 0));
             End(x);
         }
         finally { RatesServer.Proxy(null); }
@@ -285,7 +258,7 @@ public class DialogTests
             if (f.Visible) Ui.Find<Button>(f, "Cancel").PerformClick();
         });
         steps.AddRange(more);
-        return Modal(() => Menu(x, "Edit", "Sheet").PerformClick(), steps.ToArray());
+        return Modal(() => Ui.Menu(x, "Edit", "Sheet").PerformClick(), steps.ToArray());
     }
 
     [Fact]
@@ -296,28 +269,28 @@ public class DialogTests
         Ui.Grid(x, 2)[0, 0].Value = "three";
 
         SheetOp(x, (f, c, name) => { name.Text = "Data"; c[1].SelectedItem = "Before"; c[2].SelectedItem = "Sheet 2"; });
-        Assert.Equal(new[] { "Sheet 1", "Data", "Sheet 2", "Sheet 3" }, Tabs(x));
+        Assert.Equal(new[] { "Sheet 1", "Data", "Sheet 2", "Sheet 3" }, Ui.Tabs(x));
 
         SheetOp(x, (f, c, name) => { Ui.Find<RadioButton>(f, "Move").Checked = true; c[0].SelectedItem = "Sheet 3"; c[3].SelectedItem = "Before"; c[4].SelectedItem = "Sheet 1"; });
-        Assert.Equal(new[] { "Sheet 3", "Sheet 1", "Data", "Sheet 2" }, Tabs(x));
-        Assert.Equal("three", V(Ui.Grid(x, 0), 0, 0));
+        Assert.Equal(new[] { "Sheet 3", "Sheet 1", "Data", "Sheet 2" }, Ui.Tabs(x));
+        Assert.Equal("three", Ui.V(Ui.Grid(x, 0), 0, 0));
 
         SheetOp(x, (f, c, name) => { Ui.Find<RadioButton>(f, "Copy").Checked = true; name.Text = "Copy1"; c[6].SelectedItem = "Sheet 1"; });
-        Assert.Equal(new[] { "Sheet 3", "Sheet 1", "Copy1", "Data", "Sheet 2" }, Tabs(x));
-        Assert.Equal("one", V(Ui.Grid(x, 2), 0, 0));
+        Assert.Equal(new[] { "Sheet 3", "Sheet 1", "Copy1", "Data", "Sheet 2" }, Ui.Tabs(x));
+        Assert.Equal("one", Ui.V(Ui.Grid(x, 2), 0, 0));
 
         SheetOp(x, (f, c, name) => { Ui.Find<RadioButton>(f, "Swap").Checked = true; c[0].SelectedItem = "Copy1"; c[5].SelectedItem = "Sheet 2"; });
-        Assert.Equal("", V(Ui.Grid(x, 2), 0, 0));
-        Assert.Equal("one", V(Ui.Grid(x, 4), 0, 0));
+        Assert.Equal("", Ui.V(Ui.Grid(x, 2), 0, 0));
+        Assert.Equal("one", Ui.V(Ui.Grid(x, 4), 0, 0));
 
         SheetOp(x, (f, c, name) => { Ui.Find<RadioButton>(f, "Rename").Checked = true; name.Text = "Totals"; c[0].SelectedItem = "Data"; });
-        Assert.Equal(new[] { "Sheet 3", "Sheet 1", "Copy1", "Totals", "Sheet 2" }, Tabs(x));
+        Assert.Equal(new[] { "Sheet 3", "Sheet 1", "Copy1", "Totals", "Sheet 2" }, Ui.Tabs(x));
 
         SheetOp(x, (f, c, name) => { Ui.Find<RadioButton>(f, "Clear").Checked = true; c[0].SelectedItem = "Sheet 3"; });
-        Assert.Equal("", V(Ui.Grid(x, 0), 0, 0));
+        Assert.Equal("", Ui.V(Ui.Grid(x, 0), 0, 0));
 
         SheetOp(x, (f, c, name) => { Ui.Find<RadioButton>(f, "Delete").Checked = true; c[0].SelectedItem = "Sheet 1"; });
-        Assert.Equal(new[] { "Sheet 3", "Copy1", "Totals", "Sheet 2" }, Tabs(x));
+        Assert.Equal(new[] { "Sheet 3", "Copy1", "Totals", "Sheet 2" }, Ui.Tabs(x));
         Assert.Equal(4, Ui.Get<DataGridView[]>(x, "grid").Length);
         End(x);
     }
@@ -334,7 +307,7 @@ public class DialogTests
         Assert.Contains("already exists", messages[0]);
         Assert.Contains("already exists", messages[1]);
         Assert.Contains("has to be specified", messages[2]);
-        Assert.Equal(new[] { "Sheet 1", "Sheet 2", "Sheet 3" }, Tabs(x));
+        Assert.Equal(new[] { "Sheet 1", "Sheet 2", "Sheet 3" }, Ui.Tabs(x));
         End(x);
     }
 
@@ -345,7 +318,7 @@ public class DialogTests
         var seen = SheetOp(x, (f, c, name) => { Ui.Find<RadioButton>(f, "Move").Checked = true; c[0].SelectedItem = "Sheet 1"; c[3].SelectedItem = "Before"; c[4].SelectedItem = "Sheet 3"; },
             box => box.Close());
         Assert.Contains("Move before has to be later in name ordering", seen[1]);
-        Assert.Equal(new[] { "Sheet 1", "Sheet 2", "Sheet 3" }, Tabs(x));
+        Assert.Equal(new[] { "Sheet 1", "Sheet 2", "Sheet 3" }, Ui.Tabs(x));
         End(x);
     }
 
@@ -378,7 +351,7 @@ public class DialogTests
 
     static void Fill(XSheet x, string direction, string xstep, string ystep, string start)
     {
-        Modal(() => Menu(x, "Edit", "Fill").PerformClick(), f =>
+        Modal(() => Ui.Menu(x, "Edit", "Fill").PerformClick(), f =>
         {
             Ui.Find<RadioButton>(f, direction).Checked = true;
             List<TextBox> boxes = All<TextBox>(f);
@@ -396,17 +369,17 @@ public class DialogTests
     {
         XSheet x = Ui.Start();
         DataGridView g = Ui.Grid(x, 0);
-        Select(g, 1, 1, 3, 4);                      // B2:D5
+        Ui.Select(g, 1, 1, 3, 4);                      // B2:D5
         Fill(x, "Down", "10", "2", "1");
-        Assert.Equal(new[] { "1", "11", "21" }, new[] { V(g, 1, 1), V(g, 2, 1), V(g, 3, 1) });
-        Assert.Equal(new[] { "3", "5", "7" }, new[] { V(g, 1, 2), V(g, 1, 3), V(g, 1, 4) });
-        Assert.Equal("27", V(g, 3, 4));
-        Assert.Equal("", V(g, 1, 5));
-        Assert.Equal("", V(g, 4, 1));
+        Assert.Equal(new[] { "1", "11", "21" }, new[] { Ui.V(g, 1, 1), Ui.V(g, 2, 1), Ui.V(g, 3, 1) });
+        Assert.Equal(new[] { "3", "5", "7" }, new[] { Ui.V(g, 1, 2), Ui.V(g, 1, 3), Ui.V(g, 1, 4) });
+        Assert.Equal("27", Ui.V(g, 3, 4));
+        Assert.Equal("", Ui.V(g, 1, 5));
+        Assert.Equal("", Ui.V(g, 4, 1));
 
-        Menu(x, "Edit", "Undo").PerformClick();
-        Assert.Equal("", V(g, 1, 1));
-        Assert.Equal("", V(g, 3, 4));
+        Ui.Menu(x, "Edit", "Undo").PerformClick();
+        Assert.Equal("", Ui.V(g, 1, 1));
+        Assert.Equal("", Ui.V(g, 3, 4));
         End(x);
     }
 
@@ -416,13 +389,13 @@ public class DialogTests
         XSheet x = Ui.Start();
         DataGridView g = Ui.Grid(x, 0);
         g[0, 3].Value = "2.5";
-        Select(g, 0, 0, 0, 3);                      // A1:A4, seed in A4
+        Ui.Select(g, 0, 0, 0, 3);                      // A1:A4, seed in A4
         Fill(x, "Up", null, "1", null);
-        Assert.Equal(new[] { "5.5", "4.5", "3.5", "2.5" }, new[] { V(g, 0, 0), V(g, 0, 1), V(g, 0, 2), V(g, 0, 3) });
+        Assert.Equal(new[] { "5.5", "4.5", "3.5", "2.5" }, new[] { Ui.V(g, 0, 0), Ui.V(g, 0, 1), Ui.V(g, 0, 2), Ui.V(g, 0, 3) });
 
-        Select(g, 1, 5, 3, 5);                      // B6:D6, seed given for D6
+        Ui.Select(g, 1, 5, 3, 5);                      // B6:D6, seed given for D6
         Fill(x, "Left", "-5", null, "0");
-        Assert.Equal(new[] { "-10", "-5", "0" }, new[] { V(g, 1, 5), V(g, 2, 5), V(g, 3, 5) });
+        Assert.Equal(new[] { "-10", "-5", "0" }, new[] { Ui.V(g, 1, 5), Ui.V(g, 2, 5), Ui.V(g, 3, 5) });
         End(x);
     }
 
@@ -432,11 +405,11 @@ public class DialogTests
         XSheet x = Ui.Start();
         DataGridView g = Ui.Grid(x, 0);
         g[0, 0].Value = "name";
-        Select(g, 0, 0, 0, 2);
+        Ui.Select(g, 0, 0, 0, 2);
         Fill(x, "Down", null, "1", null);
-        Assert.Equal(new[] { "name", "", "" }, new[] { V(g, 0, 0), V(g, 0, 1), V(g, 0, 2) });
+        Assert.Equal(new[] { "name", "", "" }, new[] { Ui.V(g, 0, 0), Ui.V(g, 0, 1), Ui.V(g, 0, 2) });
         Fill(x, "Down", null, "x", "1");
-        Assert.Equal(new[] { "name", "", "" }, new[] { V(g, 0, 0), V(g, 0, 1), V(g, 0, 2) });
+        Assert.Equal(new[] { "name", "", "" }, new[] { Ui.V(g, 0, 0), Ui.V(g, 0, 1), Ui.V(g, 0, 2) });
         End(x);
     }
 }

@@ -9,29 +9,12 @@ using Xunit;
 // clipboard, insert, the formatting toolbar, the tab menu, the header menus and F1.
 public class EditingTests
 {
-    static ToolStripMenuItem Menu(XSheet x, string top, string item)
-    {
-        foreach (ToolStripItem t in x.MainMenuStrip.Items)
-            if (t.Text == top)
-                foreach (ToolStripItem i in ((ToolStripMenuItem)t).DropDownItems)
-                    if (i.Text == item) return (ToolStripMenuItem)i;
-        throw new ArgumentException(item);
-    }
-
     static Button ToolButton(XSheet x, string tip)
     {
         ToolTip tooltip = Ui.Get<ToolTip>(x, "tooltip");
         foreach (Control c in Ui.Get<Panel>(x, "toolpanel").Controls)
             if (c is Button && tooltip.GetToolTip(c) == tip) return (Button)c;
         throw new ArgumentException(tip);
-    }
-
-    static void Select(DataGridView g, int x1, int y1, int x2, int y2)
-    {
-        g.ClearSelection();
-        g.CurrentCell = g[x1, y1];
-        for (int i = x1; i <= x2; i++)
-            for (int j = y1; j <= y2; j++) g[i, j].Selected = true;
     }
 
     // A cell edited by the user ends with the grid's CellEndEdit event.
@@ -42,13 +25,11 @@ public class EditingTests
             .Invoke(g, new object[] { new DataGridViewCellEventArgs(col, row) });
     }
 
-    static string V(DataGridView g, int col, int row) { return "" + g[col, row].Value; }
-
     [Fact]
     public void NewWorkbookRebuildsSheetsFromTheDialog()
     {
         XSheet x = Ui.Start();
-        var seen = Ui.Modal(() => Menu(x, "File", "New").PerformClick(), f =>
+        var seen = Ui.Modal(() => Ui.Menu(x, "File", "New").PerformClick(), f =>
         {
             ComboBox sheets = null;
             foreach (Control c in f.Controls) if (c is ComboBox) sheets = (ComboBox)c;
@@ -68,7 +49,7 @@ public class EditingTests
     public void NewWorkbookRefusesColumnsOutOfRange()
     {
         XSheet x = Ui.Start();
-        var seen = Ui.Modal(() => Menu(x, "File", "New").PerformClick(),
+        var seen = Ui.Modal(() => Ui.Menu(x, "File", "New").PerformClick(),
             f => { Ui.Find<TextBox>(f, "10").Text = "5"; Ui.Find<Button>(f, "OK").PerformClick(); f.Close(); },
             box => box.Close());
         Assert.Contains("between 10 and 100", seen[1]);
@@ -81,7 +62,7 @@ public class EditingTests
     {
         XSheet x = Ui.Start();
         Ui.Set(x, "modified", true);
-        var seen = Ui.Modal(() => Menu(x, "File", "Close").PerformClick(),
+        var seen = Ui.Modal(() => Ui.Menu(x, "File", "Close").PerformClick(),
             box => Ui.Find<Button>(box, "Cancel").PerformClick());
         Assert.Contains("save changes", seen[0]);
         Assert.True(x.Visible);
@@ -95,13 +76,13 @@ public class EditingTests
         DataGridView g = Ui.Grid(x, 0);
         Edit(g, 0, 0, "1");
         Edit(g, 0, 0, "2");
-        Menu(x, "Edit", "Undo").PerformClick();
-        Assert.Equal("1", V(g, 0, 0));
-        Menu(x, "Edit", "Redo").PerformClick();
-        Assert.Equal("2", V(g, 0, 0));
-        Menu(x, "Edit", "Undo").PerformClick();
-        Menu(x, "Edit", "Undo").PerformClick();
-        Assert.Equal("", V(g, 0, 0));
+        Ui.Menu(x, "Edit", "Undo").PerformClick();
+        Assert.Equal("1", Ui.V(g, 0, 0));
+        Ui.Menu(x, "Edit", "Redo").PerformClick();
+        Assert.Equal("2", Ui.V(g, 0, 0));
+        Ui.Menu(x, "Edit", "Undo").PerformClick();
+        Ui.Menu(x, "Edit", "Undo").PerformClick();
+        Assert.Equal("", Ui.V(g, 0, 0));
         x.Hide();
     }
 
@@ -112,20 +93,20 @@ public class EditingTests
         DataGridView g = Ui.Grid(x, 0);
         Edit(g, 0, 0, "1");
         Edit(g, 0, 0, "2");
-        Menu(x, "Edit", "Undo").PerformClick();
+        Ui.Menu(x, "Edit", "Undo").PerformClick();
         Edit(g, 1, 0, "5");
-        Menu(x, "Edit", "Redo").PerformClick();
-        Assert.Equal("1", V(g, 0, 0));
-        Menu(x, "Edit", "Undo").PerformClick();
-        Assert.Equal("", V(g, 1, 0));
-        Assert.Equal("1", V(g, 0, 0));
+        Ui.Menu(x, "Edit", "Redo").PerformClick();
+        Assert.Equal("1", Ui.V(g, 0, 0));
+        Ui.Menu(x, "Edit", "Undo").PerformClick();
+        Assert.Equal("", Ui.V(g, 1, 0));
+        Assert.Equal("1", Ui.V(g, 0, 0));
         // A block change after an undo is undone as one step too.
-        Menu(x, "Edit", "Undo").PerformClick();
+        Ui.Menu(x, "Edit", "Undo").PerformClick();
         Edit(g, 0, 1, "a");
-        Select(g, 0, 1, 0, 1);
+        Ui.Select(g, 0, 1, 0, 1);
         ToolButton(x, "Cut").PerformClick();
-        Menu(x, "Edit", "Undo").PerformClick();
-        Assert.Equal("a", V(g, 0, 1));
+        Ui.Menu(x, "Edit", "Undo").PerformClick();
+        Assert.Equal("a", Ui.V(g, 0, 1));
         x.Hide();
     }
 
@@ -136,8 +117,8 @@ public class EditingTests
         DataGridView g = Ui.Grid(x, 0);
         Edit(g, 2, 2, "7");
         Edit(g, 2, 2, "7");
-        Menu(x, "Edit", "Undo").PerformClick();
-        Assert.Equal("", V(g, 2, 2));
+        Ui.Menu(x, "Edit", "Undo").PerformClick();
+        Assert.Equal("", Ui.V(g, 2, 2));
         x.Hide();
     }
 
@@ -147,23 +128,23 @@ public class EditingTests
         XSheet x = Ui.Start();
         DataGridView g = Ui.Grid(x, 0);
         g[0, 0].Value = "a"; g[1, 0].Value = "b"; g[0, 1].Value = "c"; g[1, 1].Value = "d";
-        Select(g, 0, 0, 1, 1);
+        Ui.Select(g, 0, 0, 1, 1);
         ToolButton(x, "Copy").PerformClick();
-        Select(g, 3, 3, 3, 3);
+        Ui.Select(g, 3, 3, 3, 3);
         ToolButton(x, "Paste").PerformClick();
-        Assert.Equal(new[] { "a", "b", "c", "d" }, new[] { V(g, 3, 3), V(g, 4, 3), V(g, 3, 4), V(g, 4, 4) });
-        Select(g, 0, 0, 1, 0);
+        Assert.Equal(new[] { "a", "b", "c", "d" }, new[] { Ui.V(g, 3, 3), Ui.V(g, 4, 3), Ui.V(g, 3, 4), Ui.V(g, 4, 4) });
+        Ui.Select(g, 0, 0, 1, 0);
         ToolButton(x, "Cut").PerformClick();
-        Assert.Equal("", V(g, 0, 0));
-        Select(g, 6, 0, 6, 0);
+        Assert.Equal("", Ui.V(g, 0, 0));
+        Ui.Select(g, 6, 0, 6, 0);
         ToolButton(x, "Paste").PerformClick();
-        Assert.Equal("a", V(g, 6, 0));
-        Assert.Equal("b", V(g, 7, 0));
-        Select(g, 3, 3, 4, 4);
+        Assert.Equal("a", Ui.V(g, 6, 0));
+        Assert.Equal("b", Ui.V(g, 7, 0));
+        Ui.Select(g, 3, 3, 4, 4);
         g.Focus();
         Application.DoEvents();
-        Menu(x, "Edit", "Clear").PerformClick();
-        Assert.Equal("", V(g, 4, 4));
+        Ui.Menu(x, "Edit", "Clear").PerformClick();
+        Assert.Equal("", Ui.V(g, 4, 4));
         x.Hide();
     }
 
@@ -173,19 +154,19 @@ public class EditingTests
         XSheet x = Ui.Start();
         DataGridView g = Ui.Grid(x, 0);
         g[0, 0].Value = "a"; g[1, 0].Value = "b"; g[0, 1].Value = "c";
-        Select(g, 0, 0, 0, 0);
-        ToolStripMenuItem cells = Menu(x, "Insert", "Cells");
+        Ui.Select(g, 0, 0, 0, 0);
+        ToolStripMenuItem cells = Ui.Menu(x, "Insert", "Cells");
         ((ToolStripMenuItem)cells.DropDownItems[0]).PerformClick();   // Shift Columns
-        Assert.Equal(new[] { "", "a", "b" }, new[] { V(g, 0, 0), V(g, 1, 0), V(g, 2, 0) });
-        Select(g, 1, 0, 1, 0);
+        Assert.Equal(new[] { "", "a", "b" }, new[] { Ui.V(g, 0, 0), Ui.V(g, 1, 0), Ui.V(g, 2, 0) });
+        Ui.Select(g, 1, 0, 1, 0);
         ((ToolStripMenuItem)cells.DropDownItems[1]).PerformClick();   // Shift Rows
-        Assert.Equal(new[] { "", "a" }, new[] { V(g, 1, 0), V(g, 1, 1) });
-        Select(g, 0, 1, 0, 1);
-        Menu(x, "Insert", "Rows").PerformClick();
-        Assert.Equal("c", V(g, 0, 2));
-        Select(g, 0, 0, 0, 0);
-        Menu(x, "Insert", "Columns").PerformClick();
-        Assert.Equal("c", V(g, 1, 2));
+        Assert.Equal(new[] { "", "a" }, new[] { Ui.V(g, 1, 0), Ui.V(g, 1, 1) });
+        Ui.Select(g, 0, 1, 0, 1);
+        Ui.Menu(x, "Insert", "Rows").PerformClick();
+        Assert.Equal("c", Ui.V(g, 0, 2));
+        Ui.Select(g, 0, 0, 0, 0);
+        Ui.Menu(x, "Insert", "Columns").PerformClick();
+        Assert.Equal("c", Ui.V(g, 1, 2));
         x.Hide();
     }
 
@@ -195,7 +176,7 @@ public class EditingTests
         XSheet x = Ui.Start();
         DataGridView g = Ui.Grid(x, 0);
         g[0, 0].Value = "1.5"; g[0, 1].Value = "2"; g[0, 2].Value = "x";
-        Select(g, 0, 0, 0, 2);
+        Ui.Select(g, 0, 0, 0, 2);
         Ui.Get<Button>(x, "b_bold").PerformClick();
         Ui.Get<Button>(x, "b_underline").PerformClick();
         Assert.True(g[0, 1].Style.Font.Bold);
@@ -207,7 +188,7 @@ public class EditingTests
         typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(alligns[8], new object[] { EventArgs.Empty });
         Assert.Equal(DataGridViewContentAlignment.BottomRight, g[0, 0].Style.Alignment);
         ToolButton(x, "Sum").PerformClick();
-        Assert.Equal("3.5", V(g, 0, 3));
+        Assert.Equal("3.5", Ui.V(g, 0, 3));
         x.Hide();
     }
 
@@ -249,14 +230,6 @@ public class EditingTests
         return name;
     }
 
-    static string[] Tabs(XSheet x)
-    {
-        TabControl tabs = Ui.Get<TabControl>(x, "tabcontrol");
-        string[] names = new string[tabs.TabCount];
-        for (int i = 0; i < names.Length; i++) names[i] = tabs.TabPages[i].Text;
-        return names;
-    }
-
     [Fact]
     public void TabMenuInsertsRenamesMovesCopiesSwapsClearsAndDeletesSheets()
     {
@@ -265,11 +238,11 @@ public class EditingTests
         Ui.Grid(x, 1)[0, 0].Value = "two";
         Ui.Modal(() => TabMenu(x, 1, "Insert After"), f => Name(f, "New"));
         Ui.Modal(() => TabMenu(x, 0, "Insert Before"), f => Name(f, "First"));
-        Assert.Equal(new[] { "First", "Sheet 1", "Sheet 2", "New", "Sheet 3" }, Tabs(x));
+        Assert.Equal(new[] { "First", "Sheet 1", "Sheet 2", "New", "Sheet 3" }, Ui.Tabs(x));
         Ui.Modal(() => TabMenu(x, 3, "Rename"), f => Name(f, "Data"));
-        Assert.Equal("Data", Tabs(x)[3]);
+        Assert.Equal("Data", Ui.Tabs(x)[3]);
         TabMenu(x, 1, "Move After", "Data");
-        Assert.Equal(new[] { "First", "Sheet 2", "Data", "Sheet 1", "Sheet 3" }, Tabs(x));
+        Assert.Equal(new[] { "First", "Sheet 2", "Data", "Sheet 1", "Sheet 3" }, Ui.Tabs(x));
         Assert.Equal("one", "" + Ui.Grid(x, 3)[0, 0].Value);
         TabMenu(x, 1, "Copy", "Sheet 3");
         Assert.Equal("two", "" + Ui.Grid(x, 4)[0, 0].Value);
@@ -279,12 +252,12 @@ public class EditingTests
         TabMenu(x, 4, "Clear");
         Assert.Equal("", "" + Ui.Grid(x, 4)[0, 0].Value);
         TabMenu(x, 2, "Delete");
-        Assert.Equal(new[] { "First", "Sheet 2", "Sheet 1", "Sheet 3" }, Tabs(x));
+        Assert.Equal(new[] { "First", "Sheet 2", "Sheet 1", "Sheet 3" }, Ui.Tabs(x));
         // The grid events follow each grid after the moves: a click on the last sheet's cell
         // shows that cell's reference.
         DataGridView last = Ui.Grid(x, 3);
         Ui.Get<TabControl>(x, "tabcontrol").SelectedIndex = 3;
-        Select(last, 2, 4, 2, 4);
+        Ui.Select(last, 2, 4, 2, 4);
         Assert.Equal("C5", Ui.Get<TextBox>(x, "cellbox").Text);
         x.Hide();
     }
@@ -299,7 +272,7 @@ public class EditingTests
         Assert.Contains("Invalid", seen[1]);
         seen = Ui.Modal(() => TabMenu(x, 0, "Rename"), f => { Name(f, ""); Ui.Find<Button>(f, "Cancel").PerformClick(); }, box => box.Close());
         Assert.Contains("Argument required", seen[1]);
-        Assert.Equal(new[] { "Sheet 1", "Sheet 2", "Sheet 3" }, Tabs(x));
+        Assert.Equal(new[] { "Sheet 1", "Sheet 2", "Sheet 3" }, Ui.Tabs(x));
         x.Hide();
     }
 
@@ -329,18 +302,18 @@ public class EditingTests
         for (int j = 0; j < 4; j++) g[0, j].Value = "r" + j;
         g[1, 0].Value = "b";
         HeaderMenu(x, g, true, 1, "Insert");
-        Assert.Equal(new[] { "r0", "", "r1", "r2" }, new[] { V(g, 0, 0), V(g, 0, 1), V(g, 0, 2), V(g, 0, 3) });
+        Assert.Equal(new[] { "r0", "", "r1", "r2" }, new[] { Ui.V(g, 0, 0), Ui.V(g, 0, 1), Ui.V(g, 0, 2), Ui.V(g, 0, 3) });
         HeaderMenu(x, g, true, 0, "Delete", "2");
-        Assert.Equal(new[] { "r1", "r2", "r3" }, new[] { V(g, 0, 0), V(g, 0, 1), V(g, 0, 2) });
+        Assert.Equal(new[] { "r1", "r2", "r3" }, new[] { Ui.V(g, 0, 0), Ui.V(g, 0, 1), Ui.V(g, 0, 2) });
         Assert.Empty(x.Controls.OfType<DialogBox>());
         HeaderMenu(x, g, false, 0, "Insert");
-        Assert.Equal("r1", V(g, 1, 0));
+        Assert.Equal("r1", Ui.V(g, 1, 0));
         HeaderMenu(x, g, false, 0, "Delete", "1");
-        Assert.Equal("r1", V(g, 0, 0));
+        Assert.Equal("r1", Ui.V(g, 0, 0));
         HeaderMenu(x, g, true, 1, "Clear");
-        Assert.Equal("", V(g, 0, 1));
+        Assert.Equal("", Ui.V(g, 0, 1));
         HeaderMenu(x, g, false, 0, "Clear");
-        Assert.Equal("", V(g, 0, 0));
+        Assert.Equal("", Ui.V(g, 0, 0));
         x.Hide();
     }
 
@@ -349,7 +322,7 @@ public class EditingTests
     {
         XSheet x = Ui.Start();
         DataGridView g = Ui.Grid(x, 0);
-        Select(g, 1, 1, 2, 3);
+        Ui.Select(g, 1, 1, 2, 3);
         typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)
             .Invoke(x, new object[] { new KeyEventArgs(Keys.F1) });
         Assert.Equal("($B2:$C4)", Ui.Get<TextBox>(x, "formulabox").Text);

@@ -6,15 +6,6 @@ using Xunit;
 // Jobs 3, 4, 14 and 15: Open (.xs, .csv, recent files), Save and Save As, Import and Sort.
 public class FileTests
 {
-    static ToolStripMenuItem Menu(XSheet x, string top, string item)
-    {
-        foreach (ToolStripItem t in x.MainMenuStrip.Items)
-            if (t.Text == top)
-                foreach (ToolStripItem i in ((ToolStripMenuItem)t).DropDownItems)
-                    if (i.Text == item) return (ToolStripMenuItem)i;
-        throw new ArgumentException(item);
-    }
-
     static T First<T>(Control c) where T : Control
     {
         foreach (Control child in c.Controls)
@@ -44,8 +35,6 @@ public class FileTests
         Directory.CreateDirectory(dir);
         return Path.Combine(dir, name);
     }
-
-    static string V(DataGridView g, int col, int row) { return "" + g[col, row].Value; }
 
     // The Import dialog: file or clipboard text, target sheet and cell, delimiters, then Load and Import.
     static Action<Form> Import(string file, int sheet, string cell, params string[] delims)
@@ -105,13 +94,13 @@ public class FileTests
             "<cell>\nred\n0,0\n3\n255,0,0\n0,0,255\nArial,12,Bold\n</cell>\n</grid>\n" +
             "<grid>\n<name>\nMore\n<colwidth>\n50,50,50,50\n</grid>\n<script>\n@a=1\n</script>\n");
         XSheet x = Ui.Start();
-        Ui.Modal(() => Menu(x, "File", "Open").PerformClick(), FileName(path));
+        Ui.Modal(() => Ui.Menu(x, "File", "Open").PerformClick(), FileName(path));
         TabControl tabs = Ui.Get<TabControl>(x, "tabcontrol");
         Assert.Equal(new[] { "Data", "More" }, new[] { tabs.TabPages[0].Text, tabs.TabPages[1].Text });
         DataGridView g = Ui.Grid(x, 0);
         Assert.Equal(4, g.ColumnCount);
         Assert.Equal(90, g.Columns[0].Width);
-        Assert.Equal("hello", V(g, 1, 2));
+        Assert.Equal("hello", Ui.V(g, 1, 2));
         Assert.Equal(System.Drawing.Color.FromArgb(255, 0, 0), g[0, 0].Style.BackColor);
         Assert.True(g[0, 0].Style.Font.Bold);
         Assert.Equal("@a=1", Ui.Get<string>(x, "script"));
@@ -130,8 +119,8 @@ public class FileTests
         ToolStripItem item = null;
         foreach (ToolStripItem i in recent.DropDownItems) if (i.Text == path) item = i;
         item.PerformClick();
-        Assert.Equal("b", V(Ui.Grid(x, 0), 1, 0));
-        Assert.Equal("2", V(Ui.Grid(x, 0), 1, 1));
+        Assert.Equal("b", Ui.V(Ui.Grid(x, 0), 1, 0));
+        Assert.Equal("2", Ui.V(Ui.Grid(x, 0), 1, 1));
         x.Hide();
     }
 
@@ -145,7 +134,7 @@ public class FileTests
         g[1, 1].Value = "a>b";
         g[2, 3].Style.BackColor = System.Drawing.Color.Yellow;
         Ui.Set(x, "modified", true);
-        var seen = Ui.Modal(() => Menu(x, "File", "Save As").PerformClick(), f =>
+        var seen = Ui.Modal(() => Ui.Menu(x, "File", "Save As").PerformClick(), f =>
         {
             Ui.Find<RadioButton>(f, "Do not save style").Checked = true;
             Ui.Find<Button>(f, "OK").PerformClick();
@@ -159,7 +148,7 @@ public class FileTests
 
         g[1, 1].Value = "";
         Ui.Call(x, "loadFile");
-        Assert.Equal("a>b", V(Ui.Grid(x, 0), 1, 1));
+        Assert.Equal("a>b", Ui.V(Ui.Grid(x, 0), 1, 1));
         x.Hide();
     }
 
@@ -171,13 +160,13 @@ public class FileTests
         XSheet x = Ui.Start();
         Ui.Set(x, "filepath", path);
         Ui.Grid(x, 0)[0, 0].Value = "one";
-        var seen = Ui.Modal(() => Menu(x, "File", "Save").PerformClick(),
+        var seen = Ui.Modal(() => Ui.Menu(x, "File", "Save").PerformClick(),
             f => Ui.Find<Button>(f, "OK").PerformClick());
         Assert.Single(seen);
         Assert.Contains("<savemode>\n1\n", File.ReadAllText(path));
 
         Ui.Grid(x, 0)[0, 0].Value = "two";
-        seen = Ui.Modal(() => Menu(x, "File", "Save").PerformClick());
+        seen = Ui.Modal(() => Ui.Menu(x, "File", "Save").PerformClick());
         Assert.Empty(seen);
         Assert.Contains("<cell>\ntwo\n0,0\n", File.ReadAllText(path));
         x.Hide();
@@ -193,7 +182,7 @@ public class FileTests
         {
             string path = Temp(name);
             File.Delete(path);
-            var seen = Ui.Modal(() => Menu(x, "File", "Save As").PerformClick(), f =>
+            var seen = Ui.Modal(() => Ui.Menu(x, "File", "Save As").PerformClick(), f =>
             {
                 Ui.Find<RadioButton>(f, "Save as CSV").Checked = true;
                 Ui.Find<Button>(f, "OK").PerformClick();
@@ -232,11 +221,11 @@ public class FileTests
         string path = Temp("import.txt");
         File.WriteAllText(path, "a\tb\r\n1\t2\r\n");
         XSheet x = Ui.Start();
-        var seen = Ui.Modal(() => Menu(x, "Insert", "Import").PerformClick(), Import(path, 1, "B3", "TAB"));
+        var seen = Ui.Modal(() => Ui.Menu(x, "Insert", "Import").PerformClick(), Import(path, 1, "B3", "TAB"));
         Assert.Single(seen);
         DataGridView g = Ui.Grid(x, 1);
-        Assert.Equal(new[] { "a", "b", "1", "2" }, new[] { V(g, 1, 2), V(g, 2, 2), V(g, 1, 3), V(g, 2, 3) });
-        Assert.Equal("", V(Ui.Grid(x, 0), 1, 2));
+        Assert.Equal(new[] { "a", "b", "1", "2" }, new[] { Ui.V(g, 1, 2), Ui.V(g, 2, 2), Ui.V(g, 1, 3), Ui.V(g, 2, 3) });
+        Assert.Equal("", Ui.V(Ui.Grid(x, 0), 1, 2));
         Assert.True(Ui.Get<bool>(x, "modified"));
         x.Hide();
     }
@@ -247,10 +236,10 @@ public class FileTests
         string path = Temp("import.csv");
         File.WriteAllText(path, "id,name\n1,\"Smith, John\"\n");
         XSheet x = Ui.Start();
-        Ui.Modal(() => Menu(x, "Insert", "Import").PerformClick(), Import(path, 0, "C2"));
+        Ui.Modal(() => Ui.Menu(x, "Insert", "Import").PerformClick(), Import(path, 0, "C2"));
         DataGridView g = Ui.Grid(x, 0);
-        Assert.Equal("name", V(g, 3, 1));
-        Assert.Equal("Smith, John", V(g, 3, 2));
+        Assert.Equal("name", Ui.V(g, 3, 1));
+        Assert.Equal("Smith, John", Ui.V(g, 3, 2));
         x.Hide();
     }
 
@@ -259,7 +248,7 @@ public class FileTests
     {
         XSheet x = Ui.Start();
         string message = null;
-        Ui.Modal(() => Menu(x, "Insert", "Import").PerformClick(),
+        Ui.Modal(() => Ui.Menu(x, "Insert", "Import").PerformClick(),
             f => { Ui.Find<Button>(f, "Preview").PerformClick(); f.Close(); },
             box => { message = (string)Ui.Get(box, "msgbox_text"); box.Close(); });
         Assert.Equal("No delimiters specified!", message);
@@ -273,9 +262,9 @@ public class FileTests
         DataGridView g = Ui.Grid(x, 0);
         string[] vals = { "top", "pear", "apple", "fig", "end" };
         for (int i = 0; i < vals.Length; i++) { g[0, i].Value = vals[i]; g[1, i].Value = "" + i; }
-        Ui.Modal(() => Menu(x, "Tools", "Sort").PerformClick(), Sort(0, 1, "2", "4", 0, true, false));
-        Assert.Equal(new[] { "top", "apple", "fig", "pear", "end" }, new[] { V(g, 0, 0), V(g, 0, 1), V(g, 0, 2), V(g, 0, 3), V(g, 0, 4) });
-        Assert.Equal(new[] { "0", "2", "3", "1", "4" }, new[] { V(g, 1, 0), V(g, 1, 1), V(g, 1, 2), V(g, 1, 3), V(g, 1, 4) });
+        Ui.Modal(() => Ui.Menu(x, "Tools", "Sort").PerformClick(), Sort(0, 1, "2", "4", 0, true, false));
+        Assert.Equal(new[] { "top", "apple", "fig", "pear", "end" }, new[] { Ui.V(g, 0, 0), Ui.V(g, 0, 1), Ui.V(g, 0, 2), Ui.V(g, 0, 3), Ui.V(g, 0, 4) });
+        Assert.Equal(new[] { "0", "2", "3", "1", "4" }, new[] { Ui.V(g, 1, 0), Ui.V(g, 1, 1), Ui.V(g, 1, 2), Ui.V(g, 1, 3), Ui.V(g, 1, 4) });
         Assert.True(Ui.Get<bool>(x, "modified"));
         x.Hide();
     }
@@ -287,10 +276,10 @@ public class FileTests
         DataGridView g = Ui.Grid(x, 0);
         string[] vals = { "10", "", "2.5", "-1", "3" };
         for (int i = 0; i < vals.Length; i++) g[0, i].Value = vals[i];
-        Ui.Modal(() => Menu(x, "Tools", "Numeric Sort").PerformClick(), Sort(0, 0, "1", "5", 0, true, true));
-        Assert.Equal(new[] { "-1", "2.5", "3", "10", "" }, new[] { V(g, 0, 0), V(g, 0, 1), V(g, 0, 2), V(g, 0, 3), V(g, 0, 4) });
-        Ui.Modal(() => Menu(x, "Tools", "Numeric Sort").PerformClick(), Sort(0, 0, "1", "5", 0, false, true));
-        Assert.Equal(new[] { "", "10", "3", "2.5", "-1" }, new[] { V(g, 0, 0), V(g, 0, 1), V(g, 0, 2), V(g, 0, 3), V(g, 0, 4) });
+        Ui.Modal(() => Ui.Menu(x, "Tools", "Numeric Sort").PerformClick(), Sort(0, 0, "1", "5", 0, true, true));
+        Assert.Equal(new[] { "-1", "2.5", "3", "10", "" }, new[] { Ui.V(g, 0, 0), Ui.V(g, 0, 1), Ui.V(g, 0, 2), Ui.V(g, 0, 3), Ui.V(g, 0, 4) });
+        Ui.Modal(() => Ui.Menu(x, "Tools", "Numeric Sort").PerformClick(), Sort(0, 0, "1", "5", 0, false, true));
+        Assert.Equal(new[] { "", "10", "3", "2.5", "-1" }, new[] { Ui.V(g, 0, 0), Ui.V(g, 0, 1), Ui.V(g, 0, 2), Ui.V(g, 0, 3), Ui.V(g, 0, 4) });
         x.Hide();
     }
 }

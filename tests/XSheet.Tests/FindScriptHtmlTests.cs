@@ -8,12 +8,6 @@ using Xunit;
 
 public class FindScriptHtmlTests
 {
-    static ToolStripMenuItem Menu(XSheet x, string menu, string item)
-    {
-        var m = (ToolStripMenuItem)x.MainMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == menu);
-        return (ToolStripMenuItem)m.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == item);
-    }
-
     /// <summary>Sheet 1: A1 apple, B2 Apple pie, C3 apple, A4 pear; Sheet 2: B1 apple.</summary>
     static XSheet Fruit()
     {
@@ -64,7 +58,7 @@ public class FindScriptHtmlTests
         XSheet x = Fruit();
         DataGridView g = Ui.Grid(x, 0);
         string all = null, next = null, undone = null;
-        Ui.Modal(() => Menu(x, "Edit", "Find").PerformClick(), f =>
+        Ui.Modal(() => Ui.Menu(x, "Edit", "Find").PerformClick(), f =>
         {
             Box(f, 5).Text = "apple";
             Click(f, "Find All");
@@ -73,9 +67,9 @@ public class FindScriptHtmlTests
             next = Selected(g);
             Box(f, 30).Text = "plum";
             Click(f, "Replace All");
-            Menu(x, "Edit", "Undo").PerformClick();
+            Ui.Menu(x, "Edit", "Undo").PerformClick();
             undone = g[0, 0].Value + " " + g[2, 2].Value;
-            Menu(x, "Edit", "Redo").PerformClick();
+            Ui.Menu(x, "Edit", "Redo").PerformClick();
             Click(f, "Cancel");
         });
         Assert.Equal("Sheet 1 A1, Sheet 1 C3 | A1 C3", all);
@@ -91,7 +85,7 @@ public class FindScriptHtmlTests
     {
         XSheet x = Fruit();
         var seen = new List<string>();
-        Ui.Modal(() => Menu(x, "Edit", "Find").PerformClick(), f =>
+        Ui.Modal(() => Ui.Menu(x, "Edit", "Find").PerformClick(), f =>
         {
             Box(f, 5).Text = "apple";
             // the range boxes come filled with the whole sheet (its 100 rows and the new-row line)
@@ -130,7 +124,7 @@ public class FindScriptHtmlTests
         XSheet x = Fruit();
         TabControl tabs = Ui.Get<TabControl>(x, "tabcontrol");
         var seen = new List<string>();
-        Ui.Modal(() => Menu(x, "Edit", "Find").PerformClick(), f =>
+        Ui.Modal(() => Ui.Menu(x, "Edit", "Find").PerformClick(), f =>
         {
             Box(f, 5).Text = "apple";
             Check(f, "Current Sheet").Checked = false;
@@ -157,7 +151,7 @@ public class FindScriptHtmlTests
         DataGridView g = Ui.Grid(x, 0);
         List<string> seen = null;
         string afterReplace = null;
-        seen = Ui.Modal(() => Menu(x, "Edit", "Replace").PerformClick(), f =>
+        seen = Ui.Modal(() => Ui.Menu(x, "Edit", "Replace").PerformClick(), f =>
         {
             // Replace before any Find: keyword is empty, the code's message comes
             Box(f, 30).Text = "fig";
@@ -168,7 +162,7 @@ public class FindScriptHtmlTests
             Click(f, "Find Next");
             Click(f, "Replace");
             afterReplace = g[0, 0].Value + "|" + g[1, 1].Value + "|" + g[2, 2].Value;
-            Menu(x, "Edit", "Undo").PerformClick();
+            Ui.Menu(x, "Edit", "Undo").PerformClick();
             Click(f, "Cancel");
         });
         Assert.Equal(2, seen.Count);
@@ -207,7 +201,7 @@ public class FindScriptHtmlTests
         XSheet x = Ui.Start();
         Ui.Set(x, "script", "($a1)=1");
         string shown = null, info = null;
-        List<string> seen = Ui.Modal(() => Menu(x, "Tools", "Script").PerformClick(), f =>
+        List<string> seen = Ui.Modal(() => Ui.Menu(x, "Tools", "Script").PerformClick(), f =>
         {
             RichTextBox t = f.Controls.OfType<RichTextBox>().First();
             shown = t.Text;
@@ -239,7 +233,7 @@ public class FindScriptHtmlTests
         string path = Path.Combine(Path.GetTempPath(), "h4page.html");
         File.WriteAllText(path, Page);
         string listed = null;
-        List<string> seen = Ui.Modal(() => Menu(x, "Tools", "HTML").PerformClick(), f =>
+        List<string> seen = Ui.Modal(() => Ui.Menu(x, "Tools", "HTML").PerformClick(), f =>
         {
             f.Controls.OfType<TextBox>().First().Text = File.ReadAllText(path);
             Click(f, "Load");

@@ -6,20 +6,13 @@ using Xunit;
 public class HelpAboutTests
 {
     /// <summary>A submenu item of the main window's menu bar, found by the captions.</summary>
-    static ToolStripMenuItem Menu(XSheet x, string menu, string item)
-    {
-        MenuStrip strip = x.Controls.OfType<MenuStrip>().First();
-        var m = (ToolStripMenuItem)strip.Items.Cast<ToolStripItem>().First(i => i.Text == menu);
-        return (ToolStripMenuItem)m.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == item);
-    }
-
     [Fact]
     public void HelpContentsShowsTopicTreeAndOpensEachTopicPage()
     {
         XSheet x = Ui.Start();
         var pages = new List<string>();
         string afterRoot = null;
-        Ui.Modal(() => Menu(x, "Help", "Contents").PerformClick(), f =>
+        Ui.Modal(() => Ui.Menu(x, "Help", "Contents").PerformClick(), f =>
         {
             TreeView tree = Ui.Get<TreeView>(x, "tree");
             SplitContainer split = Ui.Get<SplitContainer>(x, "split");
@@ -52,7 +45,7 @@ public class HelpAboutTests
         XSheet x = Ui.Start();
         var seen = new List<string>();
         bool logo = false;
-        Ui.Modal(() => Menu(x, "Help", "About XSheet").PerformClick(), f =>
+        Ui.Modal(() => Ui.Menu(x, "Help", "About XSheet").PerformClick(), f =>
         {
             logo = f.Controls.OfType<PictureBox>().Any(p => p.Image != null);
             Button license = Ui.Find<Button>(f, "License");

@@ -9,15 +9,6 @@ using Xunit;
 // the formula box's Enter and the toolbar's Check button.
 public class ScriptTests
 {
-    static ToolStripMenuItem Menu(XSheet x, string top, string item)
-    {
-        foreach (ToolStripItem t in x.MainMenuStrip.Items)
-            if (t.Text == top)
-                foreach (ToolStripItem i in ((ToolStripMenuItem)t).DropDownItems)
-                    if (i.Text == item) return (ToolStripMenuItem)i;
-        throw new ArgumentException(item);
-    }
-
     /// <summary>The messages of the message boxes that trigger shows (Mono draws them, no label holds them).</summary>
     static List<string> Messages(Action trigger)
     {
@@ -63,7 +54,7 @@ public class ScriptTests
             "($b1:$b3)=$a*(1+@vat) #if $a>10\n" +
             "{2}($a1)=sum({1}$b1:$b3)\n" +
             "($c1)=\"Total: \"+decimal({2}$a1,1)\n");
-        Menu(x, "Tools", "Run").PerformClick();
+        Ui.Menu(x, "Tools", "Run").PerformClick();
         Assert.Equal(new[] { "10", "20", "30" }, new[] { V(x, "a1"), V(x, "a2"), V(x, "a3") });
         Assert.Equal(new[] { "", "24", "36" }, new[] { V(x, "b1"), V(x, "b2"), V(x, "b3") });
         Assert.Equal("60", V(x, "a1", 1));

@@ -59,6 +59,35 @@ static class Ui
         throw new MissingMethodException(name);
     }
 
+    /// <summary>A menu item of the main menu, as File > New.</summary>
+    public static ToolStripMenuItem Menu(XSheet x, string top, string item)
+    {
+        foreach (ToolStripItem t in x.MainMenuStrip.Items)
+            if (t.Text == top)
+                foreach (ToolStripItem i in ((ToolStripMenuItem)t).DropDownItems)
+                    if (i.Text == item) return (ToolStripMenuItem)i;
+        throw new ArgumentException(item);
+    }
+
+    /// <summary>Selects the block from (x1, y1) to (x2, y2), the first cell current.</summary>
+    public static void Select(DataGridView g, int x1, int y1, int x2, int y2)
+    {
+        g.ClearSelection();
+        g.CurrentCell = g[x1, y1];
+        for (int i = x1; i <= x2; i++)
+            for (int j = y1; j <= y2; j++) g[i, j].Selected = true;
+    }
+
+    public static string V(DataGridView g, int col, int row) { return "" + g[col, row].Value; }
+
+    public static string[] Tabs(XSheet x)
+    {
+        TabControl tabs = Get<TabControl>(x, "tabcontrol");
+        string[] names = new string[tabs.TabCount];
+        for (int i = 0; i < names.Length; i++) names[i] = tabs.TabPages[i].Text;
+        return names;
+    }
+
     public static DataGridView Grid(XSheet x, int sheet) { return Get<DataGridView[]>(x, "grid")[sheet]; }
 
     /// <summary>
