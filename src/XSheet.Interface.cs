@@ -323,6 +323,9 @@ public partial class XSheet : Form
 		// After the page moves, the grid array is rebuilt in tab order, so grid[n] matches tab n
 		// again.
 		tabcontrol.TabPages.Insert(sheet + shift, page);
+		// The moved sheet is shown (under Mono a removed selected page otherwise leaves the tab
+		// control empty).
+		tabcontrol.SelectedTab = page;
 		ArrayList grids = new ArrayList();
 		for (int n = 0; n < tabcontrol.TabPages.Count; n++)
 			grids.Add(tabcontrol.TabPages[n].Controls[0]);
