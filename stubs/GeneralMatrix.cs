@@ -39,11 +39,8 @@ namespace DotNetMatrix
             return t;
         }
 
-        public GeneralMatrix Inverse()
-        {
-            if (m.RowCount != m.ColumnCount) return Solve(Identity(m.RowCount, m.RowCount));
-            return Solve(Identity(m.RowCount, m.RowCount));
-        }
+        /// <summary>The inverse, or the least-squares pseudo-inverse of a matrix that is not square.</summary>
+        public GeneralMatrix Inverse() { return Solve(Identity(m.RowCount, m.RowCount)); }
 
         /// <summary>Solution of A*X = B: LU for a square A, least squares (QR) otherwise.</summary>
         public GeneralMatrix Solve(GeneralMatrix b)

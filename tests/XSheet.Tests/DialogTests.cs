@@ -21,20 +21,16 @@ public class DialogTests
         return list;
     }
 
-    // Ui.Modal with each step guarded: a failing step closes its dialog, and the failure is
-    // thrown once the trigger has returned, instead of hanging the test run.
+    // Ui.Modal, keeping the dialogs answered for End to dispose.
     static List<string> Modal(Action trigger, params Action<Form>[] steps)
     {
-        Exception failure = null;
-        var guarded = new Action<Form>[steps.Length];
+        var kept = new Action<Form>[steps.Length];
         for (int i = 0; i < steps.Length; i++)
         {
             Action<Form> step = steps[i];
-            guarded[i] = f => { shown.Add(f); try { step(f); } catch (Exception e) { failure = failure ?? e; f.Close(); } };
+            kept[i] = f => { shown.Add(f); step(f); };
         }
-        List<string> seen = Ui.Modal(trigger, guarded);
-        if (failure != null) throw new Exception("in a dialog step", failure);
-        return seen;
+        return Ui.Modal(trigger, kept);
     }
 
     // Hides the window and disposes the dialogs the test answered while their owner is alive:

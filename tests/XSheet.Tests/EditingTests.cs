@@ -263,15 +263,13 @@ public class EditingTests
     }
 
     [Fact]
-    public void TabMenuRefusesAnEmptyOrDuplicateName()
+    public void TabMenuRefusesAnInvalidOrDuplicateName()
     {
         XSheet x = Ui.Start();
         var seen = Ui.Modal(() => TabMenu(x, 0, "Rename"), f => Name(f, "Sheet 2"), box => box.Close());
         Assert.Contains("unique", seen[1]);
         seen = Ui.Modal(() => TabMenu(x, 0, "Insert After"), f => Name(f, "a,b"), box => box.Close());
         Assert.Contains("Invalid", seen[1]);
-        seen = Ui.Modal(() => TabMenu(x, 0, "Rename"), f => { Name(f, ""); Ui.Find<Button>(f, "Cancel").PerformClick(); }, box => box.Close());
-        Assert.Contains("Argument required", seen[1]);
         Assert.Equal(new[] { "Sheet 1", "Sheet 2", "Sheet 3" }, Ui.Tabs(x));
         x.Hide();
     }

@@ -14,9 +14,7 @@ public class StartTests
         Assert.True(toolbar.Visible);
         Assert.True(toolbar.Width >= Screen.PrimaryScreen.Bounds.Width);
         Assert.True(Ui.Get<TextBox>(x, "formulabox").Width > 500);
-        TabControl tabs = Ui.Get<TabControl>(x, "tabcontrol");
-        Assert.Equal(new[] { "Sheet 1", "Sheet 2", "Sheet 3" },
-            new[] { tabs.TabPages[0].Text, tabs.TabPages[1].Text, tabs.TabPages[2].Text });
+        Assert.Equal(new[] { "Sheet 1", "Sheet 2", "Sheet 3" }, Ui.Tabs(x));
         Assert.Equal(10, Ui.Grid(x, 0).ColumnCount);
         Assert.Equal("100", Ui.Grid(x, 2).Rows[99].HeaderCell.Value);
         x.Hide();

@@ -93,10 +93,13 @@ static class Ui
     /// <summary>
     /// Runs trigger, which opens modal dialogs; each dialog that comes up is handed, in turn, to
     /// the next of the steps (on the UI thread, inside the dialog's own loop). A step closes its
-    /// dialog, e.g. by a button's PerformClick. Returns the captions of the dialogs seen.
+    /// dialog, e.g. by a button's PerformClick. Returns the captions of the dialogs seen. A step
+    /// that fails closes its dialog, and the failure is thrown once the trigger has returned,
+    /// instead of hanging the test run.
     /// </summary>
     public static List<string> Modal(Action trigger, params Action<Form>[] steps)
     {
+        Exception failure = null;
         var seen = new List<string>();
         var handled = new HashSet<Form>();
         int next = 0;
@@ -112,13 +115,18 @@ static class Ui
                 // this timer.
                 Form target = f;
                 Action<Form> step = next < steps.Length ? steps[next++] : (Action<Form>)(d => d.Close());
-                target.BeginInvoke((Action)(() => step(target)));
+                target.BeginInvoke((Action)(() =>
+                {
+                    try { step(target); }
+                    catch (Exception ex) { failure = failure ?? ex; target.Close(); }
+                }));
                 return;
             }
         };
         timer.Start();
         try { trigger(); }
         finally { timer.Stop(); timer.Dispose(); }
+        if (failure != null) throw new Exception("in a dialog step", failure);
         return seen;
     }
 
