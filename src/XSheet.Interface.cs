@@ -25,11 +25,6 @@ public partial class XSheet : Form
 				names[n] = "Sheet " + (n + 1);
 		}
 
-		// Rebuilding replaces every grid and clears the variables table, so earlier grids and
-		// their undo logs are dropped.
-		grid = new DataGridView[sht];
-		page = new TabPage[grid.Length];
-
 		if (tabcontrol == null)
 		{
 			tabcontrol = new TabControl();
@@ -37,6 +32,12 @@ public partial class XSheet : Form
 		}
 		else
 			tabcontrol.Controls.Clear();
+
+		// Rebuilding replaces every grid and clears the variables table, so earlier grids and
+		// their undo logs are dropped. The old pages are cleared first, while their grids'
+		// handlers can still find them in grid[].
+		grid = new DataGridView[sht];
+		page = new TabPage[grid.Length];
 
 		// A wider tool panel leaves a shorter toolbar area, so the tab control starts higher (80
 		// rather than 105) and gains 25 pixels of height.

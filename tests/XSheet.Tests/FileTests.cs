@@ -109,6 +109,29 @@ public class FileTests
     }
 
     [Fact]
+    public void NewAndOpenFollowEachOtherAndRebuildTheSheets()
+    {
+        XSheet x = Ui.Start();
+        for (int i = 0; i < 2; i++)
+            Ui.Modal(() => Ui.Menu(x, "File", "New").PerformClick(), f => Ui.Find<Button>(f, "OK").PerformClick());
+        Assert.Equal(3, Ui.Tabs(x).Length);
+        string first = Temp("first.xs"), second = Temp("second.xs");
+        const string head = "<alignment>\n3\n<backcolor>\n255,255,255\n<forecolor>\n0,0,0\n<font>\nArial,10,Regular\n";
+        File.WriteAllText(first, "<xsheet>\n<sheets>\n1\n<columns>\n10\n<rows>\n20\n" + head + "<grid>\n<name>\nOne\n" +
+            "<cell>\nold\n0,0\n</cell>\n</grid>\n");
+        File.WriteAllText(second, "<xsheet>\n<sheets>\n2\n<columns>\n12\n<rows>\n30\n" + head + "<grid>\n<name>\nA\n" +
+            "</grid>\n<grid>\n<name>\nB\n<cell>\nnew\n1,2\n</cell>\n</grid>\n");
+        Ui.Modal(() => Ui.Menu(x, "File", "Open").PerformClick(), FileName(first));
+        Ui.Grid(x, 0).CurrentCell = Ui.Grid(x, 0)[3, 4];
+        var seen = Ui.Modal(() => Ui.Menu(x, "File", "Open").PerformClick(), FileName(second));
+        Assert.Single(seen);
+        Assert.Equal(new[] { "A", "B" }, Ui.Tabs(x));
+        Assert.Equal(12, Ui.Grid(x, 1).ColumnCount);
+        Assert.Equal("new", Ui.V(Ui.Grid(x, 1), 1, 2));
+        x.Hide();
+    }
+
+    [Fact]
     public void RecentFilesItemReopensACsvFile()
     {
         string path = Temp("recent.csv");
