@@ -68,6 +68,21 @@ public partial class XSheet:Form {
 		// Recent
 		m1_recent=new ToolStripMenuItem("Recent Files");
 		
+		// Shortcut keys are set before the items are added: Mono registers an item's shortcut
+		// only when it is added to its menu.
+		m1_new.ShortcutKeys=Keys.N|Keys.Control; 
+		m1_save.ShortcutKeys=Keys.S|Keys.Control;
+		m1_open.ShortcutKeys=Keys.O|Keys.Control;
+		m2_find.ShortcutKeys=Keys.F|Keys.Control;
+		m2_replace.ShortcutKeys=Keys.H|Keys.Control;
+		m2_cut.ShortcutKeys=Keys.X|Keys.Control;
+		m2_copy.ShortcutKeys=Keys.C|Keys.Control;
+		m2_paste.ShortcutKeys=Keys.V|Keys.Control;
+		m2_clear.ShortcutKeys=Keys.Delete;
+		m2_undo.ShortcutKeys=Keys.Z|Keys.Control;
+		m2_redo.ShortcutKeys=Keys.Y|Keys.Control;
+		m1_print.ShortcutKeys=Keys.P|Keys.Control;
+		m4_run.ShortcutKeys=Keys.F9;
 		m1.DropDownItems.Add(m1_new);
 			m1_new.Image=img_new;
 			m1_new.ImageScaling=ToolStripItemImageScaling.None;
@@ -167,12 +182,9 @@ public partial class XSheet:Form {
 		MainMenuStrip=menu;
 		Controls.Add(menu);
 		
-		m1_new.ShortcutKeys=Keys.N|Keys.Control; 
 		m1_new.Click+=delegate {showNewFrame();};
-		m1_save.ShortcutKeys=Keys.S|Keys.Control;
 		m1_save.Click+=delegate {showSaveFrame(false);};
 		m1_saveas.Click+=delegate {showSaveFrame(true);};
-		m1_open.ShortcutKeys=Keys.O|Keys.Control;
 		m1_open.Click+=delegate {
 			OpenFileDialog fd=new OpenFileDialog();
 			fd.Filter="XSheet files (*.xs)|*.xs|CSV files (*.csv)|*.csv|All files (*.*)|*.*";
@@ -185,20 +197,14 @@ public partial class XSheet:Form {
 				else if(f.Extension==".csv") loadCSV();
 			}
 		};
-		m2_find.ShortcutKeys=Keys.F|Keys.Control;
 		m2_find.Click+=delegate {showFindFrame();};
-		m2_replace.ShortcutKeys=Keys.H|Keys.Control;
 		// Replace opens the same frame as Find.
 		m2_replace.Click+=delegate {showFindFrame();};		
-		m2_cut.ShortcutKeys=Keys.X|Keys.Control;
 		// Cut, copy and paste act only when the current grid has focus, so these shortcuts do
 		// nothing while another control is focused.
 		m2_cut.Click+=delegate {if(grid[tabcontrol.SelectedIndex].Focused)cut(grid[tabcontrol.SelectedIndex]);};
-		m2_copy.ShortcutKeys=Keys.C|Keys.Control;
 		m2_copy.Click+=delegate {if(grid[tabcontrol.SelectedIndex].Focused)copy(grid[tabcontrol.SelectedIndex]);};
-		m2_paste.ShortcutKeys=Keys.V|Keys.Control;
 		m2_paste.Click+=delegate {if(grid[tabcontrol.SelectedIndex].Focused)paste(grid[tabcontrol.SelectedIndex]);};
-		m2_clear.ShortcutKeys=Keys.Delete;
 		// Delete clears the selected rectangle. A null selection means nothing is selected, and
 		// the handler returns without clearing.
 		m2_clear.Click+=delegate {
@@ -291,7 +297,6 @@ public partial class XSheet:Form {
 		m2_sheet.Click+=delegate {showSheetFrame();};
 		
 		//Undo
-		m2_undo.ShortcutKeys=Keys.Z|Keys.Control;
 		// A null result from undo means nothing is left to undo, so the sheet is marked
 		// unmodified. Otherwise the returned cells are written back in place.
 		m2_undo.Click+=delegate {
@@ -307,7 +312,6 @@ public partial class XSheet:Form {
 			}
 		};
 		//Redo
-		m2_redo.ShortcutKeys=Keys.Y|Keys.Control;
 		// Redo always leaves the sheet modified. A null result means there is nothing to redo, and
 		// the flag is left as it was.
 		m2_redo.Click+=delegate {
@@ -323,7 +327,6 @@ public partial class XSheet:Form {
 		m4_options.Click+=delegate {showOptionsFrame();};
 		
 		//Print
-		m1_print.ShortcutKeys=Keys.P|Keys.Control;
 		m1_print.Click+=delegate {showPrintFrame();};
 		//Properties
 		m1_properties.Click+=delegate {showPropertiesFrame();};
@@ -338,7 +341,6 @@ public partial class XSheet:Form {
 		//Script
 		m4_script.Click+=delegate {showScriptFrame();};
 		//Run
-		m4_run.ShortcutKeys=Keys.F9;
 		m4_run.Click+=delegate {run();};
 		
 		//Plot

@@ -87,6 +87,22 @@ public class EditingTests
     }
 
     [Fact]
+    public void ShortcutKeysFromTheGridRunTheirMenuItems()
+    {
+        XSheet x = Ui.Start();
+        DataGridView g = Ui.Grid(x, 0);
+        Edit(g, 0, 0, "1");
+        Edit(g, 0, 0, "2");
+        MethodInfo cmdKey = typeof(Control).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic);
+        Func<Keys, bool> press = k => (bool)cmdKey.Invoke(g, new object[] { Message.Create(g.Handle, 0x100, (IntPtr)(k & Keys.KeyCode), IntPtr.Zero), k });
+        Assert.True(press(Keys.Control | Keys.Z));
+        Assert.Equal("1", Ui.V(g, 0, 0));
+        Assert.True(press(Keys.Control | Keys.Y));
+        Assert.Equal("2", Ui.V(g, 0, 0));
+        x.Hide();
+    }
+
+    [Fact]
     public void AnEditAfterUndoDropsTheUndoneStep()
     {
         XSheet x = Ui.Start();
