@@ -25,6 +25,11 @@ public partial class XSheet : Form
 				names[n] = "Sheet " + (n + 1);
 		}
 
+		// Rebuilding replaces every grid and clears the variables table, so earlier grids and
+		// their undo logs are dropped.
+		grid = new DataGridView[sht];
+		page = new TabPage[grid.Length];
+
 		if (tabcontrol == null)
 		{
 			tabcontrol = new TabControl();
@@ -32,12 +37,6 @@ public partial class XSheet : Form
 		}
 		else
 			tabcontrol.Controls.Clear();
-
-		// Rebuilding replaces every grid and clears the variables table, so earlier grids and
-		// their undo logs are dropped. The old pages are cleared first, while their grids'
-		// handlers can still find them in grid[].
-		grid = new DataGridView[sht];
-		page = new TabPage[grid.Length];
 
 		// A wider tool panel leaves a shorter toolbar area, so the tab control starts higher (80
 		// rather than 105) and gains 25 pixels of height.
@@ -51,6 +50,8 @@ public partial class XSheet : Form
 			// The sheet index is the grid's place in grid[], which follows the tab order after
 			// sheets are inserted, moved or deleted.
 			int idx = Array.IndexOf(grid, sender);
+			// A grid of an earlier workbook, no longer in grid[], does nothing.
+			if (idx < 0) return;
 			scroll(grid[idx]);
 		};
 
@@ -118,6 +119,7 @@ public partial class XSheet : Form
 			grid[n].RowHeaderMouseClick += delegate(object sender, DataGridViewCellMouseEventArgs e)
 			{
 				int idx = Array.IndexOf(grid, sender);
+				if (idx < 0) return;
 				grid[idx].SelectionMode = DataGridViewSelectionMode.RowHeaderSelect;
 				if (e.Button == MouseButtons.Right)
 					rowClick(grid[idx], e);
@@ -127,6 +129,7 @@ public partial class XSheet : Form
 			grid[n].ColumnHeaderMouseClick += delegate(object sender, DataGridViewCellMouseEventArgs e)
 			{
 				int idx = Array.IndexOf(grid, sender);
+				if (idx < 0) return;
 				grid[idx].SelectionMode = DataGridViewSelectionMode.ColumnHeaderSelect;
 				if (e.Button == MouseButtons.Right)
 					columnClick(grid[idx], e);
@@ -136,6 +139,7 @@ public partial class XSheet : Form
 			DataGridViewCellEventHandler CellEndEdit = delegate(object sender, DataGridViewCellEventArgs e)
 			{
 				int idx = Array.IndexOf(grid, sender);
+				if (idx < 0) return;
 				cellChanged(grid[idx],e.ColumnIndex, e.RowIndex);
 			};
 			grid[n].CellEndEdit += CellEndEdit;

@@ -122,8 +122,10 @@ public class FileTests
         File.WriteAllText(second, "<xsheet>\n<sheets>\n2\n<columns>\n12\n<rows>\n30\n" + head + "<grid>\n<name>\nA\n" +
             "</grid>\n<grid>\n<name>\nB\n<cell>\nnew\n1,2\n</cell>\n</grid>\n");
         Ui.Modal(() => Ui.Menu(x, "File", "Open").PerformClick(), FileName(first));
-        Ui.Grid(x, 0).CurrentCell = Ui.Grid(x, 0)[3, 4];
+        DataGridView old = Ui.Grid(x, 0);
+        old.CurrentCell = old[3, 4];
         var seen = Ui.Modal(() => Ui.Menu(x, "File", "Open").PerformClick(), FileName(second));
+        old.CurrentCell = old[2, 2];
         Assert.Single(seen);
         Assert.Equal(new[] { "A", "B" }, Ui.Tabs(x));
         Assert.Equal(12, Ui.Grid(x, 1).ColumnCount);
