@@ -525,6 +525,9 @@ public partial class XSheet : Form {
 		loadToolBar();
 		loadSettings();
 		loadGrid(settings.sheets, settings.columns, settings.rows, settings.sheetnames);//Loads grids it will be the only component possible to get over without resizeComponents method.
+		// Where no window manager maximises the window, it is given the screen's bounds once it
+		// is loaded (and auto-scaled); the resize lays out the toolbar.
+		Load += delegate { Bounds = screen; };
 		loadFunctions();                                    //Loads built-in functions
 		loadTabMenu();                                      //Loads tab menu (the menu appears when clicked to a sheet name).
 		loadPromptDialog();

@@ -307,7 +307,6 @@ public partial class XSheet : Form
         // - 8 = 884. Grids take the screen height minus 130 for the toolbar and tabs.
         toolpanelresizer = new EventHandler(delegate(object a, EventArgs e)//resizes toolpanel items to accomodate the screen
         {
-            searchbox.Width = screen.Width - stylesep.Location.X - 40; 
             separator2.Size = new Size(separator2.Size.Width,screen.Height-70);
             stylesep.Size   = new Size(stylesep.Size.Width, screen.Height - 70);
             formulabox.Width = screen.Width - formulabox.Location.X - 8;

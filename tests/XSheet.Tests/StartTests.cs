@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Drawing;
 using System.Windows.Forms;
 using Xunit;
 
@@ -17,6 +19,25 @@ public class StartTests
         Assert.Equal(new[] { "Sheet 1", "Sheet 2", "Sheet 3" }, Ui.Tabs(x));
         Assert.Equal(10, Ui.Grid(x, 0).ColumnCount);
         Assert.Equal("100", Ui.Grid(x, 2).Rows[99].HeaderCell.Value);
+        x.Hide();
+    }
+
+    [Fact]
+    public void FormattingGroupAndCurrentColumnLieInTheWindowUncovered()
+    {
+        XSheet x = Ui.Start();
+        Panel toolbar = Ui.Get<Panel>(x, "toolpanel");
+        var controls = new List<Control>(Ui.Get<Panel[]>(x, "alligns"));
+        foreach (string name in new[] { "col_search", "fontbox", "fontsizes", "b_bold", "b_italic", "b_underline", "textcolorbutton", "fillcolorbutton" })
+            controls.Add(Ui.Get<Control>(x, name));
+        foreach (Control c in controls)
+        {
+            Assert.True(x.ClientRectangle.Contains(x.RectangleToClient(toolbar.RectangleToScreen(c.Bounds))), c.Name + c.Text);
+            // A control added earlier lies on top.
+            foreach (Control other in toolbar.Controls)
+                if (toolbar.Controls.GetChildIndex(other) < toolbar.Controls.GetChildIndex(c))
+                    Assert.False(other.Bounds.IntersectsWith(c.Bounds), c.Text + " under " + other);
+        }
         x.Hide();
     }
 
