@@ -689,17 +689,11 @@ public partial class XSheet : Form
 			copy.Append("\n");
 		}
 
-		// Trailing tabs and newlines are trimmed so pasting back does not write empty cells past
-		// the copied block.
-		int len = copy.Length;
-		for (int n = len - 1; n >= 0; n--)
-		{
-			if (copy[n] == '\n' || copy[n] == '\t')
-				copy.Remove(n, 1);
-			else
-				break;
-		}
-		Clipboard.SetText(copy.ToString());
+		// Each row's last tab and the final newline are dropped, so pasting writes exactly the
+		// copied block; a lone empty cell leaves empty text, which SetText refuses.
+		copy.Replace("\t\n", "\n");
+		copy.Length--;
+		Clipboard.SetDataObject(copy.ToString());
 	}
 
 	private void clear(DataGridView grd, int x1, int y1, int x2, int y2)
@@ -725,7 +719,9 @@ public partial class XSheet : Form
 				copy.Append(grd[n, i].Value + "\t");
 			copy.Append("\n");
 		}
-		Clipboard.SetText(copy.ToString());
+		copy.Replace("\t\n", "\n");
+		copy.Length--;
+		Clipboard.SetDataObject(copy.ToString());
 
 
 
@@ -835,15 +831,9 @@ public partial class XSheet : Form
 		// Nothing selected means the clipboard is left as it was.
 		if (copy.Length < 1) return;
 
-		int len = copy.Length;
-		for (int n = len - 1; n >= 0; n--)
-		{
-			if (copy[n] == '\n' || copy[n] == '\t')
-				copy.Remove(n, 1);
-			else
-				break;
-		}
-		Clipboard.SetText(copy.ToString());
+		copy.Replace("\t\n", "\n");
+		copy.Length--;
+		Clipboard.SetDataObject(copy.ToString());
 	}
 
 	private void paste(DataGridView grd)
@@ -870,7 +860,7 @@ public partial class XSheet : Form
 
 	private void cut(DataGridView grd)
 	{
-		// The grid is captured before the selection check, and the inner copy leaves trimmed text
+		// The grid is captured before the selection check, and the inner copy leaves the block's text
 		// on the clipboard.
 		string[,] data = getData(grd);
 		if (grd.SelectedCells.Count < 1) return;

@@ -144,11 +144,13 @@ public class EditingTests
         XSheet x = Ui.Start();
         DataGridView g = Ui.Grid(x, 0);
         g[0, 0].Value = "a"; g[1, 0].Value = "b"; g[0, 1].Value = "c"; g[1, 1].Value = "d";
+        g[5, 3].Value = "keep";
         Ui.Select(g, 0, 0, 1, 1);
         ToolButton(x, "Copy").PerformClick();
         Ui.Select(g, 3, 3, 3, 3);
         ToolButton(x, "Paste").PerformClick();
         Assert.Equal(new[] { "a", "b", "c", "d" }, new[] { Ui.V(g, 3, 3), Ui.V(g, 4, 3), Ui.V(g, 3, 4), Ui.V(g, 4, 4) });
+        Assert.Equal("keep", Ui.V(g, 5, 3));
         Ui.Select(g, 0, 0, 1, 0);
         ToolButton(x, "Cut").PerformClick();
         Assert.Equal("", Ui.V(g, 0, 0));
@@ -156,11 +158,21 @@ public class EditingTests
         ToolButton(x, "Paste").PerformClick();
         Assert.Equal("a", Ui.V(g, 6, 0));
         Assert.Equal("b", Ui.V(g, 7, 0));
-        Ui.Select(g, 3, 3, 4, 4);
+        Ui.Select(g, 3, 3, 3, 4);
         g.Focus();
         Application.DoEvents();
         Ui.Menu(x, "Edit", "Clear").PerformClick();
-        Assert.Equal("", Ui.V(g, 4, 4));
+        Assert.Equal(new[] { "", "", "b" }, new[] { Ui.V(g, 3, 3), Ui.V(g, 3, 4), Ui.V(g, 4, 3) });
+        // Empty cells, a block of them or a lone one, copy as empty cells.
+        foreach (int size in new[] { 1, 0 })
+        {
+            g[3, 3].Value = "z"; g[4, 4].Value = "d";
+            Ui.Select(g, 8, 8, 8 + size, 8 + size);
+            ToolButton(x, "Copy").PerformClick();
+            Ui.Select(g, 3, 3, 3, 3);
+            ToolButton(x, "Paste").PerformClick();
+            Assert.Equal(new[] { "", size == 1 ? "" : "d", "keep" }, new[] { Ui.V(g, 3, 3), Ui.V(g, 4, 4), Ui.V(g, 5, 3) });
+        }
         x.Hide();
     }
 
