@@ -114,6 +114,7 @@ public partial class XSheet : Form
 			log.index = 0;
 			grid[n].Tag = log;	// tag stores datalog class for undo
 			grid[n].SelectionChanged += selchanged;
+			grid[n].MouseUp += headerMenu;
 
 			// right click menus for the row header
 			grid[n].RowHeaderMouseClick += delegate(object sender, DataGridViewCellMouseEventArgs e)
@@ -425,6 +426,26 @@ public partial class XSheet : Form
 		return int.TryParse(str, out n);
 	}
 
+	// Mono's DataGridView raises no RowHeaderMouseClick and shows no header cell's menu, so there
+	// a right click on a header builds the header's menu and shows it.
+	private void headerMenu(object sender, MouseEventArgs e)
+	{
+		if (e.Button != MouseButtons.Right || Type.GetType("Mono.Runtime") == null) return;
+		DataGridView grd = (DataGridView)sender;
+		DataGridView.HitTestInfo hit = grd.HitTest(e.X, e.Y);
+		DataGridViewCellMouseEventArgs args = new DataGridViewCellMouseEventArgs(hit.ColumnIndex, hit.RowIndex, e.X, e.Y, e);
+		if (hit.Type == DataGridViewHitTestType.RowHeader)
+		{
+			rowClick(grd, args);
+			grd.Rows[hit.RowIndex].HeaderCell.ContextMenuStrip.Show(grd, e.Location);
+		}
+		else if (hit.Type == DataGridViewHitTestType.ColumnHeader)
+		{
+			columnClick(grd, args);
+			grd.Columns[hit.ColumnIndex].HeaderCell.ContextMenuStrip.Show(grd, e.Location);
+		}
+	}
+
 	// dynamic methods for grid row header context menu
 	private void rowClick(DataGridView grd, DataGridViewCellMouseEventArgs e)
 	{
@@ -461,17 +482,17 @@ public partial class XSheet : Form
 
 		i_cut.Click += delegate
 		{
-			cut(grd);
+			rowMenuCut(grd, e);
 		};
 
 		i_copy.Click += delegate
 		{
-			copy(grd);
+			rowMenuCopy(grd, e);
 		};
 
 		i_paste.Click += delegate
 		{
-			paste(grd);
+			rowMenuPaste(grd, e);
 		};
 
 		i_insert.Click += delegate
@@ -555,17 +576,17 @@ public partial class XSheet : Form
 
 		i_cut.Click += delegate
 		{
-			cut(grd);
+			columnMenuCut(grd, e);
 		};
 
 		i_copy.Click += delegate
 		{
-			copy(grd);
+			columnMenuCopy(grd, e);
 		};
 
 		i_paste.Click += delegate
 		{
-			paste(grd);
+			columnMenuPaste(grd, e);
 		};
 
 		i_insert.Click += delegate

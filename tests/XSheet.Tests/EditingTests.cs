@@ -302,15 +302,18 @@ public class EditingTests
         x.Hide();
     }
 
-    // The header menus that rowClick and columnClick attach to the clicked header.
-    static void HeaderMenu(XSheet x, DataGridView g, bool row, int index, string item, string count = null)
+    // A right click on a row or column header, through the grid's mouse events; returns the menu
+    // after its item is clicked.
+    static ContextMenuStrip HeaderMenu(XSheet x, DataGridView g, bool row, int index, string item, string count = null)
     {
-        string raise = row ? "OnRowHeaderMouseClick" : "OnColumnHeaderMouseClick";
-        typeof(DataGridView).GetMethod(raise, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(g, new object[] {
-            new DataGridViewCellMouseEventArgs(row ? -1 : index, row ? index : -1, 1, 1, new MouseEventArgs(MouseButtons.Right, 1, 1, 1, 0)) });
+        Rectangle r = g.GetCellDisplayRectangle(row ? -1 : index, row ? index : -1, false);
+        typeof(Control).GetMethod("OnMouseUp", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(g, new object[] {
+            new MouseEventArgs(MouseButtons.Right, 1, r.X + r.Width / 2, r.Y + r.Height / 2, 0) });
         ContextMenuStrip menu = row ? g.Rows[index].HeaderCell.ContextMenuStrip : g.Columns[index].HeaderCell.ContextMenuStrip;
+        Assert.True(menu.Visible);
         foreach (ToolStripItem i in menu.Items) if (i.Text == item) i.PerformClick();
-        if (count == null) return;
+        menu.Close();
+        if (count == null) return menu;
         foreach (Control c in x.Controls)
             if (c is DialogBox)
             {
@@ -318,10 +321,11 @@ public class EditingTests
                 box.textbox.Text = count;
                 Ui.Find<Button>(box, "OK").PerformClick();
             }
+        return menu;
     }
 
     [Fact]
-    public void RowAndColumnHeaderMenusInsertDeleteClearAndCopy()
+    public void RowAndColumnHeaderMenusActOnTheClickedHeader()
     {
         XSheet x = Ui.Start();
         DataGridView g = Ui.Grid(x, 0);
@@ -337,7 +341,12 @@ public class EditingTests
         HeaderMenu(x, g, false, 0, "Delete", "1");
         Assert.Equal("r1", Ui.V(g, 0, 0));
         HeaderMenu(x, g, true, 1, "Clear");
-        Assert.Equal("", Ui.V(g, 0, 1));
+        Assert.Equal(new[] { "r1", "", "r3" }, new[] { Ui.V(g, 0, 0), Ui.V(g, 0, 1), Ui.V(g, 0, 2) });
+        // Cut and Paste act on the clicked header, wherever the selection is.
+        Ui.Select(g, 5, 5, 5, 5);
+        HeaderMenu(x, g, true, 2, "Cut");
+        HeaderMenu(x, g, true, 4, "Paste");
+        Assert.Equal(new[] { "", "r3", "" }, new[] { Ui.V(g, 0, 2), Ui.V(g, 0, 4), Ui.V(g, 1, 4) });
         HeaderMenu(x, g, false, 0, "Clear");
         Assert.Equal("", Ui.V(g, 0, 0));
         x.Hide();
