@@ -357,9 +357,10 @@ public partial class XSheet : Form
             if (rows != fb.grid[0].RowCount || cols != fb.grid[0].ColumnCount)
             {
                 // The old sizes are taken before the loop, because the loop resizes grid[0] first
-                // and later sheets must still see which columns and rows are new.
+                // and later sheets must still see which columns and rows are new. RowCount counts
+                // the new-row line, which becomes the first added row.
                 int i0 = fb.grid[0].ColumnCount;
-                int j0 = fb.grid[0].RowCount;
+                int j0 = fb.grid[0].RowCount - 1;
                 for (int k = 0; k < fb.grid.Length; k++)
                 {
                     fb.grid[k].ColumnCount = cols;

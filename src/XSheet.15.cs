@@ -346,6 +346,7 @@ public partial class XSheet: Form
 				return;
 			}
 			tb_name.Text = chart.name;
+			sheetbox.SelectedIndex = chart.sheet;
 			if (chart.type == ChartArgs.Line) rb_line.Checked = true;
 			else if (chart.type == ChartArgs.Bar) rb_bar.Checked = true;
 			else if (chart.type == ChartArgs.Pie) rb_pie.Checked = true;

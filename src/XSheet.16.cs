@@ -267,7 +267,7 @@ public partial class XSheet : Form
             v.row1 = row1;
             v.col2 = col2;
             v.row2 = row2;
-            v.sheet = owner.tabcontrol.SelectedIndex;
+            v.sheet = sheetbox.SelectedIndex;
             // The stored limits are the final bounds, which equal the user's values whenever those
             // flags are set.
             if (isxmin) {v.isxmin = true; v.xmin = d_xmin;}
@@ -654,7 +654,7 @@ public partial class XSheet : Form
             v.row1 = row1;
             v.col2 = col2;
             v.row2 = row2;
-            v.sheet = owner.tabcontrol.SelectedIndex;
+            v.sheet = sheetbox.SelectedIndex;
             isxmin = false;
             isymin = false;
             isxmax = false;

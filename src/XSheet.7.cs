@@ -602,8 +602,8 @@ public partial class XSheet : Form {
       rb_perbase.CheckedChanged += recalc;
       rb_basein.CheckedChanged += recalc;
 
-      // Rebuilds every row from freshly loaded data, then re-runs Calculate so the chosen base and
-      // mode apply again.
+      // Rebuilds every row and the base currency list from freshly loaded data, then re-runs
+      // Calculate so the chosen base and mode apply again.
       reload.Click += (a, e) => {
         loadCurrency();
         table.Rows.Clear();
@@ -616,6 +616,13 @@ public partial class XSheet : Form {
           table[2, n].Value = printDouble(c.price);
         }
         tlabel.Text = DateTime.Now.ToString("F");
+        object chosen = currbox.SelectedItem;
+        names = new string[currency.Count];
+        for (int n = 0; n < currency.Count; n++) names[n] = ((Currency)currency[n]).symbol;
+        Array.Sort(names);
+        currbox.Items.Clear();
+        currbox.Items.AddRange(names);
+        currbox.SelectedItem = chosen ?? "USD";
         calc.PerformClick();
       };
 

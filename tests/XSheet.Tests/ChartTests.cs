@@ -161,6 +161,34 @@ public class ChartTests
     }
 
     [Fact]
+    public void ChartFromAnotherSheetKeepsAndLoadsItsSheet()
+    {
+        XSheet x = Ui.Start();
+        for (int j = 0; j < 5; j++) { Ui.Grid(x, 1)[1, j].Value = "" + (j + 1); Ui.Grid(x, 1)[2, j].Value = "" + (9 - j); }
+        int loaded = -1;
+        Ui.Modal(() => PlotMenu(x).PerformClick(), f =>
+        {
+            object cd = Dialog(f);
+            Setup(cd, 1, 2, "bars");
+            C<RadioButton>(cd, "rb_bar").Checked = true;
+            C<ComboBox>(cd, "sheetbox").SelectedIndex = 1;
+            Click(f, "Plot");
+            C<RadioButton>(cd, "rb_pie").Checked = true;
+            Setup(cd, 1, 1, "pie");
+            C<ComboBox>(cd, "sheetbox").SelectedIndex = 1;
+            Click(f, "Plot");
+            C<ComboBox>(cd, "sheetbox").SelectedIndex = 0;
+            C<ComboBox>(cd, "namebox").SelectedItem = "bars";
+            Click(f, "Load");
+            loaded = C<ComboBox>(cd, "sheetbox").SelectedIndex;
+            f.Close();
+        });
+        Assert.Equal(1, loaded);
+        Assert.Equal(new object[] { 1, 1 }, new[] { Ui.Get(Chart(x, "bars"), "sheet"), Ui.Get(Chart(x, "pie"), "sheet") });
+        x.Hide();
+    }
+
+    [Fact]
     public void ChartSurvivesSaveAndOpenOfTheWorkbook()
     {
         XSheet x = Filled();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
@@ -173,12 +174,17 @@ public class DialogTests
                 perUnit = Prices(table);
                 Ui.Find<RadioButton>(f, "Units per base currency").Checked = true;
                 perBase = Prices(table);
-                File.WriteAllText(server.Rates, File.ReadAllText(server.Rates).Replace("GBP~British Pound~1.25", "GBP~British Pound~1.35"));
+                File.WriteAllText(server.Rates, File.ReadAllText(server.Rates).Replace("GBP~British Pound~1.25", "GBP~British Pound~1.35")
+                    .Replace("#end#", "NOK~Norwegian Krone~0.09\n#end#"));
                 Ui.Find<Button>(f, "Reload").PerformClick();
                 reloaded = Prices(table);
+                // the base list holds the reloaded symbols and keeps the chosen base
+                Assert.Contains("NOK", All<ComboBox>(f)[0].Items.Cast<object>());
+                Assert.Equal("EUR", All<ComboBox>(f)[0].SelectedItem);
                 f.Close();
             });
             Assert.Equal(9, usd.Count);
+            Assert.Equal(10, reloaded.Count);
             Assert.Equal("1", usd["USD"]);
             Assert.Equal("1.25", usd["GBP"]);
             Assert.Equal("1", perUnit["EUR"]);

@@ -85,10 +85,13 @@ public class PropertiesPrintTests
         Assert.Equal("10", cols);
         Assert.Equal(151, Ui.Grid(x, 2).RowCount);
         Assert.Equal(200, Ui.Grid(x, 0)[3, 3].Style.BackColor.R);
+        // The first added row is numbered and styled like the others.
+        Assert.Equal("101", Ui.Grid(x, 2).Rows[100].HeaderCell.Value);
+        Assert.Equal(200, Ui.Grid(x, 2)[0, 100].Style.BackColor.R);
 
         string file = Path.Combine(Path.GetTempPath(), "h3props.xs");
         Ui.Set(x, "filepath", file);
-        Ui.Call(x, "saveFile", 2, true);
+        Ui.Call(x, "saveFile", 1, true);
         XSheet y = Ui.Start();
         Ui.Set(y, "filepath", file);
         Ui.Call(y, "loadFile");
