@@ -222,9 +222,9 @@ public partial class XSheet:Form {
 		m3_import.Image=img_import;
 		m3_import.ImageScaling=ToolStripItemImageScaling.None;m3_import.Click+=delegate {showImportFrame();};
 		
-		// Shifts the selected cells one row to the right, within the first selected row only. The
-		// selection array is start column, start row, end column, end row, and the grid indexer is
-		// [column,row].
+		// Shifts the selected cells to the right, in every selected row in turn (s[1] walks down the
+		// block). The selection array is start column, start row, end column, end row, and the grid
+		// indexer is [column,row].
 		m3_cells_scolumns.Click+=delegate {
 			DataGridView g=grid[tabcontrol.SelectedIndex];
 			// Snapshot taken before any change so logChange can record the prior state for undo.
@@ -236,14 +236,16 @@ public partial class XSheet:Form {
 			// Copies right to left so each source is read before it is overwritten. With columns
 			// 2..3 selected, diff is 2: column 9 takes column 7, and so on down to column 4, which
 			// takes column 2. Values pushed past the last column are lost.
+			for(;s[1]<=s[3];s[1]++) {
 			for(int i=g.ColumnCount-1;i>s[2];i--)
 				g[i,s[1]].Value=g[i-diff,s[1]].Value;
 			// Empties the vacated block that the shifted values came from.
 			for(int i=s[0];i<=s[2];i++) g[i,s[1]].Value="";
+			}
 			logChange(g,u);
 		};
-		// Same as Shift Columns, but moves the cells of the first selected column downward by the
-		// height of the selection.
+		// Same as Shift Columns, but moves the cells of every selected column (s[0] walks across the
+		// block) downward by the height of the selection.
 		m3_cells_srows.Click+=delegate {
 			DataGridView g=grid[tabcontrol.SelectedIndex];
 			string[,] u=getData(g);
@@ -251,9 +253,11 @@ public partial class XSheet:Form {
 			if(s==null) return;
 			int diff=s[3]-s[1]+1;
 			
+			for(;s[0]<=s[2];s[0]++) {
 			for(int i=g.RowCount-1;i>s[3];i--)
 				g[s[0],i].Value=g[s[0],i-diff].Value;
 			for(int i=s[1];i<=s[3];i++) g[s[0],i].Value="";
+			}
 			logChange(g,u);
 		};
 		

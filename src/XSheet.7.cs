@@ -871,7 +871,8 @@ public partial class XSheet : Form {
           else
             moveSheetAfter(src, ind - 2);
 
-          activesheets.Insert(checked(ind - 1), (string)sheetbox.SelectedItem);
+          // The moved sheet is the selected tab, at its new place.
+          activesheets.Insert(tabcontrol.SelectedIndex, (string)sheetbox.SelectedItem);
         } else if (rb_delete.Checked) {
           // When the shown sheet is being deleted, a neighbouring tab is selected first: tab 0 if
           // it is last in the list, otherwise the next one (or the previous one when it is first).

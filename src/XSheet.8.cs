@@ -414,11 +414,12 @@ public partial class XSheet : Form
                 {
                     Location tmp = (Location)found[i];
                     DataGridViewCell c = grid[tmp.Sheet][tmp.Column, tmp.Row];
-                    if (("" + c.Value).IndexOf(keyword) >= 0)
+                    // Case is matched only when Match Case is ticked, as Find All does.
+                    if (("" + c.Value).IndexOf(keyword, cb_case.Checked ? StringComparison.CurrentCulture : StringComparison.CurrentCultureIgnoreCase) >= 0)
                     {
                         if (!logs.ContainsKey(tmp.Sheet)) logs[tmp.Sheet] = getData(grid[tmp.Sheet]);
                         c.Selected = true;
-                        c.Value = ("" + c.Value).Replace(keyword, replacebox.Text);
+                        c.Value = Regex.Replace("" + c.Value, Regex.Escape(keyword), replacebox.Text.Replace("$", "$$"), cb_case.Checked ? RegexOptions.None : RegexOptions.IgnoreCase);
                     }
                 }
                 foreach (int sh in logs.Keys) logChange(grid[sh], (string[,])logs[sh]);

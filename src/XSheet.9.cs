@@ -635,11 +635,11 @@ public partial class XSheet : Form
 					{
 						if (!table.Columns[i].HeaderText.Contains("Column")) continue;
 						char cur = (char)(65 + i);
-						// When the data fits inside the sheet, a header shows the value of the
-						// target cell in the last data row of that column.
+						// When the data fits inside the sheet, a header shows the name of the
+						// target column.
 						if (startcell[1] + data.GetLength(1) - 1 < gr.RowCount &&
 							startcell[0] + i < gr.ColumnCount)
-								table.Columns[i].HeaderText = (string)gr[startcell[0] + i,startcell[1] + data.GetLength(1) - 1].Value + "";
+								table.Columns[i].HeaderText = gr.Columns[startcell[0] + i].HeaderText;
 						else table.Columns[i].HeaderText =  "Column " + cur;
 					}
 					for(int i = 0;i < data.GetLength(1);i++)
@@ -656,8 +656,9 @@ public partial class XSheet : Form
 				// One placeholder row keeps the row header assignment below from failing on an
 				// empty preview.
 				if (table.Rows.Count == 0) table.Rows.Add(1);
-				table.Rows[0].HeaderCell.Value = "Row " + startcell[1];
-				for(int i = 1;i < table.Rows.Count;i++) table.Rows[i].HeaderCell.Value = "Row " + (startcell[1] + i);
+				// Rows are labelled as the sheet numbers them, from one.
+				table.Rows[0].HeaderCell.Value = "Row " + (startcell[1] + 1);
+				for(int i = 1;i < table.Rows.Count;i++) table.Rows[i].HeaderCell.Value = "Row " + (startcell[1] + i + 1);
 			};
 			
 			// preview button
@@ -692,7 +693,7 @@ public partial class XSheet : Form
 					DataGridView gr = grid[sheetbox.SelectedIndex];
 					if (startcell[1] + data.GetLength(1) - 1 < gr.RowCount &&
 						startcell[0] + i < gr.ColumnCount)
-							table.Columns[i].HeaderText = (string)gr[startcell[0] + i,startcell[1] + data.GetLength(1) - 1].Value + "";
+							table.Columns[i].HeaderText = gr.Columns[startcell[0] + i].HeaderText;
 					else table.Columns[i].HeaderText = "Column " + cur;
 				}
 				for(int i = 0;i < data.GetLength(1);i++)
@@ -705,7 +706,7 @@ public partial class XSheet : Form
 					}
 					table.Rows.Add(row);
 				}
-				for(int i = 0;i < table.Rows.Count;i++) table.Rows[i].HeaderCell.Value = "Row " + (startcell[1] + i);
+				for(int i = 0;i < table.Rows.Count;i++) table.Rows[i].HeaderCell.Value = "Row " + (startcell[1] + i + 1);
 			};
 			
 			// import button

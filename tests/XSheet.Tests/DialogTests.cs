@@ -314,6 +314,17 @@ public class DialogTests
     }
 
     [Fact]
+    public void SheetDialogMovesASheetAfterTheLast()
+    {
+        XSheet x = Ui.Start();
+        var seen = SheetOp(x, (f, c, name) => { Ui.Find<RadioButton>(f, "Move").Checked = true; c[0].SelectedItem = "Sheet 1"; c[3].SelectedItem = "After"; c[4].SelectedItem = "Sheet 3"; });
+        Assert.Single(seen);
+        Assert.False(Ui.Get<Form>(x, "sheetframe").Visible);
+        Assert.Equal(new[] { "Sheet 2", "Sheet 3", "Sheet 1" }, Ui.Tabs(x));
+        End(x);
+    }
+
+    [Fact]
     public void SheetDialogRefusesAMoveAgainstTheNameOrder()
     {
         XSheet x = Ui.Start();

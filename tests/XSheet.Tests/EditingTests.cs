@@ -199,6 +199,24 @@ public class EditingTests
     }
 
     [Fact]
+    public void InsertCellsShiftsEveryRowAndColumnOfTheSelectedBlock()
+    {
+        XSheet x = Ui.Start();
+        DataGridView g = Ui.Grid(x, 0);
+        g[1, 1].Value = "B2"; g[2, 1].Value = "C2"; g[1, 2].Value = "B3"; g[2, 2].Value = "C3";
+        ToolStripMenuItem cells = Ui.Menu(x, "Insert", "Cells");
+        Ui.Select(g, 1, 1, 2, 2);
+        ((ToolStripMenuItem)cells.DropDownItems[0]).PerformClick();   // Shift Columns
+        Assert.Equal(new[] { "", "", "B2", "C2", "B3", "C3" },
+            new[] { Ui.V(g, 1, 1), Ui.V(g, 2, 2), Ui.V(g, 3, 1), Ui.V(g, 4, 1), Ui.V(g, 3, 2), Ui.V(g, 4, 2) });
+        Ui.Select(g, 3, 1, 4, 2);
+        ((ToolStripMenuItem)cells.DropDownItems[1]).PerformClick();   // Shift Rows
+        Assert.Equal(new[] { "", "", "B2", "B3", "C2", "C3" },
+            new[] { Ui.V(g, 3, 1), Ui.V(g, 4, 2), Ui.V(g, 3, 3), Ui.V(g, 3, 4), Ui.V(g, 4, 3), Ui.V(g, 4, 4) });
+        x.Hide();
+    }
+
+    [Fact]
     public void FormattingToolbarStylesTheSelectionAndSumWritesTheSum()
     {
         XSheet x = Ui.Start();

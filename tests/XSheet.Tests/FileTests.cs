@@ -41,6 +41,15 @@ public class FileTests
     {
         return f =>
         {
+            ImportSetup(f, file, sheet, cell, delims);
+            Ui.Find<Button>(f, "Load").PerformClick();
+            Ui.Find<Button>(f, "Import").PerformClick();
+        };
+    }
+
+    static void ImportSetup(Form f, string file, int sheet, string cell, string[] delims)
+    {
+        {
             TextBox filebox = null, cellbox = null;
             foreach (Control c in f.Controls)
                 if (c is TextBox) { if (c.Width > 300) filebox = (TextBox)c; else cellbox = (TextBox)c; }
@@ -56,9 +65,7 @@ public class FileTests
                 list.SelectedIndex = d.Length == 1 ? list.Items.IndexOf(d[0]) : list.Items.IndexOf(d);
                 Ui.Find<Button>(f, "Add").PerformClick();
             }
-            Ui.Find<Button>(f, "Load").PerformClick();
-            Ui.Find<Button>(f, "Import").PerformClick();
-        };
+        }
     }
 
     // The Sort dialog on the current sheet: columns by index, rows as the row headers number them.
@@ -265,6 +272,30 @@ public class FileTests
         DataGridView g = Ui.Grid(x, 0);
         Assert.Equal("name", Ui.V(g, 3, 1));
         Assert.Equal("Smith, John", Ui.V(g, 3, 2));
+        x.Hide();
+    }
+
+    [Fact]
+    public void ImportPreviewLabelsTheTargetRowsAndColumns()
+    {
+        string path = Temp("preview.txt");
+        File.WriteAllText(path, "a\tb\r\n1\t2\r\n");
+        XSheet x = Ui.Start();
+        Ui.Grid(x, 1)[1, 3].Value = "cell";
+        var labels = new System.Collections.Generic.List<string>();
+        Ui.Modal(() => Ui.Menu(x, "Insert", "Import").PerformClick(), f =>
+        {
+            ImportSetup(f, path, 1, "B3", new[] { "TAB" });
+            DataGridView table = First<DataGridView>(f);
+            Func<string> headers = () => table.Columns[0].HeaderText + " " + table.Columns[1].HeaderText + " "
+                + table.Rows[0].HeaderCell.Value + " " + table.Rows[1].HeaderCell.Value;
+            Ui.Find<Button>(f, "Load").PerformClick();
+            labels.Add(headers());
+            Ui.Find<Button>(f, "Preview").PerformClick();
+            labels.Add(headers());
+            f.Close();
+        });
+        Assert.Equal(new[] { "B C Row 3 Row 4", "B C Row 3 Row 4" }, labels);
         x.Hide();
     }
 

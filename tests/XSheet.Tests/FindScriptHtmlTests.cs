@@ -81,6 +81,28 @@ public class FindScriptHtmlTests
     }
 
     [Fact]
+    public void ReplaceAllMatchesCaseOnlyWhenMatchCaseIsTicked()
+    {
+        XSheet x = Fruit();
+        DataGridView g = Ui.Grid(x, 0);
+        Ui.Modal(() => Ui.Menu(x, "Edit", "Replace").PerformClick(), f =>
+        {
+            Check(f, "Entire Cell").Checked = false;
+            Check(f, "Match Case").Checked = true;
+            Box(f, 5).Text = "Apple";
+            Box(f, 30).Text = "Kiwi";
+            Click(f, "Replace All");
+            Check(f, "Match Case").Checked = false;
+            Box(f, 5).Text = "APPLE";
+            Box(f, 30).Text = "plum";
+            Click(f, "Replace All");
+            Click(f, "Cancel");
+        });
+        Assert.Equal(new object[] { "plum", "Kiwi pie", "plum" }, new[] { g[0, 0].Value, g[1, 1].Value, g[2, 2].Value });
+        x.Hide();
+    }
+
+    [Fact]
     public void FindAllKeepsToRangeSheetsWholeCellAndCase()
     {
         XSheet x = Fruit();
