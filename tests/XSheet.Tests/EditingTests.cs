@@ -70,35 +70,24 @@ public class EditingTests
     }
 
     [Fact]
-    public void EditsUndoAndRedoStepByStep()
+    public void EditsUndoAndRedoStepByStepFromTheMenuAndTheirShortcutKeys()
     {
         XSheet x = Ui.Start();
         DataGridView g = Ui.Grid(x, 0);
         Edit(g, 0, 0, "1");
         Edit(g, 0, 0, "2");
-        Ui.Menu(x, "Edit", "Undo").PerformClick();
-        Assert.Equal("1", Ui.V(g, 0, 0));
-        Ui.Menu(x, "Edit", "Redo").PerformClick();
-        Assert.Equal("2", Ui.V(g, 0, 0));
-        Ui.Menu(x, "Edit", "Undo").PerformClick();
-        Ui.Menu(x, "Edit", "Undo").PerformClick();
-        Assert.Equal("", Ui.V(g, 0, 0));
-        x.Hide();
-    }
-
-    [Fact]
-    public void ShortcutKeysFromTheGridRunTheirMenuItems()
-    {
-        XSheet x = Ui.Start();
-        DataGridView g = Ui.Grid(x, 0);
-        Edit(g, 0, 0, "1");
-        Edit(g, 0, 0, "2");
+        // Ctrl+Z and Ctrl+Y go through the form's key processing, as typed in the grid.
         MethodInfo cmdKey = typeof(Control).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic);
         Func<Keys, bool> press = k => (bool)cmdKey.Invoke(g, new object[] { Message.Create(g.Handle, 0x100, (IntPtr)(k & Keys.KeyCode), IntPtr.Zero), k });
         Assert.True(press(Keys.Control | Keys.Z));
         Assert.Equal("1", Ui.V(g, 0, 0));
         Assert.True(press(Keys.Control | Keys.Y));
         Assert.Equal("2", Ui.V(g, 0, 0));
+        Ui.Menu(x, "Edit", "Undo").PerformClick();
+        Ui.Menu(x, "Edit", "Undo").PerformClick();
+        Assert.Equal("", Ui.V(g, 0, 0));
+        Ui.Menu(x, "Edit", "Redo").PerformClick();
+        Assert.Equal("1", Ui.V(g, 0, 0));
         x.Hide();
     }
 
