@@ -545,11 +545,17 @@ public partial class XSheet : Form {
       addLabel(currframe, new Rectangle(5, 30, 90, 20), "Base currency:");
       var currbox = new ComboBox();
       currbox.SetBounds(100, 30, 50, 20);
+      // Filled again on Reload, keeping the chosen base where it is still there.
+      Action fillBase = () => {
+      object chosen = currbox.SelectedItem;
       string[] names = new string[currency.Count];
       for (int a = 0; a < currency.Count; a++) names[a] = ((Currency)currency[a]).symbol;
       Array.Sort(names);
+      currbox.Items.Clear();
       currbox.Items.AddRange(names);
-      currbox.SelectedItem = "USD";
+      currbox.SelectedItem = chosen ?? "USD";
+      };
+      fillBase();
       currframe.Controls.Add(currbox);
 
       var reload = new Button();
@@ -616,13 +622,7 @@ public partial class XSheet : Form {
           table[2, n].Value = printDouble(c.price);
         }
         tlabel.Text = DateTime.Now.ToString("F");
-        object chosen = currbox.SelectedItem;
-        names = new string[currency.Count];
-        for (int n = 0; n < currency.Count; n++) names[n] = ((Currency)currency[n]).symbol;
-        Array.Sort(names);
-        currbox.Items.Clear();
-        currbox.Items.AddRange(names);
-        currbox.SelectedItem = chosen ?? "USD";
+        fillBase();
         calc.PerformClick();
       };
 

@@ -710,8 +710,14 @@ public partial class XSheet : Form
 			copy.Append("\n");
 		}
 
-		// Each row's last tab and the final newline are dropped, so pasting writes exactly the
-		// copied block; a lone empty cell leaves empty text, which SetText refuses.
+		setClipboard(copy);
+	}
+
+	// The builders end every cell with a tab and every row with a newline. Each row's last tab
+	// and the final newline are dropped, so pasting writes exactly the copied block; a lone empty
+	// cell leaves empty text, which SetText refuses.
+	private void setClipboard(StringBuilder copy)
+	{
 		copy.Replace("\t\n", "\n");
 		copy.Length--;
 		Clipboard.SetDataObject(copy.ToString());
@@ -740,9 +746,7 @@ public partial class XSheet : Form
 				copy.Append(grd[n, i].Value + "\t");
 			copy.Append("\n");
 		}
-		copy.Replace("\t\n", "\n");
-		copy.Length--;
-		Clipboard.SetDataObject(copy.ToString());
+		setClipboard(copy);
 
 
 
@@ -852,9 +856,7 @@ public partial class XSheet : Form
 		// Nothing selected means the clipboard is left as it was.
 		if (copy.Length < 1) return;
 
-		copy.Replace("\t\n", "\n");
-		copy.Length--;
-		Clipboard.SetDataObject(copy.ToString());
+		setClipboard(copy);
 	}
 
 	private void paste(DataGridView grd)
