@@ -93,6 +93,7 @@ public partial class XSheet : Form {
 		grid1.ColumnHeaderMouseClick += events.ColumnHeaderClicked;
 		grid1.RowHeaderMouseClick += events.RowHeaderClicked;
 		grid1.MouseUp += headerMenu;
+		grid1.ControlRemoved += editClosed;
 		grid1.CellEndEdit += events.CellValueChanged;
 		for(i=0;i<grid1.ColumnCount;i++) for(int j=0;j<grid1.RowCount;j++) grid1[i,j].Style = style0.Clone() as DataGridViewCellStyle;
 		// The undo log starts with an empty action at index 0; undo stops there, so this base

@@ -517,6 +517,10 @@ public partial class XSheet : Form {
 			}
 		});
 
+		// Mono's grid opens its current cell for editing on the key-up of a letter, Ctrl+C's and
+		// Ctrl+X's included, where Windows opens none; a grid's key-ups do nothing else here.
+		KeyUp += delegate(object sender, KeyEventArgs e) { e.Handled = ActiveControl is DataGridView; };
+
 		// Order matters here. loadSettings fills m1_recent, so the menu must exist first, and
 		// loadGrid reads the sheet counts and names that loadSettings sets.
 		screen = Screen.PrimaryScreen.Bounds;

@@ -115,6 +115,7 @@ public partial class XSheet : Form
 			grid[n].Tag = log;	// tag stores datalog class for undo
 			grid[n].SelectionChanged += selchanged;
 			grid[n].MouseUp += headerMenu;
+			grid[n].ControlRemoved += editClosed;
 
 			// right click menus for the row header
 			grid[n].RowHeaderMouseClick += delegate(object sender, DataGridViewCellMouseEventArgs e)
@@ -444,6 +445,13 @@ public partial class XSheet : Form
 			columnClick(grd, args);
 			grd.Columns[hit.ColumnIndex].HeaderCell.ContextMenuStrip.Show(grd, e.Location);
 		}
+	}
+
+	// Under Mono, Escape removes the focused editing control without giving its grid the focus
+	// back, and the grid's shortcuts (Ctrl+X and the like) then do nothing.
+	private void editClosed(object sender, ControlEventArgs e)
+	{
+		if (e.Control.Focused) ((Control)sender).Focus();
 	}
 
 	// dynamic methods for grid row header context menu

@@ -92,6 +92,46 @@ public class EditingTests
     }
 
     [Fact]
+    public void CtrlChordsInTheGridActEachTimeAndOpenNoCell()
+    {
+        XSheet x = Ui.Start();
+        DataGridView g = Ui.Grid(x, 0);
+        g[0, 0].Value = "a"; g[1, 0].Value = "b";
+        Ui.Select(g, 0, 0, 0, 0);
+        g.Focus();
+        Application.DoEvents();
+        // Each key as the message loop hands it to the focused control: the key-down to the
+        // form's shortcuts (with the chord's Ctrl), then to the control; then the key-up.
+        MethodInfo cmdKey = typeof(Control).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic);
+        MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
+        Action<Keys> press = k =>
+        {
+            foreach (int msg in new[] { 0x100, 0x101 })
+            {
+                Control c = g.IsCurrentCellInEditMode ? g.EditingControl : g;
+                Message m = Message.Create(c.Handle, msg, (IntPtr)(k & Keys.KeyCode), IntPtr.Zero);
+                if (msg == 0x100 && (bool)cmdKey.Invoke(c, new object[] { m, k })) continue;
+                if (!c.PreProcessMessage(ref m)) wndProc.Invoke(c, new object[] { m });
+            }
+        };
+        press(Keys.Control | Keys.C);
+        Assert.False(g.IsCurrentCellInEditMode);
+        press(Keys.Escape);
+        Ui.Select(g, 1, 0, 1, 0);
+        press(Keys.Control | Keys.X);
+        Assert.False(g.IsCurrentCellInEditMode);
+        Assert.Equal("", Ui.V(g, 1, 0));
+        // A typed key opens the cell; Escape closes it and leaves the grid its shortcuts.
+        Ui.Select(g, 0, 0, 0, 0);
+        press(Keys.Q);
+        Assert.True(g.IsCurrentCellInEditMode);
+        press(Keys.Escape);
+        press(Keys.Control | Keys.X);
+        Assert.Equal("", Ui.V(g, 0, 0));
+        x.Hide();
+    }
+
+    [Fact]
     public void AnEditAfterUndoDropsTheUndoneStep()
     {
         XSheet x = Ui.Start();
