@@ -509,6 +509,7 @@ public partial class XSheet : Form
             sheetbox.Items.AddRange(o);
             // settings.sheets is taken to lie between 1 and 32, the items in the box.
             sheetbox.SelectedIndex = settings.sheets - 1;
+            sheetbox.KeyUp += keepSelection;
             addLabel(newframe, new Rectangle(5, 30, 60, 20), "Columns:");
             TextBox colbox = new TextBox();
             colbox.SetBounds(70, 30, 40, 20);

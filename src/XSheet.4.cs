@@ -215,6 +215,7 @@ public partial class XSheet : Form
         // Items are boxed ints, so the selection must be the int 10; the font handler unboxes
         // SelectedItem with (int) and would throw if the items were strings.
         fontsizes.SelectedItem = 10;
+        fontsizes.KeyUp += keepSelection;
 
         b_bold      = new Button();
         b_italic    = new Button();

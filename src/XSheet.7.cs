@@ -45,6 +45,7 @@ public partial class XSheet : Form {
       // namesbox by set.sheetnames.Length, so that array must not be longer than 32.
       for (int a = 0; a < 32; a++) sheetbox.Items.Add(a + 1);
       sheetbox.SelectedIndex = set0.sheets - 1;
+      sheetbox.KeyUp += keepSelection;
 
       // NUMBER OF COLUMNS AND ROWS INTERFACE
       addLabel(page0, new Rectangle(120, 12, 55, 20), "Columns:");
@@ -240,6 +241,7 @@ public partial class XSheet : Form {
       // The items are boxed ints, so the int 10 matches by value. Without that, no size would be
       // selected.
       fontsizebox.SelectedItem = (int)set0.fontsize;
+      fontsizebox.KeyUp += keepSelection;
 
       fontstylebox.SetBounds(165, 145, 80, 20);
       stylegroup.Controls.Add(fontstylebox);

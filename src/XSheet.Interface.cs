@@ -454,6 +454,14 @@ public partial class XSheet : Form
 		if (e.Control.Focused) ((Control)sender).Focus();
 	}
 
+	// Under Mono, Enter in a DropDown box sets its SelectedIndex to -1 and raises no event; the
+	// box's text, still that of the chosen item, chooses the item again.
+	private void keepSelection(object sender, KeyEventArgs e)
+	{
+		ComboBox box = (ComboBox)sender;
+		if (e.KeyCode == Keys.Enter && box.SelectedIndex < 0) box.SelectedIndex = box.FindStringExact(box.Text);
+	}
+
 	// dynamic methods for grid row header context menu
 	private void rowClick(DataGridView grd, DataGridViewCellMouseEventArgs e)
 	{

@@ -56,9 +56,12 @@ public class DialogTests
         {
             Modal(() => Ui.Menu(x, "Tools", "Options").PerformClick(), f =>
             {
-                Ui.Find<ComboBox>(f, "3").SelectedItem = 4;        // sheets
+                ComboBox sheets = Ui.Find<ComboBox>(f, "3"), size = Ui.Find<ComboBox>(f, "10");
+                sheets.SelectedItem = 4;
+                Ui.Enter(sheets);
                 Ui.Find<TextBox>(f, "10").Text = "12";              // columns
-                Ui.Find<ComboBox>(f, "10").SelectedItem = 14;       // font size (int items)
+                size.SelectedItem = 14;                             // font size (int items)
+                Ui.Enter(size);
                 Ui.Find<TextBox>(f, "Sheet 1").Text = "Data";
                 Ui.Find<Button>(f, "OK").PerformClick();
             });

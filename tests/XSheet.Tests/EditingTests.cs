@@ -34,6 +34,7 @@ public class EditingTests
             ComboBox sheets = null;
             foreach (Control c in f.Controls) if (c is ComboBox) sheets = (ComboBox)c;
             sheets.SelectedIndex = 1;
+            Ui.Enter(sheets);
             Ui.Find<TextBox>(f, "10").Text = "12";
             Ui.Find<TextBox>(f, "100").Text = "150";
             Ui.Find<Button>(f, "OK").PerformClick();
@@ -252,8 +253,12 @@ public class EditingTests
         DataGridView g = Ui.Grid(x, 0);
         g[0, 0].Value = "1.5"; g[0, 1].Value = "2"; g[0, 2].Value = "x";
         Ui.Select(g, 0, 0, 0, 2);
+        ComboBox size = Ui.Get<ComboBox>(x, "fontsizes");
+        size.SelectedItem = 14;
+        Ui.Enter(size);
         Ui.Get<Button>(x, "b_bold").PerformClick();
         Ui.Get<Button>(x, "b_underline").PerformClick();
+        Assert.Equal(14f, g[0, 1].Style.Font.Size);
         Assert.True(g[0, 1].Style.Font.Bold);
         Assert.True(g[0, 1].Style.Font.Underline);
         Assert.False(g[0, 1].Style.Font.Italic);

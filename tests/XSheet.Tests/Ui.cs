@@ -140,6 +140,19 @@ static class Ui
         return s;
     }
 
+    /// <summary>Enter typed in a control, as the message loop hands it on: key-down, character, key-up.</summary>
+    public static void Enter(Control c)
+    {
+        c.Focus();
+        Application.DoEvents();
+        MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
+        foreach (int msg in new[] { 0x100, 0x102, 0x101 })
+        {
+            Message m = Message.Create(c.Handle, msg, (IntPtr)(msg == 0x102 ? '\r' : (int)Keys.Enter), IntPtr.Zero);
+            if (!c.PreProcessMessage(ref m)) wndProc.Invoke(c, new object[] { m });
+        }
+    }
+
     /// <summary>A control of a form found by its Text (a button's caption, say).</summary>
     public static T Find<T>(Control c, string text) where T : Control
     {
