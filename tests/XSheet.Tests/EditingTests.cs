@@ -104,15 +104,13 @@ public class EditingTests
         // Each key as the message loop hands it to the focused control: the key-down to the
         // form's shortcuts (with the chord's Ctrl), then to the control; then the key-up.
         MethodInfo cmdKey = typeof(Control).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic);
-        MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
         Action<Keys> press = k =>
         {
             foreach (int msg in new[] { 0x100, 0x101 })
             {
                 Control c = g.IsCurrentCellInEditMode ? g.EditingControl : g;
-                Message m = Message.Create(c.Handle, msg, (IntPtr)(k & Keys.KeyCode), IntPtr.Zero);
-                if (msg == 0x100 && (bool)cmdKey.Invoke(c, new object[] { m, k })) continue;
-                if (!c.PreProcessMessage(ref m)) wndProc.Invoke(c, new object[] { m });
+                if (msg == 0x100 && (bool)cmdKey.Invoke(c, new object[] { Message.Create(c.Handle, msg, (IntPtr)(k & Keys.KeyCode), IntPtr.Zero), k })) continue;
+                Ui.Key(c, msg, (int)(k & Keys.KeyCode));
             }
         };
         press(Keys.Control | Keys.C);

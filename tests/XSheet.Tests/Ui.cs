@@ -140,17 +140,23 @@ static class Ui
         return s;
     }
 
-    /// <summary>Enter typed in a control, as the message loop hands it on: key-down, character, key-up.</summary>
+    /// <summary>A key message as the message loop hands it to a control: to PreProcessMessage
+    /// (shortcuts and dialog keys), and unless that takes it, to the control's window procedure.</summary>
+    public static void Key(Control c, int msg, int wParam)
+    {
+        Message m = Message.Create(c.Handle, msg, (IntPtr)wParam, IntPtr.Zero);
+        if (!c.PreProcessMessage(ref m))
+            typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { m });
+    }
+
+    /// <summary>Enter typed in a control: key-down, character, key-up.</summary>
     public static void Enter(Control c)
     {
         c.Focus();
         Application.DoEvents();
-        MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
-        foreach (int msg in new[] { 0x100, 0x102, 0x101 })
-        {
-            Message m = Message.Create(c.Handle, msg, (IntPtr)(msg == 0x102 ? '\r' : (int)Keys.Enter), IntPtr.Zero);
-            if (!c.PreProcessMessage(ref m)) wndProc.Invoke(c, new object[] { m });
-        }
+        Key(c, 0x100, (int)Keys.Enter);
+        Key(c, 0x102, '\r');
+        Key(c, 0x101, (int)Keys.Enter);
     }
 
     /// <summary>A control of a form found by its Text (a button's caption, say).</summary>
