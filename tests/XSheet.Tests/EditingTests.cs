@@ -17,6 +17,13 @@ public class EditingTests
         throw new ArgumentException(tip);
     }
 
+    // A key-down through the form's key processing, as typed in the control: its shortcuts.
+    static bool ShortcutKey(Control c, Keys k)
+    {
+        return (bool)typeof(Control).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic)
+            .Invoke(c, new object[] { Message.Create(c.Handle, 0x100, (IntPtr)(k & Keys.KeyCode), IntPtr.Zero), k });
+    }
+
     // A cell edited by the user ends with the grid's CellEndEdit event.
     static void Edit(DataGridView g, int col, int row, string text)
     {
@@ -78,8 +85,7 @@ public class EditingTests
         Edit(g, 0, 0, "1");
         Edit(g, 0, 0, "2");
         // Ctrl+Z and Ctrl+Y go through the form's key processing, as typed in the grid.
-        MethodInfo cmdKey = typeof(Control).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic);
-        Func<Keys, bool> press = k => (bool)cmdKey.Invoke(g, new object[] { Message.Create(g.Handle, 0x100, (IntPtr)(k & Keys.KeyCode), IntPtr.Zero), k });
+        Func<Keys, bool> press = k => ShortcutKey(g, k);
         Assert.True(press(Keys.Control | Keys.Z));
         Assert.Equal("1", Ui.V(g, 0, 0));
         Assert.True(press(Keys.Control | Keys.Y));
@@ -103,13 +109,12 @@ public class EditingTests
         Application.DoEvents();
         // Each key as the message loop hands it to the focused control: the key-down to the
         // form's shortcuts (with the chord's Ctrl), then to the control; then the key-up.
-        MethodInfo cmdKey = typeof(Control).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic);
         Action<Keys> press = k =>
         {
             foreach (int msg in new[] { 0x100, 0x101 })
             {
                 Control c = g.IsCurrentCellInEditMode ? g.EditingControl : g;
-                if (msg == 0x100 && (bool)cmdKey.Invoke(c, new object[] { Message.Create(c.Handle, msg, (IntPtr)(k & Keys.KeyCode), IntPtr.Zero), k })) continue;
+                if (msg == 0x100 && ShortcutKey(c, k)) continue;
                 Ui.Key(c, msg, (int)(k & Keys.KeyCode));
             }
         };
