@@ -498,7 +498,8 @@ public partial class XSheet : Form
             logChange(selected, log);
         };
 
-        // Captured by the closures below; leaving the search box resets the position.
+        // Return searches the current sheet and steps through the matches (search_KeyDown);
+        // changing the text or leaving the search box resets the position.
         searchbox.KeyDown += delegate(Object a, KeyEventArgs e)
         {
             search_KeyDown(a, e);

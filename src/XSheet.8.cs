@@ -278,7 +278,7 @@ public partial class XSheet : Form
                                      Parse(y1box.Text) - 1, Parse(y2box.Text) - 1);
                 }
 
-                // -1 makes findAction start from the beginning of the searched area.
+                // -1 with the current cell selected makes findAction start after the current cell.
                 findpos = -1;
                 if (findbox.Text != "")
                 {
@@ -874,10 +874,9 @@ public partial class XSheet : Form
                                 }
                             }
                             // When fewer commas have been typed than there are suggestions, the
-                            // suggestion rows are redrawn, leaving out the header row 0.
+                            // function's info panel is drawn again (cursorchanger clears it first).
                             if (j < src)
                             {
-                                infopanel.Controls.Clear();
                                 cursorchanger.Invoke(textbox, null);
                             }
                         }
