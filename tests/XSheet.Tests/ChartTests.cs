@@ -10,13 +10,6 @@ using Xunit;
 
 public class ChartTests
 {
-    static ToolStripMenuItem PlotMenu(XSheet x)
-    {
-        MenuStrip strip = x.Controls.OfType<MenuStrip>().First();
-        var m = (ToolStripMenuItem)strip.Items.Cast<ToolStripItem>().First(i => i.Text == "Tools");
-        return (ToolStripMenuItem)m.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "Plot");
-    }
-
     /// <summary>The dialog's ChartDialog, the target of its Plot button's handler.</summary>
     static object Dialog(Form f)
     {
@@ -84,7 +77,7 @@ public class ChartTests
     {
         XSheet x = Filled();
         var got = new List<string>();
-        Ui.Modal(() => PlotMenu(x).PerformClick(), f =>
+        Ui.Modal(() => Ui.Menu(x, "Tools", "Plot").PerformClick(), f =>
         {
             object cd = Dialog(f);
             PictureBox plot = C<PictureBox>(cd, "plot");
@@ -128,7 +121,7 @@ public class ChartTests
     {
         XSheet x = Filled();
         var got = new List<string>();
-        Ui.Modal(() => PlotMenu(x).PerformClick(), f =>
+        Ui.Modal(() => Ui.Menu(x, "Tools", "Plot").PerformClick(), f =>
         {
             object cd = Dialog(f);
             Setup(cd, 1, 2, "c");
@@ -166,7 +159,7 @@ public class ChartTests
         XSheet x = Ui.Start();
         for (int j = 0; j < 5; j++) { Ui.Grid(x, 1)[1, j].Value = "" + (j + 1); Ui.Grid(x, 1)[2, j].Value = "" + (9 - j); }
         int loaded = -1;
-        Ui.Modal(() => PlotMenu(x).PerformClick(), f =>
+        Ui.Modal(() => Ui.Menu(x, "Tools", "Plot").PerformClick(), f =>
         {
             object cd = Dialog(f);
             Setup(cd, 1, 2, "bars");
@@ -192,7 +185,7 @@ public class ChartTests
     public void ChartSurvivesSaveAndOpenOfTheWorkbook()
     {
         XSheet x = Filled();
-        Ui.Modal(() => PlotMenu(x).PerformClick(), f =>
+        Ui.Modal(() => Ui.Menu(x, "Tools", "Plot").PerformClick(), f =>
         {
             object cd = Dialog(f);
             // domain A lies left of the plotted columns B..C
@@ -222,7 +215,7 @@ public class ChartTests
         XSheet x = Filled();
         var messages = new List<string>();
         Action<Form> answer = m => { messages.Add(m.Text + ": " + Ui.Get(m, "msgbox_text")); m.Close(); };
-        Ui.Modal(() => PlotMenu(x).PerformClick(), f =>
+        Ui.Modal(() => Ui.Menu(x, "Tools", "Plot").PerformClick(), f =>
         {
             object cd = Dialog(f);
             // clicked after this step returns, so that the message boxes come up as the next steps
@@ -253,7 +246,7 @@ public class ChartTests
         DataGridView g = Ui.Grid(x, 0);
         for (int j = 0; j < 3; j++) { g[0, j].Value = "0." + (j + 1); g[1, j].Value = "0.0" + (j + 1); }
         string shown = null;
-        Ui.Modal(() => PlotMenu(x).PerformClick(), f =>
+        Ui.Modal(() => Ui.Menu(x, "Tools", "Plot").PerformClick(), f =>
         {
             object cd = Dialog(f);
             Setup(cd, 0, 1, "");
@@ -278,7 +271,7 @@ public class ChartTests
     {
         XSheet x = Filled();
         var got = new List<string>();
-        Ui.Modal(() => PlotMenu(x).PerformClick(), f =>
+        Ui.Modal(() => Ui.Menu(x, "Tools", "Plot").PerformClick(), f =>
         {
             object cd = Dialog(f);
             C<string[]>(cd, "slabels")[2] = "Cost";

@@ -11,17 +11,6 @@ using Xunit;
 // Jobs 10 Fill, 11 Sheet management, 20 Currency, 21 Options, and the text prompt of the tab menu.
 public class DialogTests
 {
-    static List<T> All<T>(Control c) where T : Control
-    {
-        var list = new List<T>();
-        foreach (Control child in c.Controls)
-        {
-            if (child is T) list.Add((T)child);
-            list.AddRange(All<T>(child));
-        }
-        return list;
-    }
-
     // Ui.Modal, keeping the dialogs answered for End to dispose.
     static List<string> Modal(Action trigger, params Action<Form>[] steps)
     {
@@ -93,7 +82,7 @@ public class DialogTests
         string sheets = null, size = null;
         Modal(() => Ui.Menu(x, "Tools", "Options").PerformClick(), f =>
         {
-            List<ComboBox> boxes = All<ComboBox>(f);
+            List<ComboBox> boxes = Ui.Controls<ComboBox>(f);
             sheets = boxes[0].Text;
             size = boxes[2].Text;
             Ui.Find<Button>(f, "Cancel").PerformClick();
@@ -170,9 +159,9 @@ public class DialogTests
             Dictionary<string, string> usd = null, perUnit = null, perBase = null, reloaded = null;
             Modal(() => Ui.Menu(x, "Tools", "Currency").PerformClick(), f =>
             {
-                DataGridView table = All<DataGridView>(f)[0];
+                DataGridView table = Ui.Controls<DataGridView>(f)[0];
                 usd = Prices(table);
-                All<ComboBox>(f)[0].SelectedItem = "EUR";
+                Ui.Controls<ComboBox>(f)[0].SelectedItem = "EUR";
                 Ui.Find<Button>(f, "Calculate").PerformClick();
                 perUnit = Prices(table);
                 Ui.Find<RadioButton>(f, "Units per base currency").Checked = true;
@@ -182,8 +171,8 @@ public class DialogTests
                 Ui.Find<Button>(f, "Reload").PerformClick();
                 reloaded = Prices(table);
                 // the base list holds the reloaded symbols and keeps the chosen base
-                Assert.Contains("NOK", All<ComboBox>(f)[0].Items.Cast<object>());
-                Assert.Equal("EUR", All<ComboBox>(f)[0].SelectedItem);
+                Assert.Contains("NOK", Ui.Controls<ComboBox>(f)[0].Items.Cast<object>());
+                Assert.Equal("EUR", Ui.Controls<ComboBox>(f)[0].SelectedItem);
                 f.Close();
             });
             Assert.Equal(9, usd.Count);
@@ -214,14 +203,14 @@ public class DialogTests
             Dictionary<string, string> after = null;
             Modal(() => Ui.Menu(x, "Tools", "Currency").PerformClick(), f =>
             {
-                DataGridView table = All<DataGridView>(f)[0];
+                DataGridView table = Ui.Controls<DataGridView>(f)[0];
                 Action clickPrice = () => Ui.Call(table, "OnColumnHeaderMouseClick",
                     new DataGridViewCellMouseEventArgs(2, -1, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
                 clickPrice();
                 desc = new[] { "" + table[0, 0].Value, "" + table[0, 8].Value };
                 clickPrice();
                 asc = new[] { "" + table[0, 0].Value, "" + table[0, 8].Value };
-                All<ComboBox>(f)[0].SelectedItem = "GBP";
+                Ui.Controls<ComboBox>(f)[0].SelectedItem = "GBP";
                 Ui.Find<Button>(f, "Calculate").PerformClick();
                 after = Prices(table);
                 f.Close();
@@ -258,7 +247,7 @@ public class DialogTests
         var steps = new List<Action<Form>>();
         steps.Add(f =>
         {
-            set(f, All<ComboBox>(f), All<TextBox>(f)[0]);
+            set(f, Ui.Controls<ComboBox>(f), Ui.Controls<TextBox>(f)[0]);
             Ui.Find<Button>(f, "OK").PerformClick();
             if (f.Visible) Ui.Find<Button>(f, "Cancel").PerformClick();
         });
@@ -349,7 +338,7 @@ public class DialogTests
         DialogResult result = DialogResult.None;
         Modal(() => result = prompt.ShowDialog(), f =>
         {
-            TextBox box = All<TextBox>(f)[0];
+            TextBox box = Ui.Controls<TextBox>(f)[0];
             box.Text = "";
             Ui.Find<Button>(f, "OK").PerformClick();
             seen.Add("" + f.Visible);
@@ -370,8 +359,8 @@ public class DialogTests
         Modal(() => Ui.Menu(x, "Edit", "Fill").PerformClick(), f =>
         {
             Ui.Find<RadioButton>(f, direction).Checked = true;
-            List<TextBox> boxes = All<TextBox>(f);
-            List<CheckBox> checks = All<CheckBox>(f);
+            List<TextBox> boxes = Ui.Controls<TextBox>(f);
+            List<CheckBox> checks = Ui.Controls<CheckBox>(f);
             checks[0].Checked = xstep != null; boxes[0].Text = xstep;
             checks[1].Checked = ystep != null; boxes[1].Text = ystep;
             checks[2].Checked = start != null; boxes[2].Text = start;

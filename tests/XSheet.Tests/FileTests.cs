@@ -6,17 +6,6 @@ using Xunit;
 // Jobs 3, 4, 14 and 15: Open (.xs, .csv, recent files), Save and Save As, Import and Sort.
 public class FileTests
 {
-    static T First<T>(Control c) where T : Control
-    {
-        foreach (Control child in c.Controls)
-        {
-            if (child is T) return (T)child;
-            T t = First<T>(child);
-            if (t != null) return t;
-        }
-        return null;
-    }
-
     // Answers an open or save file dialog with a full file name.
     static Action<Form> FileName(string path)
     {
@@ -54,7 +43,7 @@ public class FileTests
             foreach (Control c in f.Controls)
                 if (c is TextBox) { if (c.Width > 300) filebox = (TextBox)c; else cellbox = (TextBox)c; }
             filebox.Text = file;
-            First<ComboBox>(f).SelectedIndex = sheet;
+            Ui.Controls<ComboBox>(f)[0].SelectedIndex = sheet;
             cellbox.Text = cell;
             ListBox list = null, items = null;
             foreach (Control c in f.Controls)
@@ -286,7 +275,7 @@ public class FileTests
         Ui.Modal(() => Ui.Menu(x, "Insert", "Import").PerformClick(), f =>
         {
             ImportSetup(f, path, 1, "B3", new[] { "TAB" });
-            DataGridView table = First<DataGridView>(f);
+            DataGridView table = Ui.Controls<DataGridView>(f)[0];
             Func<string> headers = () => table.Columns[0].HeaderText + " " + table.Columns[1].HeaderText + " "
                 + table.Rows[0].HeaderCell.Value + " " + table.Rows[1].HeaderCell.Value;
             Ui.Find<Button>(f, "Load").PerformClick();

@@ -10,13 +10,6 @@ using Xunit;
 // the pages) and File > Properties (fields, statistics, OK applies, saved in .xs).
 public class PropertiesPrintTests
 {
-    static ToolStripMenuItem Menu(XSheet x, string item)
-    {
-        foreach (ToolStripItem i in ((ToolStripMenuItem)x.MainMenuStrip.Items[0]).DropDownItems)
-            if (i.Text == item) return (ToolStripMenuItem)i;
-        throw new ArgumentException(item);
-    }
-
     static string Stats(XSheet x)
     {
         string s = "";
@@ -45,7 +38,7 @@ public class PropertiesPrintTests
     static List<string> Preview(XSheet x, Action<object> before)
     {
         var pages = new List<string>();
-        Ui.Modal(() => Menu(x, "Print").PerformClick(), f =>
+        Ui.Modal(() => Ui.Menu(x, "File", "Print").PerformClick(), f =>
         {
             if (before != null) before(N(x));
             Ui.Find<Button>(f, "Preview").PerformClick();
@@ -72,7 +65,7 @@ public class PropertiesPrintTests
         Ui.Grid(x, 0)[1, 2].Value = "2.5";
         Ui.Grid(x, 1)[0, 0].Value = "x";
         string stats = null, cols = null;
-        Ui.Modal(() => Menu(x, "Properties").PerformClick(), f =>
+        Ui.Modal(() => Ui.Menu(x, "File", "Properties").PerformClick(), f =>
         {
             stats = Stats(x);
             cols = Ui.Get<TextBox>(x, "t_cols").Text;
@@ -107,7 +100,7 @@ public class PropertiesPrintTests
         XSheet x = Ui.Start();
         int swatch = 0;
         string message = null;
-        Ui.Modal(() => Menu(x, "Properties").PerformClick(), f =>
+        Ui.Modal(() => Ui.Menu(x, "File", "Properties").PerformClick(), f =>
         {
             // a channel over 255 or a letter, typed, leaves the last valid colour
             Ui.Get<TextBox>(x, "textR").Text = "300";
@@ -129,7 +122,7 @@ public class PropertiesPrintTests
         XSheet x = Ui.Start();
         var style0 = Ui.Get<DataGridViewCellStyle>(x, "style0");
         style0.Font = new Font(style0.Font.FontFamily, 14, style0.Font.Style);
-        var seen = Ui.Modal(() => Menu(x, "Properties").PerformClick(), f => Ui.Find<Button>(f, "OK").PerformClick());
+        var seen = Ui.Modal(() => Ui.Menu(x, "File", "Properties").PerformClick(), f => Ui.Find<Button>(f, "OK").PerformClick());
         Assert.Single(seen);
         Assert.Equal(14, Ui.Get<DataGridViewCellStyle>(x, "style0").Font.Size);
         x.Hide();
@@ -156,7 +149,7 @@ public class PropertiesPrintTests
     // drawn on a bitmap. Returns their count.
     static int Printed(XSheet x, Action<object> before)
     {
-        var seen = Ui.Modal(() => Menu(x, "Print").PerformClick(), f =>
+        var seen = Ui.Modal(() => Ui.Menu(x, "File", "Print").PerformClick(), f =>
         {
             if (before != null) before(N(x));
             Ui.Find<Button>(f, "Print").PerformClick();

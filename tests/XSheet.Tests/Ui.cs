@@ -159,6 +159,18 @@ static class Ui
         Key(c, 0x101, (int)Keys.Enter);
     }
 
+    /// <summary>The controls of type T inside c, at any depth, in the order of the form's tree.</summary>
+    public static List<T> Controls<T>(Control c) where T : Control
+    {
+        var list = new List<T>();
+        foreach (Control child in c.Controls)
+        {
+            if (child is T) list.Add((T)child);
+            list.AddRange(Controls<T>(child));
+        }
+        return list;
+    }
+
     /// <summary>A control of a form found by its Text (a button's caption, say).</summary>
     public static T Find<T>(Control c, string text) where T : Control
     {
