@@ -378,9 +378,9 @@ public partial class XSheet : Form {
 	}
 
 	/// <summary>
-	/// Takes the first and last selected cells as opposite corners. If either coordinate is
-	/// reversed both are swapped together, so a selection dragged up-right can still give x1
-	/// greater than x2.
+	/// Takes the first and last selected cells as opposite corners. Each coordinate is swapped on
+	/// its own when reversed, so corners picked in any direction give the block's top-left and
+	/// bottom-right.
 	/// </summary>
 	private int[] getSelection(DataGridView grd){
 		int[]range = new int[4];
@@ -390,7 +390,8 @@ public partial class XSheet : Form {
 		int y1 = grd.SelectedCells[0].RowIndex; 
 		int x2 = grd.SelectedCells[grd.SelectedCells.Count-1].ColumnIndex;
 		int y2 = grd.SelectedCells[grd.SelectedCells.Count-1].RowIndex;
-		if(x1>x2 || y1>y2){ int a=x1,b=y1; x1=x2; y1=y2; x2=a; y2=b; }
+		if(x1>x2){ int a=x1; x1=x2; x2=a; }
+		if(y1>y2){ int b=y1; y1=y2; y2=b; }
 		
 		range[0] = x1;
 		range[1] = y1;

@@ -849,16 +849,18 @@ public partial class XSheet : Form
 			int destart = grd.SelectedCells[0].RowIndex;
 			int end = grd.SelectedCells[grd.SelectedCells.Count - 1].ColumnIndex;
 			int deend = grd.SelectedCells[grd.SelectedCells.Count - 1].RowIndex;
-			// Both coordinates are swapped together when either is reversed, so a selection
-			// running up-right or down-left still yields a reversed range and copies nothing along
-			// that axis.
-			if (start > end || destart > deend)
+			// Each coordinate is swapped on its own when reversed, so a selection running up-right
+			// or down-left copies the whole block too.
+			if (start > end)
 			{
 				int tmp = start;
-				int detmp = destart;
 				start = end;
-				destart = deend;
 				end = tmp;
+			}
+			if (destart > deend)
+			{
+				int detmp = destart;
+				destart = deend;
 				deend = detmp;
 			}
 			for (int i = destart; i <= deend; i++)
@@ -908,13 +910,16 @@ public partial class XSheet : Form
 		int x2 = grd.SelectedCells[grd.SelectedCells.Count - 1].ColumnIndex;
 		int y2 = grd.SelectedCells[grd.SelectedCells.Count - 1].RowIndex;
 
-		if (x1 > x2 || y1 > y2)
+		if (x1 > x2)
 		{
 			int xtmp = x1;
-			int ytmp = y1;
 			x1 = x2;
-			y1 = y2;
 			x2 = xtmp;
+		}
+		if (y1 > y2)
+		{
+			int ytmp = y1;
+			y1 = y2;
 			y2 = ytmp;
 		}
 

@@ -206,6 +206,29 @@ public class EditingTests
             ToolButton(x, "Paste").PerformClick();
             Assert.Equal(new[] { "", size == 1 ? "" : "d", "keep" }, new[] { Ui.V(g, 3, 3), Ui.V(g, 4, 4), Ui.V(g, 5, 3) });
         }
+        // Corners picked one up-right of the other, as Ctrl+click leaves them, give the block
+        // between them to Copy, Clear and Cut.
+        Action<int, int, int, int> corners = (x1, y1, x2, y2) =>
+        {
+            g.ClearSelection();
+            g[x1, y1].Selected = true;
+            g[x2, y2].Selected = true;
+        };
+        g[0, 5].Value = "p"; g[1, 5].Value = "q"; g[0, 6].Value = "r"; g[1, 6].Value = "s";
+        corners(1, 5, 0, 6);
+        ToolButton(x, "Copy").PerformClick();
+        Ui.Select(g, 6, 5, 6, 5);
+        ToolButton(x, "Paste").PerformClick();
+        Assert.Equal(new[] { "p", "q", "r", "s" }, new[] { Ui.V(g, 6, 5), Ui.V(g, 7, 5), Ui.V(g, 6, 6), Ui.V(g, 7, 6) });
+        corners(7, 5, 6, 6);
+        Ui.Menu(x, "Edit", "Clear").PerformClick();
+        Assert.Equal(new[] { "", "", "", "" }, new[] { Ui.V(g, 6, 5), Ui.V(g, 7, 5), Ui.V(g, 6, 6), Ui.V(g, 7, 6) });
+        corners(1, 5, 0, 6);
+        ToolButton(x, "Cut").PerformClick();
+        Assert.Equal(new[] { "", "", "", "" }, new[] { Ui.V(g, 0, 5), Ui.V(g, 1, 5), Ui.V(g, 0, 6), Ui.V(g, 1, 6) });
+        Ui.Select(g, 6, 5, 6, 5);
+        ToolButton(x, "Paste").PerformClick();
+        Assert.Equal(new[] { "p", "q", "r", "s" }, new[] { Ui.V(g, 6, 5), Ui.V(g, 7, 5), Ui.V(g, 6, 6), Ui.V(g, 7, 6) });
         x.Hide();
     }
 
