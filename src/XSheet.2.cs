@@ -278,6 +278,8 @@ public partial class XSheet : Form
             if ( range == null ) return Error.Range;
             if ( run )
             {
+                // The source sheet's data is stored for undo as execute stores the target sheet's.
+                if ( !sheetdata.ContainsKey(sheetnum) ) sheetdata.Add( sheetnum, getData(grid[sheetnum]) );
                 // The source is buffered and cleared first, so a destination that overlaps the
                 // source still receives the original values.
                 string[,] temp = new string[range[2]-range[0]+1,range[3]-range[1]+1];
@@ -735,9 +737,9 @@ public partial class XSheet : Form
             int pos2 = -1;
             if ( !Int32.TryParse( param[1], out pos1 ) || !Int32.TryParse( param[2], out pos2 ) ) 
                 return Error.Integer;
-            // Only a negative start is rejected. The end is clipped to the text length, and
+            // A negative start or end is rejected. The end is clipped to the text length, and
             // reversed bounds are swapped, so substring(s,5,2) equals substring(s,2,5).
-            if ( pos1 < 0 ) return Error.OutOfRange;
+            if ( pos1 < 0 || pos2 < 0 ) return Error.OutOfRange;
             if ( pos2 > param[0].Length ) pos2 = param[0].Length;
             if ( pos1 > pos2 )
             {

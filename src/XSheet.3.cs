@@ -76,7 +76,8 @@ public partial class XSheet : Form {
 	}
 	/// <summary>
 	/// Returns the most frequent non-empty text, compared exactly with no number parsing. Cell
-	/// values are counted as text, so "1" and "1.0" differ.
+	/// values are counted as text, so "1" and "1.0" differ. With only empty cells it returns
+	/// "NONUM", as median does with no numbers.
 	/// </summary>
 	private string mode(int sheet, int[] range) {
 		DataGridView table = grid[sheet];
@@ -106,6 +107,8 @@ public partial class XSheet : Form {
 				index = i;
 			}
 		}
+		if (list.Count == 0)
+			return "NONUM";
 		return (string)list[index];
 	}
 	/// <summary>

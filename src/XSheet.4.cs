@@ -435,8 +435,8 @@ public partial class XSheet : Form
                 // mapped to its prior data for undo logging.
                 sheetdata = new Hashtable();
                 string error = execute(formulabox.Text, -1, true);
-                // Changes are logged only when exactly one sheet was recorded.
-                if (sheetdata.Count == 1)
+                // Changes are logged for every sheet recorded, as Tools > Run does.
+                if (sheetdata.Count > 0)
                     for (int i = 0; i < tabcontrol.TabPages.Count; i++)
                         if(sheetdata.ContainsKey(i))logChange(grid[i],(string[,])sheetdata[i]);
             }

@@ -164,10 +164,25 @@ public class ScriptTests
     {
         XSheet x = Ui.Start();
         TextBox box = Ui.Get<TextBox>(x, "formulabox");
-        box.Text = "($b2:$b3)=$row*-2";
-        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)
-            .Invoke(box, new object[] { new KeyEventArgs(Keys.Return) });
+        Action<string> enter = line =>
+        {
+            box.Text = line;
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(box, new object[] { new KeyEventArgs(Keys.Return) });
+        };
+        enter("($b2:$b3)=$row*-2");
         Assert.Equal(new[] { "-4", "-6" }, new[] { V(x, "b2"), V(x, "b3") });
+        // A line that moves cells off another sheet leaves an undo step on both sheets.
+        enter("{2}($a1)=7");
+        enter("($c1)=move({2}$a1)");
+        Assert.Equal(new[] { "7", "" }, new[] { V(x, "c1"), V(x, "a1", 1) });
+        TabControl tabs = Ui.Get<TabControl>(x, "tabcontrol");
+        tabs.SelectedIndex = 1;
+        Ui.Menu(x, "Edit", "Undo").PerformClick();
+        Assert.Equal("7", V(x, "a1", 1));
+        tabs.SelectedIndex = 0;
+        Ui.Menu(x, "Edit", "Undo").PerformClick();
+        Assert.Equal(new[] { "", "-4" }, new[] { V(x, "c1"), V(x, "b2") });
         x.Hide();
     }
 
@@ -187,7 +202,9 @@ public class ScriptTests
             "($b5)=dtdayofweek(\"2024-01-01\")+dtmonthdays(\"2024-02-10\")\n" +
             "($b6)=mxdet($g1:$h2)\n" +                              // matrix: [[2,1],[4,2]]
             "($c1)=split(\"a,b,,c\",\",\")\n" +
-            "($c2)=countif($f1:$g3,2,3)\n");
+            "($c2)=countif($f1:$g3,2,3)\n" +
+            "($c3)=mode($i1:$i3)\n" +                              // blank cells only
+            "($c4)=substring(\"hello\",1,-2)\n");
         Assert.Equal(Color.FromArgb(255, 0, 0), Ui.Grid(x, 0)[0, 0].Style.ForeColor);
         Assert.Equal("", V(x, "a1"));
         Assert.Equal("3.14|1,234,567.5", V(x, "a2"));
@@ -200,6 +217,7 @@ public class ScriptTests
         Assert.Equal(0, D(x, "b6"), 9);
         Assert.Equal(new[] { "a", "b", "c" }, new[] { V(x, "c1"), V(x, "d1"), V(x, "e1") });
         Assert.Equal("3", V(x, "c2"));
+        Assert.Equal(new[] { "NONUM", "ERROR Bounds" }, new[] { V(x, "c3"), V(x, "c4") });
         x.Hide();
     }
 
