@@ -40,7 +40,7 @@ public partial class XSheet : Form {
 				int l=int.Parse(expr.Substring(j+1,i-j-1)) - 1;
 				// Row bounds are taken from sheet 0; all sheets are built with the same dimensions
 				// in newGrid.
-				if(l>=grid[0].RowCount) return null;
+				if(l<0 || l>=grid[0].RowCount) return null;
 				return "" + grid[idx][col, l].Value;
 			}
 		}
