@@ -885,13 +885,16 @@ public partial class XSheet : Form
 		int x2 = grd.SelectedCells[grd.SelectedCells.Count - 1].ColumnIndex;
 		int y2 = grd.SelectedCells[grd.SelectedCells.Count - 1].RowIndex;
 
-		if (x1 > x2 || y1 > y2)
+		if (x1 > x2)
 		{
 			int xtmp = x1;
-			int ytmp = y1;
 			x1 = x2;
-			y1 = y2;
 			x2 = xtmp;
+		}
+		if (y1 > y2)
+		{
+			int ytmp = y1;
+			y1 = y2;
 			y2 = ytmp;
 		}
 		// Only the top-left of the selection is used; the pasted block takes its size from the

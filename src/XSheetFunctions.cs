@@ -417,8 +417,8 @@ private int[] getCell(string str)
 }
 
 /// <summary>
-/// The label is built from the first and last selected cells. When either coordinate is reversed,
-/// both corners are swapped. With nothing selected, rg stays all zero and the label is A1:A1.
+/// The label is built from the first and last selected cells. Each coordinate is swapped on its
+/// own when reversed. With nothing selected, rg stays all zero and the label is A1:A1.
 /// </summary>
 private string getSelection(bool dollar)
 {
@@ -451,14 +451,16 @@ private string getSelection(bool dollar)
         rg[2] = dg.SelectedCells[dg.SelectedCells.Count-1].ColumnIndex;
         rg[3] = dg.SelectedCells[dg.SelectedCells.Count-1].RowIndex;
 
-        if (rg[0] > rg[2] || rg[1] > rg[3])
+        if (rg[0] > rg[2])
         {
             int r0 = rg[0];
-            int r1 = rg[1];
-            
             rg[0] = rg[2];
-            rg[1] = rg[3];
             rg[2] = r0;
+        }
+        if (rg[1] > rg[3])
+        {
+            int r1 = rg[1];
+            rg[1] = rg[3];
             rg[3] = r1;
         }
         

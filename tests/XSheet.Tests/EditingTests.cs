@@ -226,7 +226,7 @@ public class EditingTests
         corners(1, 5, 0, 6);
         ToolButton(x, "Cut").PerformClick();
         Assert.Equal(new[] { "", "", "", "" }, new[] { Ui.V(g, 0, 5), Ui.V(g, 1, 5), Ui.V(g, 0, 6), Ui.V(g, 1, 6) });
-        Ui.Select(g, 6, 5, 6, 5);
+        corners(7, 5, 6, 6);
         ToolButton(x, "Paste").PerformClick();
         Assert.Equal(new[] { "p", "q", "r", "s" }, new[] { Ui.V(g, 6, 5), Ui.V(g, 7, 5), Ui.V(g, 6, 6), Ui.V(g, 7, 6) });
         x.Hide();
@@ -435,10 +435,17 @@ public class EditingTests
     {
         XSheet x = Ui.Start();
         DataGridView g = Ui.Grid(x, 0);
-        Ui.Select(g, 1, 1, 2, 3);
-        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)
+        Action f1 = () => typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)
             .Invoke(x, new object[] { new KeyEventArgs(Keys.F1) });
+        Ui.Select(g, 1, 1, 2, 3);
+        f1();
         Assert.Equal("($B2:$C4)", Ui.Get<TextBox>(x, "formulabox").Text);
+        // Corners picked up-right of each other give the block's top-left and bottom-right.
+        g.ClearSelection();
+        g[2, 1].Selected = true;
+        g[1, 3].Selected = true;
+        f1();
+        Assert.Equal("($B2:$C4)$B2:$C4", Ui.Get<TextBox>(x, "formulabox").Text);
         x.Hide();
     }
 }
