@@ -151,7 +151,7 @@ public partial class XSheet: Form
 			// is left empty after the clear above.
 			if (!int.TryParse(row1box.Text, out first) || !int.TryParse(row2box.Text, out last)) return;
 			sheet = owner.grid[sheetbox.SelectedIndex];
-			if (first < 0 || first >= sheet.RowCount || last < 0 || last >= sheet.RowCount) return;
+			if (first < 1 || first > sheet.RowCount || last < 1 || last > sheet.RowCount) return;
 			if (first > last) {
 				swap = first;
 				first = last;
@@ -291,6 +291,7 @@ public partial class XSheet: Form
 				Graphics g = args.Graphics;
 				g.DrawImage(scaled, margin, margin);
 			};
+			dialog.Document = document;
 			if (dialog.ShowDialog() == DialogResult.OK) document.Print();
 		}
 

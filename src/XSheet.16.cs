@@ -209,7 +209,8 @@ public partial class XSheet : Form
         for (int i = 0; i < map.Length; i ++) map[i] = i;
         // Sorting the domain values carries the row order along in map, so each data column can be
         // reordered to match; lines are then drawn left to right instead of zigzagging back along
-        // x.
+        // x. The labels of a label column are sorted along with a copy of the domain values.
+        if (outdata1 != null) Array.Sort((double[])outdata.Clone(), outdata1);
         Array.Sort(outdata, map);
         for (int i = 0; i <= col2 - col1; i ++)
             for (int j = 0; j <= row2 - row1; j ++)

@@ -33,9 +33,9 @@ public partial class XSheet : Form
                 sheetbox.SelectedIndex = owner.tabcontrol.SelectedIndex;
 
                 // A selection gives indices for col1, row1, col2 and row2. Rows are 0-based, so
-                // they are shown plus 1.
+                // they are shown plus 1. A selection past the first sheet's columns is not taken.
                 int[] idx = owner.getSelection(owner.grid[owner.tabcontrol.SelectedIndex]);
-                if (idx != null)
+                if (idx != null && idx[0] < colnames.Length && idx[2] < colnames.Length)
                 {
                     col1box.SelectedIndex = idx[0];
                     row1box.Text = "" + (idx[1] + 1);

@@ -154,6 +154,51 @@ public class ChartTests
     }
 
     [Fact]
+    public void DialogOpensOverAWiderSheetWithAColumnPastTheFirstSheetsSelected()
+    {
+        XSheet x = Ui.Start();
+        DataGridView g = Ui.Grid(x, 1);
+        int width = Ui.Grid(x, 0).ColumnCount;
+        // as Import widens a sheet to its start cell
+        g.Columns.Add("K", "K");
+        for (int j = 0; j < g.RowCount; j++) g[width, j].Style = Ui.Get<DataGridViewCellStyle>(x, "style0").Clone();
+        Ui.Get<TabControl>(x, "tabcontrol").SelectedIndex = 1;
+        Application.DoEvents();
+        Ui.Select(g, width, 1, width, 2);
+        string got = null;
+        Ui.Modal(() => Ui.Menu(x, "Tools", "Plot").PerformClick(), f =>
+        {
+            object cd = Dialog(f);
+            got = C<ComboBox>(cd, "col2box").Items.Count + " " + C<ComboBox>(cd, "col2box").SelectedIndex + " " + C<ComboBox>(cd, "sheetbox").SelectedIndex;
+            f.Close();
+        });
+        Assert.Equal(width + " 0 1", got);
+        x.Hide();
+    }
+
+    [Fact]
+    public void ChartPrintDialogIsGivenTheChartsDocument()
+    {
+        XSheet x = Filled();
+        object document = null;
+        Ui.Modal(() => Ui.Menu(x, "Tools", "Plot").PerformClick(), f =>
+        {
+            object cd = Dialog(f);
+            Setup(cd, 1, 2, "");
+            Click(f, "Plot");
+            Click(f, "Print");
+            f.Close();
+        }, d =>
+        {
+            // no printer here: the dialog is cancelled after its document is read
+            document = Ui.Get(Ui.Get(d, "owner"), "Document");
+            d.Close();
+        });
+        Assert.NotNull(document);
+        x.Hide();
+    }
+
+    [Fact]
     public void ChartFromAnotherSheetKeepsAndLoadsItsSheet()
     {
         XSheet x = Ui.Start();
@@ -230,12 +275,16 @@ public class ChartTests
                     // one past the last row of the sheet
                     C<TextBox>(cd, "row2box").Text = "" + (Ui.Grid(x, 0).RowCount + 1);
                     Click(f, "Plot");
+                    C<RadioButton>(cd, "rb_pie").Checked = true;
+                    Setup(cd, 1, 1, "");
+                    C<TextBox>(cd, "row2box").Text = "" + (Ui.Grid(x, 0).RowCount + 1);
+                    Click(f, "Plot");
                 }
                 catch (Exception e) { messages.Add(e.GetType().Name); }
                 finally { f.Close(); }
             }));
-        }, answer, answer);
-        Assert.Equal(new[] { "Error: Sheet is not selected!", "Error: Invalid last row specified!" }, messages);
+        }, answer, answer, answer);
+        Assert.Equal(new[] { "Error: Sheet is not selected!", "Error: Invalid last row specified!", "Error: Invalid last row specified!" }, messages);
         x.Hide();
     }
 
@@ -282,9 +331,14 @@ public class ChartTests
             C<CheckBox>(cd, "cb_domain").Checked = true;
             TextBox[] boxes = C<TextBox[]>(cd, "labelbox");
             got.Add((boxes[0] == null) + " " + (boxes[1] == null ? "none" : boxes[1].Text));
+            // the pie rows run from the one-based first row to the sheet's last row
+            C<RadioButton>(cd, "rb_pie").Checked = true;
+            C<TextBox>(cd, "row1box").Text = "1";
+            C<TextBox>(cd, "row2box").Text = "" + Ui.Grid(x, 0).RowCount;
+            got.Add("pie rows " + (C<TextBox[]>(cd, "labelbox").Length == Ui.Grid(x, 0).RowCount));
             f.Close();
         });
-        Assert.Equal(new[] { "Cost", "True Cost" }, got);
+        Assert.Equal(new[] { "Cost", "True Cost", "pie rows True" }, got);
         x.Hide();
     }
 }
