@@ -297,6 +297,7 @@ public partial class XSheet : Form
             EventHandler printing = new EventHandler(
                 delegate(Object o, EventArgs e)
                 {
+                    if (plot.Image == null) return;
                     PrintDocument pdoc = new PrintDocument();
                     pdoc.DocumentName = "image";
                     pdoc.PrintPage +=
@@ -315,12 +316,13 @@ public partial class XSheet : Form
             EventHandler saving = new EventHandler(
                 delegate(Object o, EventArgs e)
                 {
+                    if (plot.Image == null) return;
                     SaveFileDialog fd = new SaveFileDialog();
                     fd.Title = "Save Image";
                     // The chart name plus ".png" is filled in as the default file name.
                     fd.FileName = tb_name.Text + ".png";
                     fd.Filter = "PNG file|*.png";
-                    fd.ShowDialog();
+                    if (fd.ShowDialog() != DialogResult.OK) return;
                     if (fd.FileName.Length > 0)
                     {
                         plot.Image.Save(fd.FileName);
@@ -353,7 +355,7 @@ public partial class XSheet : Form
                     // colorlist exactly as at setup. stylelist runs last so the style panel
                     // matches the restored choices.
                     sheetbox.SelectedIndex = 0;
-                    namebox.SelectedIndex = 0;
+                    if (namebox.Items.Count > 0) namebox.SelectedIndex = 0;
                     scolors = new Color[700];
                     for (int i = 0; i < colorlist.Count; i++)
                         scolors[i] = (Color)colorlist[i];
