@@ -693,9 +693,10 @@ public partial class XSheet : Form
 	{
 		// pasting cells from clipboard into grid
 		string rawClipBoardData = Clipboard.GetText();
-		// Rows split on '\n' and cells on tab or '\r', so Windows line ends leave an empty
-		// trailing cell that is written as "" into the next column.
-		string[] rows = rawClipBoardData.Split('\n');
+		// Rows split on '\n' or on the "\r\n" of text from other programs, whose last line end
+		// closes the last row; cells split on tab or '\r'.
+		if (rawClipBoardData.EndsWith("\r\n")) rawClipBoardData = rawClipBoardData.Remove(rawClipBoardData.Length - 2);
+		string[] rows = rawClipBoardData.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
 
 		string[,] data = getData(grd);
 

@@ -233,6 +233,20 @@ public class EditingTests
     }
 
     [Fact]
+    public void PasteOfTextWithWindowsLineEndsWritesOnlyItsCells()
+    {
+        XSheet x = Ui.Start();
+        DataGridView g = Ui.Grid(x, 0);
+        g[2, 0].Value = "right"; g[0, 2].Value = "below";
+        Clipboard.SetText("a\tb\r\nc\td\r\n");
+        Ui.Select(g, 0, 0, 0, 0);
+        ToolButton(x, "Paste").PerformClick();
+        Assert.Equal(new[] { "a", "b", "c", "d" }, new[] { Ui.V(g, 0, 0), Ui.V(g, 1, 0), Ui.V(g, 0, 1), Ui.V(g, 1, 1) });
+        Assert.Equal(new[] { "right", "below" }, new[] { Ui.V(g, 2, 0), Ui.V(g, 0, 2) });
+        x.Hide();
+    }
+
+    [Fact]
     public void InsertShiftsCellsRowsAndColumns()
     {
         XSheet x = Ui.Start();
