@@ -406,7 +406,13 @@ public partial class XSheet : Form
 	// deletes grid from tab control
 	private void deleteSheet(int sheet)
 	{
+		// The last remaining sheet cannot be deleted (as the script's delete refuses it).
+		if (tabcontrol.TabCount < 2) return;
 		TabPage removeMe = tabcontrol.TabPages[sheet];
+		// The next sheet (the previous one for the last) is shown in place of a removed shown
+		// sheet: under Mono removing the selected page otherwise leaves the tab control empty.
+		if (sheet == tabcontrol.SelectedIndex)
+			tabcontrol.SelectedIndex = sheet + 1 < tabcontrol.TabCount ? sheet + 1 : sheet - 1;
 		tabcontrol.TabPages.Remove(removeMe);
 		removeMe.Dispose();
 		removeMe = null;

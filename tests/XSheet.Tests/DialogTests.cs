@@ -327,6 +327,20 @@ public class DialogTests
         End(x);
     }
 
+    [Fact]
+    public void SheetDialogKeepsTheOnlySheet()
+    {
+        XSheet x = Ui.Start();
+        SheetOp(x, (f, c, name) => { Ui.Find<RadioButton>(f, "Delete").Checked = true; c[0].SelectedItem = "Sheet 1"; });
+        SheetOp(x, (f, c, name) => { Ui.Find<RadioButton>(f, "Delete").Checked = true; c[0].SelectedItem = "Sheet 2"; });
+        var seen = SheetOp(x, (f, c, name) => { Ui.Find<RadioButton>(f, "Delete").Checked = true; c[0].SelectedItem = "Sheet 3"; },
+            box => box.Close());
+        Assert.Contains("could not be removed", seen[1]);
+        Assert.Equal(new[] { "Sheet 3" }, Ui.Tabs(x));
+        Assert.Single(Ui.Get<DataGridView[]>(x, "grid"));
+        End(x);
+    }
+
     // ---------------------------------------------------------------- Text prompt of the tab menu
 
     [Fact]

@@ -373,6 +373,10 @@ public class EditingTests
         Assert.Equal("", "" + Ui.Grid(x, 4)[0, 0].Value);
         TabMenu(x, 2, "Delete");
         Assert.Equal(new[] { "First", "Sheet 2", "Sheet 1", "Sheet 3" }, Ui.Tabs(x));
+        // The next sheet is shown in place of the deleted one.
+        TabPage shown = Ui.Get<TabControl>(x, "tabcontrol").SelectedTab;
+        Assert.Equal("Sheet 1", shown.Text);
+        Assert.True(shown.Visible);
         // The grid events follow each grid after the moves: a click on the last sheet's cell
         // shows that cell's reference.
         DataGridView last = Ui.Grid(x, 3);
