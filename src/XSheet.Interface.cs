@@ -258,7 +258,7 @@ public partial class XSheet : Form
 			EventHandler renameMethod = delegate
 			{
 				tabcontrol.SelectedTab.Text = db.textbox.Text;
-				tabcontrol.Controls.Remove(db);
+				this.Controls.Remove(db);
 				db.Dispose();
 				db = null;
 			};
@@ -268,7 +268,7 @@ public partial class XSheet : Form
 				if(e.KeyChar == '\r')
 					renameMethod(null,null);
 			};
-			tabcontrol.Controls.Add(db);
+			this.Controls.Add(db);
 			db.BringToFront();
 		};
 		i_insertafter.Click += tabhandler.insertAfter;
