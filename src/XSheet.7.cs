@@ -145,6 +145,7 @@ public partial class XSheet : Form {
         if (cd.ShowDialog() == DialogResult.OK) {
           Panel p = (Panel)a;
           p.BackColor = cd.Color;
+          textR.Text = "" + cd.Color.R; textG.Text = "" + cd.Color.G; textB.Text = "" + cd.Color.B;
         }
       };
       // Updates the preview only when all three boxes parse and lie in 0..255. While any box is
@@ -204,6 +205,7 @@ public partial class XSheet : Form {
         if (cd.ShowDialog() == DialogResult.OK) {
           Panel p = (Panel)a;
           p.BackColor = cd.Color;
+          cellR.Text = "" + cd.Color.R; cellG.Text = "" + cd.Color.G; cellB.Text = "" + cd.Color.B;
         }
       };
       // Same live-preview rule as the text colour, applied to the cell colour boxes.
