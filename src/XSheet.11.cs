@@ -198,7 +198,6 @@ public partial class XSheet : Form
         // sheet is then reset, so loading cannot be undone.
         mi.Click += delegate(Object sender1, EventArgs e1)
         {
-            filepath = path;
             new RecentFileOpener { owner = this, path = path }.OpenFile(sender1, e1);
             DataLog dl = (DataLog)grid[0].Tag;
             dl.index = -1;
@@ -208,7 +207,8 @@ public partial class XSheet : Form
 
     /// <summary>
     /// Loads a CSV file into the first sheet, with no header row. More than 500 columns or more
-    /// than 10000 records is refused before the grid is touched.
+    /// than 10000 records is refused before the grid is touched; a refused or unreadable file
+    /// leaves no filepath, so that Save asks for a name instead of writing over it.
     /// </summary>
     private void loadCSV()
     {
@@ -225,6 +225,7 @@ public partial class XSheet : Form
             if (cols > 500)
             {
                 MessageBox.Show("The record is too large!", "Error");
+                filepath = null;
                 return;
             }
 
@@ -235,21 +236,26 @@ public partial class XSheet : Form
                 for (int i = 0; i < cols; i++) arr[i] = csv[i];
                 data.Add(arr);
             }
+            csv.Dispose();
             if (data.Count > 10000)
             {
                 MessageBox.Show("The record is too large!", "Error");
+                filepath = null;
                 return;
             }
             int col, row;
-            // When the data fits inside the current first sheet, the existing grids are kept and
-            // only unbound and renamed. Otherwise a single sheet is rebuilt with at least 10
-            // columns and 100 rows; 12 columns by 40 records gives 12 x 100.
+            // When the data fits inside the current first sheet, the existing grids are kept,
+            // unbound, renamed and emptied of the earlier workbook's values and styles. Otherwise
+            // a single sheet is rebuilt with at least 10 columns and 100 rows; 12 columns by 40
+            // records gives 12 x 100.
             if (cols < grid[0].ColumnCount && data.Count < grid[0].RowCount)
             {
                 for (int i = 0; i < grid.Length; i++)
                 {
                     grid[i].DataSource = null;
                     page[i].Text = "Sheet " + (i + 1);
+                    foreach (DataGridViewRow r in grid[i].Rows)
+                        foreach (DataGridViewCell c in r.Cells) { c.Value = null; c.Style = null; }
                 }
             }
             else
@@ -264,8 +270,6 @@ public partial class XSheet : Form
                 string[] arr = (string[])data[j];
                 for (int i = 0; i < cols; i++)
                 {
-                    // Cells outside the CSV data keep their earlier values when the existing grid
-                    // is reused.
                     grid[0][i, j].Value = "" + arr[i];
                     list.Add(new DataCell(i, j, arr[i]));
                 }
@@ -281,6 +285,7 @@ public partial class XSheet : Form
         catch (Exception e)
         {
             MessageBox.Show("Error loading file!", "Error");
+            filepath = null;
             Console.WriteLine(e.Message + "\n" + e.StackTrace);
         }
     }

@@ -152,11 +152,10 @@ public partial class XSheet : Form
             {
                 FileInfo fi1 = new FileInfo(path);
                 if (!fi1.Exists) return;
-                owner.filepath = path;
-                // The extension must match exactly and in the same case. Other extensions are
-                // ignored after filepath has been set.
-                if (fi1.Extension == ".xs") owner.loadFile();
-                else if (fi1.Extension == ".csv") owner.loadCSV();
+                // The extension is compared in any case. Other extensions are ignored, and
+                // filepath is set only for a file that is loaded.
+                if (fi1.Extension.ToLower() == ".xs") { owner.filepath = path; owner.loadFile(); }
+                else if (fi1.Extension.ToLower() == ".csv") { owner.filepath = path; owner.loadCSV(); }
             }
         }
 

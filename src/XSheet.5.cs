@@ -189,12 +189,11 @@ public partial class XSheet:Form {
 			OpenFileDialog fd=new OpenFileDialog();
 			fd.Filter="XSheet files (*.xs)|*.xs|CSV files (*.csv)|*.csv|All files (*.*)|*.*";
 			if(fd.ShowDialog()==DialogResult.OK) {
-				filepath=fd.FileName;
-				FileInfo f=new FileInfo(filepath);
-				// The extension check is exact and case-sensitive. Files that do not end in ".xs"
-				// or ".csv" are not loaded, but filepath has already been replaced.
-				if(f.Extension==".xs") loadFile();
-				else if(f.Extension==".csv") loadCSV();
+				FileInfo f=new FileInfo(fd.FileName);
+				// The extension is compared in any case. Files that do not end in ".xs" or ".csv"
+				// are not loaded, and filepath keeps the open workbook's path.
+				if(f.Extension.ToLower()==".xs") {filepath=fd.FileName; loadFile();}
+				else if(f.Extension.ToLower()==".csv") {filepath=fd.FileName; loadCSV();}
 			}
 		};
 		m2_find.Click+=delegate {showFindFrame();};

@@ -129,19 +129,53 @@ public class FileTests
         x.Hide();
     }
 
-    [Fact]
-    public void RecentFilesItemReopensACsvFile()
+    static void Recent(XSheet x, string path)
     {
-        string path = Temp("recent.csv");
-        File.WriteAllText(path, "a,b\n1,2\n");
-        XSheet x = Ui.Start();
         Ui.Call(x, "addFile", path);
         ToolStripMenuItem recent = Ui.Get<ToolStripMenuItem>(x, "m1_recent");
         ToolStripItem item = null;
         foreach (ToolStripItem i in recent.DropDownItems) if (i.Text == path) item = i;
         item.PerformClick();
+    }
+
+    [Fact]
+    public void RecentFilesItemReopensACsvFile()
+    {
+        string path = Temp("recent.CSV");
+        File.WriteAllText(path, "a,b\n1,2\n");
+        XSheet x = Ui.Start();
+        // the open workbook's values and styles, on the first sheet and the others, do not stay
+        Ui.Grid(x, 0)[3, 5].Value = "old";
+        Ui.Grid(x, 0)[0, 0].Style.BackColor = System.Drawing.Color.Yellow;
+        Ui.Grid(x, 1)[0, 0].Value = "other";
+        Recent(x, path);
         Assert.Equal("b", Ui.V(Ui.Grid(x, 0), 1, 0));
         Assert.Equal("2", Ui.V(Ui.Grid(x, 0), 1, 1));
+        Assert.Equal(path, Ui.Get<string>(x, "filepath"));
+        Assert.Null(Ui.Grid(x, 0)[3, 5].Value);
+        Assert.NotEqual(System.Drawing.Color.Yellow, Ui.Grid(x, 0)[0, 0].Style.BackColor);
+        Assert.Null(Ui.Grid(x, 1)[0, 0].Value);
+        x.Hide();
+    }
+
+    [Fact]
+    public void FilesThatAreNotLoadedDoNotBecomeTheWorkbookPath()
+    {
+        string path = Temp("notes.txt"), kept = Temp("kept.xs");
+        File.WriteAllText(path, "keep me\n");
+        XSheet x = Ui.Start();
+        Ui.Set(x, "filepath", kept);
+        Ui.Modal(() => Ui.Menu(x, "File", "Open").PerformClick(), FileName(path));
+        Assert.Equal(kept, Ui.Get<string>(x, "filepath"));
+        Recent(x, path);
+        Assert.Equal(kept, Ui.Get<string>(x, "filepath"));
+        Assert.Equal("keep me\n", File.ReadAllText(path));
+        // a CSV refused for its 501 columns leaves no path, so Save asks for one
+        string wide = Temp("wide.csv");
+        File.WriteAllText(wide, new string(',', 500) + "\n");
+        var seen = Ui.Modal(() => Ui.Menu(x, "File", "Open").PerformClick(), FileName(wide));
+        Assert.StartsWith("Error", seen[1]);
+        Assert.Null(Ui.Get<string>(x, "filepath"));
         x.Hide();
     }
 
