@@ -340,6 +340,7 @@ public partial class XSheet : Form
             replacebutton.Click += delegate(Object sender, EventArgs e) {
                 DataGridView worksheet = grid[tabcontrol.SelectedIndex];
                 worksheet.ClearSelection();
+                keyword = findbox.Text;
                 // Without Range ticked the range is the whole sheet.
                 {
                     DataGridView cell = worksheet;
@@ -376,8 +377,8 @@ public partial class XSheet : Form
                             }
                         }
                     }
-                    // After a successful replace, keyword becomes the replacement text, so a
-                    // second press searches for the new text.
+                    // After a successful replace, keyword becomes the replacement text; a second
+                    // press searches for the find box's text again.
                     if (check == true)
                     {
                         keyword = replacebox.Text;
@@ -926,7 +927,9 @@ public partial class XSheet : Form
                         }
                     }
 
-                    textbox.AppendText(sstr.Substring(0, cnt));
+                    // The line break and the indent are inserted at the caret in place of the key.
+                    e.SuppressKeyPress = true;
+                    textbox.SelectedText = "\n" + sstr.Substring(0, cnt);
                     cnt = 0; 
                     for (; cnt < sstr.Length; cnt++)
                     {
@@ -935,7 +938,7 @@ public partial class XSheet : Form
                             break;
                         }
                     }
-                    textbox.Select(cpos + cnt, 0);
+                    textbox.Select(cpos + 1 + cnt, 0);
                 }
                 else if (e.KeyCode == Keys.Tab)
                 {

@@ -167,7 +167,7 @@ public class FindScriptHtmlTests
     }
 
     [Fact]
-    public void ReplaceWorksWithoutRangeAndAsksForAFindFirst()
+    public void ReplaceTakesTheFindTextAndWorksWithoutRange()
     {
         XSheet x = Fruit();
         DataGridView g = Ui.Grid(x, 0);
@@ -175,8 +175,11 @@ public class FindScriptHtmlTests
         string afterReplace = null;
         seen = Ui.Modal(() => Ui.Menu(x, "Edit", "Replace").PerformClick(), f =>
         {
-            // Replace before any Find: keyword is empty, the code's message comes
+            // Replace with an empty find box: the code's message comes
             Box(f, 30).Text = "fig";
+            Click(f, "Replace");
+            // Replace takes the find box's text, without a Find first
+            Box(f, 5).Text = "pear";
             Click(f, "Replace");
             Box(f, 5).Text = "apple";
             Check(f, "Entire Cell").Checked = false;
@@ -191,6 +194,7 @@ public class FindScriptHtmlTests
         Assert.StartsWith("Find not perfomed.", seen[1]);
         Assert.Equal("fig|Apple pie|fig", afterReplace);
         Assert.Equal("apple", g[0, 0].Value);
+        Assert.Equal("fig", g[0, 3].Value);
         x.Hide();
     }
 
@@ -222,7 +226,7 @@ public class FindScriptHtmlTests
     {
         XSheet x = Ui.Start();
         Ui.Set(x, "script", "($a1)=1");
-        string shown = null, info = null;
+        string shown = null, info = null, line = null, indented = null;
         List<string> seen = Ui.Modal(() => Ui.Menu(x, "Tools", "Script").PerformClick(), f =>
         {
             RichTextBox t = f.Controls.OfType<RichTextBox>().First();
@@ -232,13 +236,23 @@ public class FindScriptHtmlTests
             t.AppendText("$a1:$a1)+5");
             Panel infopanel = f.Controls.OfType<Panel>().First(p => p.Top == 450);
             info = string.Join(" ", infopanel.Controls.OfType<Label>().Select(l => l.Text));
+            // the status bar numbers the caret's line
+            line = f.Controls.OfType<StatusBar>().First().Panels[0].Text;
             Panel ss = f.Controls.OfType<Panel>().First(p => p.Top == 0);
             ss.Controls.OfType<Button>().First(b => b.Left == 109).PerformClick();
+            // Enter on an indented line starts the next line, at the caret, with the same indent
+            t.Text = "  a=1\nb=2";
+            t.Select(5, 0);
+            Ui.Enter(t);
+            t.SelectedText = "c";
+            indented = t.Text;
             f.Close();
         });
         Assert.Equal("", string.Join("|", seen.Skip(1)));
         Assert.Equal("($a1)=1", shown);
         Assert.StartsWith("sum ", info);
+        Assert.Equal("2", line);
+        Assert.Equal("  a=1\n  c\nb=2", indented);
         Assert.Equal("2", "" + Ui.Grid(x, 0)[0, 0].Value);
         Assert.Equal("7", "" + Ui.Grid(x, 0)[1, 1].Value);
         Assert.Equal("($a1)=2\n($b2)=sum($a1:$a1)+5", Ui.Get<string>(x, "script"));
