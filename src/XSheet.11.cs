@@ -255,7 +255,7 @@ public partial class XSheet : Form
                     grid[i].DataSource = null;
                     page[i].Text = "Sheet " + (i + 1);
                     foreach (DataGridViewRow r in grid[i].Rows)
-                        foreach (DataGridViewCell c in r.Cells) { c.Value = null; c.Style = null; }
+                        foreach (DataGridViewCell c in r.Cells) { c.Value = null; c.Style = style0.Clone(); }
                 }
             }
             else

@@ -153,7 +153,7 @@ public class FileTests
         Assert.Equal("2", Ui.V(Ui.Grid(x, 0), 1, 1));
         Assert.Equal(path, Ui.Get<string>(x, "filepath"));
         Assert.Null(Ui.Grid(x, 0)[3, 5].Value);
-        Assert.NotEqual(System.Drawing.Color.Yellow, Ui.Grid(x, 0)[0, 0].Style.BackColor);
+        Assert.Equal(Ui.Get<DataGridViewCellStyle>(x, "style0"), Ui.Grid(x, 0)[0, 0].Style);
         Assert.Null(Ui.Grid(x, 1)[0, 0].Value);
         x.Hide();
     }
