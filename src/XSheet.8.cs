@@ -930,6 +930,9 @@ public partial class XSheet : Form
                     // The line break and the indent are inserted at the caret in place of the key.
                     e.SuppressKeyPress = true;
                     textbox.SelectedText = "\n" + sstr.Substring(0, cnt);
+                    // Mono redraws only the caret's line after the insertion, so the lines below it
+                    // are drawn again.
+                    textbox.Invalidate();
                     cnt = 0; 
                     for (; cnt < sstr.Length; cnt++)
                     {
