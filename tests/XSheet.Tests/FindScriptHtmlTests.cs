@@ -63,6 +63,10 @@ public class FindScriptHtmlTests
             Box(f, 5).Text = "apple";
             Click(f, "Find All");
             all = Results(f) + " | " + Selected(g);
+            // a click on a result's cell, or a cleared selection, leaves no row selected
+            DataGridView results = f.Controls.OfType<DataGridView>().First();
+            results.CurrentCell = results[1, 1];
+            results.ClearSelection();
             Click(f, "Find Next");
             next = Selected(g);
             Box(f, 30).Text = "plum";
