@@ -368,11 +368,12 @@ public partial class XSheet : Form
                             // one above.
                             if (wx1 <= i && i <= wx2 && wy1 <= j && j <= wy2)
                             {
-                                if (keyword != "" && ("" + cell[i, j].Value).IndexOf(keyword) >= 0)
+                                // A cell matches as Find matches it, by Match Case and Entire Cell.
+                                if (keyword != "" && find(tabcontrol.SelectedIndex, keyword, new int[] { i, j, i, j }, cb_case.Checked, cb_entire.Checked) != null)
                                 {
                                     check = true;
                                     cell[i, j].Selected = true;
-                                    cell[i, j].Value = ("" + cell[i, j].Value).Replace(keyword, replacebox.Text);
+                                    cell[i, j].Value = Regex.Replace("" + cell[i, j].Value, Regex.Escape(keyword), replacebox.Text.Replace("$", "$$"), cb_case.Checked ? RegexOptions.None : RegexOptions.IgnoreCase);
                                 }
                             }
                         }

@@ -182,7 +182,9 @@ public class FindScriptHtmlTests
             // Replace with an empty find box: the code's message comes
             Box(f, 30).Text = "fig";
             Click(f, "Replace");
-            // Replace takes the find box's text, without a Find first
+            // Replace takes the find box's text, without a Find first, and with Entire Cell
+            // ticked leaves cells that only hold it
+            g[1, 3].Value = "pear tree";
             Box(f, 5).Text = "pear";
             Click(f, "Replace");
             Box(f, 5).Text = "apple";
@@ -196,9 +198,10 @@ public class FindScriptHtmlTests
         });
         Assert.Equal(2, seen.Count);
         Assert.StartsWith("Find not perfomed.", seen[1]);
-        Assert.Equal("fig|Apple pie|fig", afterReplace);
+        Assert.Equal("fig|fig pie|fig", afterReplace);
         Assert.Equal("apple", g[0, 0].Value);
         Assert.Equal("fig", g[0, 3].Value);
+        Assert.Equal("pear tree", g[1, 3].Value);
         x.Hide();
     }
 
