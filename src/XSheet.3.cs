@@ -558,11 +558,10 @@ public partial class XSheet : Form {
 			FileInfo fi = new FileInfo(((ToolStripMenuItem)sender).Text);
 			if (!fi.Exists)
 				return;
-			filepath = fi.FullName;
-			if (fi.Extension == ".xs")
-				loadFile();
-			else if (fi.Extension == ".csv")
-				loadCSV();
+			if (fi.Extension.ToLower() == ".xs")
+				{ filepath = fi.FullName; loadFile(); }
+			else if (fi.Extension.ToLower() == ".csv")
+				{ filepath = fi.FullName; loadCSV(); }
 		});
 		// Each tag sits on its own line and its value on the next line, so tags can come in any
 		// order. Unknown lines are ignored.

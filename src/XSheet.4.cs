@@ -332,12 +332,11 @@ public partial class XSheet : Form
             open.Filter = "XSheet files (*.xs)|*.xs|CSV files (*.csv)|*.csv|All files (*.*)|*.*";
             if (open.ShowDialog() == DialogResult.OK)
             {
-                filepath = open.FileName;
-                FileInfo f = new FileInfo(filepath);
-                // Extension comparison is case-sensitive; files with other extensions set filepath
-                // but are not loaded.
-                if (f.Extension == ".xs") loadFile();
-                else if(f.Extension==".csv") loadCSV();
+                FileInfo f = new FileInfo(open.FileName);
+                // The extension is compared in any case; files with other extensions are not
+                // loaded, and filepath keeps the open workbook's path.
+                if (f.Extension.ToLower() == ".xs") { filepath = open.FileName; loadFile(); }
+                else if(f.Extension.ToLower()==".csv") { filepath = open.FileName; loadCSV(); }
             }
         };
 

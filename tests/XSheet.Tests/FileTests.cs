@@ -169,6 +169,9 @@ public class FileTests
         Assert.Equal(kept, Ui.Get<string>(x, "filepath"));
         Recent(x, path);
         Assert.Equal(kept, Ui.Get<string>(x, "filepath"));
+        Button open = Ui.Controls<Button>(Ui.Get<Panel>(x, "toolpanel")).Find(b => Ui.Get<ToolTip>(x, "tooltip").GetToolTip(b) == "Open");
+        Ui.Modal(() => open.PerformClick(), FileName(path));
+        Assert.Equal(kept, Ui.Get<string>(x, "filepath"));
         Assert.Equal("keep me\n", File.ReadAllText(path));
         // a CSV refused for its 501 columns leaves no path, so Save asks for one
         string wide = Temp("wide.csv");
