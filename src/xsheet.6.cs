@@ -323,6 +323,8 @@ public partial class XSheet : Form {
 		printframe.Controls.Add(scalebox);
 		y1 += 25;
 		scalebox.Items.AddRange(new string[] { "400%", "200%", "175%", "150%", "125%", "100%", "75%", "50%" });
+		// Only the items can be chosen: typed text chooses none, and no scale could be read from it.
+		scalebox.DropDownStyle = ComboBoxStyle.DropDownList;
 		scalebox.SelectedItem = "100%";
 
 		Panel sheetpanel = new Panel();

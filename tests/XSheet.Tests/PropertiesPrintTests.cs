@@ -98,7 +98,7 @@ public class PropertiesPrintTests
     public void PropertiesTakeBadColoursQuietlyAndRefuseRowsOutOfRange()
     {
         XSheet x = Ui.Start();
-        int swatch = 0;
+        int swatch = 0, cell = 0, cellBefore = 0;
         string message = null;
         Ui.Modal(() => Ui.Menu(x, "File", "Properties").PerformClick(), f =>
         {
@@ -106,11 +106,20 @@ public class PropertiesPrintTests
             Ui.Get<TextBox>(x, "textR").Text = "300";
             Ui.Get<TextBox>(x, "textG").Text = "a";
             swatch = Ui.Get<Panel>(x, "textP").BackColor.ToArgb();
+            // so do they in the cell colour; a click on either swatch then opens the colour dialog
+            cellBefore = Ui.Get<Panel>(x, "cellP").BackColor.ToArgb();
+            Ui.Get<TextBox>(x, "cellG").Text = "x";
+            Ui.Get<TextBox>(x, "cellB").Text = "999";
+            cell = Ui.Get<Panel>(x, "cellP").BackColor.ToArgb();
+            Ui.Call(Ui.Get<Panel>(x, "textP"), "OnClick", EventArgs.Empty);
+            Ui.Call(Ui.Get<Panel>(x, "cellP"), "OnClick", EventArgs.Empty);
             Ui.Get<TextBox>(x, "t_rows").Text = "50";
             Ui.Find<Button>(f, "OK").PerformClick();
             f.Close();
-        }, box => { message = (string)Ui.Get(box, "msgbox_text"); box.Close(); });
+        }, colours => colours.Close(), colours => colours.Close(),
+        box => { message = (string)Ui.Get(box, "msgbox_text"); box.Close(); });
         Assert.Equal(Color.Black.ToArgb(), swatch);
+        Assert.Equal(cellBefore, cell);
         Assert.Equal("Style: The number of rows must be between 100 and 10,000!", message);
         Assert.Equal(101, Ui.Grid(x, 0).RowCount);
         x.Hide();
@@ -134,6 +143,12 @@ public class PropertiesPrintTests
         XSheet x = Filled();
         // sheet 1 takes 3 pages, empty sheet 2 none, sheet 3 one; Next stops at the last
         Assert.Equal(new[] { "Page 1", "Page 2", "Page 3", "Page 4", "Page 3" }, Preview(x, null));
+        // letters typed into the scale box leave its scale chosen
+        Assert.Equal(new[] { "Page 1", "Page 2", "Page 3", "Page 4", "Page 3" }, Preview(x, d =>
+        {
+            Type("abc")(d);
+            Assert.Equal("100%", Ui.Get<ComboBox>(d, "scalebox").SelectedItem);
+        }));
         object n = N(x);
         PictureBox box = Ui.Get<PictureBox>(n, "pagebox");
         int w = box.Width;
@@ -142,6 +157,17 @@ public class PropertiesPrintTests
         Ui.Call(box, "OnClick", EventArgs.Empty);
         Assert.Equal(w, box.Width);
         x.Hide();
+    }
+
+    // Text typed into the print dialog's scale box, key by key.
+    static Action<object> Type(string text)
+    {
+        return n =>
+        {
+            ComboBox box = Ui.Get<ComboBox>(n, "scalebox");
+            box.Focus();
+            foreach (char c in text) Ui.Key(box, 0x102, c);
+        };
     }
 
     // Opens File > Print, lets before set up the dialog, presses Print and cancels the print
@@ -173,6 +199,7 @@ public class PropertiesPrintTests
         for (int i = 1; i < 10; i++) Ui.Grid(x, 0)[i, 99].Value = "z";   // two pages wide
         // sheet 1 is 3 pages down by 2 across; empty sheet 2 gives its name alone; sheet 3 one page
         Assert.Equal(8, Printed(x, null));
+        Assert.Equal(8, Printed(x, Type("abc")));
         x.Hide();
     }
 
