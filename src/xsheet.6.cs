@@ -431,7 +431,7 @@ public partial class XSheet : Form {
 #if false
 		int[] range = null;
 
-		int idx = -1, pagenum = 0, x1 = -1;
+		int idx = -1, pagenum = 0, x1 = -1, page = 1;
 		bool morepages = false, zoom = false;
 		Bitmap img = null;
 
@@ -465,10 +465,9 @@ public partial class XSheet : Form {
 							cols = 1;
 							rows = 1;
 						}
-						// This stores columns-minus-row-offset in the column slots and
-						// rows-minus-column-offset in the row slots. The next step subtracts the
-						// same offsets again before clamping.
-						range = new int[] { 0 - rows_hidden[i], 0 - cols_hidden[i], cols - 1 - rows_hidden[i], rows - 1 - cols_hidden[i] };
+						// The hidden columns come off the column slots and the hidden rows off the
+						// row slots, once; the next step only clamps.
+						range = new int[] { 0 - cols_hidden[i], 0 - rows_hidden[i], cols - 1 - cols_hidden[i], rows - 1 - rows_hidden[i] };
 					}
 					idx = i;
 					break;
@@ -483,12 +482,12 @@ public partial class XSheet : Form {
 			if (!cb_trim.Checked) {
 				// This clamps the range to real grid indices, so a range pushed outside the grid
 				// by the hidden offsets never reads past ColumnCount-1 or RowCount-1.
-				range[0] = Math.Max(range[0] - rows_hidden[idx], 0);
-				range[1] = Math.Max(range[1] - cols_hidden[idx], 0);
-				range[2] = Math.Min(range[2] - rows_hidden[idx], grid[idx].ColumnCount - 1);
-				range[3] = Math.Min(range[3] - cols_hidden[idx], grid[idx].RowCount - 1);
+				range[0] = Math.Max(range[0], 0);
+				range[1] = Math.Max(range[1], 0);
+				range[2] = Math.Min(range[2], grid[idx].ColumnCount - 1);
+				range[3] = Math.Min(range[3], grid[idx].RowCount - 1);
 			} else {
-				int[] r_t = trim(grid[idx], new int[] { Math.Max(range[0] - rows_hidden[idx], 0), Math.Max(range[1] - cols_hidden[idx], 0), Math.Min(range[2] - rows_hidden[idx], grid[idx].ColumnCount - 1), Math.Min(range[3] - cols_hidden[idx], grid[idx].RowCount - 1) });
+				int[] r_t = trim(grid[idx], new int[] { Math.Max(range[0], 0), Math.Max(range[1], 0), Math.Min(range[2], grid[idx].ColumnCount - 1), Math.Min(range[3], grid[idx].RowCount - 1) });
 				range = new int[] { r_t[0], r_t[1], r_t[2], r_t[3] };
 			}
 
@@ -502,8 +501,7 @@ public partial class XSheet : Form {
 				pagenum++;
 				try {
 					// The scale comes from cutting the trailing '%' off the combo text, so "125%"
-					// becomes 125. Text without a number throws, and the catch swallows that
-					// error.
+					// becomes 125. The box takes only its items, so the text is always a scale.
 					print(ref x1, ref range, g, pagewidth, pageheight, cb_headers.Checked, !cb_empty.Checked, int.Parse(scalebox.Text.Substring(0, scalebox.Text.Length - 1)));
 				} catch { }
 			}
@@ -514,6 +512,7 @@ public partial class XSheet : Form {
 			pagebox.Width = (int) (pagewidth * scale / 100.0);
 			pagebox.Height = (int) (pageheight * scale / 100.0);
 			pagebox.Image = new Bitmap(img, pagebox.Width, pagebox.Height);
+			page = 1;
 			pnum.Text = "Page 1 of " + pagenum;
 
 			previewframe.ShowDialog();
@@ -522,36 +521,41 @@ public partial class XSheet : Form {
 
 		b_3.Click += previewer;
 
+		// The loop above leaves its last page on the bitmap; the shown preview starts at page 1.
 		previewframe.Shown += delegate(object a, EventArgs e) {
-			pagebox.Image = null;
+			x1 = range[0];
+			try {
+				print(ref x1, ref range, Graphics.FromImage(img), pagewidth, pageheight, cb_headers.Checked, !cb_empty.Checked, int.Parse(scalebox.Text.Substring(0, scalebox.Text.Length - 1)));
+			} catch { }
+			pagebox.Image = new Bitmap(img, pagebox.Width, pagebox.Height);
 		};
 
 		// Each page is redrawn from the first column onward, because print only moves forward.
-		// Drawing pagenum pages onto the same bitmap leaves the last one showing.
+		// Drawing pages 1 to page onto the same bitmap leaves page showing.
 		t_1.Click += delegate(object a, EventArgs e) {
 			x1 = range[0];
-			if (morepages) pagenum++;
-			for (int i = 0; i < pagenum; i++) {
+			if (page < pagenum) page++;
+			for (int i = 0; i < page; i++) {
 				try {
 					print(ref x1, ref range, Graphics.FromImage(img), pagewidth, pageheight, cb_headers.Checked, !cb_empty.Checked, int.Parse(scalebox.Text.Substring(0, scalebox.Text.Length - 1)));
 				} catch { }
 			}
 			pagebox.Image = new Bitmap(img, pagebox.Width, pagebox.Height);
-			pnum.Text = "Page " + (pagenum - (morepages ? 1 : 0)) + " of " + pagenum;
+			pnum.Text = "Page " + page + " of " + pagenum;
 		};
 
 		t_2.Click += delegate(object a, EventArgs e) {
 			x1 = range[0];
-			// Drawing one page fewer than pagenum leaves the previous page on the bitmap. pagenum
-			// itself is not changed, so pressing this again shows the same page.
-			for (int i = 0; i < pagenum - 1; i++) {
+			// Drawing one page fewer than the page shown leaves the previous page on the bitmap;
+			// Math.Max keeps it at page 1.
+			page = Math.Max(1, page - 1);
+			for (int i = 0; i < page; i++) {
 				try {
 					print(ref x1, ref range, Graphics.FromImage(img), pagewidth, pageheight, cb_headers.Checked, !cb_empty.Checked, int.Parse(scalebox.Text.Substring(0, scalebox.Text.Length - 1)));
 				} catch { }
 			}
 			pagebox.Image = new Bitmap(img, pagebox.Width, pagebox.Height);
-			// Math.Max keeps the label at "Page 1" when there is only one page.
-			pnum.Text = "Page " + Math.Max(1, (pagenum - 1)) + " of " + pagenum;
+			pnum.Text = "Page " + page + " of " + pagenum;
 		};
 
 		pagebox.Click += delegate(object a, EventArgs e) {
@@ -591,7 +595,7 @@ public partial class XSheet : Form {
 							cols = 1;
 							rows = 1;
 						}
-						range = new int[] { 0 - rows_hidden[i], 0 - cols_hidden[i], cols - 1 - rows_hidden[i], rows - 1 - cols_hidden[i] };
+						range = new int[] { 0 - cols_hidden[i], 0 - rows_hidden[i], cols - 1 - cols_hidden[i], rows - 1 - rows_hidden[i] };
 					}
 					// A sheet with no displayed rows ends printing at once and produces no page.
 					if (grid[i].Rows.GetRowCount(DataGridViewElementStates.Displayed) == 0) return;
@@ -599,14 +603,15 @@ public partial class XSheet : Form {
 					break;
 				}
 			}
-			if (idx == -1) return;
+			// idx keeps the sheet of an earlier preview; range tells whether a sheet is checked now.
+			if (range == null) return;
 			if (!cb_trim.Checked) {
-				range[0] = Math.Max(range[0] - rows_hidden[idx], 0);
-				range[1] = Math.Max(range[1] - cols_hidden[idx], 0);
-				range[2] = Math.Min(range[2] - rows_hidden[idx], grid[idx].ColumnCount - 1);
-				range[3] = Math.Min(range[3] - cols_hidden[idx], grid[idx].RowCount - 1);
+				range[0] = Math.Max(range[0], 0);
+				range[1] = Math.Max(range[1], 0);
+				range[2] = Math.Min(range[2], grid[idx].ColumnCount - 1);
+				range[3] = Math.Min(range[3], grid[idx].RowCount - 1);
 			} else {
-				int[] r_t = trim(grid[idx], new int[] { Math.Max(range[0] - rows_hidden[idx], 0), Math.Max(range[1] - cols_hidden[idx], 0), Math.Min(range[2] - rows_hidden[idx], grid[idx].ColumnCount - 1), Math.Min(range[3] - cols_hidden[idx], grid[idx].RowCount - 1) });
+				int[] r_t = trim(grid[idx], new int[] { Math.Max(range[0], 0), Math.Max(range[1], 0), Math.Min(range[2], grid[idx].ColumnCount - 1), Math.Min(range[3], grid[idx].RowCount - 1) });
 				range = new int[] { r_t[0], r_t[1], r_t[2], r_t[3] };
 			}
 			
@@ -618,9 +623,8 @@ public partial class XSheet : Form {
 			while (x1 <= range[2]) {
 				pagenum++;
 				try {
-					// Page width and height are passed in the opposite order to the preview call,
-					// and the scale is fixed at 100 instead of the combo value.
-					print(ref x1, ref range, grap, pageheight, pagewidth, cb_headers.Checked, !cb_empty.Checked, 100);
+					// Page width, height and scale are passed as in the preview call.
+					print(ref x1, ref range, grap, pagewidth, pageheight, cb_headers.Checked, !cb_empty.Checked, int.Parse(scalebox.Text.Substring(0, scalebox.Text.Length - 1)));
 				} catch { }
 			}
 			
