@@ -156,6 +156,9 @@ public class PropertiesPrintTests
         Assert.True(box.Width > w);
         Ui.Call(box, "OnClick", EventArgs.Empty);
         Assert.Equal(w, box.Width);
+        // two pages wide as well, sheet 1 takes 3 pages down its left columns, then 3 down its right
+        for (int i = 1; i < 10; i++) Ui.Grid(x, 0)[i, 99].Value = "z";
+        Assert.Equal(new[] { "Page 1", "Page 2", "Page 3", "Page 4", "Page 5", "Page 6", "Page 7", "Page 6" }, Preview(x, null));
         x.Hide();
     }
 
@@ -180,7 +183,12 @@ public class PropertiesPrintTests
             if (before != null) before(N(x));
             Ui.Find<Button>(f, "Print").PerformClick();
             f.Close();
-        }, dialog => dialog.Close());
+        }, dialog =>
+        {
+            // The print dialog (Mono's form keeps it in owner) sets up the job's own document.
+            Assert.NotNull(Ui.Get(Ui.Get(dialog, "owner"), "Document"));
+            dialog.Close();
+        });
         Assert.Equal(2, seen.Count);
         int count = 0;
         using (var bmp = new Bitmap(850, 1100))
