@@ -623,8 +623,8 @@ public partial class XSheet : Form
                         }
                         y4 += h;
                         // The first row going past the bottom margin is still drawn; y2 is the row
-                        // the next page starts on.
-                        if (y4 > pageheight - margin)
+                        // the next page starts on, if the range has one.
+                        if (y4 > pageheight - margin && j < range[3])
                         {
                             y2 = j + 1;
                             break;
@@ -632,8 +632,8 @@ public partial class XSheet : Form
                     }
                     x3 += w;
                     // Likewise, the column going past the right margin is drawn and x2 marks where
-                    // the next page starts.
-                    if (x3 > pagewidth - margin)
+                    // the next page starts, if the range goes on.
+                    if (x3 > pagewidth - margin && i < range[2])
                     {
                         x2 = i + 1;
                         break;
@@ -859,14 +859,14 @@ public partial class XSheet : Form
                         g.DrawString("" + dc.Value, fnt1, new SolidBrush(dc.Style.ForeColor),
                             new RectangleF(x3 + 1, y4 + 1, w - 2, h - 2));
                     y4 += h;
-                    if (y4 > pageheight - margin)
+                    if (y4 > pageheight - margin && j < range[3])
                     {
                         y2 = j + 1;
                         break;
                     }
                 }
                 x3 += w;
-                if (x3 > pagewidth - margin)
+                if (x3 > pagewidth - margin && i < range[2])
                 {
                     x2 = i + 1;
                     break;

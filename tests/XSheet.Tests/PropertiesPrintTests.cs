@@ -226,6 +226,29 @@ public class PropertiesPrintTests
     }
 
     [Fact]
+    public void PrintAndPreviewEndWithTheRowAndColumnThatCrossTheMargins()
+    {
+        XSheet x = Ui.Start();
+        Ui.Modal(() => Ui.Menu(x, "File", "Print").PerformClick(), f => f.Close());
+        object n = N(x);
+        DataGridView g = Ui.Grid(x, 0);
+        int margin = (int)(0.08 * Ui.Get<int>(n, "pagewidth"));
+        // as many rows and columns as a page takes, the last of each crossing its margin
+        int rows = (Ui.Get<int>(n, "pageheight") - 2 * margin) / g.Rows[0].Height + 1;
+        int cols = (Ui.Get<int>(n, "pagewidth") - 2 * margin) / g.Columns[0].Width + 1;
+        for (int j = 0; j < rows; j++) g[0, j].Value = "r" + j;
+        for (int i = 0; i < cols; i++) g[i, 0].Value = "c" + i;
+        Action<object> firstSheet = d =>
+        {
+            Ui.Get<CheckBox[]>(d, "cb_sheet")[1].Checked = false;
+            Ui.Get<CheckBox[]>(d, "cb_sheet")[2].Checked = false;
+        };
+        Assert.Equal(1, Printed(x, firstSheet));
+        Assert.Equal(new[] { "Page 1", "Page 1" }, Preview(x, firstSheet));
+        x.Hide();
+    }
+
+    [Fact]
     public void PrintPreviewOfASelectionAndOfASheetWithoutOne()
     {
         XSheet x = Filled();
