@@ -860,7 +860,7 @@ public partial class XSheet : Form
 			upperrow.SetBounds(90,80,80,20);
 			sortframe.Controls.Add(upperrow);
 			
-			addLabel(sortframe,new Rectangle(5,105,80,20),"Upper Column:");
+			addLabel(sortframe,new Rectangle(5,105,80,20),"Lower Row:");
 			
 			
 			lowerrow.SetBounds(90,105,80,20);
@@ -921,9 +921,9 @@ public partial class XSheet : Form
 				DataGridView sheet = grid[tabcontrol.SelectedIndex];
 				for(int i = 0;i < sheet.ColumnCount;i++)
 				{
-					leftcol.Items.Add("Column " + (char)(65 + i));
-					rightcol.Items.Add("Column " + (char)(65 + i));
-					sortcol.Items.Add("Column " + (char)(65 + i));
+					leftcol.Items.Add("Column " + colnames[i]);
+					rightcol.Items.Add("Column " + colnames[i]);
+					sortcol.Items.Add("Column " + colnames[i]);
 				}
 			};
 			
@@ -938,12 +938,9 @@ public partial class XSheet : Form
 				int l,r;
 				try
 				{
-					// The chosen index is adjusted by 25 for every 26 entries; for index 30 this
-					// gives 30 + 1 * 25 = 55.
-					int cl = leftcol.SelectedIndex 
-						+ ((int)leftcol.SelectedIndex == 0 ? 0 : (int)leftcol.SelectedIndex/26) * 25;
-					int cr = rightcol.SelectedIndex 
-						+ ((int)rightcol.SelectedIndex == 0 ? 0 : (int)rightcol.SelectedIndex/26) * 25;
+					// The lists hold one entry per column, so the index is the column.
+					int cl = leftcol.SelectedIndex;
+					int cr = rightcol.SelectedIndex;
 					l = Math.Min(cl,cr);
 					r = Math.Max(cl,cr);
 				}
@@ -970,7 +967,7 @@ public partial class XSheet : Form
 					MessageBox.Show("Invalid row selection");
 					return;
 				}
-				int scol = (int)sortcol.SelectedIndex + ((int)sortcol.SelectedIndex == 0 ? 0 : (int)sortcol.SelectedIndex/26) * 25;
+				int scol = (int)sortcol.SelectedIndex;
 				// SORT NOW
 				DataGridView sheet = grid[sheetbox.SelectedIndex];
 				string[,] before = getData(sheet);

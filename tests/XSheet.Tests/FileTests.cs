@@ -352,6 +352,29 @@ public class FileTests
     }
 
     [Fact]
+    public void SortTakesColumnsPastZAtTheirListPosition()
+    {
+        XSheet x = Ui.Start();
+        Ui.Modal(() => Ui.Menu(x, "File", "New").PerformClick(), f =>
+        {
+            Ui.Find<TextBox>(f, "10").Text = "30";
+            Ui.Find<Button>(f, "OK").PerformClick();
+        });
+        DataGridView g = Ui.Grid(x, 0);
+        string[] vals = { "pear", "apple", "fig" };
+        for (int i = 0; i < vals.Length; i++) { g[27, i].Value = vals[i]; g[28, i].Value = "" + i; }
+        string item = null;
+        Ui.Modal(() => Ui.Menu(x, "Tools", "Sort").PerformClick(), f =>
+        {
+            item = "" + Ui.Controls<ComboBox>(f)[3].Items[27];
+            Sort(27, 28, "1", "3", 27, true, false)(f);
+        });
+        Assert.Equal("Column AB", item);
+        Assert.Equal(new[] { "apple", "fig", "pear", "1", "2", "0" }, new[] { Ui.V(g, 27, 0), Ui.V(g, 27, 1), Ui.V(g, 27, 2), Ui.V(g, 28, 0), Ui.V(g, 28, 1), Ui.V(g, 28, 2) });
+        x.Hide();
+    }
+
+    [Fact]
     public void NumericSortTakesDecimalsAndPutsEmptyCellsLastBothWays()
     {
         XSheet x = Ui.Start();
