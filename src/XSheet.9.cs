@@ -61,29 +61,28 @@ public partial class XSheet : Form
 				if (!flag) break;
 			}
 			if (rmin == -1) continue;
-			for(i = cmin;i < gt.ColumnCount;i++)
+			for(i = (int)gt.ColumnCount - 1;i >= cmin;i--)
 			{
 				flag = true;
 				for(j = 0;j < gt.RowCount;j++)
 				{
-					// A column counts as non-empty if any row holds text; the first fully empty
-					// column after cmin ends the exported block, so data past a blank column is
-					// dropped.
+					// A column counts as non-empty if any row holds text; the last non-empty
+					// column ends the exported block, so blank columns inside it are kept.
 					if (gt[i,j].Value + "" != "")
 					{
 						flag = false;
 						break;
 					}
 				}
-				if (flag)
+				if (!flag)
 				{
-					cmax = i - 1;
+					cmax = i;
 					break;
 				}
 			}
-			// No empty column was found to the right, so the block runs to the last column.
+			// Column cmin holds text, so the scan above always sets cmax.
 			if (cmax == -1) cmax = (int)gt.ColumnCount - 1;
-			for(j = rmin;j < gt.RowCount;j++)
+			for(j = (int)gt.RowCount - 1;j >= rmin;j--)
 			{
 				flag = true;
 				for(i = 0;i < gt.ColumnCount;i++)
@@ -94,13 +93,13 @@ public partial class XSheet : Form
 						break;
 					}
 				}
-				if (flag)
+				if (!flag)
 				{
-					rmax = j - 1;
+					rmax = j;
 					break;
 				}
 			}
-			// No empty row was found below, so the block runs to the last row.
+			// Row rmin holds text, so the scan above always sets rmax.
 			if (rmax == -1) rmax = (int)gt.RowCount - 1;
 			// The sheet's tab text becomes the table id as is, without HTML encoding.
 			html.Append("<table border=\"1\" id=\"" + tabcontrol.TabPages[s].Text + "\">\n");
@@ -112,11 +111,11 @@ public partial class XSheet : Form
 				{
 					html.Append("<td");
 					DataGridViewCellStyle style = gt[i,j].Style;
-					// Only cells whose style differs from the default style0 get class attributes;
+					// Only cells whose style differs from the default style0 get a class attribute;
 					// default cells rely on the td rule written below.
 					if (!style.Equals(style0))
 					{
-						html.Append(" ");
+						html.Append(" class=\"");
 						if (!style0.BackColor.Equals(style.BackColor))
 						{
 							// Each distinct value gets one class, numbered by its first appearance
@@ -124,58 +123,58 @@ public partial class XSheet : Form
 							// the same class on every sheet.
 							if (!colors.Contains(style.BackColor))
 							{
-								// Several class attributes may be written on one td, one per
-								// differing property.
-								html.Append("class=\"fill" + colors.Count + "\" ");
+								// One class attribute lists a class per differing property.
+								html.Append("fill" + colors.Count + " ");
 								colors.Add(style.BackColor);
 							}
-							else html.Append("class=\"fill" + colors.IndexOf(style.BackColor) + "\" ");
+							else html.Append("fill" + colors.IndexOf(style.BackColor) + " ");
 						}
 						if (!style0.ForeColor.Equals(style.ForeColor))
 						{
 							if (!ftcolors.Contains(style.ForeColor))
 							{
-								html.Append("class=\"text" + ftcolors.Count + "\" ");
+								html.Append("text" + ftcolors.Count + " ");
 								ftcolors.Add(style.ForeColor);
 							}
-							else html.Append("class=\"text" + ftcolors.IndexOf(style.ForeColor) + "\" ");
+							else html.Append("text" + ftcolors.IndexOf(style.ForeColor) + " ");
 						}
 						if (style0.Font.Size != style.Font.Size)
 						{
 							if (!fontsizes.Contains(style.Font.Size))
 							{
-								html.Append("class=\"fontsize" + fontsizes.Count + "\" ");
+								html.Append("fontsize" + fontsizes.Count + " ");
 								fontsizes.Add(style.Font.Size);
 							}
-							else html.Append("class=\"fontsize" + fontsizes.IndexOf(style.Font.Size) + "\" ");
+							else html.Append("fontsize" + fontsizes.IndexOf(style.Font.Size) + " ");
 						}
 						if (!style0.Font.Style.Equals(style.Font.Style))
 						{
 							if (!fontstyles.Contains(style.Font.Style))
 							{
-								html.Append("class=\"fontstyle" + fontstyles.Count + "\" ");
+								html.Append("fontstyle" + fontstyles.Count + " ");
 								fontstyles.Add(style.Font.Style);
 							}
-							else html.Append("class=\"fontstyle" + fontstyles.IndexOf(style.Font.Style) + "\" ");
+							else html.Append("fontstyle" + fontstyles.IndexOf(style.Font.Style) + " ");
 						}
 						if (!style0.Font.FontFamily.Equals(style.Font.FontFamily))
 						{
 							if (!fonts.Contains(style.Font.FontFamily))
 							{
-								html.Append("class=\"font" + fonts.Count + "\" ");
+								html.Append("font" + fonts.Count + " ");
 								fonts.Add(style.Font.FontFamily);
 							}
-							else html.Append("class=\"font" + fonts.IndexOf(style.Font.FontFamily) + "\" ");
+							else html.Append("font" + fonts.IndexOf(style.Font.FontFamily) + " ");
 						}
 						if (!style0.Alignment.Equals(style.Alignment))
 						{
 							if (!aligns.Contains(style.Alignment))
 							{
-								html.Append("class=\"align" + aligns.Count + "\" ");
+								html.Append("align" + aligns.Count + " ");
 								aligns.Add(style.Alignment);
 							}
-							else html.Append("class=\"align" + aligns.IndexOf(style.Alignment) + "\" ");
+							else html.Append("align" + aligns.IndexOf(style.Alignment) + " ");
 						}
+						html.Append("\"");
 					}
 					// The cell text is HTML-encoded; a null value becomes an empty cell through
 					// the concatenation with "".
@@ -213,7 +212,7 @@ public partial class XSheet : Form
 		style0.Alignment.Equals(DataGridViewContentAlignment.TopRight)) align = "right";
 		
 		// Center alignments leave align empty, so no rule is written for them.
-		if (!align.Equals("")) html.Append("align: " + align + ";\n");
+		if (!align.Equals("")) html.Append("text-align: " + align + ";\n");
 		html.Append("}\n");
 		
 		// background colors
@@ -265,7 +264,7 @@ public partial class XSheet : Form
 			if (cai == 0 || cai == 3 || cai == 6) ca = "left";
 			else if (cai == 2 || cai == 5 || cai == 8) ca = "right";
 			
-			if (!ca.Equals("")) html.Append(".align" + i + "{ align: " + ca + ";}\n");
+			if (!ca.Equals("")) html.Append(".align" + i + "{ text-align: " + ca + ";}\n");
 		}
 		
 		html.Append("</style>\n</head>\n<body>\n");

@@ -274,6 +274,30 @@ public class FileTests
     }
 
     [Fact]
+    public void SaveAsHtmlKeepsEveryStyleOfACellAndDataPastBlankLines()
+    {
+        string path = Temp("styled.html");
+        File.Delete(path);
+        XSheet x = Ui.Start();
+        DataGridView g = Ui.Grid(x, 0);
+        g[0, 0].Value = "c";
+        g[0, 0].Style.BackColor = System.Drawing.Color.Yellow;
+        g[0, 0].Style.ForeColor = System.Drawing.Color.Red;
+        g[2, 2].Value = "past a blank row and column";
+        g[2, 2].Style.Alignment = DataGridViewContentAlignment.MiddleLeft;
+        Ui.Modal(() => Ui.Menu(x, "File", "Save As").PerformClick(), f =>
+        {
+            Ui.Find<RadioButton>(f, "Save as CSV").Checked = true;
+            Ui.Find<Button>(f, "OK").PerformClick();
+        }, FileName(path));
+        string html = File.ReadAllText(path);
+        Assert.Contains("<td class=\"fill0 text0 \">c</td>", html);
+        Assert.Contains("<td class=\"align0 \">past a blank row and column</td>", html);
+        Assert.Contains(".align0{ text-align: left;}", html);
+        x.Hide();
+    }
+
+    [Fact]
     public void ImportPutsTabDelimitedTextIntoTheChosenSheetAtTheStartCell()
     {
         string path = Temp("import.txt");
