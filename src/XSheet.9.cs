@@ -291,14 +291,16 @@ public partial class XSheet : Form
 		{
 			red = true;
 		}
-		// When loading as a local file fails, the path is opened as a URL; only a failure there
-		// returns null, and an empty list follows otherwise.
+		// When loading as a local file fails, the path is opened as a URL and the page is read
+		// from it; only a failure there returns null.
 		if (red)
 		{
 			try
 			{
 				WebClient wc = new WebClient();
 				Stream html = wc.OpenRead(path);
+				doc.Load(html,true);
+				html.Close();
 			}
 			catch(Exception e1)
 			{
