@@ -861,7 +861,7 @@ public partial class XSheet : Form
 			upperrow.SetBounds(90,80,80,20);
 			sortframe.Controls.Add(upperrow);
 			
-			addLabel(sortframe,new Rectangle(5,105,80,20),"Lower Row:");
+			addLabel(sortframe,new Rectangle(5,105,80,20),"Upper Column:");
 			
 			
 			lowerrow.SetBounds(90,105,80,20);

@@ -1002,8 +1002,9 @@ public partial class XSheet : Form
 				scrollY = cell.RowIndex;
 			}
 		}
-		// With no selection the tool panel keeps its previous state.
-		if (scrollX == -1 || scrollY == -1) return;
+		// With no selection, or on the grid's new-row line, whose cells have no style of their
+		// own, the tool panel keeps its previous state.
+		if (scrollX == -1 || scrollY == -1 || grd.Rows[scrollY].IsNewRow) return;
 
 
 

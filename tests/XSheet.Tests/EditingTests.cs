@@ -309,6 +309,9 @@ public class EditingTests
         Assert.Equal(DataGridViewContentAlignment.BottomRight, g[0, 0].Style.Alignment);
         ToolButton(x, "Sum").PerformClick();
         Assert.Equal("3.5", Ui.V(g, 0, 3));
+        // Enter on the last row moves to the grid's new-row line, whose cells have no style of
+        // their own; the toolbar keeps its state.
+        Ui.Select(g, 0, g.RowCount - 1, 0, g.RowCount - 1);
         x.Hide();
     }
 
