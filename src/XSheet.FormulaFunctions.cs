@@ -846,8 +846,7 @@ public partial class XSheet : Form
             if ( param.Length == 3 )
                 if ( !Double.TryParse( param[2], out mult ))
                     return Error.Number;
-            GeneralMatrix identity;
-            identity = GeneralMatrix.Identity( rows, cols );
+            GeneralMatrix identity = GeneralMatrix.Identity( rows, cols );
             identity = identity.Multiply( mult );
             if ( !run ) return RET;
             for( int colnum = col; colnum < col+identity.ColumnDimension; colnum++ )

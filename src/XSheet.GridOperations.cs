@@ -95,7 +95,7 @@ public partial class XSheet : Form {
 		grid1.MouseUp += headerMenu;
 		grid1.ControlRemoved += editClosed;
 		grid1.CellEndEdit += events.CellValueChanged;
-		for(i=0;i<grid1.ColumnCount;i++) for(int j=0;j<grid1.RowCount;j++) grid1[i,j].Style = style0.Clone() as DataGridViewCellStyle;
+		for(i=0;i<grid1.ColumnCount;i++) for(int j=0;j<grid1.RowCount;j++) grid1[i,j].Style = style0.Clone();
 		// The undo log starts with an empty action at index 0; undo stops there, so this base
 		// entry is never rolled back.
 		DataLog dlog = new DataLog();
@@ -142,15 +142,13 @@ public partial class XSheet : Form {
 		ArrayList actions = new ArrayList();
 		for(int i=0;i<=dlog.index;i++){
 			ArrayList act = (ArrayList)dlog.acts[i];
-			foreach(object o in act){
-				DataCell cell=(DataCell)o;
+			foreach(DataCell cell in act){
 				data[cell.X,cell.Y] = "";
 			}
 		}
 		for(int i=0;i<dlog.index;i++){
 			ArrayList act = (ArrayList)dlog.acts[i];
-			foreach(object o in act){
-				DataCell cell=(DataCell)o;
+			foreach(DataCell cell in act){
 				data[cell.X,cell.Y] = cell.data;
 			}
 		}
@@ -171,8 +169,7 @@ public partial class XSheet : Form {
 		DataLog dlog = (DataLog)grd.Tag;
 		if(dlog.index >= dlog.acts.Count-1) return null;
 		dlog.index++;
-		ArrayList act = (ArrayList)dlog.acts[dlog.index];
-		return act;
+		return (ArrayList)dlog.acts[dlog.index];
 	}
 	/// <summary>
 	/// Records a single cell edit. Redo entries past the current index are dropped before
@@ -481,7 +478,7 @@ public partial class XSheet : Form {
 	/// Closing handler. Cancel on the save prompt keeps the form open; otherwise settings are saved
 	/// and the process exits outright.
 	/// </summary>
-	private void al(object sender, System.ComponentModel.CancelEventArgs e) {
+	private void XSheet_Closing(object sender, System.ComponentModel.CancelEventArgs e) {
 		if(modified){
 			
 			DialogResult r = MessageBox.Show("Do you want to save changes you made to 'Untitled'?", "XSheet", MessageBoxButtons.YesNoCancel);
@@ -492,10 +489,10 @@ public partial class XSheet : Form {
 		Application.Exit();
 		System.Environment.Exit(0);
 	}
-	private void am(object a, System.EventArgs e) {
+	private void XSheet_Resize(object a, System.EventArgs e) {
 		resizeComponents();
 	}
-	private void an(object sender, System.Windows.Forms.KeyEventArgs e) {
+	private void XSheet_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e) {
 		if(e.KeyCode == Keys.F1){
 			formulabox.Focus();
 			String str = getSelection(true);
@@ -523,9 +520,7 @@ public partial class XSheet : Form {
 			// right-clicked, whatever the window's frame. If no tab is hit the menus keep
 			// their previous items.
 			Point menupos = owner.tabcontrol.PointToClient(tabstrip.Location);
-			int x = menupos.X;
-			int y = menupos.Y;
-			for(int i=0;i<owner.tabcontrol.TabPages.Count;i++) if(owner.tabcontrol.GetTabRect(i).Contains(x,y)){
+			for(int i=0;i<owner.tabcontrol.TabPages.Count;i++) if(owner.tabcontrol.GetTabRect(i).Contains(menupos)){
 				target.idx = i;
 				break;
 			}

@@ -255,35 +255,35 @@ public partial class XSheet : Form {
 		return w / (range[3] - range[1]+1);
 	}
 	/// <summary>
-	/// Population variance over numeric cells only, dividing by n. The count array marks which list
+	/// Population variance over numeric cells only, dividing by n. The numeric array marks which list
 	/// entries are real, so blank cells do not enter the sum as 0. Returns 0 when no cell is
 	/// numeric.
 	/// </summary>
 	private double var(int sheet, int[] range) {
 		DataGridView table = grid[sheet];
 		double[,] list = new double[range[2] - range[0] + 1, range[3] - range[1] + 1];
-		bool[,] count = new bool[range[2] - range[0] + 1, range[3] - range[1] + 1];
-		double sum = 0;
+		bool[,] numeric = new bool[range[2] - range[0] + 1, range[3] - range[1] + 1];
+		double n = 0;
 		double avg = 0;
 		for (int i = range[0];i<=range[2];i++)
 			for (int j = range[1];j<=range[3];j++) {
 				double val = 0;
 				if (!double.TryParse("" + table[i, j].Value, out val))
 					continue;
-				sum++;
+				n++;
 				avg += val;
 				list[i - range[0], j - range[1]] = val;
-				count[i - range[0], j - range[1]] = true;
+				numeric[i - range[0], j - range[1]] = true;
 			}
-		if (sum == 0)
+		if (n == 0)
 			return 0;
-		avg = avg / sum;
+		avg = avg / n;
 		double w = 0;
 		for (int i = range[0];i<=range[2];i++)
 			for (int j = range[1];j<=range[3];j++)
-				if (count[i - range[0], j - range[1]])
+				if (numeric[i - range[0], j - range[1]])
 					w += (list[i - range[0], j - range[1]] - avg) * (list[i - range[0], j - range[1]] - avg);
-		return w / sum;
+		return w / n;
 	}
 	private int counta(int sheet, int[] range) {
 		int count = 0;
@@ -322,9 +322,9 @@ public partial class XSheet : Form {
 	private string choose(int sheet, int[] range) {
 		// Random.Next excludes its bound, so the +1 lets the last row and column of the range be
 		// picked.
-		int row = rand.Next(range[2] - range[0] +1) + range[0];
-		int col = rand.Next(range[3] - range[1] + 1) + range[1];
-		return "" + grid[sheet][row, col].Value;
+		int col = rand.Next(range[2] - range[0] +1) + range[0];
+		int row = rand.Next(range[3] - range[1] + 1) + range[1];
+		return "" + grid[sheet][col, row].Value;
 	}
 	/// <summary>
 	/// Mean absolute deviation, with non-numeric cells taken as 0 and included in count.
@@ -474,19 +474,19 @@ public partial class XSheet : Form {
 		//Set save mode to the SAVE command.
 		savemode = 0;
 		//Initializes predefined colors.
-		ArrayList colorlist = new ArrayList();
+		ArrayList knowncolornames = new ArrayList();
 		string[] tmpcolornames = Enum.GetNames(typeof(KnownColor));
 		foreach (string tmpcolorname in tmpcolornames) {
 			KnownColor tmpcolorcode = (KnownColor)Enum.Parse(typeof(KnownColor), tmpcolorname);
 			// Keeps the KnownColor names that come after Transparent in the enum's order, leaving
 			// out Transparent itself.
-			if ((int)tmpcolorcode > (int)KnownColor.Transparent) {
-				colorlist.Add(tmpcolorname);
+			if (tmpcolorcode > KnownColor.Transparent) {
+				knowncolornames.Add(tmpcolorname);
 			}
 		}
-		colornames = new string[colorlist.Count];
-		for (int i = 0;i<colorlist.Count;i++)
-			colornames[i] = (string)colorlist[i];
+		colornames = new string[knowncolornames.Count];
+		for (int i = 0;i<knowncolornames.Count;i++)
+			colornames[i] = (string)knowncolornames[i];
 		string[] lines = File.ReadAllLines(root + "Components\\colors.txt");
 		this.colorlist = new ArrayList(); 
 		foreach (string line in lines) {
@@ -500,10 +500,10 @@ public partial class XSheet : Form {
 		}
 		//Initialization of 'colnames', which will indicate the letters table of spreadsheet.
 		colnames = new string[1000];
-		for (int i = 0;i<26;i++) colnames[i] = "" + (char)((int)'A' + i);
+		for (int i = 0;i<26;i++) colnames[i] = "" + (char)('A' + i);
 		// Two-letter names up to index 701. 26 gives "AA", 27 gives "AB" and 701 gives "ZZ".
 		// Entries 702 to 999 stay null.
-		for (int i = 26;i<702;i++) colnames[i] = "" + (char)((int)'A' + i / 26 - 1) + (char)((int)'A' + i % 26);
+		for (int i = 26;i<702;i++) colnames[i] = "" + (char)('A' + i / 26 - 1) + (char)('A' + i % 26);
 		chartlist = new ArrayList();                        //Initialize chart container
 		searchlist = new ArrayList();                       //Initialize search result container
 		script = "";                                        //setScript to script of 'clear' command (empty spreadsheet).

@@ -546,9 +546,9 @@ public partial class XSheet : Form
 						// operands are compared as text with CompareTo, which depends on the
 						// current culture.
 						if (!double.TryParse(operands[0], out var3))
-							ok2 = false;
-						if (!double.TryParse(operands[1], out var4))
 							ok1 = false;
+						if (!double.TryParse(operands[1], out var4))
+							ok2 = false;
 						substr = "";
 						if (code == NOT)
 						{//!=
@@ -804,7 +804,7 @@ public partial class XSheet : Form
 	{
 		int pos = 0;
 		int start = 0;
-		string select = ""+(char)241;
+		string marker = ""+(char)241;
 		int st, end2;
 		while (str.IndexOf("\"", start) >= 0)
 		{
@@ -824,7 +824,7 @@ public partial class XSheet : Form
 			if (end2 >= str.Length)
 				return null; //syntax error
 			tokens.Add(str.Substring(st+1, end2 - st - 1));
-			str = strreplace(str, st, end2, ""+select+pos+select);
+			str = strreplace(str, st, end2, ""+marker+pos+marker);
 			pos++;
 			if (start >= str.Length)
 				break;
@@ -838,7 +838,7 @@ public partial class XSheet : Form
 			if (end2 == -1)
 				return null; //syntax error
 			tokens.Add(str.Substring(st, end2 + 1 - st));
-			str = strreplace(str, st, end2, ""+select+(tokens.Count-1)+select);
+			str = strreplace(str, st, end2, ""+marker+(tokens.Count-1)+marker);
 		}
 		return str;
 	}
@@ -850,11 +850,11 @@ public partial class XSheet : Form
 	{
 		if (tokens.Count == 0)
 			return str;
-		string select = ""+(char)241;
-		while (str.IndexOf(select) >= 0)
+		string marker = ""+(char)241;
+		while (str.IndexOf(marker) >= 0)
 		{
-			int st = str.IndexOf(select);
-			int end = str.IndexOf(select, st + 1);
+			int st = str.IndexOf(marker);
+			int end = str.IndexOf(marker, st + 1);
 			if (end == -1)
 				return null; //syntax error
 			int index = -1;
