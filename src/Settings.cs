@@ -29,7 +29,7 @@ class Settings
         // Space for 32 names, which is the most sheets this holds. Only the first sheets entries
         // are used.
         sheetnames = new string[32];
-        for (int i = 0; i < 32; i++) sheetnames[i] = "Sheet " + (i + 1);
+        for (int i = 0; i < sheetnames.Length; i++) sheetnames[i] = "Sheet " + (i + 1);
         sheets = 3;
         alignment = 8;
         font = "Arial";

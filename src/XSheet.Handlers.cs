@@ -89,7 +89,7 @@ public partial class XSheet : Form
     /// The tree pane is capped at 200 pixels wide. The page controls fill the rest, for example a
     /// frame 800 wide with the splitter at 200 gives a browser 570 wide and a text box 575 wide.
     /// </summary>
-    private void hsplit_SplitterMoved(object sender, SplitterEventArgs e)
+    private void split_SplitterMoved(object sender, SplitterEventArgs e)
     {
         if (split.SplitterDistance > 200) split.SplitterDistance = 200;
 
@@ -206,7 +206,7 @@ public partial class XSheet : Form
     /// the top row and the panel is 55 tall. Otherwise they drop to a second row, the cell and
     /// formula boxes drop to a third, and the panel is 80 tall.
     /// </summary>
-    private void search_Click(object sender, EventArgs e)
+    private void layoutToolBar(object sender, EventArgs e)
     {
         if (this.Width > 960)
         {
@@ -571,7 +571,7 @@ public partial class XSheet : Form
     /// Updates the preview only when all three fields hold integers from 0 to 255. Partial or
     /// invalid input leaves the last valid colour showing.
     /// </summary>
-    private void colorChanger(object a, EventArgs e)
+    private void textColorChanger(object a, EventArgs e)
     {
         int _r = -1;
         int _g = -1;

@@ -21,7 +21,7 @@ public partial class XSheet : Form
 		if (names == null)
 		{
 			names = new string[32];
-			for (int n = 0; n < 32; n++)
+			for (int n = 0; n < names.Length; n++)
 				names[n] = "Sheet " + (n + 1);
 		}
 
@@ -1038,7 +1038,7 @@ public partial class XSheet : Form
 		textcolorbutton.BackColor = destyle.Style.ForeColor;
 
 		// toggles switch effect on aligns
-		for (int n = 0; n < 9; n++)
+		for (int n = 0; n < alligns.Length; n++)
 			alligns[n].BackColor = toolpanel.BackColor;
 		// Only the alignment of the chosen cell is highlighted among the nine alignment buttons.
 		alligns[getAlignment(destyle.Style.Alignment)].BackColor = Color.DarkBlue;

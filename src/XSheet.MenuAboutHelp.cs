@@ -378,11 +378,11 @@ public partial class XSheet:Form {
 			aboutframe.Controls.Add(pic);
 			
 			// add labels
-			Label lbound=addLabel(aboutframe,new Rectangle(115,5,150,25),
+			Label title=addLabel(aboutframe,new Rectangle(115,5,150,25),
 				"XSheet.NET"
 			);
-			lbound.Font=new Font(new FontFamily("Times New Roman"),16,FontStyle.Italic);
-			lbound.ForeColor=Color.DarkBlue;
+			title.Font=new Font(new FontFamily("Times New Roman"),16,FontStyle.Italic);
+			title.ForeColor=Color.DarkBlue;
 			
 			// Label rows step down by 14 pixels, with 20 pixels between groups.
 			int ystart=35,yheight=14;
@@ -552,7 +552,7 @@ public partial class XSheet:Form {
 			browser.SetBounds(0,0,370,370);
 			//display
 			tree.AfterSelect+=tree_AfterSelect;
-			split.SplitterMoved+=hsplit_SplitterMoved;
+			split.SplitterMoved+=split_SplitterMoved;
 			helpframe.Resize+=helpframe_Resize;
 			// Keeps the browser inside the right panel with a 5-pixel margin after the splitter
 			// moves or the window is resized.

@@ -70,7 +70,7 @@ public partial class XSheet : Form {
       namepanel.AutoScroll = true;
 
       var namesbox = new TextBox[32];
-      for (int a = 0; a < 32; a++) {
+      for (int a = 0; a < namesbox.Length; a++) {
         addLabel(namepanel, new Rectangle(7, 5 + 22 * a, 20, 20), (a + 1) + ":");
         namesbox[a] = new TextBox();
         namesbox[a].SetBounds(30, 5 + a * 22, 130, 20);
@@ -259,7 +259,7 @@ public partial class XSheet : Form {
       stylegroup.Controls.Add(aligngroup);
 
       var rb_align = new RadioButton[9];
-      for (int a = 0; a < 9; a++) {
+      for (int a = 0; a < rb_align.Length; a++) {
         rb_align[a] = new RadioButton();
         rb_align[a].Size = new Size(20, 20);
         aligngroup.Controls.Add(rb_align[a]);
@@ -305,7 +305,7 @@ public partial class XSheet : Form {
         Settings set = new Settings();
 
         // A column count of 0 is accepted; the upper limit is 256.
-        if (int.TryParse((string)colbox.Text, out n) && n >= 0 && n <= 256) {
+        if (int.TryParse(colbox.Text, out n) && n >= 0 && n <= 256) {
           set.columns = n;
         } else {
           showChildError("Number of columns is invalid.");
@@ -313,7 +313,7 @@ public partial class XSheet : Form {
         }
 
         // Rows are accepted in the range 0..4096.
-        if (int.TryParse((string)rowbox.Text, out n) && n >= 0 && n <= 4096) {
+        if (int.TryParse(rowbox.Text, out n) && n >= 0 && n <= 4096) {
           set.rows = n;
         } else {
           showChildError("Number of rows is invalid.");
@@ -399,8 +399,8 @@ public partial class XSheet : Form {
         // Only one radio button in the group can be checked, so the loop picks that button's grid
         // index.
         set.alignment = 0;
-        for (int a = 0; a < 9; a++) {
-          if (rb_align[a].Checked) set.alignment = (byte)a;
+        for (int a = 0; a < rb_align.Length; a++) {
+          if (rb_align[a].Checked) set.alignment = a;
         }
 
         settings = set;
@@ -671,10 +671,10 @@ public partial class XSheet : Form {
       }
 
       // USD is appended with price 1 as the reference that every other price is relative to.
-      Currency cbtm = new Currency("USD");
-      cbtm.name = "United States Dollar";
-      cbtm.price = 1;
-      currency.Add(cbtm);
+      Currency usd = new Currency("USD");
+      usd.name = "United States Dollar";
+      usd.price = 1;
+      currency.Add(usd);
       Currency.time = DateTime.Now;
     }
     catch (Exception) {
@@ -822,13 +822,12 @@ public partial class XSheet : Form {
             }
 
             // Both branches give the same value: the new sheet goes one place after the chosen
-            // sheet in activesheets. Its window is named "Sheet" plus that position.
+            // sheet in activesheets.
             int index = 1 + (cb_insert.SelectedIndex == 0 ?
               activesheets.IndexOf((string)insertbox.SelectedItem) : activesheets.IndexOf((string)insertbox.SelectedItem));
             // Before puts the new tab at the chosen sheet's own place, After one place later.
             insertSheetBefore(cb_insert.SelectedIndex == 0 ? index - 1 : index, t_newname.Text);
 
-            string sheetwnd = "Sheet" + index;
             activesheets.Insert(index, t_newname.Text);
 
             sheetbox.SelectedItem = t_newname.Text;
@@ -840,7 +839,7 @@ public partial class XSheet : Form {
             return;
           }
         } else if (rb_move.Checked) {
-          string nameofwindow = (string)sheetbox.SelectedItem, operation;
+          string sheetName = (string)sheetbox.SelectedItem, operation;
           if (cb_move.SelectedIndex == 0) {
             operation = "Before";
             if (((string)sheetbox.SelectedItem).CompareTo(movebox.SelectedItem) < 0) {
@@ -859,9 +858,9 @@ public partial class XSheet : Form {
           // +2 offset appears for delete, clear and swap.
           int ind = checked(2 + (operation.Equals("Before") ? activesheets.IndexOf(movebox.SelectedItem) :
             activesheets.IndexOf(movebox.SelectedItem)));
-          int src = activesheets.IndexOf(nameofwindow);
+          int src = activesheets.IndexOf(sheetName);
 
-          activesheets.RemoveAt(activesheets.IndexOf(nameofwindow));
+          activesheets.RemoveAt(activesheets.IndexOf(sheetName));
 
           // Refuses positions beyond the 32-sheet limit. By this point the sheet has already been
           // removed from activesheets.
@@ -909,7 +908,6 @@ public partial class XSheet : Form {
           if (t_newname.TextLength > 0 && !activesheets.Contains(t_newname.Text)) {
             int index = checked(activesheets.IndexOf((string)copybox.SelectedItem) + 1);
 
-            string wnd2 = "Sheet" + index;
             insertSheetBefore(index, t_newname.Text);
             copy(grid[index], grid[index - 1], false);
 
@@ -939,17 +937,12 @@ public partial class XSheet : Form {
             tabcontrol.SelectedTab.Text = newname;
           }
 
-          activesheets[activesheets.IndexOf((object) sheetbox.SelectedItem)] = newname;
+          activesheets[activesheets.IndexOf(sheetbox.SelectedItem)] = newname;
           
           // The container is looked up by the old name. activesheets already holds the new name,
           // so lookups must not rely on it.
           foreach (TabPage page in tabcontrol.TabPages) if (page.Text.Equals(sheetbox.SelectedItem)) page.Text = newname;
         } else if (rb_swap.Checked) {
-          // Window names are computed before swapSheets, and the name list is swapped afterwards.
-          // This keeps the window indices tied to the old positions.
-          string wnd1 = "Sheet" + checked(2 + activesheets.IndexOf((string)sheetbox.SelectedItem));
-          string wnd2 = "Sheet" + checked(2 + activesheets.IndexOf((string)swapbox.SelectedItem));
-
           // swapSheet swaps the two sheets' cells, as the tab menu's Swap does; the tabs keep their names.
           swapSheet(activesheets.IndexOf((string)sheetbox.SelectedItem), activesheets.IndexOf((string)swapbox.SelectedItem));
 

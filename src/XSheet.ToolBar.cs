@@ -240,7 +240,7 @@ public partial class XSheet : Form
         // Nine cells form a 3x3 grid of 15 px squares; Tag holds the index 0-8 read back by the
         // click handler, row-major from top-left.
         alligns = new Panel[9];
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < alligns.Length; i++)
         {
             alligns[i] = new Panel();
             alligns[i].Size = new Size(15, 15);
@@ -281,7 +281,6 @@ public partial class XSheet : Form
         toolpanel.Controls.Add(cellbox);
 
         Button b_check = new Button();
-        Button b_cell = new Button();
         b_check.SetBounds(105, 28, 23, 23);
         toolpanel.Controls.Add(b_check);
         b_check.Image = img_check;
@@ -387,13 +386,13 @@ public partial class XSheet : Form
             // Tag was set to the panel index, so k is 0-8 and indexes alligns directly.
             int k = (int)((Panel)sender).Tag;
             // Clears every cell first so exactly one alignment cell stays highlighted.
-            for (int i = 0; i < 9; i++) alligns[i].BackColor = toolpanel.BackColor;
+            for (int i = 0; i < alligns.Length; i++) alligns[i].BackColor = toolpanel.BackColor;
             alligns[k].BackColor = Color.DarkBlue;
             DataGridViewContentAlignment ct = setAlignment(k);
             for (int i = 0; i < selected.SelectedCells.Count; i++)
                 selected.SelectedCells[i].Style.Alignment = ct;
         };
-        for (int i = 0; i < 9; i++) alligns[i].Click += pannelClick;
+        for (int i = 0; i < alligns.Length; i++) alligns[i].Click += pannelClick;
 
         EventHandler colorButtonListner = delegate(Object sender, EventArgs e)
         {
@@ -553,18 +552,18 @@ public partial class XSheet : Form
         if (script == null||script.Length==0) return;
         int i2 = 0;
         StringBuilder str = new StringBuilder();
-        bool str1 = false, comment = false;
+        bool inString = false, comment = false;
         for (int i = 0; i < script.Length; i++)
         {
             // Tracks whether we are inside a quoted string; a quote preceded by a backslash keeps
             // the string open.
             if (script[i] == '"')
             {
-                if (!str1) str1 = true;
-                else if (str1 && i > 0 && script[i - 1] == '\\') str1 = true;
-                else if (str1) str1 = false;
+                if (!inString) inString = true;
+                else if (inString && i > 0 && script[i - 1] == '\\') inString = true;
+                else if (inString) inString = false;
             }
-            else if (script[i] == ';' && !str1) comment = true;
+            else if (script[i] == ';' && !inString) comment = true;
             else if (script[i] == '\n') comment = false;
             if(!comment)str.Append(script[i]);
         }

@@ -107,7 +107,7 @@ public partial class XSheet : Form {
 			if (textR.Text.Equals("") || textG.Text.Equals("") || textB.Text.Equals("")) {
 				textP.BackColor = Color.White;
 			} else {
-				colorChanger(a, e);
+				textColorChanger(a, e);
 			}
 		};
 		textR.TextChanged += textlistener;

@@ -3,7 +3,7 @@
 
 Not part of XSheet: a small local HTTP server for running and testing the Currency dialog and
 the currency() script function without the internet. It serves the file rates.txt beside this
-script, in the format loadCurrency (src/XSheet.7.cs) parses: one line per currency,
+script, in the format loadCurrency (src/XSheet.OptionsCurrencySheetFill.cs) parses: one line per currency,
 SYMBOL~Name~Price (price = US dollars per unit; USD itself is left out, the client appends it),
 then a line holding #end#. The file is read again on every request, so editing it and pressing
 Reload in the dialog shows the change.
