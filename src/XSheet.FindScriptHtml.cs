@@ -129,14 +129,13 @@ public partial class XSheet : Form
             String keyword = null;
             int findpos = 0;
             int[] locs = null;
-            EventHandler locator = null;
-            // The range boxes' cells {x1, y1, x2, y2} while Range is ticked (Select builds it), else
+            // The range boxes' cells {x1, y1, x2, y2} while Range is ticked (makeRange builds it), else
             // null (whole sheet); found holds the matches of the last search, in find()'s order.
             int[] range = null;
             ArrayList found = new ArrayList();
             Func<String, bool, bool, bool, DataGridView, bool> findAction = null;
             Func<String, int> Parse = int.Parse;
-            Func<int, int, int, int, int[]> Select = (x1, x2, y1, y2) => new int[] { x1, y1, x2, y2 };
+            Func<int, int, int, int, int[]> makeRange = (x1, x2, y1, y2) => new int[] { x1, y1, x2, y2 };
 
             findgrid.SelectionChanged += delegate(Object sender, EventArgs e) {
                 int sr = (locs != null && findgrid.SelectedRows.Count > 0 && findgrid.SelectedRows[0].Index < locs.Length) ? findgrid.SelectedRows[0].Index : -1;
@@ -200,34 +199,34 @@ public partial class XSheet : Form
             // takes the first match, or, when the current cell is selected (Find Next), the first
             // after it, wrapping, as the toolbar's search box steps; otherwise match number findpos.
             // The match is selected and scrolled to (at -1 it becomes the current cell), listed in
-            // the next empty row of fg, and that row is selected; keyword becomes text.
-            findAction = delegate(String text, bool case1, bool entire1, bool sheet1, DataGridView fg) {
+            // the next empty row of results, and that row is selected; keyword becomes text.
+            findAction = delegate(String text, bool case1, bool entire1, bool sheet1, DataGridView results) {
                 found = new ArrayList();
                 if (text.Length == 0) return false;
                 for (int s = 0; s < grid.Length; s++)
                 {
                     if (sheet1 && s != tabcontrol.SelectedIndex) continue;
-                    int[] r = new int[] { 0, 0, grid[s].ColumnCount - 1, grid[s].RowCount - 1 };
+                    int[] area = new int[] { 0, 0, grid[s].ColumnCount - 1, grid[s].RowCount - 1 };
                     if (range != null)
                     {
-                        r[0] = range[0];
-                        r[1] = range[1];
-                        r[2] = Math.Min(range[2], r[2]);
-                        r[3] = Math.Min(range[3], r[3]);
+                        area[0] = range[0];
+                        area[1] = range[1];
+                        area[2] = Math.Min(range[2], area[2]);
+                        area[3] = Math.Min(range[3], area[3]);
                     }
-                    Location[] l = find(s, text, r, case1, entire1);
-                    if (l != null) found.AddRange(l);
+                    Location[] matches = find(s, text, area, case1, entire1);
+                    if (matches != null) found.AddRange(matches);
                 }
                 int pos = findpos;
-                DataGridViewCell cc = grid[tabcontrol.SelectedIndex].CurrentCell;
+                DataGridViewCell current = grid[tabcontrol.SelectedIndex].CurrentCell;
                 if (pos < 0)
                 {
                     pos = 0;
-                    for (int i = 0; cc != null && cc.Selected && i < found.Count; i++)
+                    for (int i = 0; current != null && current.Selected && i < found.Count; i++)
                     {
                         Location f = (Location)found[i];
                         if (f.Sheet > tabcontrol.SelectedIndex || (f.Sheet == tabcontrol.SelectedIndex && 
-                            (f.Column > cc.ColumnIndex || (f.Column == cc.ColumnIndex && f.Row > cc.RowIndex))))
+                            (f.Column > current.ColumnIndex || (f.Column == current.ColumnIndex && f.Row > current.RowIndex))))
                         {
                             pos = i;
                             break;
@@ -239,30 +238,30 @@ public partial class XSheet : Form
                 Location loc = (Location)found[pos];
                 keyword = text;
                 tabcontrol.SelectedIndex = loc.Sheet;
-                DataGridView temp = grid[loc.Sheet];
+                DataGridView sheet = grid[loc.Sheet];
                 if (findpos < 0)
                 {
-                    temp.ClearSelection();
-                    temp.CurrentCell = temp[loc.Column, loc.Row];
+                    sheet.ClearSelection();
+                    sheet.CurrentCell = sheet[loc.Column, loc.Row];
                 }
-                temp[loc.Column, loc.Row].Selected = true;
-                temp.FirstDisplayedScrollingColumnIndex = loc.Column;
-                temp.FirstDisplayedScrollingRowIndex = loc.Row;
+                sheet[loc.Column, loc.Row].Selected = true;
+                sheet.FirstDisplayedScrollingColumnIndex = loc.Column;
+                sheet.FirstDisplayedScrollingRowIndex = loc.Row;
 
                 int row = 0;
-                while (row < fg.RowCount && fg[0, row].Value != null) row++;
-                if (row == fg.RowCount)
+                while (row < results.RowCount && results[0, row].Value != null) row++;
+                if (row == results.RowCount)
                 {
-                    fg.Rows.Add();
-                    fg.Rows[row].HeaderCell.Value = "" + (row + 1);
+                    results.Rows.Add();
+                    results.Rows[row].HeaderCell.Value = "" + (row + 1);
                 }
-                fg[0, row].Value = tabcontrol.TabPages[loc.Sheet].Text;
-                fg[1, row].Value = colnames[loc.Column];
-                fg[2, row].Value = loc.Row + 1;
-                if (locs == null || locs.Length < fg.RowCount) Array.Resize(ref locs, fg.RowCount);
+                results[0, row].Value = tabcontrol.TabPages[loc.Sheet].Text;
+                results[1, row].Value = colnames[loc.Column];
+                results[2, row].Value = loc.Row + 1;
+                if (locs == null || locs.Length < results.RowCount) Array.Resize(ref locs, results.RowCount);
                 locs[row] = pos;
-                fg.ClearSelection();
-                fg.Rows[row].Selected = true;
+                results.ClearSelection();
+                results.Rows[row].Selected = true;
                 return true;
             };
 
@@ -274,7 +273,7 @@ public partial class XSheet : Form
                 worksheet.CurrentCell.Selected = true;
                 if (cb_range.Checked == true)
                 {
-                    range = Select(x1box.SelectedIndex, x2box.SelectedIndex, 
+                    range = makeRange(x1box.SelectedIndex, x2box.SelectedIndex, 
                                      Parse(y1box.Text) - 1, Parse(y2box.Text) - 1);
                 }
 
@@ -300,7 +299,7 @@ public partial class XSheet : Form
                 range = null;
                 if (cb_range.Checked == true)
                 {
-                    range = Select(x1box.SelectedIndex, x2box.SelectedIndex, 
+                    range = makeRange(x1box.SelectedIndex, x2box.SelectedIndex, 
                                      Parse(y1box.Text) - 1, Parse(y2box.Text) - 1);
                 }
 
@@ -343,8 +342,7 @@ public partial class XSheet : Form
                 keyword = findbox.Text;
                 // Without Range ticked the range is the whole sheet.
                 {
-                    DataGridView cell = worksheet;
-                    string[,] u = getData(cell);
+                    string[,] before = getData(worksheet);
                     int wx1 = x1box.SelectedIndex;
                     int wx2 = x2box.SelectedIndex;
                     int wy1 = Parse(y1box.Text) - 1;
@@ -352,16 +350,16 @@ public partial class XSheet : Form
                     if (cb_range.Checked == false)
                     {
                         wx1 = 0;
-                        wx2 = cell.ColumnCount - 1;
+                        wx2 = worksheet.ColumnCount - 1;
                         wy1 = 0;
-                        wy2 = cell.RowCount - 1;
+                        wy2 = worksheet.RowCount - 1;
                     }
 
                     bool check = false;
 
-                    for (int i = 0; i < cell.ColumnCount; i++)
+                    for (int i = 0; i < worksheet.ColumnCount; i++)
                     {
-                        for (int j = 0; j < cell.RowCount; j++)
+                        for (int j = 0; j < worksheet.RowCount; j++)
                         {
                             // Only cells whose column index lies in x1..x2 and row index in y1..y2
                             // are replaced; rows typed by the user are one-based, hence the minus
@@ -372,8 +370,8 @@ public partial class XSheet : Form
                                 if (keyword != "" && find(tabcontrol.SelectedIndex, keyword, new int[] { i, j, i, j }, cb_case.Checked, cb_entire.Checked) != null)
                                 {
                                     check = true;
-                                    cell[i, j].Selected = true;
-                                    cell[i, j].Value = Regex.Replace("" + cell[i, j].Value, Regex.Escape(keyword), replacebox.Text.Replace("$", "$$"), cb_case.Checked ? RegexOptions.None : RegexOptions.IgnoreCase);
+                                    worksheet[i, j].Selected = true;
+                                    worksheet[i, j].Value = Regex.Replace("" + worksheet[i, j].Value, Regex.Escape(keyword), replacebox.Text.Replace("$", "$$"), cb_case.Checked ? RegexOptions.None : RegexOptions.IgnoreCase);
                                 }
                             }
                         }
@@ -383,7 +381,7 @@ public partial class XSheet : Form
                     if (check == true)
                     {
                         keyword = replacebox.Text;
-                        logChange(cell, u);
+                        logChange(worksheet, before);
                         modified = true;
                     }
                     else
@@ -402,7 +400,7 @@ public partial class XSheet : Form
                 range = null;
                 if (cb_range.Checked == true)
                 {
-                    range = Select(x1box.SelectedIndex, x2box.SelectedIndex, 
+                    range = makeRange(x1box.SelectedIndex, x2box.SelectedIndex, 
                                      Parse(y1box.Text) - 1, Parse(y2box.Text) - 1);
                 }
 
@@ -431,7 +429,7 @@ public partial class XSheet : Form
                 worksheet.Invalidate();
             };
 
-            cancelbutton.Click += (EventHandler) delegate { findframe.Close(); };
+            cancelbutton.Click += delegate { findframe.Close(); };
         }
         findframe.ShowDialog();
     }
@@ -744,7 +742,7 @@ public partial class XSheet : Form
                 fpanel.Controls.Add(t1);
 
                 // The label keeps its function's index in the sorted list.
-                t1.Tag = (Object)i;
+                t1.Tag = i;
 
                 String argl = "()";
                 if (f1.arguments != null)
@@ -816,14 +814,13 @@ public partial class XSheet : Form
                 }
             };
 
-            int scrollp = -1;
             // The function whose controls the info panel shows, and its argument count plus one.
-            Function suggestions = null;
+            Function suggested = null;
             int src = 1;
 
             EventHandler cursorchanger = null;
             
-            EventHandler textchanger = (EventHandler) delegate {
+            EventHandler textchanger = delegate {
                 String str = textbox.Text;
                 str = str.Replace("\n", "");
                 if (str.Length > 0)
@@ -892,18 +889,15 @@ public partial class XSheet : Form
                 }
             };
 
-            String comment = null;
-            String comstring = null;
-
-            cursorchanger = (EventHandler) delegate {
+            cursorchanger = delegate {
                 infopanel.Controls.Clear();
                 
-                suggestions = findSuggestions(textbox);
+                suggested = findFunctionAtCaret(textbox);
 
-                if (suggestions != null)
+                if (suggested != null)
                 {
-                    src = 1 + (suggestions.arguments == null ? 0 : suggestions.arguments.Length);
-                    addFunctionControls(infopanel, suggestions);
+                    src = 1 + (suggested.arguments == null ? 0 : suggested.arguments.Length);
+                    addFunctionControls(infopanel, suggested);
                 }
             };
 
@@ -1025,8 +1019,8 @@ public partial class XSheet : Form
                     }
                 }
             };
-            runb.Click += (EventHandler)delegate {
-                // The script position is reset so each run starts at the top.
+            runb.Click += delegate {
+                // The editor's text becomes the workbook's script, which is run from the top.
                 script = textbox.Text;
                 run();
             };
@@ -1061,7 +1055,7 @@ public partial class XSheet : Form
             // The editor shows the workbook's script each time it opens.
             scriptframe.Shown += delegate { textbox.Text = script; };
             // Closing only hides the form, so the same instance is shown on the next call.
-            scriptframe.Closing += (CancelEventHandler) delegate {
+            scriptframe.Closing += delegate {
                 scriptframe.Hide();
             };
         }
@@ -1073,7 +1067,7 @@ public partial class XSheet : Form
     /// <summary>
     /// The function named just before the last '(' ahead of the caret, or null.
     /// </summary>
-    private Function findSuggestions(RichTextBox textbox)
+    private Function findFunctionAtCaret(RichTextBox textbox)
     {
         String str = textbox.Text.Substring(0, textbox.SelectionStart);
         int end = str.LastIndexOf('(');
@@ -1600,7 +1594,7 @@ public partial class XSheet : Form
                 {
                     impb.PerformClick();
                 }
-                string[,] u = getData(grid[index]);
+                string[,] before = getData(grid[index]);
 
                 for (int i = 0; i < checkboxes.Length; i++)
                 {
@@ -1622,15 +1616,13 @@ public partial class XSheet : Form
 
                         // The target cell for checkbox i is named by colnames[i] (row 1), so the number
                         // of exportable rows is bounded by the length of that array.
-                        String range = colnames[i];
-
-                        int[] cell = getCell("$" + range.ToLower() + "1");
+                        int[] cell = getCell("$" + colnames[i].ToLower() + "1");
 
                         grid[index][cell[0], cell[1]].Value = txt;
                     }
                 }
 
-                logChange(grid[index], u);
+                logChange(grid[index], before);
                 modified = true;
                 grid[index].Invalidate();
                 tabcontrol.SelectedIndex = index;

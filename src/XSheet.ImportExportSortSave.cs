@@ -61,7 +61,7 @@ public partial class XSheet : Form
 				if (!flag) break;
 			}
 			if (rmin == -1) continue;
-			for(i = (int)gt.ColumnCount - 1;i >= cmin;i--)
+			for(i = gt.ColumnCount - 1;i >= cmin;i--)
 			{
 				flag = true;
 				for(j = 0;j < gt.RowCount;j++)
@@ -81,8 +81,8 @@ public partial class XSheet : Form
 				}
 			}
 			// Column cmin holds text, so the scan above always sets cmax.
-			if (cmax == -1) cmax = (int)gt.ColumnCount - 1;
-			for(j = (int)gt.RowCount - 1;j >= rmin;j--)
+			if (cmax == -1) cmax = gt.ColumnCount - 1;
+			for(j = gt.RowCount - 1;j >= rmin;j--)
 			{
 				flag = true;
 				for(i = 0;i < gt.ColumnCount;i++)
@@ -100,7 +100,7 @@ public partial class XSheet : Form
 				}
 			}
 			// Row rmin holds text, so the scan above always sets rmax.
-			if (rmax == -1) rmax = (int)gt.RowCount - 1;
+			if (rmax == -1) rmax = gt.RowCount - 1;
 			// The sheet's tab text becomes the table id as is, without HTML encoding.
 			html.Append("<table border=\"1\" id=\"" + tabcontrol.TabPages[s].Text + "\">\n");
 			
@@ -280,7 +280,7 @@ public partial class XSheet : Form
 	{
 		HtmlAgilityPack.HtmlDocument doc = new HtmlAgilityPack.HtmlDocument();
 		ArrayList nodes = new ArrayList();
-		bool red = false;
+		bool loadFailed = false;
 		try
 		{
 			// The second argument lets HtmlAgilityPack detect the encoding from the file's byte
@@ -289,18 +289,18 @@ public partial class XSheet : Form
 		}
 		catch(Exception e)
 		{
-			red = true;
+			loadFailed = true;
 		}
 		// When loading as a local file fails, the path is opened as a URL and the page is read
 		// from it; only a failure there returns null.
-		if (red)
+		if (loadFailed)
 		{
 			try
 			{
 				WebClient wc = new WebClient();
-				Stream html = wc.OpenRead(path);
-				doc.Load(html,true);
-				html.Close();
+				Stream page = wc.OpenRead(path);
+				doc.Load(page,true);
+				page.Close();
 			}
 			catch(Exception e1)
 			{
@@ -513,7 +513,7 @@ public partial class XSheet : Form
 								rows.Add(arr);
 							}
 							csv.Dispose();
-							filedata = loadWorkbook(rows);
+							filedata = rowsToTable(rows);
 							break;
 						case ".xml":
 							if ((int)sheetbox.SelectedIndex < 0) return;
@@ -525,7 +525,7 @@ public partial class XSheet : Form
 							for(int i = 0;i < names.Length;i++) names[i] = dt.Columns[i].ColumnName;
 							rows.Add(names);
 							foreach(DataRow dr in dt.Rows) rows.Add(Array.ConvertAll(dr.ItemArray,v => v + ""));
-							filedata = loadWorkbook(rows);
+							filedata = rowsToTable(rows);
 							break;
 						case ".xls":
 						case ".xlsx":
@@ -541,7 +541,7 @@ public partial class XSheet : Form
 							}
 							xr.Close();
 							st.Close();
-							filedata = loadWorkbook(rows);
+							filedata = rowsToTable(rows);
 							break;
 						case ".xs":
 							// A workbook file is opened as File > Open opens it.
@@ -570,7 +570,7 @@ public partial class XSheet : Form
 									rows.Add((string[])cells.ToArray(typeof(string)));
 								}
 							}
-							filedata = loadWorkbook(rows);
+							filedata = rowsToTable(rows);
 							break;
 						default:
 							if ((int)sheetbox.SelectedIndex < 0) return;
@@ -812,7 +812,7 @@ public partial class XSheet : Form
 	/// The rows the Import dialog's Load reads from a file, each a string[], as getTableData gives
 	/// its result: indexed [column, row] and padded with "" to the widest row.
 	/// </summary>
-	string[,] loadWorkbook(ArrayList rows)
+	string[,] rowsToTable(ArrayList rows)
 	{
 		int maxcol = 0;
 		foreach(string[] row in rows) if (row.Length > maxcol) maxcol = row.Length;
@@ -955,8 +955,8 @@ public partial class XSheet : Form
 				try
 				{
 					// Rows are given as the row headers number them, from 1.
-					row1 = Int32.Parse((string)upperrow.Text) - 1;
-					row2 = Int32.Parse((string)lowerrow.Text) - 1;
+					row1 = Int32.Parse(upperrow.Text) - 1;
+					row2 = Int32.Parse(lowerrow.Text) - 1;
 					// Negative rows end the handler without a message.
 					if (row1 < 0 || row2 < 0) return;
 					int top = Math.Min(row1,row2);
@@ -968,7 +968,7 @@ public partial class XSheet : Form
 					MessageBox.Show("Invalid row selection");
 					return;
 				}
-				int scol = (int)sortcol.SelectedIndex;
+				int scol = sortcol.SelectedIndex;
 				// SORT NOW
 				DataGridView sheet = grid[sheetbox.SelectedIndex];
 				string[,] before = getData(sheet);
@@ -1075,7 +1075,7 @@ public partial class XSheet : Form
 					}
 				}
 				
-				// print sorted sheets
+				// write the sorted rows back
 				for(int i = 0;i < idlist.Count;i++)
 				{
 					// Only the rows of row1..row2 are rewritten.
@@ -1215,10 +1215,10 @@ public partial class XSheet : Form
 					if (cb.Checked)
 					{
 						FileInfo f = new FileInfo(Application.ExecutablePath);
-						string root = f.Directory.FullName;
+						string inipath = f.Directory.FullName;
 						// The ini file sits beside the executable and stores the current savemode.
-						root += "\\xsheet.ini";
-						StreamWriter sw = new StreamWriter(root);
+						inipath += "\\xsheet.ini";
+						StreamWriter sw = new StreamWriter(inipath);
 						sw.WriteLine("style="+savemode);
 						sw.Close();
 					}

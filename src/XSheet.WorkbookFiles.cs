@@ -585,7 +585,7 @@ public partial class XSheet : Form
             nd.namepanel = namepanel;
             nd.names = names;
             nd.textchanger = textchanger;
-            sheetbox.SelectedIndexChanged += new EventHandler(nd.SheetCountChanged);
+            sheetbox.SelectedIndexChanged += nd.SheetCountChanged;
             nd.SheetCountChanged(this, null);
             Button b1 = new Button();
             Button b2 = new Button();
@@ -599,7 +599,7 @@ public partial class XSheet : Form
             {
                 newframe.Close();
             };
-            b1.Click += new EventHandler(nd.CreateClicked);
+            b1.Click += nd.CreateClicked;
         }
         newframe.ShowDialog();
     }
