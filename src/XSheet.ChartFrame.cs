@@ -256,7 +256,7 @@ public partial class XSheet : Form
             cd.style2box = style2box;
             cd.slabels = slabels;
             cd.scolors = scolors;
-            styleadder = new EventHandler(cd.AddSeriesStyles);
+            styleadder = cd.AddSeriesStyles;
             cd.styleadder = styleadder;
             cb_domain.CheckedChanged += styleadder;
             col1box.SelectedIndexChanged += styleadder;
@@ -269,12 +269,12 @@ public partial class XSheet : Form
                     cd.DomainChanged(o, e);
                 }
             );
-            piestyleadder = new EventHandler(cd.AddPieStyles);
+            piestyleadder = cd.AddPieStyles;
             cd.piestyleadder = piestyleadder;
             row1box.TextChanged += piestyleadder;
             row2box.TextChanged += piestyleadder;
             EventHandler ehstyler;
-            ehstyler = new EventHandler(cd.ChartTypeChanged);
+            ehstyler = cd.ChartTypeChanged;
             // Called once before any radio button handler is attached, so the style list matches
             // the default line-graph choice.
             ehstyler.Invoke(this, null);

@@ -12,9 +12,9 @@ public partial class XSheet : Form
     /// <summary>
     /// Settings setup dialog.
     /// </summary>
-    private class p
+    private class OptionsDialog
     {
-        public p()
+        public OptionsDialog()
         { }
 
         public void TextColorMouseEnter(object a, System.EventArgs e)
@@ -201,8 +201,7 @@ public partial class XSheet : Form
             set0.rowheight = rowh;
             set0.textcolor = textP.BackColor;
             set0.cellcolor = cellP.BackColor;
-            // With no font chosen (the saved one not installed) the saved font stays, as the
-            // dialog's inline handler had it.
+            // With no font chosen (the saved one not installed) the saved font stays.
             if (fontbox.SelectedItem != null)
                 set0.font = "" + fontbox.SelectedItem;
             set0.fontsize = (int)fontsizebox.SelectedItem;
@@ -253,7 +252,7 @@ public partial class XSheet : Form
     /// <summary>
     /// File properties setup dialog.
     /// </summary>
-    private partial class m
+    private class PropertiesDialog
     {
         /// <summary>
         /// The text properties are saved first, before the checks on rows and columns, so they are
@@ -398,9 +397,9 @@ public partial class XSheet : Form
     /// <summary>
     /// Print preview dialog.
     /// </summary>
-    private class n
+    private class SheetPrintDialog
     {
-        public n()
+        public SheetPrintDialog()
         { }
 
         /// <summary>
@@ -918,7 +917,7 @@ public partial class XSheet : Form
             // The scale is read the same way as in the preview, e.g. "50%" gives 50.
             scale = int.Parse(prc.Substring(0, prc.Length - 1));
 
-            DataGridView cur = sheet0.grid[idx];
+
             // printer is expected to call PrintPage, which reads the state set above.
             doc.PrintPage += printer;
             dialog1.Document = doc;
@@ -969,9 +968,9 @@ public partial class XSheet : Form
         public XSheet sheet0;
     }
 
-    private partial class q
+    private class CurrencyDialog
     {
-        public q()
+        public CurrencyDialog()
         { }
 
         public DataGridView table;

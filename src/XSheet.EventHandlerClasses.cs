@@ -258,7 +258,7 @@ public partial class XSheet : Form
             public DataGridView grid1;
             public XSheet owner;
 
-            public void Scrolled(object a, EventArgs e)
+            public void SelectionChanged(object a, EventArgs e)
             {
                 owner.scroll(grid1);
             }

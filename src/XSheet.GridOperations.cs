@@ -89,7 +89,7 @@ public partial class XSheet : Form {
 		grid1.RowHeadersWidthSizeMode = DataGridViewRowHeadersWidthSizeMode.DisableResizing;
 		grid1.ClipboardCopyMode = DataGridViewClipboardCopyMode.EnableWithoutHeaderText;
 		grid1.Size = new Size(tabcontrol.Width-15,tabcontrol.Height-35);
-		grid1.SelectionChanged += events.Scrolled;
+		grid1.SelectionChanged += events.SelectionChanged;
 		grid1.ColumnHeaderMouseClick += events.ColumnHeaderClicked;
 		grid1.RowHeaderMouseClick += events.RowHeaderClicked;
 		grid1.MouseUp += headerMenu;

@@ -441,7 +441,7 @@ public partial class XSheet : Form
             // The format adds group separators, so a length of 12345 shows as "12,345 bytes".
             l_size.Text = String.Format("{0:0,0.###############}", fi.Length) + " bytes";
             l_location.Text = fi.DirectoryName;
-            l_location.Text = format(l_location);
+            l_location.Text = wrapLabelText(l_location);
 
             l_created.Text = fi.CreationTime + "";
             l_modified.Text = fi.LastWriteTime + "";

@@ -21,10 +21,10 @@ public partial class XSheet : Form {
       optionsframe.MaximizeBox = false;
       optionsframe.FormBorderStyle = FormBorderStyle.FixedDialog;
 
-      // Fills in the controls. The handlers of p (XSheet.14.cs) edit this clone, and OK hands a
+      // Fills in the controls. The handlers of OptionsDialog edit this clone, and OK hands a
       // copy of it to settings.
       Settings set0 = settings.Clone();
-      p pp = new p();
+      OptionsDialog optionsDialog = new OptionsDialog();
 
       var tabctrl = new TabControl();
       tabctrl.SetBounds(5, 5, 480, 350);
@@ -123,11 +123,11 @@ public partial class XSheet : Form {
       textP.SetBounds(200, 55, 40, 30);
       stylegroup.Controls.Add(textP);
       textP.BackColor = set0.textcolor;
-      // p's handlers: a hand cursor over the panel, and Click opens a colour dialog that fills the
-      // three boxes. The inline handlers below are not hooked.
-      textP.MouseEnter += pp.TextColorMouseEnter;
-      textP.MouseLeave += pp.TextColorMouseLeave;
-      textP.Click += pp.TextColorClick;
+      // OptionsDialog's handlers: a hand cursor over the panel, and Click opens a colour dialog
+      // that fills the three boxes. The inline handlers below are not hooked.
+      textP.MouseEnter += optionsDialog.TextColorMouseEnter;
+      textP.MouseLeave += optionsDialog.TextColorMouseLeave;
+      textP.Click += optionsDialog.TextColorClick;
       // Hovering shows the inverted colour. For example, (10,20,30) becomes (245,235,225); alpha
       // is kept.
       EventHandler textenter = (a, e) => {
@@ -156,9 +156,9 @@ public partial class XSheet : Form {
           textP.BackColor = Color.FromArgb(r, g, b);
         }
       };
-      textR.TextChanged += pp.TextColorChanged;
-      textG.TextChanged += pp.TextColorChanged;
-      textB.TextChanged += pp.TextColorChanged;
+      textR.TextChanged += optionsDialog.TextColorChanged;
+      textG.TextChanged += optionsDialog.TextColorChanged;
+      textB.TextChanged += optionsDialog.TextColorChanged;
 
       // CELL COLOR INTERFACE
       var cellR = new TextBox();
@@ -186,10 +186,10 @@ public partial class XSheet : Form {
       cellP.SetBounds(200, 105, 40, 30);
       stylegroup.Controls.Add(cellP);
       cellP.BackColor = set0.cellcolor;
-      // As for the text colour, p's handlers are hooked and the inline ones are not.
-      cellP.MouseEnter += pp.CellColorMouseEnter;
-      cellP.MouseLeave += pp.CellColorMouseLeave;
-      cellP.Click += pp.CellColorClick;
+      // As for the text colour, OptionsDialog's handlers are hooked and the inline ones are not.
+      cellP.MouseEnter += optionsDialog.CellColorMouseEnter;
+      cellP.MouseLeave += optionsDialog.CellColorMouseLeave;
+      cellP.Click += optionsDialog.CellColorClick;
       EventHandler cellenter = (a, e) => {
         Panel p = (Panel)a;
         p.BackColor = Color.FromArgb(p.BackColor.A, 255 - p.BackColor.R, 255 - p.BackColor.G, 255 - p.BackColor.B);
@@ -215,9 +215,9 @@ public partial class XSheet : Form {
           cellP.BackColor = Color.FromArgb(r, g, b);
         }
       };
-      cellR.TextChanged += pp.CellColorChanged;
-      cellG.TextChanged += pp.CellColorChanged;
-      cellB.TextChanged += pp.CellColorChanged;
+      cellR.TextChanged += optionsDialog.CellColorChanged;
+      cellG.TextChanged += optionsDialog.CellColorChanged;
+      cellB.TextChanged += optionsDialog.CellColorChanged;
 
       // FONT SETTING INTERFACE
       var fontbox = new ComboBox();
@@ -278,13 +278,13 @@ public partial class XSheet : Form {
       // set0.alignment must lie in 0..8, or this indexing throws.
       rb_align[set0.alignment].Checked = true;
 
-      // p checks and applies the settings from these controls.
-      pp.set0 = set0; pp.colbox = colbox; pp.rowbox = rowbox; pp.sheetbox = sheetbox; pp.names = namesbox;
-      pp.t_colwidth = t_colwidth; pp.t_rowheight = t_rowheight;
-      pp.textR = textR; pp.textG = textG; pp.textB = textB; pp.textP = textP;
-      pp.cellR = cellR; pp.cellG = cellG; pp.cellB = cellB; pp.cellP = cellP;
-      pp.fontbox = fontbox; pp.fontsizebox = fontsizebox; pp.fontstylebox = fontstylebox;
-      pp.rb_align = rb_align; pp.sheet0 = this;
+      // OptionsDialog checks and applies the settings from these controls.
+      optionsDialog.set0 = set0; optionsDialog.colbox = colbox; optionsDialog.rowbox = rowbox; optionsDialog.sheetbox = sheetbox; optionsDialog.names = namesbox;
+      optionsDialog.t_colwidth = t_colwidth; optionsDialog.t_rowheight = t_rowheight;
+      optionsDialog.textR = textR; optionsDialog.textG = textG; optionsDialog.textB = textB; optionsDialog.textP = textP;
+      optionsDialog.cellR = cellR; optionsDialog.cellG = cellG; optionsDialog.cellB = cellB; optionsDialog.cellP = cellP;
+      optionsDialog.fontbox = fontbox; optionsDialog.fontsizebox = fontsizebox; optionsDialog.fontstylebox = fontstylebox;
+      optionsDialog.rb_align = rb_align; optionsDialog.sheet0 = this;
 
       // OK AND CANCEL BUTTONS
       Button cancel = new Button(), ok = new Button();
@@ -296,8 +296,9 @@ public partial class XSheet : Form {
       optionsframe.Controls.Add(ok);
 
       cancel.Click += (a, e) => { optionsframe.Close(); };
-      ok.Click += pp.ApplySettings;
-      // Not hooked: p.ApplySettings above has the fuller checks and marks the settings modified.
+      ok.Click += optionsDialog.ApplySettings;
+      // Not hooked: OptionsDialog.ApplySettings above has the fuller checks and marks the settings
+      // modified.
       // Checks run in order, and the first failure shows an error and returns with the dialog
       // still open. settings is replaced only after every field has passed.
       EventHandler okinline = (o, e) => {

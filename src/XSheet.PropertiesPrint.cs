@@ -198,7 +198,7 @@ public partial class XSheet : Form {
 		t3.Controls.Add(propanel);
 		propanel.AutoScroll = true;
 
-// The statistics handler below is superseded by statchanger (XSheet.13.cs); kept out of the build.
+// The statistics handler below is superseded by statchanger (XSheet.Handlers.cs); kept out of the build.
 #if false
 		Label[,] l_sheets = null, l_stats = null;
 		EventHandler statchanger;
@@ -255,9 +255,7 @@ public partial class XSheet : Form {
 		b_2.Text = "Cancel";
 		propframe.Controls.Add(b_2);
 		b_2.Click += delegate(object a, EventArgs e) { propframe.Close(); };
-		b_1.Click += delegate(object a, EventArgs e) {
-		};
-		b_1.Click += new m { fb = this }.ApplyProperties;
+		b_1.Click += new PropertiesDialog { fb = this }.ApplyProperties;
 
 		}
 
@@ -266,7 +264,7 @@ public partial class XSheet : Form {
 
 	#endregion
 
-	private string format(Label label) {
+	private string wrapLabelText(Label label) {
 		string str = "";
 
 		Graphics graph = Graphics.FromImage(new Bitmap(10, 10));
@@ -336,7 +334,7 @@ public partial class XSheet : Form {
 		bool[] sheetc = new bool[32];
 		bool[] select = new bool[32];
 		for (int i = 0; i < 32; i++) sheetc[i] = true;
-// The checkbox list below is superseded by n.BuildSheetList; kept out of the build.
+// The checkbox list below is superseded by SheetPrintDialog.BuildSheetList; kept out of the build.
 #if false
 		CheckBox[] cb_sheet = null, cb_selection = null;
 
@@ -399,13 +397,13 @@ public partial class XSheet : Form {
 		tpanel.SetBounds(0, 0, screen.Width, 30);
 		previewframe.Controls.Add(tpanel);
 
-		Button t_1 = new Button(), t_2 = new Button();
-		t_1.SetBounds(110, 2, 100, 25);
-		t_1.Text = "Next Page";
-		tpanel.Controls.Add(t_1);
-		t_2.SetBounds(5, 2, 100, 25);
-		t_2.Text = "Previous Page";
-		tpanel.Controls.Add(t_2);
+		Button nextpage = new Button(), prevpage = new Button();
+		nextpage.SetBounds(110, 2, 100, 25);
+		nextpage.Text = "Next Page";
+		tpanel.Controls.Add(nextpage);
+		prevpage.SetBounds(5, 2, 100, 25);
+		prevpage.Text = "Previous Page";
+		tpanel.Controls.Add(prevpage);
 
 		Panel pagepanel = new Panel();
 		pagepanel.SetBounds(0, 30, screen.Width - 10, screen.Height - 85);
@@ -427,7 +425,7 @@ public partial class XSheet : Form {
 		int pagewidth = bounds.Width;
 		int pageheight = bounds.Height;
 
-// The preview and print delegates below are superseded by class n's handlers; kept out of the build.
+// The preview and print delegates below are superseded by SheetPrintDialog's handlers; kept out of the build.
 #if false
 		int[] range = null;
 
@@ -532,7 +530,7 @@ public partial class XSheet : Form {
 
 		// Each page is redrawn from the first column onward, because print only moves forward.
 		// Drawing pages 1 to page onto the same bitmap leaves page showing.
-		t_1.Click += delegate(object a, EventArgs e) {
+		nextpage.Click += delegate(object a, EventArgs e) {
 			x1 = range[0];
 			if (page < pagenum) page++;
 			for (int i = 0; i < page; i++) {
@@ -544,7 +542,7 @@ public partial class XSheet : Form {
 			pnum.Text = "Page " + page + " of " + pagenum;
 		};
 
-		t_2.Click += delegate(object a, EventArgs e) {
+		prevpage.Click += delegate(object a, EventArgs e) {
 			x1 = range[0];
 			// Drawing one page fewer than the page shown leaves the previous page on the bitmap;
 			// Math.Max keeps it at page 1.
@@ -643,18 +641,18 @@ public partial class XSheet : Form {
 		};
 #endif
 
-		n nn = new n { cb_headers = cb_headers, cb_trim = cb_trim, scalebox = scalebox, sheetpanel = sheetpanel, sheetc = sheetc, select = select,
-			previewframe = previewframe, nextpage = t_1, prevpage = t_2, pagepanel = pagepanel, pagebox = pagebox, pnum = pnum,
+		SheetPrintDialog sheetPrintDialog = new SheetPrintDialog { cb_headers = cb_headers, cb_trim = cb_trim, scalebox = scalebox, sheetpanel = sheetpanel, sheetc = sheetc, select = select,
+			previewframe = previewframe, nextpage = nextpage, prevpage = prevpage, pagepanel = pagepanel, pagebox = pagebox, pnum = pnum,
 			pagewidth = pagewidth, pageheight = pageheight, sheet0 = this };
-		nn.previewer = nn.DrawPreviewPage;
-		nn.printer = nn.PrintPage;
-		printframe.Shown += nn.BuildSheetList;
-		b_3.Click += nn.ShowPreview;
-		previewframe.Shown += nn.ShowFirstPage;
-		t_1.Click += nn.ShowNextPage;
-		t_2.Click += nn.ShowPreviousPage;
-		pagebox.Click += nn.ToggleZoom;
-		b_1.Click += nn.Print;
+		sheetPrintDialog.previewer = sheetPrintDialog.DrawPreviewPage;
+		sheetPrintDialog.printer = sheetPrintDialog.PrintPage;
+		printframe.Shown += sheetPrintDialog.BuildSheetList;
+		b_3.Click += sheetPrintDialog.ShowPreview;
+		previewframe.Shown += sheetPrintDialog.ShowFirstPage;
+		nextpage.Click += sheetPrintDialog.ShowNextPage;
+		prevpage.Click += sheetPrintDialog.ShowPreviousPage;
+		pagebox.Click += sheetPrintDialog.ToggleZoom;
+		b_1.Click += sheetPrintDialog.Print;
 
 		b_2.Click += delegate(object a, EventArgs e) { printframe.Close(); };
 
