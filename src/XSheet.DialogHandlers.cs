@@ -917,7 +917,6 @@ public partial class XSheet : Form
             // The scale is read the same way as in the preview, e.g. "50%" gives 50.
             scale = int.Parse(prc.Substring(0, prc.Length - 1));
 
-
             // printer is expected to call PrintPage, which reads the state set above.
             doc.PrintPage += printer;
             dialog1.Document = doc;
